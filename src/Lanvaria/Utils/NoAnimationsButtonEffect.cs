@@ -1,0 +1,15 @@
+using Xamarin.Forms;
+
+namespace Lanvaria.Utils
+{
+    /// <summary>
+    /// Carries no settings; the platform side keyed by this name does the work.
+    /// </summary>
+    public class NoAnimationsButtonEffect : RoutingEffect
+    {
+        public NoAnimationsButtonEffect()
+            : base("Effects.NoAnimationsButtonEffect")
+        {
+        }
+    }
+}
