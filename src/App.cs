@@ -735,7 +735,7 @@ namespace ValroVan
                     }
                     public static string Url
                     {
-                        get { return "https://shelfadmin.elratia.example/elratiashelfapi/private/"; }
+                        get { return Environment.GetEnvironmentVariable("SHELF_BACKEND_URL") ?? "https://shelfadmin.elratia.example/elratiashelfapi/private/"; }
                     }
                     public static TimeSpan ReloadCatalogAfterSleep
                     {
