@@ -56,7 +56,7 @@ namespace ValroVan.Droid
 
         protected override async void OnCreate(Bundle bundle)
         {
-            FormsAppCompatActivity.ToolbarResource = Resource.Layout.Toolbar;
+            FormsAppCompatActivity.ToolbarResource = Resource.Layout.toolbar;
             FormsAppCompatActivity.TabLayoutResource = Resource.Layout.Tabbar;
 
             Window.SetBackgroundDrawableResource(Resource.Drawable.splash);

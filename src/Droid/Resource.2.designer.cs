@@ -6,8 +6,23 @@ namespace ValroVan.Droid {
 	/// <summary>
 	/// Class containing all resource IDs used by the application
 	/// </summary>
-	[System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Android.Build.Tasks", "13.2.2.120")]
 	public partial class Resource {
+		public partial class Drawable {
+			
+			// aapt resource value: 0x7f080000
+			public const int icon_small = 2131230720;
+			
+			// aapt resource value: 0x7f080001
+			public const int splash = 2131230721;
+			
+			static Drawable() {
+				Android.Runtime.ResourceIdManager.UpdateIdValues();
+			}
+			
+			private Drawable() {
+			}
+		}
+		
 		public partial class Id {
 			static Id() {
 				Android.Runtime.ResourceIdManager.UpdateIdValues();

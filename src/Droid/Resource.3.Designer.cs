@@ -13,7 +13,6 @@ namespace ValroVan.Droid
 	///  Any modifications made to this file will be lost if the project is
 	///  compiled again.
 	/// </summary>
-	[global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Android.Build.Tasks", "13.2.2.120")]
 	public partial class Resource
 	{
 		
