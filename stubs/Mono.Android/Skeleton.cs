@@ -1,13 +1,16 @@
 // Stand-in for the Android host (Mono.Android, AndroidX): the base types that the app and the other stand-ins derive from or take.
 using System;
 using System.Collections.Generic;
+using System.IO;
+using Android.Runtime;
 
 namespace Java.Lang
 {
     public class Object : IDisposable
     {
         public IntPtr Handle { get; protected set; }
-        public virtual void Dispose() { }
+        public virtual void Dispose() => Dispose(true);
+        protected virtual void Dispose(bool disposing) { }
     }
 }
 
@@ -34,6 +37,79 @@ namespace Android.Content
 {
     public abstract class Context : Java.Lang.Object
     {
+        public const string DownloadService = "download";
+        public const string NotificationService = "notification";
+        public const string WifiService = "wifi";
+
+        static readonly Dictionary<string, Java.Lang.Object> services = new Dictionary<string, Java.Lang.Object>();
+        static readonly List<(BroadcastReceiver Receiver, IntentFilter Filter, Context Context)> receivers = new List<(BroadcastReceiver, IntentFilter, Context)>();
+
+        public virtual string PackageName => "com.valrovan.droid";
+        public virtual Context ApplicationContext => Android.App.Application.Context;
+        public Android.Content.Res.AssetManager Assets { get; } = new Android.Content.Res.AssetManager();
+        public Android.Content.Res.Resources Resources { get; } = new Android.Content.Res.Resources();
+        public ContentResolver ContentResolver { get; } = new ContentResolver();
+
+        public Java.Lang.Object GetSystemService(string name)
+        {
+            lock (services)
+            {
+                if (!services.TryGetValue(name, out var service))
+                {
+                    service = name switch
+                    {
+                        DownloadService => new Android.App.DownloadManager(),
+                        NotificationService => new Android.App.NotificationManager(),
+                        WifiService => new Android.Net.Wifi.WifiManager(),
+                        _ => null,
+                    };
+                    services[name] = service;
+                }
+                return service;
+            }
+        }
+
+        /// <summary>Shared preferences, kept in a file under the app's data folder (shared_prefs/NAME.json).</summary>
+        public ISharedPreferences GetSharedPreferences(string name, FileCreationMode mode) => SharedPreferences.Open(name);
+
+        /// <summary>The app's external files folder: external/files[/type] under the app's data folder.</summary>
+        public Java.IO.File GetExternalFilesDir(string type)
+        {
+            var path = Path.Combine(StandIn.Host.DataDirectory, "external", "files");
+            if (!string.IsNullOrEmpty(type))
+            {
+                path = Path.Combine(path, type.StartsWith(StandIn.Host.DataDirectory) ? Path.GetRelativePath(StandIn.Host.DataDirectory, type) : type.TrimStart('/'));
+            }
+            Directory.CreateDirectory(path);
+            return new Java.IO.File(path);
+        }
+
+        public void StartActivity(Intent intent) => StandIn.Host.Print($"start activity: {intent.Action} {intent.Data}");
+
+        public Intent RegisterReceiver(BroadcastReceiver receiver, IntentFilter filter)
+        {
+            lock (receivers) receivers.Add((receiver, filter, this));
+            return null;
+        }
+
+        public Intent RegisterReceiver(BroadcastReceiver receiver, IntentFilter filter, ActivityFlags flags) => RegisterReceiver(receiver, filter);
+
+        public void UnregisterReceiver(BroadcastReceiver receiver)
+        {
+            lock (receivers) receivers.RemoveAll(r => r.Receiver == receiver);
+        }
+
+        /// <summary>Delivers the intent on the main thread to every receiver registered for its action.</summary>
+        public void SendBroadcast(Intent intent)
+        {
+            lock (receivers)
+            {
+                foreach (var r in receivers.FindAll(r => r.Filter.HasAction(intent.Action)))
+                {
+                    StandIn.Host.Post(() => r.Receiver.OnReceive(r.Context, intent));
+                }
+            }
+        }
     }
 
     public class ContextWrapper : Context
@@ -42,9 +118,14 @@ namespace Android.Content
 
     public class Intent : Java.Lang.Object
     {
+        readonly Dictionary<string, object> extras = new Dictionary<string, object>();
         public Intent() { }
         public Intent(string action) { Action = action; }
         public string Action { get; set; }
+        public Android.Net.Uri Data { get; set; }
+        public Intent SetData(Android.Net.Uri data) { Data = data; return this; }
+        public Intent PutExtra(string name, long value) { extras[name] = value; return this; }
+        public long GetLongExtra(string name, long defaultValue) => extras.TryGetValue(name, out var v) && v is long l ? l : defaultValue;
     }
 
     public abstract class BroadcastReceiver : Java.Lang.Object
@@ -65,13 +146,69 @@ namespace Android.App
     public class Activity : Android.Views.ContextThemeWrapper
     {
         public Android.Content.PM.ScreenOrientation RequestedOrientation { get; set; }
-        public Android.Content.Intent Intent { get; set; }
-        protected virtual void OnCreate(Android.OS.Bundle savedInstanceState) { }
+        public Android.Content.Intent Intent { get; set; } = new Android.Content.Intent();
+        public Android.Views.Window Window { get; } = new Android.Views.Window();
+        public Android.Media.Session.MediaController MediaController { get; set; }
+
+        protected virtual void OnCreate(Android.OS.Bundle savedInstanceState) => Application.Current?.ActivityCreated(this, savedInstanceState);
+        protected virtual void OnNewIntent(Android.Content.Intent intent) { }
+        protected virtual void OnResume() { }
+        protected virtual void OnStop() { }
+        protected virtual void OnDestroy() { }
+        public virtual void OnBackPressed() { }
+
+        public Android.Content.PM.Permission CheckSelfPermission(string permission) => Android.Content.PM.Permission.Granted;
+
+        /// <summary>Every permission asked is granted; the answer comes back on the main thread, as on a device.</summary>
+        public void RequestPermissions(string[] permissions, int requestCode)
+        {
+            StandIn.Host.Print("permissions asked: " + string.Join(", ", permissions));
+            var granted = Array.ConvertAll(permissions, _ => Android.Content.PM.Permission.Granted);
+            StandIn.Host.Post(() => OnRequestPermissionsResult(requestCode, permissions, granted));
+        }
+
+        public virtual void OnRequestPermissionsResult(int requestCode, string[] permissions, [GeneratedEnum] Android.Content.PM.Permission[] grantResults) { }
     }
 
     public class Application : Android.Content.ContextWrapper
     {
+        internal static Application Current;
+        static Android.Content.Context context;
+        readonly List<IActivityLifecycleCallbacks> callbacks = new List<IActivityLifecycleCallbacks>();
+
+        public Application()
+        {
+            Current = this;
+            context = this;
+            // As Mono.Android does, the BCL's local application data is the app's files folder.
+            System.Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(StandIn.Host.DataDirectory, "files"));
+        }
+
+        protected Application(IntPtr javaReference, JniHandleOwnership transfer) : this() { }
+
+        public static Android.Content.Context Context => context ??= new Application();
+
         public virtual void OnCreate() { }
+        public virtual void OnTerminate() { }
+
+        public void RegisterActivityLifecycleCallbacks(IActivityLifecycleCallbacks callback) => callbacks.Add(callback);
+        public void UnregisterActivityLifecycleCallbacks(IActivityLifecycleCallbacks callback) => callbacks.Remove(callback);
+
+        internal void ActivityCreated(Activity activity, Android.OS.Bundle savedInstanceState)
+        {
+            foreach (var callback in callbacks.ToArray()) callback.OnActivityCreated(activity, savedInstanceState);
+        }
+
+        public interface IActivityLifecycleCallbacks
+        {
+            void OnActivityCreated(Activity activity, Android.OS.Bundle savedInstanceState);
+            void OnActivityDestroyed(Activity activity);
+            void OnActivityPaused(Activity activity);
+            void OnActivityResumed(Activity activity);
+            void OnActivitySaveInstanceState(Activity activity, Android.OS.Bundle outState);
+            void OnActivityStarted(Activity activity);
+            void OnActivityStopped(Activity activity);
+        }
     }
 
     public abstract class Service : Android.Content.ContextWrapper
@@ -83,5 +220,11 @@ namespace AndroidX.AppCompat.App
 {
     public class AppCompatActivity : Android.App.Activity
     {
+    }
+
+    public static class AppCompatDelegate
+    {
+        public const int ModeNightNo = 1;
+        public static int DefaultNightMode { get; set; }
     }
 }
