@@ -33,7 +33,7 @@ namespace Android.App
     {
     }
 
-    public enum NotificationImportance { None = 0, Min = 1, Low = 2, Default = 3, High = 4 }
+    public enum NotificationImportance { Low = 2 }
 
     public class NotificationChannel : Java.Lang.Object
     {
@@ -68,8 +68,8 @@ namespace AndroidX.Core.App
 
 namespace AndroidX.Preference
 {
+    /// <summary>Holds the namespace that CatalogManager imports; no member of it is called.</summary>
     public static class PreferenceManager
     {
-        public static Android.Content.ISharedPreferences GetDefaultSharedPreferences(Android.Content.Context context) => context.GetSharedPreferences(context.PackageName + "_preferences", Android.Content.FileCreationMode.Private);
     }
 }

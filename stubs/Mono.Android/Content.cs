@@ -97,7 +97,7 @@ namespace Android.Content
 
 namespace Android.Content.Res
 {
-    public enum Access { Unknown = 0, Random = 1, Streaming = 2, Buffer = 3 }
+    public enum Access { Random = 1, Streaming = 2 }
 
     /// <summary>The app's assets: the Assets folder beside the built app (StandIn.Host.AssetsDirectory).</summary>
     public class AssetManager : Java.Lang.Object
@@ -146,5 +146,5 @@ namespace Android.Content.PM
     [Flags]
     public enum ConfigChanges { Orientation = 128, ScreenSize = 1024 }
 
-    public enum LaunchMode { Multiple = 0, SingleTop = 1, SingleTask = 2, SingleInstance = 3 }
+    public enum LaunchMode { SingleInstance = 3 }
 }

@@ -14,7 +14,7 @@ namespace Android.App
     [Flags]
     public enum DownloadStatus { Pending = 1, Running = 2, Paused = 4, Successful = 8, Failed = 16 }
 
-    public enum DownloadVisibility { Visible = 0, VisibleNotifyCompleted = 1, Hidden = 2 }
+    public enum DownloadVisibility { Visible = 0 }
 
     public class DownloadManager : Java.Lang.Object
     {

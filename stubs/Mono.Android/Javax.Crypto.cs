@@ -63,9 +63,8 @@ namespace Javax.Crypto.Spec
 {
     public class SecretKeySpec : Java.Lang.Object, ISecretKey, IKeySpec
     {
-        public SecretKeySpec(byte[] key, string algorithm) { Encoded = (byte[])key.Clone(); Algorithm = algorithm; }
+        public SecretKeySpec(byte[] key, string algorithm) { Encoded = (byte[])key.Clone(); }
         public byte[] Encoded { get; }
-        public string Algorithm { get; }
     }
 
     public class IvParameterSpec : Java.Lang.Object, IAlgorithmParameterSpec

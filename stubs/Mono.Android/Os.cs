@@ -61,7 +61,7 @@ namespace Android.OS
 
 namespace Android.Runtime
 {
-    public enum JniHandleOwnership { DoNotTransfer = 0, TransferLocalRef = 1, TransferGlobalRef = 2 }
+    public enum JniHandleOwnership { DoNotTransfer = 0 }
 
     [AttributeUsage(AttributeTargets.Parameter | AttributeTargets.ReturnValue)]
     public sealed class GeneratedEnumAttribute : Attribute
@@ -76,7 +76,7 @@ namespace Android.Runtime
 
 namespace Android.Util
 {
-    public enum LogPriority { Verbose = 2, Debug = 3, Info = 4, Warn = 5, Error = 6, Assert = 7 }
+    public enum LogPriority { Info = 4 }
 
     public static class Log
     {

@@ -150,6 +150,9 @@ namespace Android.App
         public Android.Views.Window Window { get; } = new Android.Views.Window();
         public Android.Media.Session.MediaController MediaController { get; set; }
 
+        /// <summary>Stand-in only: starts the activity as Android does, by calling OnCreate (call it on StandIn.Host's main thread).</summary>
+        public void PerformCreate(Android.OS.Bundle savedInstanceState) => OnCreate(savedInstanceState);
+
         protected virtual void OnCreate(Android.OS.Bundle savedInstanceState) => Application.Current?.ActivityCreated(this, savedInstanceState);
         protected virtual void OnNewIntent(Android.Content.Intent intent) { }
         protected virtual void OnResume() { }
@@ -181,7 +184,8 @@ namespace Android.App
             Current = this;
             context = this;
             // As Mono.Android does, the BCL's local application data is the app's files folder.
-            System.Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(StandIn.Host.DataDirectory, "files"));
+            var files = Directory.CreateDirectory(Path.Combine(StandIn.Host.DataDirectory, "files")).FullName;
+            System.Environment.SetEnvironmentVariable("XDG_DATA_HOME", files);
         }
 
         protected Application(IntPtr javaReference, JniHandleOwnership transfer) : this() { }

@@ -6,7 +6,7 @@ using Android.Graphics;
 
 namespace Android.Views
 {
-    public enum LayerType { None = 0, Software = 1, Hardware = 2 }
+    public enum LayerType { Hardware = 2 }
 
     [Flags]
     public enum WindowManagerFlags { KeepScreenOn = 128 }
@@ -27,7 +27,8 @@ namespace Android.Views
         public IViewParent Parent { get; internal set; }
         public ViewGroup.LayoutParams LayoutParameters { get; set; }
         public StatusBarVisibility SystemUiVisibility { get; set; }
-        public event EventHandler<TouchEventArgs> Touch;
+        /// <summary>Plain: no touch reaches a view here.</summary>
+        public event EventHandler<TouchEventArgs> Touch { add { } remove { } }
 
         public void SetBackgroundColor(Color color) { }
         public void SetAccessibilityDelegate(AccessibilityDelegate @delegate) { }
@@ -86,9 +87,7 @@ namespace Android.Views
         public class LayoutParams : Java.Lang.Object
         {
             public const int MatchParent = -1;
-            public LayoutParams(int width, int height) { Width = width; Height = height; }
-            public int Width { get; set; }
-            public int Height { get; set; }
+            public LayoutParams(int width, int height) { }
         }
     }
 
@@ -177,7 +176,7 @@ namespace Android.Text.Method
 namespace Android.Text.Util
 {
     [Flags]
-    public enum MatchOptions { WebUrls = 1, EmailAddresses = 2, PhoneNumbers = 4, MapAddresses = 8, All = 15 }
+    public enum MatchOptions { WebUrls = 1, EmailAddresses = 2 }
 }
 
 namespace Android.Graphics
@@ -197,10 +196,8 @@ namespace Android.Graphics
 
     public class Bitmap : Java.Lang.Object
     {
-        Bitmap(int width, int height) { Width = width; Height = height; }
-        public int Width { get; }
-        public int Height { get; }
-        public static Bitmap CreateBitmap(int width, int height, Config config) => new Bitmap(width, height);
+        Bitmap() { }
+        public static Bitmap CreateBitmap(int width, int height, Config config) => new Bitmap();
 
         public sealed class Config : Java.Lang.Object
         {

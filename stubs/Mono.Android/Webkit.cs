@@ -39,7 +39,7 @@ namespace Android.Webkit
 
     public class WebSettings : Java.Lang.Object
     {
-        public enum RenderPriority { Normal = 0, High = 1, Low = 2 }
+        public enum RenderPriority { High = 1 }
 
         string userAgent;
 

@@ -192,13 +192,20 @@ namespace Xamarin.Forms.Platform.Android
             if (owner == sender) Render(element);
         }
 
+        /// <summary>After the removal is done: disposes the renderer of an element that no longer stands in the application.</summary>
         void OnDescendantRemoved(object sender, ElementEventArgs e)
         {
-            if (e.Element is VisualElement element && renderers.TryGetValue(element, out var renderer))
+            if (!(e.Element is VisualElement element)) return;
+            Host.Post(() =>
             {
-                renderers.Remove(element);
-                renderer.Dispose();
-            }
+                Element root = element;
+                while (root.Parent != null) root = root.Parent;
+                if (!(root is Application) && renderers.TryGetValue(element, out var renderer))
+                {
+                    renderers.Remove(element);
+                    renderer.Dispose();
+                }
+            });
         }
 
         /// <summary>Enables the element and the elements of it that are not pages, and gives each its renderer.</summary>
