@@ -7,6 +7,7 @@ using Android.Net;
 using Android.Views;
 using Android.Webkit;
 using Java.Interop;
+using ValroVan;
 using ValroVan.Droid;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
