@@ -1,6 +1,5 @@
 using Acr.UserDialogs;
 using ValroVan;
-using ValroVan.Common;
 using Sockets.Plugin;
 using Sockets.Plugin.Abstractions;
 using Syncfusion.Licensing;
@@ -229,9 +228,9 @@ namespace ValroVan
 		/// Deletes the account.
 		/// </summary>
 		/// <returns>The account async.</returns>
-		public virtual async Task<(bool success, string reason)> DeleteAccount()
+		public virtual async Task<(bool Success, string Url)> DeleteAccount()
 		{
-			// Account deletion is not supported here. Failure is returned with no reason.
+			// Account deletion is not supported here. Failure is returned with no URL.
 			return (false, null);
 		}
 

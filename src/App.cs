@@ -233,7 +233,7 @@ namespace ValroVan
                 {
                     // Reads ShelfCmsBackend.Current rather than CatalogManager.RemoteCatalog, so
                     // the cast result depends on what Current holds at this point.
-                    CouponsManager.Init(ShelfCmsBackend.Current as ICouponsProvider);
+                    CouponsManager.Init(ShelfCmsBackend.Current as ICouponsManager);
                 }
 
                 if (Config.Shelf.Subscriptions.Enabled) {

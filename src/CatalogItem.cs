@@ -13,7 +13,7 @@ namespace ValroVan
     /// Catalog entry. Its lock, purchase and public flags drive how the item is unlocked or
     /// offered.
     /// </summary>
-    public class CatalogItem
+    public class CatalogItem : Identifiable
     {
         public static string DefaultCoverImageUrl => Xamarin.Forms.Device.RuntimePlatform == Xamarin.Forms.Device.UWP ? System.IO.Path.GetRelativePath(ThemeManager.DefaultTheme.Path, ThemeManager.DefaultTheme.GetPicture("items.section.default.cover.picture")).Replace("\\", "/").EncodeUrlComponents() : "file://" + ThemeManager.DefaultTheme.GetPicture("items.section.default.cover.picture").EncodeUrlComponents();
 

@@ -957,7 +957,7 @@ namespace ValroVan
 				var subsSkus = await SubscriptionsManager.Current.GetAuthorizations();
 				foreach (var sku in subsSkus)
 				{
-					SetProductAuthorization(new ProductAuth(sku, null), permanent: false);
+					SetProductAuthorization(new ProductAuth(sku), permanent: false);
 				}
 			}
 

@@ -33,9 +33,9 @@ namespace ValroVan
 			// The first label is only a guess: an item that is already restorable never goes
 			// through a purchase, so it shows the preparing text.
 			if (!CatalogManager.IsItemRestorable(Item) && Item.InAppPurchase)
-				SetProgress(0, LocalizedStrings.PurchasingEllipsis, indeterminate: false);
+				SetProgress(0, LocalizedStrings.PurchasingEllipsis, frequent: false);
 			else
-				SetProgress(0, LocalizedStrings.PreparingDownloadEllipsis, indeterminate: false);
+				SetProgress(0, LocalizedStrings.PreparingDownloadEllipsis, frequent: false);
 
 			// Unsupported formats are rejected before any network or login work, so the user is
 			// never charged for content that cannot be opened.
@@ -118,7 +118,7 @@ namespace ValroVan
 							return;
 						}
 
-						SetProgress(0, LocalizedStrings.PurchasingEllipsis, indeterminate: false);
+						SetProgress(0, LocalizedStrings.PurchasingEllipsis, frequent: false);
 						PurchaseInfo purchaseInfo = await NativeStoreManager.Current.PurchaseProduct(Item.SkuForIAP);
 						// A missing or empty receipt is treated as a cancelled purchase: the
 						// operation completes quietly and nothing is downloaded.
@@ -168,7 +168,7 @@ namespace ValroVan
 				}
 			}
 
-			SetProgress(0, LocalizedStrings.PreparingDownloadEllipsis, indeterminate: false);
+			SetProgress(0, LocalizedStrings.PreparingDownloadEllipsis, frequent: false);
 
 			// Get download URL.
 			string payloadDownloadUrl = "";

@@ -231,7 +231,7 @@ namespace ValroVan
                 return new LoginResult(LoginResultState.Failed);
 
             var loginResult = await Backend.Login(userName, password, forceNewSession);
-            if (loginResult.State == LoginResultState.Success)
+            if (loginResult.State == LoginResultState.Successful)
             {
                 LoginManager.CurrentUser = userName;
                 if (loginResult.Profile != null)
@@ -263,7 +263,7 @@ namespace ValroVan
             if (!string.IsNullOrEmpty(storedLoginInfo.user))
             {
                 var loginResult = await Backend.Login(storedLoginInfo.user, storedLoginInfo.password, false);
-                if (loginResult.State == LoginResultState.Success)
+                if (loginResult.State == LoginResultState.Successful)
                 {
                     await SetLoginInfo(storedLoginInfo.user, storedLoginInfo.password, loginResult.Profile);
                     return true;

@@ -1,6 +1,5 @@
 using System;
 using Plugin.InAppBilling;
-using ValroVan.Services;
 using Xamarin.Essentials;
 
 namespace ValroVan {

@@ -28,7 +28,7 @@ namespace ValroVan
         readonly List<string> SubscriptionBooks = new List<string> {
         };
 
-        public async Task<List<string>> GetAuthorizations()
+        public async Task<List<ProductAuth>> GetAuthorizations()
         {
             var ret = FreeBooks;
 
@@ -44,7 +44,7 @@ namespace ValroVan
                 }
             }
 
-            return ret;
+            return ret.Select(sku => new ProductAuth(sku)).ToList();
         }
 
         public async Task<List<string>> RedeemCouponCode(string couponCode)

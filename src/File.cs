@@ -8,8 +8,8 @@ namespace ValroVan
 	[System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "0.0.0.0")]
 	[System.Diagnostics.DebuggerStepThroughAttribute()]
 	[System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="http://www.elratia.com/ValroVan/xmlschema")]
-	[System.Xml.Serialization.XmlRootAttribute(Namespace="http://www.elratia.com/ValroVan/xmlschema", IsNullable=true)]
-	public class File {
+	[System.Xml.Serialization.XmlRootAttribute("File", Namespace="http://www.elratia.com/ValroVan/xmlschema", IsNullable=true)]
+	public class ThemeFile {
 
 		private string valueField;
 

@@ -19,8 +19,8 @@ namespace ValroVan
         Task<bool> EditPassword(string userName, string oldPassword, string newPassword);
         Task<List<ProductAuth>> GetAuthorizations();
         /// <summary>
-        /// A failed deletion reports its reason in ErrorMessage.
+        /// Url, when set, is the page where the deletion continues.
         /// </summary>
-        Task<(bool Success, string ErrorMessage)> DeleteAccount();
+        Task<(bool Success, string Url)> DeleteAccount();
     }
 }

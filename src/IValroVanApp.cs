@@ -1,4 +1,3 @@
-using ValroVan.Data;
 
 namespace ValroVan
 {

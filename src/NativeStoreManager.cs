@@ -38,7 +38,7 @@ namespace ValroVan
             // reconnect.
             Current = Current ?? new NativeStoreManager();
 
-            if (App.CurrentIdiom == Idiom.Mobile)
+            if (App.CurrentIdiom == App.Idiom.Shelf)
             {
                 return await Current.InitStoreImpl();
             }
@@ -116,7 +116,7 @@ namespace ValroVan
 
         protected async Task<bool> InitStoreImpl()
         {
-            if (App.CurrentIdiom == Idiom.Mobile)
+            if (App.CurrentIdiom == App.Idiom.Shelf)
             {
                 if (CrossInAppBilling.Current != null)
                 {

@@ -92,7 +92,7 @@ namespace ValroVan
                                                                                                            subscribingObjectAction,
                                                                                                            callActionOnMainThread)));
         }
-        public static void Unsubscribe(object subscribingObject, Message targetMessage, object targetMessageObject)
+        public static void Unsubscribe(object subscribingObject, Message targetMessage, object targetMessageObject = null)
         {
             // A null target object removes all of the subscriber's subscriptions for this message.
             var matchingSubscriptions = Subscriptions.Where(t => t.Item1 == subscribingObject && t.Item2.Message == targetMessage && (targetMessageObject == null || t.Item2.Object == targetMessageObject)).ToList();
@@ -108,7 +108,7 @@ namespace ValroVan
         /// subscription. A snapshot is taken, so handlers may subscribe or unsubscribe while it is
         /// dispatched.
         /// </summary>
-        public static void SendMessage(Message targetMessage, object targetMessageObject, MessageParameters targetMessageParameters)
+        public static void SendMessage(Message targetMessage, object targetMessageObject, MessageParameters targetMessageParameters = default)
         {
             var subscriptions = Subscriptions.Where(t => t.Item2.Message == targetMessage && (targetMessageObject == null || t.Item2.Object == null || t.Item2.Object.Equals(targetMessageObject))).ToList();
             if (subscriptions == null || subscriptions.Count == 0)

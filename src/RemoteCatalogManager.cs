@@ -40,7 +40,7 @@ namespace ValroVan
         {
             return null;
         }
-        public virtual Task<(bool, Version, string, bool)> CheckForAppUpdate()
+        public virtual Task<(bool AvailableVersion, Version AvailableVersionNumber, string AvailableVersionURL, bool AvailableVersionMandatory)> CheckForAppUpdate()
         {
             return Task.FromResult((false, (Version)null, (string)null, false));
         }

@@ -14,25 +14,6 @@ using Newtonsoft.Json.Linq;
 namespace ValroVan
 {
 	/// <summary>
-	/// Specifies the behavior for managing locked items
-	/// </summary>
-	public enum ShelfAuthLockedItemsMode
-	{
-		/// <summary>
-		/// [DEFAULT]
-		/// The backend directly gives all user locked products when the authorizations list is queried,
-		/// ignoring the arleadyRedeemed and status properties.
-		/// </summary>
-		ResetAndExpire,
-
-		/// <summary>
-		/// The backend returns only the product SKU of active (aka not expired) authorized products,
-		/// and those are all considered as active already redeemed authorizations.
-		/// </summary>
-		Simple
-	}
-
-	/// <summary>
 	/// Account backend for signup, login, password reset, purchase authorizations, one-time
 	/// passwords and account deletion. Login state lives only in UserId and SessionToken.
 	/// </summary>
@@ -405,9 +386,9 @@ namespace ValroVan
 					else
 					{
 						// In simple mode the response is a bare array of SKUs, each turned into an
-						// auth with a null second argument.
+						// auth with no expiration.
 						var json = JsonConvert.DeserializeObject<List<string>>(result);
-						auths = json.Select(sku => new ProductAuth(sku, null)).ToList();
+						auths = json.Select(sku => new ProductAuth(sku)).ToList();
 					}
 				}
 			}

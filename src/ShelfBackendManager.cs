@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
@@ -59,14 +60,14 @@ namespace ValroVan
 			return false;
 		}
 
-		public async Task<List<string>> GetAuthorizations()
+		public async Task<List<ProductAuth>> GetAuthorizations()
 		{
 			List<string> restorableSkus = new List<string>();
 
 			if (String.IsNullOrEmpty(CurrentUser))
 			{
 				// cannot get subscriptions of a non registered user
-				return restorableSkus; // empty
+				return new List<ProductAuth>(); // empty
 			}
 
 			// Path.Combine joins with the platform separator, which on Android is '/', giving
@@ -100,7 +101,7 @@ namespace ValroVan
 			catch (Exception)
 			{
 			}
-			return restorableSkus;
+			return restorableSkus.Select(sku => new ProductAuth(sku)).ToList();
 		}
 
 		public async Task<List<string>> RedeemCouponCode(string couponCode)

@@ -492,7 +492,7 @@ namespace ValroVan
             return result;
         }
 
-        public async override Task<(bool updateAvailable, Version appVersion, string appUrl, bool isMandatory) > CheckForAppUpdate()
+        public async override Task<(bool AvailableVersion, Version AvailableVersionNumber, string AvailableVersionURL, bool AvailableVersionMandatory) > CheckForAppUpdate()
         {
             var rslt = (updateAvailable: false, appVersion: (Version)null, appUrl: (string)null, isMandatory: false);
             try
@@ -1235,7 +1235,7 @@ namespace ValroVan
                         else
                         {
                             var skuAuths = JObject.Parse(await response.Content.ReadAsStringAsync())["result"].Values<string>().ToList();
-                            rslt = skuAuths.Select(sku => new ProductAuth(sku, null)).ToList();
+                            rslt = skuAuths.Select(sku => new ProductAuth(sku)).ToList();
                         }
                     }
                 }

@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using System.IO;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net.Http;
 
 using Newtonsoft.Json;
@@ -24,7 +25,7 @@ namespace ValroVan
 			BaseUrl = ShelfInstanceManager.GetConfigValue ("shelf.auth.backend.url");
 		}
 
-		public virtual async Task<bool> Signup (string userName, string password, bool privacy3rdConsent) {
+		public virtual async Task<bool> Signup (string userName, string password, bool privacy3rdConsent, Dictionary<string, string> metadata = null) {
 			return false;
 		}
 
@@ -47,8 +48,8 @@ namespace ValroVan
 					var content = new FormUrlEncodedContent(new[] {
 						new KeyValuePair<string, string>("username", userName),
 						new KeyValuePair<string, string>("password", password),
-						new KeyValuePair<string, string>("platform", ElraTiaShelfBackendManager.Current.apiPlatformCode),
-						new KeyValuePair<string, string>("device_id", ElraTiaShelfBackendManager.Current.apiDeviceId)
+						new KeyValuePair<string, string>("platform", ShelfCmsBackend.Current.apiPlatformCode),
+						new KeyValuePair<string, string>("device_id", ShelfCmsBackend.Current.apiDeviceId)
 					});
 
 					var response = await client.PostAsync(sessionsUrl, content);
@@ -80,7 +81,7 @@ namespace ValroVan
 							DisplayName = (string)email,
 							Email = (string)email
 						};
-						ElraTiaShelfBackendManager.Current.SetCurrentSession(userName, SessionToken);
+						ShelfCmsBackend.Current.SetCurrentSession(userName, SessionToken);
 						loginOK = true;
 					}
 				}
@@ -99,7 +100,7 @@ namespace ValroVan
 		{
 			UserId = null;
 			SessionToken = null;
-			ElraTiaShelfBackendManager.Current.Logout();
+			ShelfCmsBackend.Current.Logout();
 		}
 
 		public virtual bool IsLoggedIn()
@@ -115,19 +116,24 @@ namespace ValroVan
 
 		public virtual Task StartForgotPasswordProcedure(string email=null)
 		{
-			return ElraTiaShelfBackendManager.Current.StartForgotPasswordProcedure(email);
+			return ShelfCmsBackend.Current.StartForgotPasswordProcedure(email);
 		}
 
 		public virtual Task<bool> EditPassword(string userName, string oldPassword, string newPassword)
 		{
-			return ElraTiaShelfBackendManager.Current.EditPassword(userName, oldPassword, newPassword);
+			return ShelfCmsBackend.Current.EditPassword(userName, oldPassword, newPassword);
 		}
 
-		public virtual async Task<List<string>> GetAuthorizations() {
+		public virtual Task<(bool Success, string Url)> DeleteAccount()
+		{
+			return ShelfCmsBackend.Current.DeleteAccount();
+		}
+
+		public virtual async Task<List<ProductAuth>> GetAuthorizations() {
 			var skus = new List<string>();
 			// When no one is signed in, the result is an empty list rather than null.
 			if(!IsLoggedIn()) {
-				return skus;
+				return new List<ProductAuth>();
 			}
 			string sessionsUrl = Path.Combine(BaseUrl, "authorizations/");
 			try {
@@ -149,7 +155,7 @@ namespace ValroVan
 				}
 			} catch (Exception) {
 			}
-			return skus;
+			return skus.Select(sku => new ProductAuth(sku)).ToList();
 		}
 	}
 }

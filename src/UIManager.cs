@@ -209,7 +209,7 @@ namespace ValroVan
 			Current = new UIManager ();
 
 			// The start page depends on the idiom; any other idiom fails at startup.
-			if (App.CurrentIdiom == App.Idiom.ValroVan)
+			if (App.CurrentIdiom == App.Idiom.Shelf)
 				Current.RootPage = new ShelfPage ();
 			else if (App.CurrentIdiom == App.Idiom.PubReader)
 				Current.RootPage = new PubReaderLibraryPage();
@@ -274,7 +274,7 @@ namespace ValroVan
 				await Rg.Plugins.Popup.Services.PopupNavigation.Instance.PopAllAsync(animated);
 		}
 
-		public async Task PopToRootPage(bool animated)
+		public async Task PopToRootPage(bool animated = true)
 		{
 			// Each step is isolated so a failure closing popups, the viewer or a modal does not
 			// stop the rest of the unwind.
@@ -346,7 +346,7 @@ namespace ValroVan
 			}
 		}
 
-		public async Task PushPopup(ContentView view, string title, bool animated, bool alwaysUsePopup = false, bool alwaysUseTitlebar = false)
+		public async Task PushPopup(ContentView view, string title = null, bool animated = true, bool alwaysUsePopup = false, bool alwaysUseTitlebar = false)
 		{
 			// Phones show the view as a full-height page instead of a floating popup, unless
 			// alwaysUsePopup forces the popup.
@@ -455,7 +455,7 @@ namespace ValroVan
 			await PresentLibraryPage (ShelfLibraryContainerPage.Views.Cloud, animated);
 		}
 
-		public async Task PresentLibraryUpdatesPage (bool animated)
+		public async Task PresentLibraryUpdatesPage (bool animated = true)
 		{
 			if (App.Config.Shelf.Library.Enabled) {
 				await PresentLibraryPage (ShelfLibraryContainerPage.Views.Updates, animated);
@@ -496,7 +496,7 @@ namespace ValroVan
 			}
 		}
 
-		public async Task PresentDetailPage (CatalogItem item, bool clearNavigation)
+		public async Task PresentDetailPage (CatalogItem item, bool clearNavigation = true)
 		{
 			if (!RootPageLoaded) return;
 
@@ -613,7 +613,7 @@ namespace ValroVan
 			return res;
 		}
 
-		public IProgressDialog Loading (string text)
+		public IProgressDialog Loading (string text = null)
 		{
 			return UserDialogs.Instance.Loading (text);
 		}

@@ -48,7 +48,7 @@ namespace ValroVan
             await UIManager.Current.PopAllPopups();
 
             var walkthroughPage = new WalkthroughPage(path, once);
-            await walkthroughPage.PopUpAsync();
+            await walkthroughPage.PopUpAsync(true);
 
             // The flag is set only after the popup task completes, so a walkthrough interrupted
             // before then will show again next time.

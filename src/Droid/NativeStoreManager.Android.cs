@@ -44,7 +44,7 @@ namespace ValroVan.Droid
 		{
 			// Store support is only set up on phones; on every other idiom InitStore returns
 			// false.
-			if (App.CurrentIdiom != TargetIdiom.Phone)
+			if (App.CurrentIdiom != App.Idiom.Shelf)
 			{
 				return Task.FromResult(false);
 			}

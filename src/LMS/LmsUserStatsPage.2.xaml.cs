@@ -1,5 +1,4 @@
 using System;
-using ValroVan.DashboardApp;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
