@@ -330,6 +330,17 @@ namespace ValroVan
 		public static string AppMandatoryUpdateAvailable { get { return GetValue("AppMandatoryUpdateAvailable"); } }
 		public static string AppMandatoryUpdateAvailableExplanation { get { return GetValue("AppMandatoryUpdateAvailableExplanation"); } }
 		public static string ExternalLoginRequired { get { return GetValue("ExternalLoginRequired"); } }
+		public static string EvdariaAccessToPublicationIsReservedForEvdariaMembers { get { return GetValue("EvdariaAccessToPublicationIsReservedForEvdariaMembers"); } }
+		public static string EvdariaAddCard { get { return GetValue("EvdariaAddCard"); } }
+		public static string EvdariaAlreadyAMember { get { return GetValue("EvdariaAlreadyAMember"); } }
+		public static string EvdariaBecomeMember { get { return GetValue("EvdariaBecomeMember"); } }
+		public static string EvdariaCard { get { return GetValue("EvdariaCard"); } }
+		public static string EvdariaDiscountedPricingForEvdariaMembers { get { return GetValue("EvdariaDiscountedPricingForEvdariaMembers"); } }
+		public static string EvdariaToAccessDiscountedPricingBecomeAEvdariaMember { get { return GetValue("EvdariaToAccessDiscountedPricingBecomeAEvdariaMember"); } }
+		public static string TciInsertYourCardCin { get { return GetValue("TciInsertYourCardCin"); } }
+		public static string TciInsertYourCardNumber { get { return GetValue("TciInsertYourCardNumber"); } }
+		public static string TciInvalidCardData { get { return GetValue("TciInvalidCardData"); } }
+		public static string TciInvalidCardDataExplanation { get { return GetValue("TciInvalidCardDataExplanation"); } }
 
 		/// <summary>
 		/// Null means only the default table and key fallback are used. A change takes effect on
