@@ -9,6 +9,12 @@ namespace ValroVan
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class ShelfModernSubscriptionView : ContentView
     {
+        private ShelfModernSubscriptionView This;
+        private ContentView topPadding;
+        private StackLayout SubscribeButtonArea;
+        private Button SubscribeButton;
+        private ScrollView MainScrollView;
+
         /// <summary>
         /// Builds the view in code; purchase and manage areas share grid row 3, shown by
         /// ShowPurchaseOptions or ShowManageOptions.
@@ -46,7 +52,7 @@ namespace ValroVan
 
             var sectionStyle = new Style(typeof(StackLayout));
             sectionStyle.Setters.Add(new Setter { Property = StackLayout.SpacingProperty, Value = 0d });
-            sectionStyle.Setters.Add(new Setter { Property = Layout.PaddingProperty, Value = new Thickness(35, 20) });
+            sectionStyle.Setters.Add(new Setter { Property = Xamarin.Forms.Layout.PaddingProperty, Value = new Thickness(35, 20) });
 
             var subConditionStyle = new Style(typeof(Label));
             subConditionStyle.Setters.Add(new Setter { Property = Label.FontSizeProperty, Value = 16d });

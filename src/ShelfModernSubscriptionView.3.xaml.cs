@@ -4,6 +4,16 @@ namespace ValroVan
 {
 	public partial class ShelfModernSubscriptionView : ContentView
 	{
+		private sealed class ChecklistItemTemplate
+		{
+			internal ShelfModernSubscriptionView root;
+
+			internal object LoadDataTemplate()
+			{
+				return CreateChecklistItemView();
+			}
+		}
+
 		private static View CreateChecklistItemView()
 		{
 			var itemLayout = new StackLayout

@@ -10,8 +10,11 @@ namespace ValroVan
 {
 	public partial class ShelfModernSubscriptionView : ContentView
 	{
-		private sealed partial class ym
+		private sealed partial class OptionItemTemplate
 		{
+			internal ShelfModernSubscriptionView root;
+			private object[] parentValues => new object[] { root };
+
 			/// <summary>
 			/// Builds one offer tile for the subscriptions template; each call returns a new card,
 			/// so tiles never share state or bindings.
@@ -37,7 +40,7 @@ namespace ValroVan
 				card.SetValue(VisualElement.BackgroundColorProperty, Color.Transparent);
 				card.SetBinding(Xamarin.Forms.PancakeView.PancakeView.CornerRadiusProperty,
 					new Binding("BindingContext.OptionsCornerRadius", BindingMode.OneWay, source: owner));
-				card.SetValue(Layout.PaddingProperty, new Thickness(8.0));
+				card.SetValue(Xamarin.Forms.Layout.PaddingProperty, new Thickness(8.0));
 				card.SetValue(View.HorizontalOptionsProperty, LayoutOptions.Center);
 				card.SetValue(VisualElement.WidthRequestProperty, 350.0);
 

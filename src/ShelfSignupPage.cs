@@ -308,7 +308,7 @@ namespace ValroVan
             // Heading
             Color headingLabelColor = Theme.GetColor("login.heading.text.color", "detail.section.title.text.color");
             string headingLabelFontName = Theme.GetString("detail.title.font.family");
-            float headingLabelSize = Theme.GetFloat("detail.title.font.size");
+            double headingLabelSize = Theme.GetFloat("detail.title.font.size");
             FontAttributes headingLabelFontAttributes = Theme.GetFontAttributes("detail.title.font.attributes");
             
             LayoutOptions horizontalOptionsButton = LayoutOptions.StartAndExpand;
@@ -317,7 +317,7 @@ namespace ValroVan
             // Field
             Color fieldLabelColor = Theme.GetColor("login.text.color", "detail.section.field.text.color");
             string fieldLabelFontName = Theme.GetString("detail.section.field.font.family");
-            float fieldLabelFontSize = Theme.GetFloat("detail.section.field.font.size");
+            double fieldLabelFontSize = Theme.GetFloat("detail.section.field.font.size");
             FontAttributes fieldLabelFontAttributes = Theme.GetFontAttributes("detail.section.field.font.attributes");
             Color fieldBackgroundColor = Theme.GetColor("login.entry.background.color");
             Color fieldTextColor = Theme.GetColor("login.entry.text.color", "detail.section.field.text.color");

@@ -376,9 +376,8 @@ namespace ValroVan
 			return null;
 		}
 
-		public int GetInteger(string id)
+		public int GetInteger(string id, bool useSecondary = true)
 		{
-			var useSecondary = true;
 			var result = CurrentThemeModel.GetInteger(id);
 			if (useSecondary && result == null)
 				result = SystemThemeModel.GetInteger(id);
@@ -389,9 +388,8 @@ namespace ValroVan
 			return result.Value;
 		}
 
-		public double GetFloat(string id)
+		public double GetFloat(string id, bool useSecondary = true)
 		{
-			var useSecondary = true;
 			var result = CurrentThemeModel.GetFloat(id);
 			if (useSecondary && result == null)
 				result = SystemThemeModel.GetFloat(id);
@@ -402,10 +400,9 @@ namespace ValroVan
 			return result.Value;
 		}
 
-		public string GetString(string id)
+		public string GetString(string id, bool useSecondary = true)
 		{
 			var result = CurrentThemeModel.GetString(id);
-			var useSecondary = true;
 			if (useSecondary && (result == null || result.Length == 0))
 			{
 				result = SystemThemeModel.GetString(id);
