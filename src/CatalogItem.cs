@@ -325,7 +325,7 @@ namespace ValroVan
         }
     }
 
-    public struct CatalogItemMetadataKey
+    public class CatalogItemMetadataKey
     {
         public string Name { get; set; }
         public string LocalizedName { get; set; }

@@ -202,7 +202,7 @@ namespace ValroVan
 
 			// Localized prices are fetched only after a fresh network load and only when the store
 			// can take payments.
-			if (IsLoadedFromNetwork && App.NativeStoreManager != null && App.NativeStoreManager.CanMakePayments())
+			if (IsLoadedFromNetwork && NativeStoreManager.Current != null && (await NativeStoreManager.Current.CanMakePayments()))
 			{
 				await CatalogManager.CacheLocalizedPrices();
 			}
@@ -461,7 +461,7 @@ namespace ValroVan
 						}
 						break;
 					case "cssClasses":
-						catalogPageSection.CssClasses = GetCatValue(catalogPageSectionMetadataCat, true);
+						catalogPageSection._CssClasses = GetCatValue(catalogPageSectionMetadataCat, true);
 						break;
 				}
 			}
@@ -864,7 +864,7 @@ namespace ValroVan
 			}
 		}
 
-		public override async Task<List<String>> GetAuthorizations()
+		public override async Task<List<ProductAuth>> GetAuthorizations()
 		{
 			// ws stuff
 			List<String> restorableSkus = new List<string>();
@@ -872,7 +872,7 @@ namespace ValroVan
 			// Authorizations are looked up by user, so without a session the list is empty.
 			if (!IsLoggedIn())
 			{
-				return restorableSkus;
+				return new List<ProductAuth>();
 			}
 
 			string getAuthsUrl;
@@ -924,7 +924,7 @@ namespace ValroVan
 			{
 			}
 
-			return restorableSkus;
+			return restorableSkus.Select(sku => new ProductAuth(sku)).ToList();
 		}
 
 		#endregion
@@ -932,7 +932,7 @@ namespace ValroVan
 		#region Phasing out
 
 
-		public async Task<bool> Signup(string userName, string password, bool privacy3rdConsent)
+		public async Task<bool> Signup(string userName, string password, bool privacy3rdConsent, Dictionary<string, string> metadata = null)
 		{
 			string webServiceUrl;
 

@@ -97,11 +97,11 @@ namespace ValroVan.Droid
             // dp, so landscape only.
             if (Xamarin.Forms.Device.Idiom == TargetIdiom.Phone || System.Math.Max(width_dp, height_dp) < 992)
             {
-                DeviceManager.SetGenericSupportedInterfaceOrientations(landscape: true, portrait: false);
+                DeviceManager.SetGenericSupportedInterfaceOrientations(allowLandscape: true, allowPortrait: false);
             }
             else
             {
-                DeviceManager.SetGenericSupportedInterfaceOrientations(landscape: true, portrait: true);
+                DeviceManager.SetGenericSupportedInterfaceOrientations(allowLandscape: true, allowPortrait: true);
             }
 
 
@@ -135,7 +135,7 @@ namespace ValroVan.Droid
             // The Forms app is loaded only after every plugin and the IoC container are
             // initialised, since App construction may resolve services.
             LoadApplication(new App());
-            DeviceManager.SetImmersiveMode(mode: false);
+            DeviceManager.SetImmersiveMode(value: false);
             // This handles a push notification that launched the activity. OnNewIntent covers taps
             // that arrive while it's already running.
             PushNotificationManager.ProcessIntent(this, this.Intent, true);

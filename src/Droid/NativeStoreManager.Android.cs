@@ -304,7 +304,7 @@ namespace ValroVan.Droid
 			DateTime? expiration = null;
 			if (itemType == "subs") {
 				if (ShelfInstanceManager.GetConfigValue ("shelf.subscriptions.backend").Equals("shelf-allyoucaneat") || ShelfInstanceManager.GetConfigValue ("shelf.subscriptions.backend").Equals("elratia-allyoucaneat")) {
-					expiration = await ((AllYouCanEatSubscriptionsManager)SubscriptionsManager.Current).GetSubscriptionExpirationFromReceipt (JsonConvert.SerializeObject (purchase));
+					expiration = await ShelfCmsBackend.Current.GetSubscriptionExpirationFromReceipt (JsonConvert.SerializeObject (purchase));
 				}
 			}
 
@@ -315,9 +315,9 @@ namespace ValroVan.Droid
 			{
 				ProductId = purchase.ProductId,
 				Receipt = JsonConvert.SerializeObject(purchase),
-				TransactionDateTime = dtDateTime.AddMilliseconds(purchase.PurchaseTime),
-				ExpirationDateTime = expiration,
-				CheckDateTime = DateTime.Now
+				TransactionDateTimeUtc = dtDateTime.AddMilliseconds(purchase.PurchaseTime),
+				ExpirationDateTimeUtc = expiration,
+				CheckDateTimeUtc = DateTime.Now
 			};
 		}
 	}

@@ -44,6 +44,7 @@ namespace Plugin.InAppBilling
     public interface IInAppBilling
     {
         Task<bool> ConnectAsync(bool enablePendingPurchases);
+        Task DisconnectAsync();
         Task<IEnumerable<InAppBillingProduct>> GetProductInfoAsync(ItemType itemType, params string[] productIds);
         Task<InAppBillingPurchase> PurchaseAsync(string productId, ItemType itemType, string obfuscatedAccountId, string obfuscatedProfileId, string subOfferToken);
         Task<IEnumerable<(string Id, bool Success)>> FinalizePurchaseAsync(params string[] transactionIdentifiers);
@@ -66,6 +67,8 @@ namespace Plugin.InAppBilling
         public static List<(ItemType Type, InAppBillingPurchase Purchase)> Owned { get; } = new List<(ItemType, InAppBillingPurchase)>();
 
         public Task<bool> ConnectAsync(bool enablePendingPurchases) => Task.FromResult(true);
+
+        public Task DisconnectAsync() => Task.CompletedTask;
 
         public Task<IEnumerable<InAppBillingProduct>> GetProductInfoAsync(ItemType itemType, params string[] productIds) =>
             Task.FromResult(Products.Where(p => p.Type == itemType && productIds.Contains(p.Product.ProductId)).Select(p => p.Product).ToList().AsEnumerable());
