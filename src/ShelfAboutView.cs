@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using Xamarin.Forms;
+using ValroVan.Views.Controls;
 
 namespace ValroVan
 {
@@ -110,7 +111,7 @@ namespace ValroVan
 			if (logoFound != null) {
 				AppPublisherLogoImage = new Image()
 				{
-					Source = ImageSource.FromResource ("appPublisherLogo.png", null),
+					Source = ImageSource.FromResource ("appPublisherLogo.png", assembly),
 					HeightRequest = 100,
 					HorizontalOptions = LayoutOptions.Center,
                     VerticalOptions = LayoutOptions.End,

@@ -603,7 +603,7 @@ namespace ValroVan
             // A failure while adding the published date also skips the install date.
             try
             {
-                if (App.CurrentIdiom == TargetIdiom.Phone)
+                if (App.CurrentIdiom == App.Idiom.Shelf)
                     aboutFields.Add(LocalizedStrings.Published, item.LastUpdate.ToString(App.CurrentCulture.DateTimeFormat.LongDatePattern, App.CurrentCulture));
                 if (item.InstallDate.HasValue)
                     aboutFields.Add(LocalizedStrings.Installed, item.InstallDate.Value.ToString(App.CurrentCulture.DateTimeFormat.FullDateTimePattern, App.CurrentCulture));
@@ -709,7 +709,7 @@ namespace ValroVan
 				// The sample button appears only for items that have a sample and cannot be read
 				// yet (locked or not installed). Its label switches to read once the sample itself
 				// is readable.
-				if (!string.IsNullOrEmpty(item.ProofId) && (status == CatalogItem.Status.Locked || status == CatalogItem.Status.NotInstalled))
+				if (!string.IsNullOrEmpty(item.ProofId) && (status == CatalogItem.Status.Locked || status == CatalogItem.Status.Downloadable))
 				{
 					if (cachedItem == null)
 						CatalogManager.GetItem(item.ProofId);

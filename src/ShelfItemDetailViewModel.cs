@@ -933,7 +933,7 @@ namespace ValroVan
             {
                 // The publication date is listed only on phones, in the long date pattern of the
                 // app culture.
-                if (App.CurrentIdiom == DeviceIdiom.Phone)
+                if (App.CurrentIdiom == App.Idiom.Shelf)
                     itemDetails.Add(LocalizedStrings.Published, $"{displayItem.LastUpdate.ToString(App.CurrentCulture.DateTimeFormat.LongDatePattern, App.CurrentCulture)}");
                 if (displayItem.InstallDate != null)
                     itemDetails.Add(LocalizedStrings.Installed, $"{displayItem.InstallDate.Value.ToString(App.CurrentCulture.DateTimeFormat.FullDateTimePattern, App.CurrentCulture)}");

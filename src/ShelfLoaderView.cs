@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using ValroVan;
+using ValroVan.Views.Controls;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 

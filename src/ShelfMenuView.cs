@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Xamarin.Forms;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
+using ValroVan.Views.Controls;
 
 namespace ValroVan
 {
@@ -22,7 +23,7 @@ namespace ValroVan
         private readonly WeakReference _parentShelfPage;
 
         private StackLayout MenuStack;
-        private ScrollView MenuScroll;
+        private Xamarin.Forms.ScrollView MenuScroll;
 
         public event EventHandler TappedButtonLogin;
         public event EventHandler TappedButtonRestorePurchases;
@@ -86,7 +87,7 @@ namespace ValroVan
             this.Padding = 0;
 
             MenuStack = new StackLayout();
-            MenuScroll = new ScrollView { Content = MenuStack };
+            MenuScroll = new Xamarin.Forms.ScrollView { Content = MenuStack };
             Content = MenuScroll;
         }
 
@@ -465,11 +466,11 @@ namespace ValroVan
             var hasShareLink = false;
             if (Device.RuntimePlatform == Device.iOS)
             {
-                hasShareLink = shareLinks?.FirstOrDefault(k => k.Name.Equals("sharelink-appstore"))?.LocalizedName != null;
+                hasShareLink = shareLinks?.FirstOrDefault(k => k.Name.Equals("sharelink-appstore")).LocalizedName != null;
             }
             else if (Device.RuntimePlatform == Device.Android)
             {
-                hasShareLink = shareLinks?.FirstOrDefault(k => k.Name.Equals("sharelink-googleplay"))?.LocalizedName != null;
+                hasShareLink = shareLinks?.FirstOrDefault(k => k.Name.Equals("sharelink-googleplay")).LocalizedName != null;
             }
             if (hasShareLink)
             {

@@ -4,7 +4,7 @@ using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
 
 namespace ValroVan
 {
-	public class ShelfNavigationPage : NavigationPage
+	public class ShelfNavigationPage : Xamarin.Forms.NavigationPage
 	{
 		/// <summary>
 		/// Defaults to translucent on every idiom except PubReader.
@@ -60,13 +60,13 @@ namespace ValroVan
 			}
 		}
 
-		public ShelfNavigationPage (Page rootPage) : base (rootPage)
+		public ShelfNavigationPage (Xamarin.Forms.Page rootPage) : base (rootPage)
 		{
 			this.FlowDirection = App.CurrentFlowDirection;
 
 			// Idioms other than Phone and PubReader keep the default bar styling.
 			switch (App.CurrentIdiom) {
-			case App.Idiom.Phone:
+			case App.Idiom.Shelf:
 				HideBarSeparator = true;
 				break;
 			case App.Idiom.PubReader:

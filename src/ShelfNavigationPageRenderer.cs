@@ -5,6 +5,8 @@ using Android.Views;
 using AndroidX.AppCompat.Widget;
 using Android.Graphics;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(ValroVan.ShelfNavigationPage), typeof(ValroVan.ShelfNavigationPageRenderer))]
+
 namespace ValroVan
 {
     public partial class ShelfNavigationPageRenderer : NavigationPageRenderer
@@ -43,6 +45,18 @@ namespace ValroVan
             }
 
             base.Dispose(disposing);
+        }
+
+        /// <summary>
+        /// The title view the toolbar adds takes the theme's navigation bar font.
+        /// </summary>
+        void Toolbar_ChildViewAdded(object sender, ViewGroup.ChildViewAddedEventArgs e)
+        {
+            Typeface font = ValroVan.Droid.TypefaceHelper.GetTypeface(ThemeManager.DefaultTheme.GetString("navigationbar.font"));
+            if (font != null && e.Child is Android.Widget.TextView title)
+            {
+                title.Typeface = font;
+            }
         }
     }
 }

@@ -371,12 +371,12 @@ namespace ValroVan
 				{
 					// Store-specific share links come from catalog metadata; the built-in link is
 					// kept when the key is missing or no catalog is loaded.
-					shareLink = metadataKeys?.FirstOrDefault(k => k.Name.Equals("sharelink-appstore"))?.LocalizedName ?? shareLink;
+					shareLink = metadataKeys?.FirstOrDefault(k => k.Name.Equals("sharelink-appstore")).LocalizedName ?? shareLink;
 					shareText = string.Format(LocalizedStrings.ShareAppTextAppStore, LocalizedStrings.AppTitle);
 				}
 				else if (Device.RuntimePlatform == Device.Android)
 				{
-					shareLink = metadataKeys?.FirstOrDefault(k => k.Name.Equals("sharelink-googleplay"))?.LocalizedName ?? shareLink;
+					shareLink = metadataKeys?.FirstOrDefault(k => k.Name.Equals("sharelink-googleplay")).LocalizedName ?? shareLink;
 					shareText = string.Format(LocalizedStrings.ShareAppTextGooglePlay, LocalizedStrings.AppTitle);
 				}
 				await Share.RequestAsync(new ShareTextRequest() { Uri = shareLink, Text = shareText });
@@ -490,7 +490,7 @@ namespace ValroVan
 						NavigationPage.BarBackgroundColor = Theme.GetColor("navigationbar.background.color");
 				}
 
-				if (App.CurrentIdiom == TargetIdiom.Phone)
+				if (App.CurrentIdiom == App.Idiom.Shelf)
 				{
 					if (BoundPage != null)
 					{
@@ -521,7 +521,7 @@ namespace ValroVan
 			}
 			else
 			{
-				if (App.CurrentIdiom == TargetIdiom.Phone && !string.IsNullOrEmpty(Theme.GetColorAsString("home.background.color")))
+				if (App.CurrentIdiom == App.Idiom.Shelf && !string.IsNullOrEmpty(Theme.GetColorAsString("home.background.color")))
 				{
 					// Dereferences BoundPage unguarded; this branch is reached with a null
 					// BoundPage only when the splash color is empty.
@@ -908,7 +908,7 @@ namespace ValroVan
 			}
 
 			string maintenanceMessage;
-			if (App.CurrentIdiom == TargetIdiom.Phone && CatalogManager.RemoteCatalog != null && CatalogManager.RemoteCatalog.CheckForMaintenance(out maintenanceMessage))
+			if (App.CurrentIdiom == App.Idiom.Shelf && CatalogManager.RemoteCatalog != null && CatalogManager.RemoteCatalog.CheckForMaintenance(out maintenanceMessage))
 			{
 				await DisplayAlert(null, maintenanceMessage, LocalizedStrings.OK);
 				// The reload is started without awaiting, so the maintenance alert comes back
@@ -917,9 +917,9 @@ namespace ValroVan
 				return;
 			}
 
-			if (App.CurrentIdiom == TargetIdiom.Phone && CatalogManager.RemoteCatalog != null)
+			if (App.CurrentIdiom == App.Idiom.Shelf && CatalogManager.RemoteCatalog != null)
 			{
-				var updateInfo = await CatalogManager.RemoteCatalog.CheckForAppUpdate();
+				(bool AvailableVersion, Version AppVersion, string AvailableVersionURL, bool AvailableVersionMandatory) updateInfo = await CatalogManager.RemoteCatalog.CheckForAppUpdate();
 				if (updateInfo.AvailableVersion && !string.IsNullOrEmpty(updateInfo.AvailableVersionURL))
 				{
 					if (updateInfo.AvailableVersionMandatory)
@@ -973,7 +973,7 @@ namespace ValroVan
 			}
 			
 			// Load extras
-			if (App.CurrentIdiom == TargetIdiom.Phone && App.CustomActions.LoadExtrasCommand != null)
+			if (App.CurrentIdiom == App.Idiom.Shelf && App.CustomActions.LoadExtrasCommand != null)
 			{
 				// Same retry rule as the LMS fetch: the extras command must succeed before startup
 				// goes on.
@@ -1372,7 +1372,7 @@ namespace ValroVan
 
 		public async void RemoveItemFromLibrary(CatalogItem item)
 		{
-			if (await UIManager.Current.ConfirmAsync(LocalizedStrings.AreYouSure, App.CurrentIdiom == TargetIdiom.Phone ? string.Format(LocalizedStrings.RemoveFromLibraryExplanation, item.Title) : null, LocalizedStrings.RemoveFromLibrary, LocalizedStrings.Cancel))
+			if (await UIManager.Current.ConfirmAsync(LocalizedStrings.AreYouSure, App.CurrentIdiom == App.Idiom.Shelf ? string.Format(LocalizedStrings.RemoveFromLibraryExplanation, item.Title) : null, LocalizedStrings.RemoveFromLibrary, LocalizedStrings.Cancel))
 			{
 				// On macOS the confirm dialog is given time to close before the loading overlay
 				// appears.

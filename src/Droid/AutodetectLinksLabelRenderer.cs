@@ -1,3 +1,5 @@
+[assembly: Xamarin.Forms.ExportRenderer(typeof(ValroVan.Views.Controls.AutodetectLinksLabel), typeof(ValroVan.Droid.AutodetectLinksLabelRenderer))]
+
 namespace ValroVan.Droid
 {
     using System.ComponentModel;
@@ -5,6 +7,7 @@ namespace ValroVan.Droid
     using Android.Text.Method;
     using Android.Text.Util;
     using Android.Widget;
+    using ValroVan.Views.Controls;
     using Xamarin.Forms;
     using Xamarin.Forms.Platform.Android;
 

@@ -1,3 +1,5 @@
+[assembly: Xamarin.Forms.ExportRenderer(typeof(Xamarin.Forms.Entry), typeof(ValroVan.Droid.CustomEntryRenderer))]
+
 namespace ValroVan.Droid
 {
     using Xamarin.Forms;

@@ -7,7 +7,7 @@ using ValroVan.Droid.Renderers;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
-[assembly: ExportRenderer(typeof(CustomWebView), typeof(CustomWebViewRenderer))]
+[assembly: ExportRenderer(typeof(CustomWebView), typeof(ValroVan.Droid.CustomWebViewRenderer))]
 namespace ValroVan.Droid
 {
     public class CustomWebViewRenderer : WebViewRenderer
@@ -15,7 +15,7 @@ namespace ValroVan.Droid
         public CustomWebViewRenderer(Context context) : base(context)
         {}
 
-        protected override void OnElementChanged(ElementChangedEventArgs<WebView> e)
+        protected override void OnElementChanged(ElementChangedEventArgs<Xamarin.Forms.WebView> e)
         {
             base.OnElementChanged(e);
         }
