@@ -324,6 +324,14 @@ namespace ValroVan
                 CallJsFunction("ValroVan.updateItemProgressValue", itemid, operation.Progress);
             }
         }
+
+        /// <summary>
+        /// Calls a function of the page script with the arguments written as JSON values.
+        /// </summary>
+        void CallJsFunction(string function, params object[] args)
+        {
+            ExecuteJavaScript(function + "(" + string.Join(",", args.Select(arg => Newtonsoft.Json.JsonConvert.SerializeObject(arg))) + ");");
+        }
         #endregion
 
 
