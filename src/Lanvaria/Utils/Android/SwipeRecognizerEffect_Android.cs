@@ -12,6 +12,7 @@ using Lanvaria.Utils;
 using Lanvaria.Utils.Android;
 using PlatformView = Android.Views.View;
 
+[assembly: ResolutionGroupName("Effects")]
 [assembly: ExportEffect(typeof(SwipeRecognizerEffect_Android), "SwipeRecognizerEffect")]
 
 namespace Lanvaria.Utils.Android
