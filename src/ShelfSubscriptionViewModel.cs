@@ -70,6 +70,7 @@ namespace ValroVan
         }
 
         public event PropertyChangedEventHandler PropertyChanged;
+        protected void OnPropertyChanged(string propertyName) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 
         public ShelfSubscriptionViewModel() : base()
         {

@@ -120,7 +120,7 @@ namespace ValroVan.CyleDor
 			{
 				MivomexStatEntryView entryView = new MivomexStatEntryView() { BindingContext = entry, Margin = new Thickness(0, 0, 0, 20) };
 				// Phones give each card the full row, other idioms two cards per row.
-				FlexLayout.SetBasis(entryView, Device.Idiom == TargetIdiom.Phone ? new FlexBasis(1, relative: true) : new FlexBasis(0.45f, relative: true));
+				FlexLayout.SetBasis(entryView, Device.Idiom == TargetIdiom.Phone ? new FlexBasis(1, isRelative: true) : new FlexBasis(0.45f, isRelative: true));
 				StatsView.Children.Add(entryView);
 			}
 
@@ -132,7 +132,7 @@ namespace ValroVan.CyleDor
                 for (int i = 1; i <= 2 - (content.Count % 2); i++) //add empty views if needed
                 {
 					var transparentView = new BoxView { BackgroundColor = Color.Transparent };
-					FlexLayout.SetBasis(transparentView, new FlexBasis(0.45f, relative: true));
+					FlexLayout.SetBasis(transparentView, new FlexBasis(0.45f, isRelative: true));
 					StatsView.Children.Add(transparentView);
 				}
             }

@@ -1,6 +1,5 @@
 using System.Linq;
 using Newtonsoft.Json;
-using PubCommons.Extensions;
 
 namespace ValroVan.CyleDor {
     /// <summary>
@@ -42,7 +41,7 @@ namespace ValroVan.CyleDor {
         public override string ToString() {
             // Falls back to the raw language code when the remote catalog has no localization with
             // that code.
-            var language = CatalogManager.RemoteCatalog.GetAvailableLocalizations().FirstOrDefault(l => l.Code == LanguageCode)?.DisplayName ?? LanguageCode;
+            var language = CatalogManager.RemoteCatalog.GetAvailableLocalizations().FirstOrDefault(l => l.Code == LanguageCode).DisplayName ?? LanguageCode;
             // Throws when Professor is null.
             return $"{Name} ({language}) - Prof. {Professor.Name} {Professor.Surname}";
         }

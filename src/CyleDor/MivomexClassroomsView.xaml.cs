@@ -1,6 +1,5 @@
 #pragma warning disable 1591,xfc
 
-using ADAPT_Reader.Book;
 using System;
 using System.Threading.Tasks;
 using Xamarin.Forms;

@@ -4,9 +4,6 @@ namespace ValroVan.CyleDor {
 	using Newtonsoft.Json.Linq;
 	using PCLCrypto;
 	using Plugin.CurrentActivity;
-	using PubCommon;
-	using PubCommon.Resources;
-	using ValroVan.CyleDor.Classes;
 	using Rg.Plugins.Popup.Extensions;
 	using System;
 	using System.Collections.Generic;
@@ -20,6 +17,7 @@ namespace ValroVan.CyleDor {
 
 	public class MivomexLoginManager : ILoginManager, ICouponsManager {
 		public bool HasUserProfilePage => false;
+		public bool QueriesAuthorizationsFromRemoteCatalog => false;
 
 		private static class Keys {
 			public static string Uid => "mivomex_uid";
@@ -55,6 +53,8 @@ namespace ValroVan.CyleDor {
 
 		public MivomexLoginManager() {
 		}
+
+		public Task<bool> DisplayLoginPageAsync() => DisplayLoginPageAsync(true);
 
 		public async Task<bool> DisplayLoginPageAsync(bool waitForCompletion = true) {
 			if (!DeviceManager.InternetAvailable) {
@@ -191,12 +191,12 @@ namespace ValroVan.CyleDor {
 				}
 
 				await SetLoginInfo(uid, accessToken, refreshToken, email, role, profile.Classrooms, firstName, lastName);
-				await ElraTiaShelfBackendManager.Current.SubmitExternalUser("schoolportal.example", uid, email, userData);
+				await ShelfCmsBackend.Current.SubmitExternalUser("schoolportal.example", uid, email, userData);
 				var password = StringUtils.ToHexString(System.Security.Cryptography.MD5.Create().ComputeHash(Encoding.ASCII.GetBytes(uid)));
-				var wasLoggedIn = await ElraTiaShelfBackendManager.Current.Login(uid, password, true);
+				var wasLoggedIn = await ShelfCmsBackend.Current.Login(uid, password, true);
 
 				// Submit user's stats only first time he's logged in
-				if (wasLoggedIn == PubBackendErrorCode.LoginUserNotFound) {
+				if (wasLoggedIn.State == LoginResultState.FailedWrongCredentials) {
 					await MivomexStatsManager.AddCurrentUser();
 				}
 			}
@@ -232,7 +232,7 @@ namespace ValroVan.CyleDor {
 			await LoginManager.SetLoginInfo(values);
 		}
 
-		public async Task RestoreSavedLogin() {
+		public async Task RestoreSavedLogin(bool forceNewSession = false) {
 			var values = await LoginManager.GetLoginInfo(new string[] { Keys.Uid, Keys.AccessToken, Keys.RefreshToken, Keys.Email, Keys.Role, Keys.Classrooms, Keys.FirstName, Keys.LastName });
 
 			if (String.IsNullOrEmpty(values[Keys.Uid]) || String.IsNullOrEmpty(values[Keys.AccessToken]) || String.IsNullOrEmpty(values[Keys.RefreshToken]))
@@ -242,7 +242,7 @@ namespace ValroVan.CyleDor {
 			LoginManager.CurrentUserProfile = new MivomexUserProfile { Email = values[Keys.Email], DisplayName = values[Keys.Email], FirstName = (values.ContainsKey(Keys.FirstName) ? values[Keys.FirstName] : ""),
 				LastName = (values.ContainsKey(Keys.LastName) ? values[Keys.LastName] : ""), MivomexRoleCode = values[Keys.Role], Classrooms = new List<MivomexClassroom>(), AccessToken = values[Keys.AccessToken], RefreshToken = values[Keys.RefreshToken] };
 			try {
-				(LoginManager.CurrentUserProfile as MivomexUserProfile).Classrooms = String.IsNullOrEmpty(values[Keys.Classrooms]) ? new List<MivomexClassroom>() : Newtonsoft.Json.JsonConvert.DeserializeObject<List<Classes.MivomexClassroom>>(values[Keys.Classrooms]);
+				(LoginManager.CurrentUserProfile as MivomexUserProfile).Classrooms = String.IsNullOrEmpty(values[Keys.Classrooms]) ? new List<MivomexClassroom>() : Newtonsoft.Json.JsonConvert.DeserializeObject<List<MivomexClassroom>>(values[Keys.Classrooms]);
 			} catch (Exception) {
 				// swallow :(
 			}
@@ -254,7 +254,7 @@ namespace ValroVan.CyleDor {
 		}
 
 		public bool IsLoggedIn() {
-			if (!ElraTiaShelfBackendManager.Current.IsLoggedIn())
+			if (!ShelfCmsBackend.Current.IsLoggedIn())
 				return false;
 
 			return !String.IsNullOrEmpty(AccessToken) && !String.IsNullOrEmpty(RefreshToken);
@@ -267,8 +267,8 @@ namespace ValroVan.CyleDor {
 			return loginRslt;
 		}
 
-		public async Task<List<string>> GetAuthorizations() {
-			var authorizations = new List<string>();
+		public async Task<List<ProductAuth>> GetAuthorizations() {
+			var authorizations = new List<ProductAuth>();
 			if (String.IsNullOrEmpty(LoginManager.CurrentUser))
 				return authorizations;
 
@@ -313,7 +313,7 @@ namespace ValroVan.CyleDor {
 							// Ignore
 						}
 					}
-					authorizations = uniqueSkus.ToList();
+					authorizations = uniqueSkus.Select(sku => new ProductAuth(sku)).ToList();
 				} catch (Exception) {
 					// swallow :/
 				}
@@ -342,7 +342,7 @@ namespace ValroVan.CyleDor {
 			if (view.LogoutCompletionSource.Task.Result) {
 				await Logout();
 				if (LoginManager.Mandatory) {
-					await LoginManager.Current.DisplayLoginPageAsync(true);
+					await LoginManager.Current.DisplayLoginPageAsync();
 					return false;
 				}
 				return true;

@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using PubCommons.Extensions;
 
 namespace ValroVan.CyleDor {
     /// <summary>

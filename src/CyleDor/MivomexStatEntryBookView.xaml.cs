@@ -29,7 +29,7 @@ namespace ValroVan.CyleDor {
                     if(Item == null)
                         return;
 
-                    await UIManager.Current.PresentDetailPage(Item.Sku, animated: false);
+                    await UIManager.Current.PresentDetailPage(Item.Sku);
                 })
             });
 		}
@@ -49,7 +49,7 @@ namespace ValroVan.CyleDor {
             // reused.
             var item = Item;
             this.CoverImage.Source = new UriImageSource(){ Uri = new Uri(item.CoverImage) };
-            this.LanguageLabel.Text = (item.CustomMetadata.FirstOrDefault(m => m.KeyName == "meta-lingua")?.ToString() ?? CatalogManager.RemoteCatalog.GetAvailableLocalizations().FirstOrDefault(l => l.Code == item.DefaultLocalization)?.DisplayName)?.ToUpperInvariant();
+            this.LanguageLabel.Text = (item.CustomMetadata.FirstOrDefault(m => m.KeyName == "meta-lingua")?.ToString() ?? CatalogManager.RemoteCatalog.GetAvailableLocalizations().FirstOrDefault(l => l.Code == item.DefaultLocalization).DisplayName)?.ToUpperInvariant();
             this.TitleLabel.Text = item.Title;
             this.AuthorLabel.Text = item.Author;
 

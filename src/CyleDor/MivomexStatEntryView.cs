@@ -2,7 +2,6 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 namespace ValroVan.CyleDor {
-    [XamlFilePathAttribute("/Users/developer/Development/ElraTia/ValroVan/ValroVan-src/ValroVan.Shared/ShelfInstanceManager/CyleDor_CustomViews/MivomexStatEntryView.xaml")]
     public partial class MivomexStatEntryView : ContentView {
             public MivomexStatEntryView ()
 		{

@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xamarin.Forms;
-using Unosquare.Swan;
 using Acr.UserDialogs;
 
 namespace ValroVan.CyleDor {

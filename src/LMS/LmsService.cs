@@ -78,7 +78,7 @@ namespace ValroVan.LMS
                 LastToken = null;
                 LastTokenExpiration = null;
                 db.DeleteAll<EventLog>();
-                WebViewBasedViewersUtils.ClearSavedUserData(true);
+                WebViewBasedViewersUtils.ClearSavedUserData(true, true);
             }, true);
         }
 

@@ -8,7 +8,6 @@ using System.Web;
 using Acr.UserDialogs;
 using Newtonsoft.Json;
 using ValroVan;
-using ValroVan.Model;
 using ValroVan.Obderex;
 using Xamarin.Forms;
 
@@ -21,6 +20,7 @@ namespace ValroVan.Obderex
     public class ObderexLoginManager : ClassicLoginManager
     {
         ShelfBackend ObderexBackend => Backend as ShelfBackend;
+        string CurrentUser => LoginManager.CurrentUser;
 
         public ObderexLoginManager()
         {

@@ -5,8 +5,6 @@ using System.Threading.Tasks;
 using Acr.UserDialogs;
 using Newtonsoft.Json;
 using ValroVan;
-using ValroVan.Generics;
-using ValroVan.Model;
 using ValroVan.Obderex;
 using Xamarin.Forms;
 
