@@ -3,8 +3,8 @@ using Xamarin.Auth;
 
 namespace ValroVan.CyleDor {
 	/// <summary>
-	/// The school portal's OAuth2 sign-in: its authorize and token addresses, and the reader site (MivomexLoginManager.OAuthRedirctUrl) as
-	/// redirect, for the client id and secret the login manager gives.
+	/// The school portal's OAuth2 sign-in: its authorize and token addresses, and the reader site
+	/// (MivomexLoginManager.OAuthRedirctUrl) as redirect, for the client id and secret given.
 	/// </summary>
 	public class MivomexOAuth2Authenticator : OAuth2Authenticator {
 		public MivomexOAuth2Authenticator(string clientId, string clientSecret)
