@@ -466,11 +466,11 @@ namespace ValroVan
             var hasShareLink = false;
             if (Device.RuntimePlatform == Device.iOS)
             {
-                hasShareLink = shareLinks?.FirstOrDefault(k => k.Name.Equals("sharelink-appstore")).LocalizedName != null;
+                hasShareLink = shareLinks?.FirstOrDefault(k => k.Name.Equals("sharelink-appstore"))?.LocalizedName != null;
             }
             else if (Device.RuntimePlatform == Device.Android)
             {
-                hasShareLink = shareLinks?.FirstOrDefault(k => k.Name.Equals("sharelink-googleplay")).LocalizedName != null;
+                hasShareLink = shareLinks?.FirstOrDefault(k => k.Name.Equals("sharelink-googleplay"))?.LocalizedName != null;
             }
             if (hasShareLink)
             {

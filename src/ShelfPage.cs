@@ -371,12 +371,12 @@ namespace ValroVan
 				{
 					// Store-specific share links come from catalog metadata; the built-in link is
 					// kept when the key is missing or no catalog is loaded.
-					shareLink = metadataKeys?.FirstOrDefault(k => k.Name.Equals("sharelink-appstore")).LocalizedName ?? shareLink;
+					shareLink = metadataKeys?.FirstOrDefault(k => k.Name.Equals("sharelink-appstore"))?.LocalizedName ?? shareLink;
 					shareText = string.Format(LocalizedStrings.ShareAppTextAppStore, LocalizedStrings.AppTitle);
 				}
 				else if (Device.RuntimePlatform == Device.Android)
 				{
-					shareLink = metadataKeys?.FirstOrDefault(k => k.Name.Equals("sharelink-googleplay")).LocalizedName ?? shareLink;
+					shareLink = metadataKeys?.FirstOrDefault(k => k.Name.Equals("sharelink-googleplay"))?.LocalizedName ?? shareLink;
 					shareText = string.Format(LocalizedStrings.ShareAppTextGooglePlay, LocalizedStrings.AppTitle);
 				}
 				await Share.RequestAsync(new ShareTextRequest() { Uri = shareLink, Text = shareText });
@@ -919,7 +919,7 @@ namespace ValroVan
 
 			if (App.CurrentIdiom == App.Idiom.Shelf && CatalogManager.RemoteCatalog != null)
 			{
-				(bool AvailableVersion, Version AppVersion, string AvailableVersionURL, bool AvailableVersionMandatory) updateInfo = await CatalogManager.RemoteCatalog.CheckForAppUpdate();
+				var updateInfo = await CatalogManager.RemoteCatalog.CheckForAppUpdate();
 				if (updateInfo.AvailableVersion && !string.IsNullOrEmpty(updateInfo.AvailableVersionURL))
 				{
 					if (updateInfo.AvailableVersionMandatory)
