@@ -1,10 +1,11 @@
 using ValroVan.Droid;
 using System;
 using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
 
 namespace ValroVan
 {
-    public class IsPlayingToIconConverter : IValueConverter
+    public class IsPlayingToIconConverter : IValueConverter, IMarkupExtension
     {
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
@@ -19,6 +20,7 @@ namespace ValroVan
             return value;
         }
 
+        public object ProvideValue(IServiceProvider serviceProvider) => this;
     }
 
 }

@@ -359,7 +359,7 @@ namespace ValroVan
             PlayCommand = new Command(async (obj) => { await Play(obj as MediaPlaylistItem); });
             PlayPauseCommand = new Command(async () => { await PlayPause(); });
             SeekCommand = new Command(async (obj) => { if (!(obj is TimeSpan)) return; await this.Seek((TimeSpan)obj); });
-            SeekDeltaCommand = new Command(async (obj) => { if (!(obj is TimeSpan)) return; await this.SeekDelta((TimeSpan)obj); });
+            SeekDeltaCommand = new Command(async (obj) => { if (obj is string seconds) obj = TimeSpan.FromSeconds(double.Parse(seconds, CultureInfo.InvariantCulture)); if (!(obj is TimeSpan)) return; await this.SeekDelta((TimeSpan)obj); });
             PreviousChapterCommand = new Command(async (obj) => { await PlayPreviousChapter(); });
             NextChapterCommand = new Command(async (obj) => { await PlayNextChapter(); });
             OpenPdfCommand = new Command(async () => { await PdfViewer.OpenViewer(CatalogItemId, Document.Current.PdfPath);; });
@@ -396,7 +396,7 @@ namespace ValroVan
             // file or bad JSON throws from this method.
             MediaPlaylistContainer document =
                 JsonConvert.DeserializeObject<MediaPlaylistContainer>(
-                    File.ReadAllText(Path.Combine(payloadPath, "AudioPayload/data.json"))
+                    System.IO.File.ReadAllText(Path.Combine(payloadPath, "AudioPayload/data.json"))
                     );
 
             document.PayloadPath = Path.Combine(payloadPath, "AudioPayload");

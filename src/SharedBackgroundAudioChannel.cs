@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using ValroVan.Droid;
+using ValroVan.Droid.SharedBackgroundAudioChannel;
 using Xamarin.Forms;
 using MusicService = ValroVan.Droid.SharedBackgroundAudioChannel.MusicService;
 
@@ -24,7 +25,7 @@ namespace ValroVan
         private bool isFirstQueuePlay = true;
 
         private float playbackSpeed = 1f;
-        List<(string Title, string Url)> CurrentPlaylist = null;
+        List<(string Url, string Title)> CurrentPlaylist = null;
         string CurrentLabel = null;
         string CurrentCoverImage = null;
         string CachedCurrentUrl = null;
@@ -230,11 +231,11 @@ namespace ValroVan
         }
 
         /// <summary>
-        /// Replaces the whole queue and selects currentIndex. The service must already exist
-        /// because Current is dereferenced without a null check.
+        /// Replaces the whole queue and selects currentIndex, which plays only with autoplay.
         /// </summary>
-        public async Task SetPlaylist(string label, string coverImage, List<(string Title, string Url)> urlsWithTitles, int currentIndex, bool autoplay = true)
+        public async Task SetPlaylist(string label, string coverImage, List<(string Url, string Title)> urlsWithTitles, int currentIndex, bool autoplay = true)
         {
+            await MusicService.EnsureServiceStarted();
             var p = MusicService.Current.Playback;
 
             await p.Queue.Clear(false); 
@@ -242,7 +243,7 @@ namespace ValroVan
             {
                 return new MediaQueueItem(label, "Lanrovan", item.Url, coverImage, item.Title, "");
             }));
-            await p.Queue.PlayQueueItem(currentIndex);
+            await p.Queue.PlayQueueItem(currentIndex, autoplay);
 
             CurrentLabel = label;
             CurrentCoverImage = coverImage;
@@ -257,9 +258,9 @@ namespace ValroVan
             var result = new List<string>();
             if (CurrentPlaylist != null)
             {
-                // Returns titles only; with no playlist set, the result is an empty list rather
+                // Returns URLs only; with no playlist set, the result is an empty list rather
                 // than null.
-                result = CurrentPlaylist.Select(item => item.Title).ToList();
+                result = CurrentPlaylist.Select(item => item.Url).ToList();
             }
 
             return result;

@@ -68,7 +68,7 @@ namespace ValroVan
             return null;
         }
 
-        public static string CombineUrl(string baseUrl, string relativePath)
+        public static string CombineUrl(this string baseUrl, string relativePath)
         {
             if (string.IsNullOrEmpty(baseUrl))
                 return baseUrl;

@@ -5,6 +5,7 @@ using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
 
 namespace ValroVan
 {
@@ -79,6 +80,103 @@ namespace ValroVan
             }
 
             return null;
+        }
+    }
+
+    /// <summary>
+    /// Changes the case of a string: the parameter "u" gives upper case; any other value is
+    /// returned as it is.
+    /// </summary>
+    public class StringCaseConverter : IValueConverter, IMarkupExtension
+    {
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            if (value is string text && parameter as string == "u")
+            {
+                return text.ToUpper(culture);
+            }
+
+            return value;
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            return value;
+        }
+
+        public object ProvideValue(IServiceProvider serviceProvider) => this;
+    }
+
+    /// <summary>
+    /// True when the value holds something: not null and, for a string, not empty or blank.
+    /// </summary>
+    public class EmptyValueToBoolConverter : IValueConverter, IMarkupExtension
+    {
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            if (value is string text)
+            {
+                return !string.IsNullOrWhiteSpace(text);
+            }
+
+            return value != null;
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            throw new NotSupportedException();
+        }
+
+        public object ProvideValue(IServiceProvider serviceProvider) => this;
+    }
+
+    public class InverseBoolConverter : IValueConverter, IMarkupExtension
+    {
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            return !(value is bool b && b);
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            return !(value is bool b && b);
+        }
+
+        public object ProvideValue(IServiceProvider serviceProvider) => this;
+    }
+
+    /// <summary>
+    /// True when the value is a collection with at least one element.
+    /// </summary>
+    public class CollectionHasElementsConverter : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            return value is System.Collections.IEnumerable collection && collection.GetEnumerator().MoveNext();
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            throw new NotSupportedException();
+        }
+    }
+
+    /// <summary>
+    /// Gives TrueObject for true and FalseObject for anything else.
+    /// </summary>
+    public class BoolToObjectConverter<T> : IValueConverter
+    {
+        public T TrueObject { get; set; }
+        public T FalseObject { get; set; }
+
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            return value is bool b && b ? TrueObject : FalseObject;
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            return Equals(value, TrueObject);
         }
     }
 
