@@ -7,6 +7,7 @@ using Syncfusion.SfPdfViewer.XForms;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.PlatformConfiguration;
+using Xamarin.Forms.Xaml;
 
 using Lanvaria.Utils;
 

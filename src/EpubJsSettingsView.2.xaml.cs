@@ -6,13 +6,11 @@ using Rectangle = Xamarin.Forms.Shapes.Rectangle;
 
 namespace ValroVan
 {
-	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class EpubJsSettingsView : ContentView
 	{
-		public EpubJsSettingsView()
-		{
-			InitializeComponent();
-		}
+		ImageButton CloseBtn;
+		StackLayout ReaderFontSizeStack;
+		StackLayout ReaderThemeStack;
 
 		/// <summary>
 		/// Builds the panel in code; unnamed resources act as implicit styles for every
@@ -25,13 +23,7 @@ namespace ValroVan
 			resources.Add("EmptyValueToBoolConverter", new EmptyValueToBoolConverter());
 			resources.Add("InverseLeftRightThicknessConverter", new InverseLeftRightThicknessConverter());
 
-			var radioButtonTemplate = new ControlTemplate();
-			var radioButtonTemplateLoader = new ws
-			{
-				parentValues = new object[] { radioButtonTemplate, resources, this },
-				root = this
-			};
-			((IDataTemplate)radioButtonTemplate).LoadTemplate = radioButtonTemplateLoader.LoadDataTemplate;
+			var radioButtonTemplate = CreateCheckableFrameTemplate();
 			resources.Add("RadioButtonTemplate", radioButtonTemplate);
 
 			var radioButtonStyle = new Style(typeof(RadioButton));
@@ -85,9 +77,9 @@ namespace ValroVan
 			var settingsGroup = new Style(typeof(Frame));
 			settingsGroup.Setters.Add(new Setter { Property = Frame.HasShadowProperty, Value = false });
 			settingsGroup.Setters.Add(new Setter { Property = VisualElement.BackgroundColorProperty, Value = Color.FromHex("#FFFFFF") });
-			settingsGroup.Setters.Add(new Setter { Property = Layout.PaddingProperty, Value = new Thickness(20, 15) });
+			settingsGroup.Setters.Add(new Setter { Property = Xamarin.Forms.Layout.PaddingProperty, Value = new Thickness(20, 15) });
 			settingsGroup.Setters.Add(new Setter { Property = View.MarginProperty, Value = new Thickness(20, 0) });
-			settingsGroup.Setters.Add(new Setter { Property = Layout.IsClippedToBoundsProperty, Value = true });
+			settingsGroup.Setters.Add(new Setter { Property = Xamarin.Forms.Layout.IsClippedToBoundsProperty, Value = true });
 			resources.Add("SettingsGroup", settingsGroup);
 
 			var settingsGroupStack = new Style(typeof(StackLayout));

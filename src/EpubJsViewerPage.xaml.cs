@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using Rg.Plugins.Popup.Services;
-using ReadiumSDK.Renderer;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using System.IO;
-using Lanvaria.ImageLoading;
 using Rg.Plugins.Popup.Pages;
 using Rg.Plugins.Popup.Animations;
 using Rg.Plugins.Popup.Enums;

@@ -1,10 +1,7 @@
 using System;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
-using ValroVan.Helpers;
-using ValroVan.Models;
 using ValroVan.Serialization;
-using ValroVan.Utils;
 using ValroVan.Views;
 using Xamarin.Forms;
 using Switch = Xamarin.Forms.Switch;

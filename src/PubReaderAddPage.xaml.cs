@@ -1,6 +1,3 @@
-using PubNative.Contracts;
-using PubNative.DownloadManager;
-using PubNative.LicenseKit;
 using System;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

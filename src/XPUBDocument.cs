@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using System.Xml.Linq;
-using PubSDK;
 using Xamarin.Forms;
 using System.Collections.Generic;
 using System.IO;

@@ -1,12 +1,10 @@
 using System;
 using System.IO;
 using System.Threading.Tasks;
-using PubSDK;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
 using Xamarin.Forms;
-using ValroVan.i18n;
 using Rg.Plugins.Popup.Pages;
 using SQLite;
 using Newtonsoft.Json;

@@ -134,9 +134,9 @@ namespace ValroVan
             var resourcePath = StringUtils.CombineUrl(actualUrl, readerResourcesContentPath);
 
             var inited = await viewer.InitReader(itemId: innerBookPayloadPath,
-                                                 payloadFolder: decompressedFolder,
-                                                 decompressedFolderPath: decompressedUrl,
-                                                 resourcesFolderPath: resourcePath);
+                                                 xpubPayloadPath: decompressedFolder,
+                                                 xpubPayloadUrl: decompressedUrl,
+                                                 resourcesUrl: resourcePath);
 
             if (!inited)
             {

@@ -246,7 +246,7 @@ namespace ValroVan
                 // Both sizes are null only on the first allocation, so the initial layout does not
                 // trigger a reader resize; only later size changes do.
                 if(_lastWidth != null || _lastHeight != null)
-                    await ViewModel.UpdateReaderViewSizeCommand.ExecuteAsync();
+                    await ViewModel.UpdateReaderViewSize(width, height);
 
                 this._lastWidth = Width;
                 this._lastHeight = Height;
@@ -373,7 +373,7 @@ namespace ValroVan
                 DeviceManager.ClearTemporarySupportedInterfaceOrientations();
             }
 
-            DeviceManager.SetImmersiveMode(immersive:false);
+            DeviceManager.SetImmersiveMode(false);
 		}
 
 		#endregion

@@ -646,7 +646,7 @@ namespace ValroVan
         public async Task LoadDocument(string itemId, string xpubPayloadPath, string xpubPayloadUrl)
         {
             ItemId = itemId;
-            if (App.CurrentIdiom == UIManager.Idiom.TV && App.CustomActions.XReaderInit != null)
+            if (App.CurrentIdiom == App.Idiom.PubPlayer && App.CustomActions.XReaderInit != null)
             {
                 App.CustomActions.XReaderInit.Execute(this);
             }
@@ -846,7 +846,7 @@ namespace ValroVan
                 ValroVan.LMS.LmsService.Current.XReaderInitedCommand.Execute(this);
             }
 
-            if (App.CurrentIdiom == UIManager.Idiom.TV && App.CustomActions.XReaderInited != null)
+            if (App.CurrentIdiom == App.Idiom.PubPlayer && App.CustomActions.XReaderInited != null)
             {
                 App.CustomActions.XReaderInited.Execute(this);
             }
@@ -1451,7 +1451,7 @@ namespace ValroVan
                         try
                         {
                             PageLoading = false;
-                            if (App.CurrentIdiom == UIManager.Idiom.TV)
+                            if (App.CurrentIdiom == App.Idiom.PubPlayer)
                             {
                                 var uri = new Uri(pageUrl);
                                 // On TV the page number is read from the second-to-last URL
@@ -1502,7 +1502,7 @@ namespace ValroVan
                                 }
                             }
                             ExecuteJavascript(pageUrl, "window.elratia.project.toc = " + JsonConvert.SerializeObject(toc) + ";");
-                            if (App.CurrentIdiom == UIManager.Idiom.TV && App.CustomActions.XReaderBeforePageLoad != null)
+                            if (App.CurrentIdiom == App.Idiom.PubPlayer && App.CustomActions.XReaderBeforePageLoad != null)
                             {
                                 App.CustomActions.XReaderBeforePageLoad.Execute((this, pageUrl));
                             }
@@ -1515,7 +1515,7 @@ namespace ValroVan
                         // A search that is still active is applied again on each newly loaded
                         // page.
                         if (!string.IsNullOrWhiteSpace(CurrentSearchPattern)) ExecuteJavascript(pageUrl, "window.XPUB.find(" + JsonConvert.SerializeObject(CurrentSearchPattern) + ");");
-                        if (App.CurrentIdiom == UIManager.Idiom.TV && App.CustomActions.XReaderAfterPageLoad != null)
+                        if (App.CurrentIdiom == App.Idiom.PubPlayer && App.CustomActions.XReaderAfterPageLoad != null)
                         {
                             App.CustomActions.XReaderAfterPageLoad.Execute((this, pageUrl));
                         }
