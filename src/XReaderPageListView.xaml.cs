@@ -63,9 +63,9 @@ namespace ValroVan
             coerceValue: null,
             defaultValueCreator: null);
 
-        public List<ListItem<XPUBPage>> PagesSource
+        public List<XPUBPage> PagesSource
         {
-            get { return (List<ListItem<XPUBPage>>)GetValue(PagesSourceProperty); }
+            get { return (List<XPUBPage>)GetValue(PagesSourceProperty); }
             set
             {
                 if (Equals(PagesSource, value))
@@ -203,6 +203,22 @@ namespace ValroVan
             // IsSelected flag drawn by the cell.
             this.SelectionMode = ListViewSelectionMode.None;
         }
-		
+
+        /// <summary>
+        /// Rows turned a quarter turn (a list laid on its side) use the horizontal cells, whose
+        /// thumbnails are turned back upright; upright rows use the plain cell, with a delete action
+        /// when DeleteCommand is set.
+        /// </summary>
+        void UpdateItemTemplate()
+        {
+            if (ContentRotation == 90)
+                ItemTemplate = new DataTemplate(typeof(XReaderPageListViewCellHorizontal));
+            else if (ContentRotation == -90 || ContentRotation == 270)
+                ItemTemplate = new DataTemplate(typeof(XReaderPageListViewCellHorizontalRtl));
+            else if (DeleteCommand != null)
+                ItemTemplate = new DataTemplate(typeof(XReaderPageListViewCellDeletable));
+            else
+                ItemTemplate = new DataTemplate(typeof(XReaderPageListViewCell));
+        }
 	}
 }

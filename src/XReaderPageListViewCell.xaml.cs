@@ -70,7 +70,7 @@ namespace ValroVan
 
             // Rebinding on every context change keeps recycled cells tracking the wrapper they now
             // show, and the Update call paints the new item at once.
-            SetBinding(ItemIsSelectedProperty, "IsSelected");
+            this.SetBinding(ItemIsSelectedProperty, "IsSelected");
 
             Update();
 		}
