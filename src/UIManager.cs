@@ -346,7 +346,7 @@ namespace ValroVan
 			}
 		}
 
-		public async Task PushPopup(ContentView view, string title = null, bool animated = true, bool alwaysUsePopup = false, bool alwaysUseTitlebar = false)
+		public async Task PushPopup(ContentView view, string title, bool animated, bool alwaysUsePopup = false, bool alwaysUseTitlebar = false)
 		{
 			// Phones show the view as a full-height page instead of a floating popup, unless
 			// alwaysUsePopup forces the popup.
@@ -496,7 +496,7 @@ namespace ValroVan
 			}
 		}
 
-		public async Task PresentDetailPage (CatalogItem item, bool clearNavigation = true)
+		public async Task PresentDetailPage (CatalogItem item, bool clearNavigation)
 		{
 			if (!RootPageLoaded) return;
 

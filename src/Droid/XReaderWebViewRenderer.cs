@@ -19,7 +19,6 @@ using Microsoft.AppCenter.Analytics;
 using System.Collections.Generic;
 
 [assembly: ExportRenderer(typeof(HybridWebView), typeof(XReaderWebViewRenderer))]
-[assembly: ResolutionGroupName("Effects")]
 [assembly: ExportEffect(typeof(ThemedSliderEffect), "ThemedSliderEffect")]
 namespace ValroVan.Droid {
     public class XReaderWebViewRenderer : ViewRenderer<HybridWebView, WebView> {
