@@ -741,10 +741,18 @@ namespace ValroVan
             }
         }
 
+        /// <summary>
+        /// Renditions load one at a time: the size report and the initial page both ask for the
+        /// first rendition, and the later request must find it loaded rather than load it again.
+        /// </summary>
+        readonly System.Threading.SemaphoreSlim renditionLoadLock = new System.Threading.SemaphoreSlim(1, 1);
+
         protected async Task LoadDocumentRendition(XPUBRendition rendition)
         {
+            await renditionLoadLock.WaitAsync();
             if (Document.Current == rendition)
             {
+                renditionLoadLock.Release();
                 return;
             }
 
@@ -772,6 +780,7 @@ namespace ValroVan
                         catchedLoadException = ex;
                     }
                 }));
+            renditionLoadLock.Release();
 
             if (catchedLoadException != null)
             {
