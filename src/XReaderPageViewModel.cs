@@ -140,6 +140,9 @@ namespace ValroVan
         }
 
         List<int> _bookmarkedPagesIds = new List<int>();
+        // The setter runs when the list is assigned to itself after an in-place change, so the
+        // weaver must not skip it as an unchanged value.
+        [PropertyChanged.DoNotCheckEquality]
         List<int> BookmarkedPagesIds
         {
             get => _bookmarkedPagesIds;
