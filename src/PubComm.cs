@@ -191,7 +191,7 @@ namespace ValroVan
 		async Task BroadcastMessage(string command, List<String> parameters = null)
 		{
 			var broadcastHost = App.GetBroadcastAddress();
-			await SendMessage(broadcastHost, kPubCommPort, command);
+			await SendMessage(broadcastHost, kPubCommPort, command, parameters);
 		}
 
 		async Task OnDiscover(string remoteAddress, int remotePort)
