@@ -57,9 +57,10 @@ namespace ValroVan
             set
             {
                 playbackSpeed = value;
-                if (player != null)
+                // Android starts a paused player that is given a speed, so the speed waits for Play.
+                if (IsPlaying)
                 {
-                    player.PlaybackParams = new PlaybackParams().SetSpeed(value);
+                    ApplySpeed();
                 }
             }
         }
@@ -93,7 +94,6 @@ namespace ValroVan
                 player.SetDataSource(source);
                 player.Prepare();
                 player.Looping = loop;
-                player.PlaybackParams = new PlaybackParams().SetSpeed(playbackSpeed);
                 Source = source;
                 isStopped = false;
                 ApplyVolume();
@@ -119,6 +119,7 @@ namespace ValroVan
                 isStopped = false;
             }
             player.Start();
+            ApplySpeed();
         }
 
         public void Pause()
@@ -164,6 +165,11 @@ namespace ValroVan
         void OnCompletion(object sender, EventArgs e)
         {
             PlaybackEnded?.Invoke(this, EventArgs.Empty);
+        }
+
+        void ApplySpeed()
+        {
+            player.PlaybackParams = new PlaybackParams().SetSpeed(playbackSpeed);
         }
 
         void ApplyVolume()
