@@ -140,6 +140,9 @@ namespace ValroVan
         }
 
         List<int> _bookmarkedPagesIds = new List<int>();
+        // The setter runs when the list is assigned to itself after an in-place change, so the
+        // weaver must not skip it as an unchanged value.
+        [PropertyChanged.DoNotCheckEquality]
         List<int> BookmarkedPagesIds
         {
             get => _bookmarkedPagesIds;
@@ -646,7 +649,7 @@ namespace ValroVan
         public async Task LoadDocument(string itemId, string xpubPayloadPath, string xpubPayloadUrl)
         {
             ItemId = itemId;
-            if (App.CurrentIdiom == UIManager.Idiom.TV && App.CustomActions.XReaderInit != null)
+            if (App.CurrentIdiom == App.Idiom.PubPlayer && App.CustomActions.XReaderInit != null)
             {
                 App.CustomActions.XReaderInit.Execute(this);
             }
@@ -741,10 +744,18 @@ namespace ValroVan
             }
         }
 
+        /// <summary>
+        /// Renditions load one at a time: the size report and the initial page both ask for the
+        /// first rendition, and the later request must find it loaded rather than load it again.
+        /// </summary>
+        readonly System.Threading.SemaphoreSlim renditionLoadLock = new System.Threading.SemaphoreSlim(1, 1);
+
         protected async Task LoadDocumentRendition(XPUBRendition rendition)
         {
+            await renditionLoadLock.WaitAsync();
             if (Document.Current == rendition)
             {
+                renditionLoadLock.Release();
                 return;
             }
 
@@ -772,6 +783,7 @@ namespace ValroVan
                         catchedLoadException = ex;
                     }
                 }));
+            renditionLoadLock.Release();
 
             if (catchedLoadException != null)
             {
@@ -846,7 +858,7 @@ namespace ValroVan
                 ValroVan.LMS.LmsService.Current.XReaderInitedCommand.Execute(this);
             }
 
-            if (App.CurrentIdiom == UIManager.Idiom.TV && App.CustomActions.XReaderInited != null)
+            if (App.CurrentIdiom == App.Idiom.PubPlayer && App.CustomActions.XReaderInited != null)
             {
                 App.CustomActions.XReaderInited.Execute(this);
             }
@@ -1451,7 +1463,7 @@ namespace ValroVan
                         try
                         {
                             PageLoading = false;
-                            if (App.CurrentIdiom == UIManager.Idiom.TV)
+                            if (App.CurrentIdiom == App.Idiom.PubPlayer)
                             {
                                 var uri = new Uri(pageUrl);
                                 // On TV the page number is read from the second-to-last URL
@@ -1502,7 +1514,7 @@ namespace ValroVan
                                 }
                             }
                             ExecuteJavascript(pageUrl, "window.elratia.project.toc = " + JsonConvert.SerializeObject(toc) + ";");
-                            if (App.CurrentIdiom == UIManager.Idiom.TV && App.CustomActions.XReaderBeforePageLoad != null)
+                            if (App.CurrentIdiom == App.Idiom.PubPlayer && App.CustomActions.XReaderBeforePageLoad != null)
                             {
                                 App.CustomActions.XReaderBeforePageLoad.Execute((this, pageUrl));
                             }
@@ -1515,7 +1527,7 @@ namespace ValroVan
                         // A search that is still active is applied again on each newly loaded
                         // page.
                         if (!string.IsNullOrWhiteSpace(CurrentSearchPattern)) ExecuteJavascript(pageUrl, "window.XPUB.find(" + JsonConvert.SerializeObject(CurrentSearchPattern) + ");");
-                        if (App.CurrentIdiom == UIManager.Idiom.TV && App.CustomActions.XReaderAfterPageLoad != null)
+                        if (App.CurrentIdiom == App.Idiom.PubPlayer && App.CustomActions.XReaderAfterPageLoad != null)
                         {
                             App.CustomActions.XReaderAfterPageLoad.Execute((this, pageUrl));
                         }

@@ -19,6 +19,7 @@ using Microsoft.AppCenter.Analytics;
 using System.Collections.Generic;
 
 [assembly: ExportRenderer(typeof(HybridWebView), typeof(XReaderWebViewRenderer))]
+[assembly: ExportEffect(typeof(ThemedSliderEffect), "ThemedSliderEffect")]
 namespace ValroVan.Droid {
     public class XReaderWebViewRenderer : ViewRenderer<HybridWebView, WebView> {
         public XReaderWebViewRenderer(Context context) : base(context) { }
