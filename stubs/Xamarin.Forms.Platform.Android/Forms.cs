@@ -34,6 +34,7 @@ namespace Xamarin.Forms
             if (IsInitialized) return;
             Device.PlatformServices = new AndroidPlatformServices();
             var metrics = activity.Resources.DisplayMetrics;
+            Device.Info = new AndroidDeviceInfo(metrics);
             Device.SetIdiom(Math.Min(metrics.WidthPixels, metrics.HeightPixels) / metrics.Density >= 600 ? TargetIdiom.Tablet : TargetIdiom.Phone);
             DependencyService.Register<ISystemResourcesProvider, SystemResourcesProvider>();
             Registrar.RegisterAll(new[] { typeof(ExportRendererAttribute) });
@@ -67,7 +68,7 @@ namespace Xamarin.Forms
             public string GetHash(string input) => GetMD5Hash(input);
             public string GetMD5Hash(string input) => Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(input))).ToLowerInvariant();
             public Color GetNamedColor(string name) => Color.Default;
-            public IIsolatedStorageFile GetUserStoreForApplication() => throw new NotSupportedException("No isolated storage on the stand-in host");
+            public IIsolatedStorageFile GetUserStoreForApplication() => new FolderStorage(Directory.CreateDirectory(Path.Combine(Host.DataDirectory, "isolated")).FullName);
             public void OpenUriAction(Uri uri) => Host.Print("open uri: " + uri);
             public void QuitApplication() => Host.Quit();
 
@@ -98,6 +99,29 @@ namespace Xamarin.Forms
             {
                 if (callback()) StartTimer(interval, callback);
             }, interval);
+        }
+
+        sealed class AndroidDeviceInfo : Xamarin.Forms.Internals.DeviceInfo
+        {
+            readonly Android.Util.DisplayMetrics metrics;
+            public AndroidDeviceInfo(Android.Util.DisplayMetrics metrics) => this.metrics = metrics;
+            public override Size PixelScreenSize => new Size(metrics.WidthPixels, metrics.HeightPixels);
+            public override Size ScaledScreenSize => new Size(metrics.WidthPixels / metrics.Density, metrics.HeightPixels / metrics.Density);
+            public override double ScalingFactor => metrics.Density;
+        }
+
+        /// <summary>The app's isolated storage (Forms' image cache): a folder under the app's data folder.</summary>
+        sealed class FolderStorage : IIsolatedStorageFile
+        {
+            readonly string root;
+            public FolderStorage(string root) => this.root = root;
+            string Full(string path) => Path.Combine(root, path);
+            public Task CreateDirectoryAsync(string path) { Directory.CreateDirectory(Full(path)); return Task.CompletedTask; }
+            public Task<bool> GetDirectoryExistsAsync(string path) => Task.FromResult(Directory.Exists(Full(path)));
+            public Task<bool> GetFileExistsAsync(string path) => Task.FromResult(File.Exists(Full(path)));
+            public Task<DateTimeOffset> GetLastWriteTimeAsync(string path) => Task.FromResult(new DateTimeOffset(File.GetLastWriteTimeUtc(Full(path))));
+            public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access) => Task.FromResult<Stream>(File.Open(Full(path), mode, access));
+            public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access, FileShare share) => Task.FromResult<Stream>(File.Open(Full(path), mode, access, share));
         }
 
         /// <summary>Animation frames every 16 ms on the main thread.</summary>
