@@ -1,4 +1,4 @@
-// Stand-in for Xamarin.Essentials device information: fixed values of a landscape tablet, online over Wi-Fi.
+// Stand-in for Xamarin.Essentials device information: fixed values of a landscape phone, online over Wi-Fi.
 using System;
 using System.Collections.Generic;
 using System.Numerics;

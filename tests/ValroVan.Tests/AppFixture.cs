@@ -1,0 +1,89 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using StandIn;
+using Rg.Plugins.Popup.Services;
+using ValroVan.Droid;
+using Xamarin.Forms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ValroVan.Tests
+{
+    /// <summary>
+    /// The app started once per test run as the launcher starts it, against the backend's
+    /// replacement on a free loopback port, with its own data folders.
+    /// </summary>
+    public sealed class AppFixture : IDisposable
+    {
+        public ShelfCmsServer.Server Server { get; }
+        public MainActivity Activity { get; }
+        readonly List<string> screen = new List<string>();
+
+        public AppFixture()
+        {
+            var data = Directory.CreateTempSubdirectory("valrovan-tests-").FullName;
+            Server = ShelfCmsServer.Server.Start(0, Path.Combine(data, "server"));
+            Environment.SetEnvironmentVariable("SHELF_BACKEND_URL", Server.BaseUrl);
+            Host.DataDirectory = Path.Combine(data, "app");
+            Host.Printed += line => { lock (screen) screen.Add(line); };
+            Host.StartMainLoop();
+            Activity = OnMain(() => Launcher.Program.Start());
+            WaitUntil(() => Screen.Any(line => line.StartsWith("web view loads: file:")));
+        }
+
+        /// <summary>Lines the screen showed since the start.</summary>
+        public string[] Screen { get { lock (screen) return screen.ToArray(); } }
+
+        public T OnMain<T>(Func<T> function) => Host.RunOnMainThread(() => Task.FromResult(function())).GetAwaiter().GetResult();
+
+        public T OnMain<T>(Func<Task<T>> function) => Host.RunOnMainThread(function).GetAwaiter().GetResult();
+
+        public void OnMain(Action action) => Host.RunOnMainThread(action).GetAwaiter().GetResult();
+
+        /// <summary>Lets the main thread run until the condition, read on it, holds.</summary>
+        public void WaitUntil(Func<bool> condition, int seconds = 30)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!OnMain(condition))
+            {
+                if (watch.Elapsed.TotalSeconds > seconds)
+                {
+                    throw new TimeoutException("Waited in vain; the screen showed:\n" + string.Join("\n", Screen.TakeLast(30)));
+                }
+                Thread.Sleep(50);
+            }
+        }
+
+        /// <summary>The first view of type T on the page in front: a popup, else a modal page, else the navigation's top page (read it on the main thread).</summary>
+        public static T Shown<T>() where T : Element
+        {
+            var navigation = Application.Current.MainPage.Navigation;
+            Page front = PopupNavigation.Instance.PopupStack.LastOrDefault() ?? navigation.ModalStack.LastOrDefault() ?? navigation.NavigationStack.LastOrDefault();
+            return Find<T>(front);
+        }
+
+        static T Find<T>(Element element) where T : Element
+        {
+            if (element is T found) return found;
+            foreach (var child in ((IElementController)element).LogicalChildren)
+            {
+                var inChild = Find<T>(child);
+                if (inChild != null) return inChild;
+            }
+            return null;
+        }
+
+        public void Dispose() => Server.Dispose();
+    }
+
+    [CollectionDefinition("App")]
+    public class AppCollection : ICollectionFixture<AppFixture>
+    {
+    }
+}
