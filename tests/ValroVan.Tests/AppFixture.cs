@@ -9,6 +9,7 @@ using StandIn;
 using Rg.Plugins.Popup.Services;
 using ValroVan.Droid;
 using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -58,6 +59,25 @@ namespace ValroVan.Tests
                 }
                 Thread.Sleep(50);
             }
+        }
+
+        /// <summary>The Android web view showing the root shelf page (read it on the main thread).</summary>
+        public static Android.Webkit.WebView ShelfWebView() => ((ViewRenderer<HybridWebView, Android.Webkit.WebView>)Platform.GetRenderer(((ShelfPage)UIManager.Current.RootPage).PageViewer)).Control;
+
+        /// <summary>A tap in the root shelf page: the call its script sends through the bridge, after the page's tap interval.</summary>
+        public void Tap(string method, params string[] parameters)
+        {
+            Thread.Sleep(300);
+            var call = Newtonsoft.Json.JsonConvert.SerializeObject(new { method, @params = parameters, id = 1 });
+            OnMain(() => ShelfWebView().InvokeJavascriptInterface("jsBridge", "invokeAction", call));
+        }
+
+        /// <summary>Downloads an item as a user does, by its action button on the shelf page, and waits until it can be opened.</summary>
+        public void Install(string itemId)
+        {
+            if (OnMain(() => CatalogManager.GetItemStatus(itemId)) == CatalogItem.Status.Readable) return;
+            Tap("ActionLinkClicked", itemId);
+            WaitUntil(() => CatalogManager.GetItemStatus(itemId) == CatalogItem.Status.Readable, 60);
         }
 
         /// <summary>The first view of type T on the page in front: a popup, else a modal page, else the navigation's top page (read it on the main thread).</summary>

@@ -1,6 +1,4 @@
 using System.Linq;
-using Android.Webkit;
-using Xamarin.Forms.Platform.Android;
 using Xunit;
 
 namespace ValroVan.Tests
@@ -12,13 +10,10 @@ namespace ValroVan.Tests
 
         public ShelfTests(AppFixture app) => this.app = app;
 
-        /// <summary>The Android web view showing the root shelf page (read it on the main thread).</summary>
-        static WebView ShelfWebView() => ((ViewRenderer<HybridWebView, WebView>)Platform.GetRenderer(((ShelfPage)UIManager.Current.RootPage).PageViewer)).Control;
-
         [Fact]
         public void StartRendersTheRootPageFromTheBackendCatalog()
         {
-            var html = app.OnMain(() => ShelfWebView().Data);
+            var html = app.OnMain(() => AppFixture.ShelfWebView().Data);
 
             Assert.Contains("shelfpage.js", html);
             Assert.Contains("New releases", html);
@@ -28,9 +23,8 @@ namespace ValroVan.Tests
         [Fact]
         public void DetailLinkTappedInThePageOpensTheItemDetail()
         {
-            app.OnMain(() => ShelfWebView().InvokeJavascriptInterface("jsBridge", "invokeAction", "{\"method\":\"WindowLoad\",\"params\":[],\"id\":1}"));
-            System.Threading.Thread.Sleep(300);
-            app.OnMain(() => ShelfWebView().InvokeJavascriptInterface("jsBridge", "invokeAction", "{\"method\":\"DetailLinkClicked\",\"params\":[\"xpub-tour\"],\"id\":2}"));
+            app.Tap("WindowLoad");
+            app.Tap("DetailLinkClicked", "xpub-tour");
 
             app.WaitUntil(() => AppFixture.Shown<ShelfItemDetailView>() != null);
             app.OnMain(() => Xamarin.Forms.Application.Current.MainPage.Navigation.PopAsync());
