@@ -1943,7 +1943,7 @@ namespace ValroVan
                     }
 
                     // also add custom values (i.e. not sync'ed) in property keys
-                    foreach (string customValue in (from x in this.db.Table<LanrovanSQLiteIssueProperties>().Where(x => x.Name == metaKeyDef.Name) select x.Value).ToList().Distinct())
+                    foreach (string customValue in (from x in this.db.Table<LanrovanSQLiteIssueProperties>().Where(x => x.Name == metaKeyDef.Name) select x.Value).ToList().Distinct().Where(v => !metaKeyDef.Values.Any(d => d.Value == v)))
                     {
                         CatalogItemMetadataValue itemMetaValue = new CatalogItemMetadataValue() { KeyName = metaKeyDef.Name, Value = customValue, LocalizedValue = customValue };
                         metaKeyDef.Values.Add(itemMetaValue);

@@ -153,8 +153,13 @@ namespace Android.App
         /// <summary>Stand-in only: starts the activity as Android does, by calling OnCreate (call it on StandIn.Host's main thread).</summary>
         public void PerformCreate(Android.OS.Bundle savedInstanceState) => OnCreate(savedInstanceState);
 
+        /// <summary>Stand-in only: the activity leaves the screen, then comes back, as Android does by calling OnPause and OnResume (call them on the main thread).</summary>
+        public void PerformPause() => OnPause();
+        public void PerformResume() => OnResume();
+
         protected virtual void OnCreate(Android.OS.Bundle savedInstanceState) => Application.Current?.ActivityCreated(this, savedInstanceState);
         protected virtual void OnNewIntent(Android.Content.Intent intent) { }
+        protected virtual void OnPause() { }
         protected virtual void OnResume() { }
         protected virtual void OnStop() { }
         protected virtual void OnDestroy() { }

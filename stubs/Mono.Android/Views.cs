@@ -96,8 +96,19 @@ namespace Android.Views
     {
         public WindowManagerLayoutParams Attributes { get; } = new WindowManagerLayoutParams();
         public View DecorView { get; } = new View(null);
-        public void AddFlags(WindowManagerFlags flags) => Attributes.Flags |= flags;
-        public void ClearFlags(WindowManagerFlags flags) => Attributes.Flags &= ~flags;
+        public void AddFlags(WindowManagerFlags flags) => SetFlags(Attributes.Flags | flags);
+        public void ClearFlags(WindowManagerFlags flags) => SetFlags(Attributes.Flags & ~flags);
+
+        // Whether the screen is kept on shows, so it is printed when it changes.
+        void SetFlags(WindowManagerFlags flags)
+        {
+            var keepScreenOn = flags.HasFlag(WindowManagerFlags.KeepScreenOn);
+            if (keepScreenOn != Attributes.Flags.HasFlag(WindowManagerFlags.KeepScreenOn))
+            {
+                StandIn.Host.Print(keepScreenOn ? "screen kept on" : "screen may sleep");
+            }
+            Attributes.Flags = flags;
+        }
         public void SetBackgroundDrawableResource(int resId) { }
     }
 

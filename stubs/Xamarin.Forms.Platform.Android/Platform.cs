@@ -13,6 +13,7 @@ namespace Xamarin.Forms.Platform.Android
     public class FormsAppCompatActivity : AndroidX.AppCompat.App.AppCompatActivity
     {
         Platform platform;
+        bool paused;
 
         public static int ToolbarResource { get; set; }
         public static int TabLayoutResource { get; set; }
@@ -29,6 +30,22 @@ namespace Xamarin.Forms.Platform.Android
                 application.SendStart();
                 platform.ShowMainPage();
             });
+        }
+
+        /// <summary>Leaving the screen puts the application to sleep; coming back after that resumes it.</summary>
+        protected override void OnPause()
+        {
+            base.OnPause();
+            paused = true;
+            Application.Current?.SendSleep();
+        }
+
+        protected override void OnResume()
+        {
+            base.OnResume();
+            if (!paused) return;
+            paused = false;
+            Application.Current?.SendResume();
         }
 
         /// <summary>The back button goes to the page on top; a modal page that does not take it is popped.</summary>
