@@ -88,6 +88,38 @@ namespace ValroVan.Tests
             return Find<T>(front);
         }
 
+        /// <summary>Every view of type T in an element (read it on the main thread).</summary>
+        public static List<T> FindAll<T>(Element element) where T : Element
+        {
+            var found = new List<T>();
+            if (element is T view) found.Add(view);
+            foreach (var child in ((IElementController)element).LogicalChildren)
+            {
+                found.AddRange(FindAll<T>(child));
+            }
+            return found;
+        }
+
+        /// <summary>A tap on a view, as its tap recognizers get it from the screen (call it on the main thread).</summary>
+        public static void TapView(View view)
+        {
+            foreach (var recognizer in view.GestureRecognizers.OfType<TapGestureRecognizer>()) recognizer.SendTapped(view);
+        }
+
+        /// <summary>
+        /// Opens the menu of the shelf page in front with its toolbar button and taps the entry with that title; first the
+        /// menu is let shut and the page's WindowLoad sent, as its script does once loaded (the button waits for it).
+        /// </summary>
+        public void TapMenuItem(string title)
+        {
+            var page = OnMain(() => (ShelfPage)UIManager.Current.NavigationPage.CurrentPage);
+            WaitUntil(() => !Find<ShelfMenuView>(page).IsVisible);
+            OnMain(() => ((ViewRenderer<HybridWebView, Android.Webkit.WebView>)Platform.GetRenderer(page.PageViewer)).Control.InvokeJavascriptInterface("jsBridge", "invokeAction", "{\"method\":\"WindowLoad\",\"params\":[],\"id\":1}"));
+            OnMain(() => ((IMenuItemController)page.ToolbarItems.First(item => AutomationProperties.GetName(item) == "Menu")).Activate());
+            WaitUntil(() => Find<ShelfMenuView>(page).IsVisible);
+            OnMain(() => TapView(FindAll<ShelfMenuView.ShelfMenuItem>(page).First(item => item.Title.Text == title)));
+        }
+
         static T Find<T>(Element element) where T : Element
         {
             if (element is T found) return found;

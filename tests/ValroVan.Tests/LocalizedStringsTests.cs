@@ -1,38 +1,31 @@
-using System.Globalization;
-using ValroVan;
 using Xunit;
 
 namespace ValroVan.Tests
 {
+    [Collection("App")]
     public class LocalizedStringsTests
     {
-        public LocalizedStringsTests()
+        readonly AppFixture app;
+
+        public LocalizedStringsTests(AppFixture app) => this.app = app;
+
+        [Theory]
+        [InlineData("en", "Library")]
+        [InlineData("it", "Libreria")]
+        [InlineData("de", "Library")]
+        public void KeyReadsTheTextOfTheAppLanguageElseTheDefault(string language, string library)
         {
-            LocalizedStrings.Init();
-        }
+            var before = App.CurrentLocalization;
+            try
+            {
+                app.OnMain(() => { App.CurrentLocalization = language; });
 
-        [Fact]
-        public void KeyReadsItsEnglishText()
-        {
-            LocalizedStrings.Culture = new CultureInfo("en");
-
-            Assert.Equal("Library", LocalizedStrings.Library);
-        }
-
-        [Fact]
-        public void SwitchingToItalianReadsTheItalianText()
-        {
-            LocalizedStrings.Culture = new CultureInfo("it");
-
-            Assert.Equal("Libreria", LocalizedStrings.Library);
-        }
-
-        [Fact]
-        public void KeyMissingFromTableFallsBackToDefault()
-        {
-            LocalizedStrings.Culture = new CultureInfo("de");
-
-            Assert.Equal("Library", LocalizedStrings.Library);
+                Assert.Equal(library, LocalizedStrings.Library);
+            }
+            finally
+            {
+                app.OnMain(() => { App.CurrentLocalization = before; });
+            }
         }
     }
 }
