@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using ValroVan.Droid.SharedBackgroundAudioChannel;
 using Xamarin.Forms;
@@ -152,6 +153,36 @@ namespace ValroVan.Tests
             finally
             {
                 Close(model);
+            }
+        }
+
+        [Fact]
+        public void AnAudioPlayerLoadsOnlyWhatIsThereEndsOrLoopsAndPlaysFromTheStartAfterStop()
+        {
+            app.Install("audio-songs");
+            var track = app.OnMain(() => Path.Combine(CatalogManager.LibraryCatalog.GetItemPayloadFolder("audio-songs"), "AudioPayload", "audio", "track1.mp3"));
+            var player = app.OnMain(() => AudioManager.Current.CreateAudioPlayer());
+            try
+            {
+                int ended = 0;
+                player.PlaybackEnded += (sender, e) => ended++;
+                Assert.False(app.OnMain(() => player.Load(track + ".missing")));
+                Assert.True(app.OnMain(() => player.Load(track)));
+
+                app.OnMain(() => { player.Play(); player.Seek(59.9); });
+                app.WaitUntil(() => ended == 1 && !player.IsPlaying);
+
+                app.OnMain(() => { player.Loop = true; player.Play(); player.Seek(59.9); });
+                app.WaitUntil(() => player.CurrentPosition < 1);
+                Assert.True(app.OnMain(() => player.IsPlaying));
+                Assert.Equal(1, ended);
+
+                app.OnMain(() => { player.Seek(20); player.Stop(); player.Play(); });
+                Assert.InRange(app.OnMain(() => player.CurrentPosition), 0, 1);
+            }
+            finally
+            {
+                app.OnMain(() => player.Dispose());
             }
         }
     }
