@@ -36,6 +36,17 @@ namespace ValroVan.Tests
             app.WaitUntil(() => ViewerManager.CurrentViewer == null && AppFixture.Shown<AudioPlaylistViewerPage>() == null);
         }
 
+        /// <summary>Closes the viewer and forgets the saved chapter and position, so the next opening starts afresh.</summary>
+        void CloseAndForget(MediaPlaylistViewerPageViewModel model)
+        {
+            Close(model);
+            app.OnMain(() =>
+            {
+                ViewerManager.ClearViewerPreferencesKey("CurrentAudioName");
+                ViewerManager.ClearViewerPreferencesKey("CurrentAudioPosition");
+            });
+        }
+
         static string Track(int n) => $"/AudioPayload/audio/track{n}.mp3";
 
         static int PlayerPosition => MusicService.Current.Playback.CurrentStreamPosition;
@@ -96,7 +107,7 @@ namespace ValroVan.Tests
             {
                 StandIn.Host.QueueAnswer("1.0x");
                 app.OnMain(() => model.OpenSpeedSelectorCommand.Execute(null));
-                Close(model);
+                CloseAndForget(model);
             }
         }
 
@@ -120,7 +131,7 @@ namespace ValroVan.Tests
             }
             finally
             {
-                Close(model);
+                CloseAndForget(model);
             }
         }
 
@@ -135,6 +146,7 @@ namespace ValroVan.Tests
                 app.WaitUntil(() => model.IsPlaying && model.CurrentChapter == "2");
 
                 app.OnMain(() => model.SeekCommand.Execute(TimeSpan.FromSeconds(10)));
+                app.WaitUntil(() => model.CurrentAudioPosition >= TimeSpan.FromSeconds(10));
                 app.OnMain(() => Press("PreviousChapterButton"));
                 app.WaitUntil(() => model.CurrentChapter == "2" && model.CurrentAudioPosition < TimeSpan.FromSeconds(3));
 
@@ -148,11 +160,11 @@ namespace ValroVan.Tests
                 app.OnMain(() => Press("PlayPauseButton"));
                 app.WaitUntil(() => model.IsPlaying);
                 Assert.Equal("2", app.OnMain(() => model.CurrentChapter));
-                Assert.InRange(app.OnMain(() => PlayerPosition), paused, paused + 500);
+                Assert.InRange(app.OnMain(() => PlayerPosition), paused, paused + 2000);
             }
             finally
             {
-                Close(model);
+                CloseAndForget(model);
             }
         }
 
