@@ -1,9 +1,10 @@
-// Stand-in for Android.App.DownloadManager: downloads over HTTP for real, answers queries with cursors, and broadcasts ActionDownloadComplete.
+// Stand-in for Android.App.DownloadManager: downloads over HTTP for real, answers queries with cursors, broadcasts ActionDownloadComplete, and, like Android's download service, goes on with unfinished downloads in the app's next process.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Android.Content;
@@ -30,14 +31,45 @@ namespace Android.App
         readonly Dictionary<long, Download> downloads = new Dictionary<long, Download>();
         long lastId;
 
+        // Android's download service runs apart from the app's process; here the downloads not
+        // yet finished are kept in a file under the app's data folder, and the service of the
+        // app's next process starts them again under the same ids.
+        static string UnfinishedFile => Path.Combine(StandIn.Host.DataDirectory, "downloads.json");
+
+        public DownloadManager()
+        {
+            if (!File.Exists(UnfinishedFile)) return;
+            foreach (var d in JsonSerializer.Deserialize<List<string[]>>(File.ReadAllText(UnfinishedFile)))
+            {
+                var request = new Request(Android.Net.Uri.Parse(d[1])).SetTitle(d[2]).SetDestinationUri(Android.Net.Uri.Parse(d[3]));
+                lastId = Math.Max(lastId, long.Parse(d[0]));
+                Start(new Download { Id = long.Parse(d[0]), Request = request });
+            }
+        }
+
         public static DownloadManager FromContext(Context context) => (DownloadManager)context.GetSystemService(Context.DownloadService);
 
         public long Enqueue(Request request)
         {
             var download = new Download { Id = Interlocked.Increment(ref lastId), Request = request };
-            lock (downloads) downloads[download.Id] = download;
-            Task.Run(() => Run(download));
+            Start(download);
             return download.Id;
+        }
+
+        void Start(Download download)
+        {
+            lock (downloads) downloads[download.Id] = download;
+            SaveUnfinished();
+            Task.Run(() => Run(download));
+        }
+
+        void SaveUnfinished()
+        {
+            lock (downloads)
+            {
+                var unfinished = downloads.Values.Where(d => d.Status == DownloadStatus.Pending || d.Status == DownloadStatus.Running);
+                File.WriteAllText(UnfinishedFile, JsonSerializer.Serialize(unfinished.Select(d => new[] { d.Id.ToString(), d.Request.Uri.ToString(), d.Request.Title, d.Request.Destination.ToString() })));
+            }
         }
 
         async Task Run(Download download)
@@ -67,12 +99,14 @@ namespace Android.App
             catch (Exception) when (download.Cancel.IsCancellationRequested)
             {
                 File.Delete(path);
+                SaveUnfinished();
                 return;
             }
             catch (Exception)
             {
                 download.Status = DownloadStatus.Failed;
             }
+            SaveUnfinished();
             Application.Context.SendBroadcast(new Intent(ActionDownloadComplete).PutExtra(ExtraDownloadId, download.Id));
         }
 

@@ -33,6 +33,12 @@ namespace ShelfCmsServer
         public string DataFolder { get; }
 
         /// <summary>
+        /// Set by tests only: while true, a payload is sent up to its middle and the rest waits, as
+        /// over a slow link, so that a download is seen running.
+        /// </summary>
+        public bool HoldPayloads { get; set; }
+
+        /// <summary>
         /// Port 0 takes a free loopback port; BaseUrl tells which. The data folder defaults to
         /// ShelfCmsServer in the temp folder.
         /// </summary>
@@ -61,6 +67,20 @@ namespace ShelfCmsServer
             listener.Prefixes.Add(BaseUrl);
             listener.Start();
             Task.Run(Listen);
+        }
+
+        /// <summary>
+        /// Called by tests only: the CMS edits what it publishes (a new version of an item, a
+        /// catalog key); the catalog served from then on carries the change.
+        /// </summary>
+        public void Publish(Action<CatalogData> edit)
+        {
+            lock (store)
+            {
+                edit(data);
+                File.Delete(Path.Combine(www, "catalog.sqlite"));
+                CatalogDb.Write(data, Path.Combine(www, "catalog.sqlite"), BaseUrl + "covers/", Path.Combine(www, "payloads"));
+            }
         }
 
         public void Dispose()
@@ -145,7 +165,20 @@ namespace ShelfCmsServer
                 ".pdf" => "application/pdf",
                 _ => "application/octet-stream"
             };
-            Send(ctx, 200, type, File.ReadAllBytes(file));
+            var bytes = File.ReadAllBytes(file);
+            if (segments[0] == "cdn" && HoldPayloads)
+            {
+                ctx.Response.ContentType = type;
+                ctx.Response.ContentLength64 = bytes.Length;
+                ctx.Response.OutputStream.Write(bytes, 0, bytes.Length / 2);
+                ctx.Response.OutputStream.Flush();
+                while (HoldPayloads)
+                    System.Threading.Thread.Sleep(50);
+                ctx.Response.OutputStream.Write(bytes, bytes.Length / 2, bytes.Length - bytes.Length / 2);
+                ctx.Response.Close();
+                return;
+            }
+            Send(ctx, 200, type, bytes);
         }
 
         void Post(HttpListenerContext ctx, string path, NameValueCollection form)

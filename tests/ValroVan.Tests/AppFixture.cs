@@ -72,6 +72,39 @@ namespace ValroVan.Tests
             OnMain(() => ShelfWebView().InvokeJavascriptInterface("jsBridge", "invokeAction", call));
         }
 
+        /// <summary>The Android web view showing a shelf page, null until the page appeared (read it on the main thread).</summary>
+        public static Android.Webkit.WebView WebView(ShelfPage page) => ((ViewRenderer<HybridWebView, Android.Webkit.WebView>)Platform.GetRenderer(page.PageViewer))?.Control;
+
+        /// <summary>A tap in a shelf page other than the root one: the call its script sends through the bridge.</summary>
+        public void Tap(ShelfPage page, string method, params string[] parameters)
+        {
+            Thread.Sleep(300);
+            var call = Newtonsoft.Json.JsonConvert.SerializeObject(new { method, @params = parameters, id = 1 });
+            OnMain(() => WebView(page).InvokeJavascriptInterface("jsBridge", "invokeAction", call));
+        }
+
+        /// <summary>Opens the root shelf page's menu and taps the entry with this title, as a user does.</summary>
+        public void TapMenu(string title)
+        {
+            var page = OnMain(() => (ShelfPage)UIManager.Current.RootPage);
+            OnMain(async () => { await page.SetPageMenuVisible(true); return true; });
+            OnMain(() =>
+            {
+                var item = All<ShelfMenuView.ShelfMenuItem>(page).First(i => i.Title.Text == title);
+                ((TapGestureRecognizer)item.GestureRecognizers[0]).SendTapped(item);
+            });
+        }
+
+        /// <summary>Every view of type T in an element, in order (read it on the main thread).</summary>
+        public static List<T> All<T>(Element element) where T : Element
+        {
+            var found = new List<T>();
+            if (element is T self) found.Add(self);
+            foreach (var child in ((IElementController)element).LogicalChildren)
+                found.AddRange(All<T>(child));
+            return found;
+        }
+
         /// <summary>Downloads an item as a user does, by its action button on the shelf page, and waits until it can be opened.</summary>
         public void Install(string itemId)
         {

@@ -1,3 +1,6 @@
+using System.IO;
+using System.Linq;
+using StandIn;
 using Xunit;
 
 namespace ValroVan.Tests
@@ -9,12 +12,57 @@ namespace ValroVan.Tests
 
         public DownloadTests(AppFixture app) => this.app = app;
 
-        [Fact]
-        public void ActionButtonDownloadsAndInstallsAFreeItem()
+        [Theory]
+        [InlineData("pdf-guide", "pdf", "payload.pdf")]
+        [InlineData("html-notes", "HTML", "index.html")]
+        public void ActionButtonDownloadsAndInstallsAFreeItem(string itemId, string format, string payloadFile)
         {
-            app.Install("pdf-guide");
+            app.Install(itemId);
 
-            Assert.True(app.OnMain(() => CatalogManager.LibraryCatalog.GetInstalledItems(false).Exists(i => i.Id == "pdf-guide")));
+            Assert.True(app.OnMain(() => CatalogManager.LibraryCatalog.GetInstalledItems(false).Exists(i => i.Id == itemId)));
+            // The payload (sent as is, or unzipped), its format read from it, and the covers of both languages.
+            Assert.True(File.Exists(Path.Combine(app.OnMain(() => CatalogManager.LibraryCatalog.GetItemPayloadFolder(itemId)), payloadFile)));
+            Assert.Equal(format, app.OnMain(() => CatalogManager.GetItem(itemId).PayloadFormat));
+            var itemFolder = app.OnMain(() => CatalogManager.LibraryCatalog.GetItemFolder(itemId));
+            Assert.Equal(2, Directory.GetFiles(itemFolder, itemId + ".*.png", SearchOption.AllDirectories).Length);
+        }
+
+        [Fact]
+        public void RunningDownloadShowsItsProgressOnThePageAndStopsWhenAsked()
+        {
+            const string itemId = "audio-songs";
+            bool wasInstalled = app.OnMain(() => CatalogManager.LibraryCatalog.IsItemAvailable(itemId));
+            if (wasInstalled)
+                app.OnMain(() => CatalogManager.LibraryCatalog.Remove(itemId));
+            app.Server.HoldPayloads = true;
+            try
+            {
+                app.Tap("ActionLinkClicked", itemId);
+                app.WaitUntil(() => CatalogManager.GetCatalogItemCurrentOperation(itemId)?.Progress > 0);
+                var progress = app.OnMain(() => CatalogManager.GetCatalogItemCurrentOperation(itemId).Progress);
+                var shown = "ValroVan.updateItemProgressValue(\"" + itemId + "\"," + Newtonsoft.Json.JsonConvert.SerializeObject(progress) + ");";
+                app.WaitUntil(() => { lock (AppFixture.ShelfWebView().EvaluatedJavascript) return AppFixture.ShelfWebView().EvaluatedJavascript.Contains(shown); });
+                lock (app.OnMain(() => AppFixture.ShelfWebView()).EvaluatedJavascript)
+                {
+                    var js = app.OnMain(() => AppFixture.ShelfWebView()).EvaluatedJavascript;
+                    // The first progress is shown at once, before the download reports any.
+                    Assert.True(js.IndexOf("ValroVan.updateItemProgressValue(\"" + itemId + "\",0.0);") < js.IndexOf(shown));
+                    Assert.Contains(js, j => j.StartsWith("ValroVan.updateItemDisplay(\"" + itemId + "\",\"OperationInProgressStoppable\",\"" + LocalizedStrings.Stop + "\""));
+                }
+
+                // Tapping the button again asks whether to stop, and stopping leaves nothing behind.
+                Host.QueueAnswer(LocalizedStrings.Stop);
+                app.Tap("ActionLinkClicked", itemId);
+                app.WaitUntil(() => CatalogManager.GetCatalogItemCurrentOperation(itemId) == null);
+            }
+            finally
+            {
+                app.Server.HoldPayloads = false;
+            }
+            Assert.Equal(CatalogItem.Status.Downloadable, app.OnMain(() => CatalogManager.GetItemStatus(itemId)));
+            app.WaitUntil(() => Directory.GetFiles(Host.DataDirectory, itemId + ".download", SearchOption.AllDirectories).Length == 0);
+            if (wasInstalled)
+                app.Install(itemId);
         }
     }
 }

@@ -1,0 +1,91 @@
+using System.Linq;
+using StandIn;
+using Xunit;
+
+namespace ValroVan.Tests
+{
+    [Collection("App")]
+    public class LibraryTests
+    {
+        readonly AppFixture app;
+
+        public LibraryTests(AppFixture app) => this.app = app;
+
+        ShelfLibraryContainerPage OpenLibrary()
+        {
+            app.TapMenu(LocalizedStrings.Library);
+            app.WaitUntil(() => AppFixture.Shown<ShelfLibraryContainerPage>() != null);
+            return app.OnMain(() => AppFixture.Shown<ShelfLibraryContainerPage>());
+        }
+
+        T ShowTab<T>(ShelfLibraryContainerPage library, ShelfLibraryContainerPage.Views view) where T : ShelfPage
+        {
+            app.OnMain(() => library.SwitchTo(view));
+            var page = app.OnMain(() => AppFixture.Shown<T>());
+            app.WaitUntil(() => AppFixture.WebView(page)?.Data != null);
+            return page;
+        }
+
+        [Fact]
+        public void DeviceTabListsInstalledItemsCloudTabWhatCanBeRestoredAndAnItemIsRemoved()
+        {
+            const string itemId = "embed-map";
+            bool wasInstalled = app.OnMain(() => CatalogManager.LibraryCatalog.IsItemAvailable(itemId));
+            app.Install(itemId);
+            var library = OpenLibrary();
+            try
+            {
+                var device = ShowTab<ShelfLibraryDevicePage>(library, ShelfLibraryContainerPage.Views.Device);
+                app.WaitUntil(() => AppFixture.WebView(device).Data.Contains("data-DetailLink=\"" + itemId + "\""));
+
+                // Nothing is restorable: no licence can be signed without the app's key.
+                var cloud = ShowTab<ShelfLibraryCloudPage>(library, ShelfLibraryContainerPage.Views.Cloud);
+                app.WaitUntil(() => AppFixture.WebView(cloud).Data.Contains(LocalizedStrings.LibraryIsEmpty));
+
+                device = ShowTab<ShelfLibraryDevicePage>(library, ShelfLibraryContainerPage.Views.Device);
+                Host.QueueAnswer(LocalizedStrings.RemoveFromLibrary);
+                Host.QueueAnswer(LocalizedStrings.RemoveFromLibrary);
+                app.Tap(device, "OpenItemMenu", itemId);
+                app.WaitUntil(() => !CatalogManager.LibraryCatalog.IsItemAvailable(itemId));
+                app.WaitUntil(() => { lock (AppFixture.WebView(device).EvaluatedJavascript) return AppFixture.WebView(device).EvaluatedJavascript.Any(j => j.StartsWith("ValroVan.updateItemDisplay(\"" + itemId + "\",\"Downloadable\"")); });
+            }
+            finally
+            {
+                app.OnMain(() => Xamarin.Forms.Application.Current.MainPage.Navigation.PopToRootAsync());
+            }
+            if (wasInstalled)
+                app.Install(itemId);
+        }
+
+        [Fact]
+        public void NewVersionsAreListedUnderUpdatesOnceCheckedAndUpdateAllFetchesThem()
+        {
+            var itemIds = new[] { "html-notes", "pdf-guide" };
+            foreach (var itemId in itemIds)
+                app.Install(itemId);
+            app.Server.Publish(data => { foreach (var itemId in itemIds) data.Item(itemId).Version++; });
+            var library = OpenLibrary();
+            try
+            {
+                var updates = ShowTab<ShelfLibraryUpdatesPage>(library, ShelfLibraryContainerPage.Views.Updates);
+                Assert.Contains(LocalizedStrings.NoUpdatesAvailable, app.OnMain(() => AppFixture.WebView(updates).Data));
+
+                // Checking reloads the catalog and shows the library's updates again.
+                app.Tap(updates, "CheckForLibraryUpdates");
+                app.WaitUntil(() => AppFixture.Shown<ShelfLibraryContainerPage>() is ShelfLibraryContainerPage shown && shown != library);
+                updates = app.OnMain(() => AppFixture.Shown<ShelfLibraryUpdatesPage>());
+                app.WaitUntil(() => AppFixture.WebView(updates)?.Data?.Contains("updateAllLibrary") == true);
+                var html = app.OnMain(() => AppFixture.WebView(updates).Data);
+                Assert.All(itemIds, itemId => Assert.Contains("data-DetailLink=\"" + itemId + "\"", html));
+
+                app.Tap(updates, "UpdateAllLibrary");
+                app.WaitUntil(() => CatalogManager.GetUpdatableItemsIds().Count == 0 && CatalogManager.GetCurrentOperations().Count == 0);
+                Assert.All(itemIds, itemId => Assert.True(app.OnMain(() => CatalogManager.GetItem(itemId).LibraryVersionNumber) > 1));
+            }
+            finally
+            {
+                app.OnMain(() => Xamarin.Forms.Application.Current.MainPage.Navigation.PopToRootAsync());
+            }
+        }
+    }
+}
