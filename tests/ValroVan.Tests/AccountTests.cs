@@ -19,7 +19,14 @@ namespace ValroVan.Tests
             var email = AccountSteps.NewEmail();
             app.SignUp(email, "first-pass");
 
+            // A wrong current password is refused; the right one changes it.
             int start = app.Screen.Length;
+            Host.QueueAnswer(LocalizedStrings.EditPassword);
+            Host.QueueAnswer("not-the-password");
+            Host.QueueAnswer("second-pass");
+            app.TapMenu(LocalizedStrings.Account);
+            app.WaitUntil(() => app.Screen.Skip(start).Any(line => line.Contains(LocalizedStrings.EditPasswordError)));
+            start = app.Screen.Length;
             Host.QueueAnswer(LocalizedStrings.EditPassword);
             Host.QueueAnswer("first-pass");
             Host.QueueAnswer("second-pass");

@@ -28,6 +28,24 @@ namespace ValroVan.Tests
         }
 
         [Fact]
+        public void DownloadWithoutInternetIsRefusedAtOnce()
+        {
+            int start = app.Screen.Length;
+            Xamarin.Essentials.Connectivity.NetworkAccess = Xamarin.Essentials.NetworkAccess.None;
+            try
+            {
+                // An item sold in-app, so that it is never installed here.
+                app.Tap("ActionLinkClicked", "pdf-premium");
+                app.WaitUntil(() => app.Screen.Skip(start).Any(line => line.StartsWith("[alert] " + LocalizedStrings.NoInternetConnection)));
+            }
+            finally
+            {
+                Xamarin.Essentials.Connectivity.NetworkAccess = Xamarin.Essentials.NetworkAccess.Internet;
+            }
+            Assert.Null(app.OnMain(() => CatalogManager.GetCatalogItemCurrentOperation("pdf-premium")));
+        }
+
+        [Fact]
         public void RunningDownloadShowsItsProgressOnThePageAndStopsWhenAsked()
         {
             const string itemId = "audio-songs";

@@ -18,10 +18,11 @@ namespace ValroVan.Tests
             return app.OnMain(() => AppFixture.Shown<ShelfLibraryContainerPage>());
         }
 
-        T ShowTab<T>(ShelfLibraryContainerPage library, ShelfLibraryContainerPage.Views view) where T : ShelfPage
+        /// <summary>Taps the library's tab showing a page of type T, as its tab bar does.</summary>
+        T ShowTab<T>(ShelfLibraryContainerPage library) where T : ShelfPage
         {
-            app.OnMain(() => library.SwitchTo(view));
-            var page = app.OnMain(() => AppFixture.Shown<T>());
+            var page = app.OnMain(() => library.Children.OfType<T>().First());
+            app.OnMain(() => library.CurrentPage = page);
             app.WaitUntil(() => AppFixture.WebView(page)?.Data != null);
             return page;
         }
@@ -35,14 +36,14 @@ namespace ValroVan.Tests
             var library = OpenLibrary();
             try
             {
-                var device = ShowTab<ShelfLibraryDevicePage>(library, ShelfLibraryContainerPage.Views.Device);
+                var device = ShowTab<ShelfLibraryDevicePage>(library);
                 app.WaitUntil(() => AppFixture.WebView(device).Data.Contains("data-DetailLink=\"" + itemId + "\""));
 
                 // Nothing is restorable: no licence can be signed without the app's key.
-                var cloud = ShowTab<ShelfLibraryCloudPage>(library, ShelfLibraryContainerPage.Views.Cloud);
+                var cloud = ShowTab<ShelfLibraryCloudPage>(library);
                 app.WaitUntil(() => AppFixture.WebView(cloud).Data.Contains(LocalizedStrings.LibraryIsEmpty));
 
-                device = ShowTab<ShelfLibraryDevicePage>(library, ShelfLibraryContainerPage.Views.Device);
+                device = ShowTab<ShelfLibraryDevicePage>(library);
                 Host.QueueAnswer(LocalizedStrings.RemoveFromLibrary);
                 Host.QueueAnswer(LocalizedStrings.RemoveFromLibrary);
                 app.Tap(device, "OpenItemMenu", itemId);
@@ -67,7 +68,7 @@ namespace ValroVan.Tests
             var library = OpenLibrary();
             try
             {
-                var updates = ShowTab<ShelfLibraryUpdatesPage>(library, ShelfLibraryContainerPage.Views.Updates);
+                var updates = ShowTab<ShelfLibraryUpdatesPage>(library);
                 Assert.Contains(LocalizedStrings.NoUpdatesAvailable, app.OnMain(() => AppFixture.WebView(updates).Data));
 
                 // Checking reloads the catalog and shows the library's updates again.
