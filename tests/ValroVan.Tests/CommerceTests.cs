@@ -56,6 +56,30 @@ namespace ValroVan.Tests
         }
 
         [Fact]
+        public void StorePricesOfTheSubscriptionsAreShownOnceTheCatalogIsSynchronized()
+        {
+            InAppBillingImplementation.Products.Add((ItemType.Subscription, new InAppBillingProduct { ProductId = "com.elratia.shelf.subscription12", LocalizedPrice = "€59.99", CurrencyCode = "EUR", MicrosPrice = 59990000 }));
+            InAppBillingImplementation.Products.Add((ItemType.Subscription, new InAppBillingProduct { ProductId = "com.elratia.shelf.subscription", LocalizedPrice = "€5.99", CurrencyCode = "EUR", MicrosPrice = 5990000 }));
+            try
+            {
+                int start = app.Screen.Length;
+                app.TapMenu(LocalizedStrings.SynchronizeCatalog);
+                app.WaitUntil(() => app.Screen.Skip(start).Any(line => line.StartsWith("web view loads: file:")));
+                app.TapMenu(LocalizedStrings.ManageSubscription);
+                app.WaitUntil(() => AppFixture.Shown<ShelfModernSubscriptionView>() != null);
+
+                // The yearly price comes with its monthly equivalent.
+                var options = app.OnMain(() => ((ShelfSubscriptionViewModel)AppFixture.Shown<ShelfModernSubscriptionView>().BindingContext).Options);
+                Assert.Equal(new[] { "€59.99 (€5.00 per month) after 7 day trial", "€5.99 per month after 7 day trial" }, options.Select(o => o.DisplayDescription));
+                app.OnMain(() => Application.Current.MainPage.Navigation.PopAsync());
+            }
+            finally
+            {
+                InAppBillingImplementation.Products.Clear();
+            }
+        }
+
+        [Fact]
         public void PaidPurchaseReachesTheBackendWhileTheLicenceCheckStaysInForce()
         {
             var purchase = new InAppBillingPurchase { ProductId = "seldemex.pdf.premium", TransactionIdentifier = "test-" + Guid.NewGuid(), TransactionDateUtc = DateTime.UtcNow, State = PurchaseState.Purchased };

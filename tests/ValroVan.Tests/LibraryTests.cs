@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.Linq;
+using ShelfCmsServer;
 using StandIn;
 using Xunit;
 
@@ -56,6 +58,67 @@ namespace ValroVan.Tests
             }
             if (wasInstalled)
                 app.Install(itemId);
+        }
+
+        [Fact]
+        public void ItemWithdrawnFromTheCatalogLeavesTheDeviceTabOnceRemoved()
+        {
+            const string itemId = "embed-map";
+            bool wasInstalled = app.OnMain(() => CatalogManager.LibraryCatalog.IsItemAvailable(itemId));
+            app.Install(itemId);
+            ItemData withdrawn = null;
+            int withdrawnIndex = 0;
+            var references = new List<(SectionData Section, int Index)>();
+            app.Server.Publish(data =>
+            {
+                withdrawn = data.Item(itemId);
+                withdrawnIndex = data.Items.IndexOf(withdrawn);
+                data.Items.Remove(withdrawn);
+                foreach (var section in data.Pages.SelectMany(p => p.Sections).Where(s => s.Items.Contains(itemId)))
+                {
+                    references.Add((section, section.Items.IndexOf(itemId)));
+                    section.Items.Remove(itemId);
+                }
+            });
+            try
+            {
+                SyncCatalog();
+                var library = OpenLibrary();
+                try
+                {
+                    // Still on the device from the library's own data, then gone for good.
+                    var device = ShowTab<ShelfLibraryDevicePage>(library);
+                    app.WaitUntil(() => AppFixture.WebView(device).Data.Contains("data-DetailLink=\"" + itemId + "\""));
+                    Host.QueueAnswer(LocalizedStrings.RemoveFromLibrary);
+                    Host.QueueAnswer(LocalizedStrings.RemoveFromLibrary);
+                    app.Tap(device, "OpenItemMenu", itemId);
+                    app.WaitUntil(() => !AppFixture.WebView(device).Data.Contains("data-DetailLink=\"" + itemId + "\""));
+                    Assert.Null(app.OnMain(() => CatalogManager.GetItem(itemId)));
+                }
+                finally
+                {
+                    app.OnMain(() => Xamarin.Forms.Application.Current.MainPage.Navigation.PopToRootAsync());
+                }
+            }
+            finally
+            {
+                app.Server.Publish(data =>
+                {
+                    data.Items.Insert(withdrawnIndex, withdrawn);
+                    foreach (var reference in references)
+                        reference.Section.Items.Insert(reference.Index, itemId);
+                });
+                SyncCatalog();
+            }
+            if (wasInstalled)
+                app.Install(itemId);
+        }
+
+        void SyncCatalog()
+        {
+            int start = app.Screen.Length;
+            app.TapMenu(LocalizedStrings.SynchronizeCatalog);
+            app.WaitUntil(() => app.Screen.Skip(start).Any(line => line.StartsWith("web view loads: file:")));
         }
 
         [Fact]
