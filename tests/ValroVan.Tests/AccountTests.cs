@@ -24,13 +24,13 @@ namespace ValroVan.Tests
             Host.QueueAnswer(LocalizedStrings.EditPassword);
             Host.QueueAnswer("not-the-password");
             Host.QueueAnswer("second-pass");
-            app.TapMenu(LocalizedStrings.Account);
+            app.TapMenuItem(LocalizedStrings.Account);
             app.WaitUntil(() => app.Screen.Skip(start).Any(line => line.Contains(LocalizedStrings.EditPasswordError)));
             start = app.Screen.Length;
             Host.QueueAnswer(LocalizedStrings.EditPassword);
             Host.QueueAnswer("first-pass");
             Host.QueueAnswer("second-pass");
-            app.TapMenu(LocalizedStrings.Account);
+            app.TapMenuItem(LocalizedStrings.Account);
             app.WaitUntil(() => app.Screen.Skip(start).Any(line => line.Contains(LocalizedStrings.PasswordChangedSuccessfully)));
             app.LogOut();
 
@@ -70,25 +70,25 @@ namespace ValroVan.Tests
         public void SignupAndPasswordRecoveryRefuseWhatTheServerRefuses()
         {
             int start = app.Screen.Length;
-            app.TapMenu(LocalizedStrings.Login);
+            app.TapMenuItem(LocalizedStrings.Login);
             app.WaitUntil(() => AppFixture.Shown<ShelfLoginPage>() != null);
 
             // An account that exists already, then an unknown address for password recovery.
-            app.OnMain(() => AppFixture.All<Button>(AppFixture.Shown<ShelfLoginPage>()).First(b => b.Text == LocalizedStrings.LoginWinCreateAccountButtonCaption).SendClicked());
+            app.OnMain(() => AppFixture.FindAll<Button>(AppFixture.Shown<ShelfLoginPage>()).First(b => b.Text == LocalizedStrings.LoginWinCreateAccountButtonCaption).SendClicked());
             app.WaitUntil(() => AppFixture.Shown<ShelfSignupPage>() != null);
             app.OnMain(() => AccountSteps.FillSignup("reader@example.com", "another"));
             app.WaitUntil(() => app.Screen.Skip(start).Any(line => line.Contains(LocalizedStrings.SignUpAccountAlreadyExists)));
-            app.OnMain(() => AppFixture.All<Button>(AppFixture.Shown<ShelfSignupPage>()).First(b => b.Text == LocalizedStrings.Cancel).SendClicked());
+            app.OnMain(() => AppFixture.FindAll<Button>(AppFixture.Shown<ShelfSignupPage>()).First(b => b.Text == LocalizedStrings.Cancel).SendClicked());
             app.WaitUntil(() => AppFixture.Shown<ShelfSignupPage>() == null);
 
             Host.QueueAnswer("nobody@example.com");
             app.OnMain(() =>
             {
-                var label = AppFixture.All<Label>(AppFixture.Shown<ShelfLoginPage>()).First(l => l.Text == LocalizedStrings.LoginWinForgotPasswordLabel);
+                var label = AppFixture.FindAll<Label>(AppFixture.Shown<ShelfLoginPage>()).First(l => l.Text == LocalizedStrings.LoginWinForgotPasswordLabel);
                 ((TapGestureRecognizer)label.GestureRecognizers[0]).SendTapped(label);
             });
             app.WaitUntil(() => app.Screen.Skip(start).Any(line => line.Contains(LocalizedStrings.ForgotPasswordUnknownUserMessage)));
-            app.OnMain(() => AppFixture.All<Button>(AppFixture.Shown<ShelfLoginPage>()).First(b => b.Text == LocalizedStrings.Cancel).SendClicked());
+            app.OnMain(() => AppFixture.FindAll<Button>(AppFixture.Shown<ShelfLoginPage>()).First(b => b.Text == LocalizedStrings.Cancel).SendClicked());
             app.WaitUntil(() => AppFixture.Shown<ShelfLoginPage>() == null);
 
             Assert.Null(app.OnMain(() => LoginManager.CurrentUser));
@@ -104,11 +104,11 @@ namespace ValroVan.Tests
         public static void FillSignup(string email, string password)
         {
             var signup = AppFixture.Shown<ShelfSignupPage>();
-            var entries = AppFixture.All<Entry>(signup);
+            var entries = AppFixture.FindAll<Entry>(signup);
             entries[0].Text = email;
             entries[1].Text = password;
-            AppFixture.All<Switch>(signup).First().IsToggled = true;
-            AppFixture.All<Button>(signup).First(b => b.Text == LocalizedStrings.LoginWinCreateAccountButtonCaption).SendClicked();
+            AppFixture.FindAll<Switch>(signup).First().IsToggled = true;
+            AppFixture.FindAll<Button>(signup).First(b => b.Text == LocalizedStrings.LoginWinCreateAccountButtonCaption).SendClicked();
         }
 
         /// <summary>Signs up through the login page in front (or opened from the menu); the new user ends logged in.</summary>
@@ -116,10 +116,10 @@ namespace ValroVan.Tests
         {
             if (app.OnMain(() => AppFixture.Shown<ShelfLoginPage>()) == null)
             {
-                app.TapMenu(LocalizedStrings.Login);
+                app.TapMenuItem(LocalizedStrings.Login);
                 app.WaitUntil(() => AppFixture.Shown<ShelfLoginPage>() != null);
             }
-            app.OnMain(() => AppFixture.All<Button>(AppFixture.Shown<ShelfLoginPage>()).First(b => b.Text == LocalizedStrings.LoginWinCreateAccountButtonCaption).SendClicked());
+            app.OnMain(() => AppFixture.FindAll<Button>(AppFixture.Shown<ShelfLoginPage>()).First(b => b.Text == LocalizedStrings.LoginWinCreateAccountButtonCaption).SendClicked());
             app.WaitUntil(() => AppFixture.Shown<ShelfSignupPage>() != null);
             app.OnMain(() => FillSignup(email, password));
             app.WaitUntil(() => LoginManager.CurrentUser == email && AppFixture.Shown<ShelfLoginPage>() == null && AppFixture.Shown<ShelfSignupPage>() == null);
@@ -130,22 +130,22 @@ namespace ValroVan.Tests
         {
             if (app.OnMain(() => AppFixture.Shown<ShelfLoginPage>()) == null)
             {
-                app.TapMenu(LocalizedStrings.Login);
+                app.TapMenuItem(LocalizedStrings.Login);
                 app.WaitUntil(() => AppFixture.Shown<ShelfLoginPage>() != null);
             }
             int start = app.Screen.Length;
             app.OnMain(() =>
             {
                 var page = AppFixture.Shown<ShelfLoginPage>();
-                var entries = AppFixture.All<Entry>(page);
+                var entries = AppFixture.FindAll<Entry>(page);
                 entries[0].Text = email;
                 entries[1].Text = password;
-                AppFixture.All<Button>(page).First(b => b.Text == LocalizedStrings.Login).SendClicked();
+                AppFixture.FindAll<Button>(page).First(b => b.Text == LocalizedStrings.Login).SendClicked();
             });
             app.WaitUntil(() => AppFixture.Shown<ShelfLoginPage>() == null || app.Screen.Skip(start).Any(line => line.StartsWith("[alert] answer")));
             if (app.OnMain(() => AppFixture.Shown<ShelfLoginPage>()) == null)
                 return true;
-            app.OnMain(() => AppFixture.All<Button>(AppFixture.Shown<ShelfLoginPage>()).First(b => b.Text == LocalizedStrings.Cancel).SendClicked());
+            app.OnMain(() => AppFixture.FindAll<Button>(AppFixture.Shown<ShelfLoginPage>()).First(b => b.Text == LocalizedStrings.Cancel).SendClicked());
             app.WaitUntil(() => AppFixture.Shown<ShelfLoginPage>() == null);
             return false;
         }
@@ -154,7 +154,7 @@ namespace ValroVan.Tests
         {
             Host.QueueAnswer(LocalizedStrings.Logout);
             Host.QueueAnswer(LocalizedStrings.Logout);
-            app.TapMenu(LocalizedStrings.Account);
+            app.TapMenuItem(LocalizedStrings.Account);
             app.WaitUntil(() => LoginManager.CurrentUser == null);
         }
 
@@ -163,7 +163,7 @@ namespace ValroVan.Tests
             int start = app.Screen.Length;
             Host.QueueAnswer(LocalizedStrings.DeleteMyAccount);
             Host.QueueAnswer(LocalizedStrings.DeleteMyAccount);
-            app.TapMenu(LocalizedStrings.Account);
+            app.TapMenuItem(LocalizedStrings.Account);
             app.WaitUntil(() => LoginManager.CurrentUser == null && app.Screen.Skip(start).Any(line => line.Contains(LocalizedStrings.DeleteMyAccountSuccessful)));
         }
     }

@@ -62,47 +62,20 @@ namespace ValroVan.Tests
         }
 
         /// <summary>The Android web view showing the root shelf page (read it on the main thread).</summary>
-        public static Android.Webkit.WebView ShelfWebView() => ((ViewRenderer<HybridWebView, Android.Webkit.WebView>)Platform.GetRenderer(((ShelfPage)UIManager.Current.RootPage).PageViewer)).Control;
+        public static Android.Webkit.WebView ShelfWebView() => WebView((ShelfPage)UIManager.Current.RootPage);
 
         /// <summary>A tap in the root shelf page: the call its script sends through the bridge, after the page's tap interval.</summary>
-        public void Tap(string method, params string[] parameters)
-        {
-            Thread.Sleep(300);
-            var call = Newtonsoft.Json.JsonConvert.SerializeObject(new { method, @params = parameters, id = 1 });
-            OnMain(() => ShelfWebView().InvokeJavascriptInterface("jsBridge", "invokeAction", call));
-        }
+        public void Tap(string method, params string[] parameters) => Tap(OnMain(() => (ShelfPage)UIManager.Current.RootPage), method, parameters);
 
         /// <summary>The Android web view showing a shelf page, null until the page appeared (read it on the main thread).</summary>
         public static Android.Webkit.WebView WebView(ShelfPage page) => ((ViewRenderer<HybridWebView, Android.Webkit.WebView>)Platform.GetRenderer(page.PageViewer))?.Control;
 
-        /// <summary>A tap in a shelf page other than the root one: the call its script sends through the bridge.</summary>
+        /// <summary>A tap in a shelf page: the call its script sends through the bridge, after the page's tap interval.</summary>
         public void Tap(ShelfPage page, string method, params string[] parameters)
         {
             Thread.Sleep(300);
             var call = Newtonsoft.Json.JsonConvert.SerializeObject(new { method, @params = parameters, id = 1 });
             OnMain(() => WebView(page).InvokeJavascriptInterface("jsBridge", "invokeAction", call));
-        }
-
-        /// <summary>Opens the root shelf page's menu and taps the entry with this title, as a user does.</summary>
-        public void TapMenu(string title)
-        {
-            var page = OnMain(() => (ShelfPage)UIManager.Current.RootPage);
-            OnMain(async () => { await page.SetPageMenuVisible(true); return true; });
-            OnMain(() =>
-            {
-                var item = All<ShelfMenuView.ShelfMenuItem>(page).First(i => i.Title.Text == title);
-                ((TapGestureRecognizer)item.GestureRecognizers[0]).SendTapped(item);
-            });
-        }
-
-        /// <summary>Every view of type T in an element, in order (read it on the main thread).</summary>
-        public static List<T> All<T>(Element element) where T : Element
-        {
-            var found = new List<T>();
-            if (element is T self) found.Add(self);
-            foreach (var child in ((IElementController)element).LogicalChildren)
-                found.AddRange(All<T>(child));
-            return found;
         }
 
         /// <summary>Downloads an item as a user does, by its action button on the shelf page, and waits until it can be opened.</summary>
@@ -147,7 +120,7 @@ namespace ValroVan.Tests
         {
             var page = OnMain(() => (ShelfPage)UIManager.Current.NavigationPage.CurrentPage);
             WaitUntil(() => !Find<ShelfMenuView>(page).IsVisible);
-            OnMain(() => ((ViewRenderer<HybridWebView, Android.Webkit.WebView>)Platform.GetRenderer(page.PageViewer)).Control.InvokeJavascriptInterface("jsBridge", "invokeAction", "{\"method\":\"WindowLoad\",\"params\":[],\"id\":1}"));
+            OnMain(() => WebView(page).InvokeJavascriptInterface("jsBridge", "invokeAction", "{\"method\":\"WindowLoad\",\"params\":[],\"id\":1}"));
             OnMain(() => ((IMenuItemController)page.ToolbarItems.First(item => AutomationProperties.GetName(item) == "Menu")).Activate());
             WaitUntil(() => Find<ShelfMenuView>(page).IsVisible);
             OnMain(() => TapView(FindAll<ShelfMenuView.ShelfMenuItem>(page).First(item => item.Title.Text == title)));

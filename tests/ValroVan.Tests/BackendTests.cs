@@ -49,7 +49,7 @@ namespace ValroVan.Tests
             string[] SyncCatalog()
             {
                 int start = app.Screen.Length;
-                app.TapMenu(LocalizedStrings.SynchronizeCatalog);
+                app.TapMenuItem(LocalizedStrings.SynchronizeCatalog);
                 app.WaitUntil(() => app.Screen.Skip(start).Any(line => line.StartsWith("web view loads: file:")));
                 return app.Screen.Skip(start).ToArray();
             }
@@ -70,7 +70,7 @@ namespace ValroVan.Tests
                 SetAppUpdateKeys("99.0", true);
                 mandatoryUpdateShown = true;
                 int start = app.Screen.Length;
-                app.TapMenu(LocalizedStrings.SynchronizeCatalog);
+                app.TapMenuItem(LocalizedStrings.SynchronizeCatalog);
                 app.WaitUntil(() => app.Screen.Skip(start).Any(line => line.StartsWith("browser opened")));
                 Assert.Contains(app.Screen.Skip(start), line => line.StartsWith("[alert] " + LocalizedStrings.AppMandatoryUpdateAvailable));
             }

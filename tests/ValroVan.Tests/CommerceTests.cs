@@ -30,19 +30,19 @@ namespace ValroVan.Tests
                 Assert.False(app.OnMain(() => CatalogManager.LibraryCatalog.IsItemAvailable("pdf-premium")));
 
                 // The subscription screen offers both periods; subscribing is not paid either.
-                app.TapMenu(LocalizedStrings.ManageSubscription);
+                app.TapMenuItem(LocalizedStrings.ManageSubscription);
                 app.WaitUntil(() => AppFixture.Shown<ShelfModernSubscriptionView>() != null);
                 var options = app.OnMain(() => ((ShelfSubscriptionViewModel)AppFixture.Shown<ShelfModernSubscriptionView>().BindingContext).Options);
                 Assert.Equal(new[] { "com.elratia.shelf.subscription12", "com.elratia.shelf.subscription" }, options.Select(o => o.Sku));
                 int start = app.Screen.Length;
-                app.OnMain(() => AppFixture.All<Button>(AppFixture.Shown<ShelfModernSubscriptionView>()).First(b => b.Text == LocalizedStrings.Subscribe).SendClicked());
+                app.OnMain(() => AppFixture.FindAll<Button>(AppFixture.Shown<ShelfModernSubscriptionView>()).First(b => b.Text == LocalizedStrings.Subscribe).SendClicked());
                 app.WaitUntil(() => app.Screen.Skip(start).Count(line => line.StartsWith("loading")) == 2);
 
                 // Restoring from the same screen finds nothing to restore.
                 start = app.Screen.Length;
                 app.OnMain(() =>
                 {
-                    var restore = AppFixture.All<Label>(AppFixture.Shown<ShelfModernSubscriptionView>()).SelectMany(l => (IEnumerable<Span>)l.FormattedText?.Spans ?? Enumerable.Empty<Span>()).First(s => s.Text == LocalizedStrings.RestorePurchases);
+                    var restore = AppFixture.FindAll<Label>(AppFixture.Shown<ShelfModernSubscriptionView>()).SelectMany(l => (IEnumerable<Span>)l.FormattedText?.Spans ?? Enumerable.Empty<Span>()).First(s => s.Text == LocalizedStrings.RestorePurchases);
                     ((TapGestureRecognizer)restore.GestureRecognizers[0]).SendTapped(null);
                 });
                 app.WaitUntil(() => app.Screen.Skip(start).Any(line => line.Contains(LocalizedStrings.RestorePurchasesNothingToRestore)));
@@ -63,9 +63,9 @@ namespace ValroVan.Tests
             try
             {
                 int start = app.Screen.Length;
-                app.TapMenu(LocalizedStrings.SynchronizeCatalog);
+                app.TapMenuItem(LocalizedStrings.SynchronizeCatalog);
                 app.WaitUntil(() => app.Screen.Skip(start).Any(line => line.StartsWith("web view loads: file:")));
-                app.TapMenu(LocalizedStrings.ManageSubscription);
+                app.TapMenuItem(LocalizedStrings.ManageSubscription);
                 app.WaitUntil(() => AppFixture.Shown<ShelfModernSubscriptionView>() != null);
 
                 // The yearly price comes with its monthly equivalent.

@@ -19,7 +19,7 @@ namespace ValroVan.Tests
             {
                 int start = app.Screen.Length;
                 Host.QueueAnswer("STORIES");
-                app.TapMenu(LocalizedStrings.RedeemCouponCode);
+                app.TapMenuItem(LocalizedStrings.RedeemCouponCode);
                 app.WaitUntil(() => app.Screen.Skip(start).Any(line => line.StartsWith("[alert] answer")));
 
                 // The server granted the coupon's SKU to the user ...
@@ -35,7 +35,7 @@ namespace ValroVan.Tests
                 {
                     start = app.Screen.Length;
                     Host.QueueAnswer(code);
-                    app.TapMenu(LocalizedStrings.RedeemCouponCode);
+                    app.TapMenuItem(LocalizedStrings.RedeemCouponCode);
                     app.WaitUntil(() => app.Screen.Skip(start).Any(line => line.StartsWith("[alert] answer")));
                     Assert.Contains(app.Screen.Skip(start), line => line.Contains(LocalizedStrings.InvalidCouponCode));
                 }
@@ -49,7 +49,7 @@ namespace ValroVan.Tests
         [Fact]
         public void RedeemingACouponAsksToLogInFirst()
         {
-            app.TapMenu(LocalizedStrings.RedeemCouponCode);
+            app.TapMenuItem(LocalizedStrings.RedeemCouponCode);
             app.WaitUntil(() => AppFixture.Shown<ShelfLoginPage>() != null);
 
             int start = app.Screen.Length;

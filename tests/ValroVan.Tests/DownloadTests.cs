@@ -20,11 +20,11 @@ namespace ValroVan.Tests
             app.Install(itemId);
 
             Assert.True(app.OnMain(() => CatalogManager.LibraryCatalog.GetInstalledItems(false).Exists(i => i.Id == itemId)));
-            // The payload (sent as is, or unzipped), its format read from it, and the covers of both languages.
+            // The payload (sent as is, or unzipped), its format read from it, and the cover of each of the catalog's languages.
             Assert.True(File.Exists(Path.Combine(app.OnMain(() => CatalogManager.LibraryCatalog.GetItemPayloadFolder(itemId)), payloadFile)));
             Assert.Equal(format, app.OnMain(() => CatalogManager.GetItem(itemId).PayloadFormat));
             var itemFolder = app.OnMain(() => CatalogManager.LibraryCatalog.GetItemFolder(itemId));
-            Assert.Equal(2, Directory.GetFiles(itemFolder, itemId + ".*.png", SearchOption.AllDirectories).Length);
+            Assert.Equal(app.OnMain(() => CatalogManager.RemoteCatalog.GetAvailableLocalizations().Count), Directory.GetFiles(itemFolder, itemId + ".*.png", SearchOption.AllDirectories).Length);
         }
 
         [Fact]

@@ -15,7 +15,7 @@ namespace ValroVan.Tests
 
         ShelfLibraryContainerPage OpenLibrary()
         {
-            app.TapMenu(LocalizedStrings.Library);
+            app.TapMenuItem(LocalizedStrings.Library);
             app.WaitUntil(() => AppFixture.Shown<ShelfLibraryContainerPage>() != null);
             return app.OnMain(() => AppFixture.Shown<ShelfLibraryContainerPage>());
         }
@@ -117,7 +117,7 @@ namespace ValroVan.Tests
         void SyncCatalog()
         {
             int start = app.Screen.Length;
-            app.TapMenu(LocalizedStrings.SynchronizeCatalog);
+            app.TapMenuItem(LocalizedStrings.SynchronizeCatalog);
             app.WaitUntil(() => app.Screen.Skip(start).Any(line => line.StartsWith("web view loads: file:")));
         }
 
