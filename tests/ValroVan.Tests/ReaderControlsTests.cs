@@ -62,7 +62,7 @@ namespace ValroVan.Tests
         }
 
         [Fact]
-        public void AudioSettingsHeadersAreUpperCased()
+        public void AudioSettingsHeadersAreUpperCasedAndItsSlidersThemed()
         {
             var (page, web) = XReaderTests.OpenTour(app);
             Reader.Tap(app, XReaderTests.Menu(app, web).FindByName<ImageButton>("AudioBtn"));
@@ -70,6 +70,11 @@ namespace ValroVan.Tests
             var texts = app.OnMain(() => Reader.Descendants(AppFixture.Shown<XReaderAudioSettingsView>()).OfType<Label>().Select(label => label.Text).ToList());
             Assert.Contains(LocalizedStrings.ReadAloud.ToUpper(), texts);
             Assert.Contains(LocalizedStrings.Soundtrack.ToUpper(), texts);
+            var slider = Reader.Named<XReaderAudioSettingsView, Slider>(app, "ReadAloudVolumeSlider");
+            Assert.IsType<Droid.ThemedSliderEffect>(app.OnMain(() => slider.Effects.Single()));
+            var themed = app.OnMain(() => ThemeManager.DefaultTheme.GetColor("navigationbar.text.color"));
+            Assert.NotEqual(Color.Default, themed);
+            Assert.Equal(themed, app.OnMain(() => slider.MinimumTrackColor));
             Reader.ClosePopup<XReaderAudioSettingsView>(app);
             XReaderTests.CloseTour(app, web);
         }
