@@ -119,9 +119,16 @@ namespace Xamarin.Forms.Platform.Android
 
         void Show(Page page)
         {
-            page.SendAppearing();
+            Appear(page);
             var metrics = context.Resources.DisplayMetrics;
             Host.Post(() => page.Layout(new Rectangle(0, 0, metrics.WidthPixels / metrics.Density, metrics.HeightPixels / metrics.Density)));
+        }
+
+        /// <summary>As on Android, a page's renderers (and those of the pages it shows) stand before it appears.</summary>
+        void Appear(Page page)
+        {
+            for (var shown = page; shown != null; shown = (shown as IPageContainer<Page>)?.CurrentPage) Render(shown);
+            page.SendAppearing();
         }
 
         /// <summary>The page on top and the pages it shows (a navigation page's current page, a tabbed page's current tab).</summary>
@@ -161,7 +168,7 @@ namespace Xamarin.Forms.Platform.Android
             Host.Print("page pushed: " + Name(e.Page));
             if (!IsShown(navigationPage)) return;
             navigationPage.Pages.Reverse().Skip(1).FirstOrDefault()?.SendDisappearing();
-            e.Page.SendAppearing();
+            Appear(e.Page);
             Top.ForceLayout();
         }
 
@@ -171,7 +178,7 @@ namespace Xamarin.Forms.Platform.Android
             Host.Print("page popped: " + Name(e.Page));
             e.Page.SendDisappearing();
             Release(e.Page);
-            if (IsShown(navigationPage)) navigationPage.CurrentPage.SendAppearing();
+            if (IsShown(navigationPage)) Appear(navigationPage.CurrentPage);
         }
 
         void OnPoppedToRoot(object sender, NavigationEventArgs e)
@@ -183,7 +190,7 @@ namespace Xamarin.Forms.Platform.Android
                 page.SendDisappearing();
                 Release(page);
             }
-            if (IsShown(navigationPage)) navigationPage.CurrentPage.SendAppearing();
+            if (IsShown(navigationPage)) Appear(navigationPage.CurrentPage);
         }
 
         void OnRemovePageRequested(object sender, NavigationRequestedEventArgs e)
@@ -197,7 +204,7 @@ namespace Xamarin.Forms.Platform.Android
             var multiPage = (MultiPage<Page>)sender;
             if (!IsShown(multiPage)) return;
             foreach (var page in multiPage.Children.Where(p => p != multiPage.CurrentPage)) page.SendDisappearing();
-            multiPage.CurrentPage?.SendAppearing();
+            if (multiPage.CurrentPage != null) Appear(multiPage.CurrentPage);
             Top.ForceLayout();
         }
 
@@ -290,7 +297,7 @@ namespace Xamarin.Forms.Platform.Android
             Host.Print("page popped: " + Name(modal));
             modal.SendDisappearing();
             Release(modal);
-            Top?.SendAppearing();
+            if (Top != null) Appear(Top);
             return Task.FromResult(modal);
         }
 

@@ -9,7 +9,6 @@ namespace ValroVan.Tests
         [Fact]
         public void SubscriptionForOneSenderIgnoresOtherSenders()
         {
-            Notifications.Init();
             var item = new object();
             var other = new object();
             var received = new List<object>();

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xamarin.Forms;
-using Xamarin.Forms.Platform.Android;
 using Xunit;
 
 namespace ValroVan.Tests
@@ -24,6 +23,7 @@ namespace ValroVan.Tests
             app.OnMain(() => ((IMenuItemController)root.ToolbarItems.First(item => AutomationProperties.GetName(item) == LocalizedStrings.Search)).Activate());
             app.WaitUntil(() => UIManager.Current.NavigationPage.CurrentPage is ShelfSearchPage);
             page = app.OnMain(() => (ShelfSearchPage)UIManager.Current.NavigationPage.CurrentPage);
+            app.WaitUntil(() => AppFixture.WebView(page)?.Data != null);
         }
 
         void Close() => app.OnMain(() => UIManager.Current.NavigationPage.PopAsync());
@@ -31,10 +31,11 @@ namespace ValroVan.Tests
         /// <summary>Does something on the search page and returns the ids of the items its results show.</summary>
         string[] Results(Action action)
         {
-            var shown = app.Screen.Length;
+            var web = app.OnMain(() => AppFixture.WebView(page));
+            var shown = app.OnMain(() => web.Data);
             app.OnMain(action);
-            app.WaitUntil(() => app.Screen.Skip(shown).Any(line => line.StartsWith("web view loads: file:")));
-            var html = app.OnMain(() => ((ViewRenderer<HybridWebView, Android.Webkit.WebView>)Platform.GetRenderer(page.PageViewer)).Control.Data);
+            app.WaitUntil(() => !ReferenceEquals(web.Data, shown));
+            var html = app.OnMain(() => web.Data);
             if (html.Contains(LocalizedStrings.SearchNoResults)) return new string[0];
             return Regex.Matches(html, "data-ItemId=\"([^\"]+)\"").Select(match => match.Groups[1].Value).Distinct().OrderBy(id => id).ToArray();
         }
