@@ -119,7 +119,7 @@ namespace ValroVan.Tests
         public void TapMenuItem(string title)
         {
             var page = OnMain(() => (ShelfPage)UIManager.Current.NavigationPage.CurrentPage);
-            WaitUntil(() => !Find<ShelfMenuView>(page).IsVisible);
+            WaitUntil(() => page.PageViewer != null && WebView(page) != null && Find<ShelfMenuView>(page)?.IsVisible == false);
             OnMain(() => WebView(page).InvokeJavascriptInterface("jsBridge", "invokeAction", "{\"method\":\"WindowLoad\",\"params\":[],\"id\":1}"));
             OnMain(() => ((IMenuItemController)page.ToolbarItems.First(item => AutomationProperties.GetName(item) == "Menu")).Activate());
             WaitUntil(() => Find<ShelfMenuView>(page).IsVisible);

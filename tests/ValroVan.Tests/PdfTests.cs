@@ -1,3 +1,7 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading;
 using Syncfusion.SfPdfViewer.XForms;
 using Xamarin.Forms;
 using Xunit;
@@ -11,11 +15,44 @@ namespace ValroVan.Tests
 
         public PdfTests(AppFixture app) => this.app = app;
 
+        /// <summary>
+        /// Opens the guide and waits until its last page is restored: the document's loaded event and the page's
+        /// own timer may each start a restore, which sets the page two seconds later.
+        /// </summary>
         static (PdfViewerPage page, SfPdfViewer pdf) Open(AppFixture app)
         {
-            var page = Reader.Open<PdfViewerPage>(app, "pdf-guide");
-            app.WaitUntil(() => page.ViewModel.IsLoaded);
-            return (page, page.FindByName<SfPdfViewer>("pdfViewerControl"));
+            var main = app.OnMain(() => SynchronizationContext.Current);
+            var restores = new RestoresContext(main);
+            // Set by the main loop itself: an async method puts back the context it started with.
+            StandIn.Host.Post(() => SynchronizationContext.SetSynchronizationContext(restores));
+            try
+            {
+                var page = Reader.Open<PdfViewerPage>(app, "pdf-guide");
+                app.WaitUntil(() => page.ViewModel.IsLoaded && restores.Running == 0);
+                return (page, page.FindByName<SfPdfViewer>("pdfViewerControl"));
+            }
+            finally
+            {
+                StandIn.Host.Post(() => SynchronizationContext.SetSynchronizationContext(main));
+            }
+        }
+
+        /// <summary>The main thread's context, counting the view model's restores (its async OnPdfDocumentLoaded) still running.</summary>
+        sealed class RestoresContext : SynchronizationContext
+        {
+            readonly SynchronizationContext main;
+            int running;
+
+            public RestoresContext(SynchronizationContext main) => this.main = main;
+
+            public int Running => Volatile.Read(ref running);
+            public override void Post(SendOrPostCallback d, object state) => main.Post(d, state);
+            public override void Send(SendOrPostCallback d, object state) => main.Send(d, state);
+            public override void OperationStarted() { if (InRestore()) Interlocked.Increment(ref running); }
+            public override void OperationCompleted() { if (InRestore()) Interlocked.Decrement(ref running); }
+            public override SynchronizationContext CreateCopy() => this;
+
+            static bool InRestore() => new StackTrace().GetFrames().Any(frame => frame.GetMethod()?.DeclaringType is Type type && (type == typeof(PdfViewerPageViewModel) || type.DeclaringType == typeof(PdfViewerPageViewModel)));
         }
 
         /// <summary>A tap on the document shows the toolbar, when hidden; its close button closes the viewer.</summary>
