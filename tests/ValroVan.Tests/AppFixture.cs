@@ -114,13 +114,15 @@ namespace ValroVan.Tests
 
         /// <summary>
         /// Opens the menu of the shelf page in front with its toolbar button and taps the entry with that title; first the
-        /// menu is let shut and the page's WindowLoad sent, as its script does once loaded (the button waits for it).
+        /// menu is let shut and the page's WindowLoad sent, as its script does once loaded (the button does nothing while
+        /// the page's loader shows).
         /// </summary>
         public void TapMenuItem(string title)
         {
             var page = OnMain(() => (ShelfPage)UIManager.Current.NavigationPage.CurrentPage);
             WaitUntil(() => page.PageViewer != null && WebView(page) != null && Find<ShelfMenuView>(page)?.IsVisible == false);
             OnMain(() => WebView(page).InvokeJavascriptInterface("jsBridge", "invokeAction", "{\"method\":\"WindowLoad\",\"params\":[],\"id\":1}"));
+            WaitUntil(() => !(Find<ShelfLoaderView>(page)?.Parent is View loader && loader.IsVisible));
             OnMain(() => ((IMenuItemController)page.ToolbarItems.First(item => AutomationProperties.GetName(item) == "Menu")).Activate());
             WaitUntil(() => Find<ShelfMenuView>(page).IsVisible);
             OnMain(() => TapView(FindAll<ShelfMenuView.ShelfMenuItem>(page).First(item => item.Title.Text == title)));
