@@ -1,6 +1,8 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using Newtonsoft.Json.Linq;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using Xunit;
@@ -23,6 +25,18 @@ namespace ValroVan.Tests
 
         static void CallBridge(Android.Webkit.WebView webView, string method) =>
             webView.InvokeJavascriptInterface("jsBridge", "invokeAction", "{\"method\":\"" + method + "\",\"params\":[],\"id\":1}");
+
+        /// <summary>The web view's player/index.html, and what the reader's local server gives it for the source its ../pubpackage.json names.</summary>
+        HttpResponseMessage PlayerSource(Android.Webkit.WebView webView)
+        {
+            var (page, agent) = app.OnMain(() => (new Uri(webView.Url), webView.Settings.UserAgentString));
+            Assert.EndsWith("/player/index.html", page.AbsolutePath);
+            Assert.Contains("fetch('../pubpackage.json')", app.OnMain(() => webView.Body));
+            using var http = new HttpClient();
+            http.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", agent);
+            var package = JObject.Parse(http.GetStringAsync(new Uri(page, "../pubpackage.json")).GetAwaiter().GetResult());
+            return http.GetAsync(new Uri(page, "../" + package["source"])).GetAwaiter().GetResult();
+        }
 
         [Fact]
         public void ShelfActionOpensTheHtmlItemFromTheLocalServerAndThePageDrivesIt()
@@ -57,6 +71,7 @@ namespace ValroVan.Tests
 
             Assert.Equal("PubEmbedPlayer", page.ViewerIdentifier);
             Assert.True(File.Exists(Path.Combine(model.HtmlPayloadPath, "player", "index.html")));
+            Assert.Equal("image/svg+xml", PlayerSource(app.OnMain(() => ViewerWebView())).Content.Headers.ContentType.MediaType);
             Assert.True(app.OnMain(() => model.IsToolbarModeFloating && !model.IsToolbarModeFixed));
             Assert.Equal((LayoutAlignment.End, LayoutAlignment.Start), app.OnMain(() => (model.FloatingToolbarHorizontalOptions.Alignment, model.FloatingToolbarVerticalOptions.Alignment)));
             Assert.EndsWith("splash.png", app.OnMain(() => ((FileImageSource)model.SplashImage).File));
@@ -64,6 +79,21 @@ namespace ValroVan.Tests
             app.WaitUntil(() => !page.FindByName<View>("InitialLoaderFullscreen").IsVisible);
 
             app.OnMain(() => ((IButtonController)page.FindByName<ImageButton>("CloseButtonFloating")).SendClicked());
+            app.WaitUntil(() => ViewerManager.CurrentViewer == null && AppFixture.Shown<HtmlViewerPage>() == null);
+        }
+
+        [Fact]
+        public void VideoPackageOpensThePlayerPageWhoseSourceTheLocalServerServes()
+        {
+            app.Install("video-clip");
+            app.Tap("ActionLinkClicked", "video-clip");
+            app.WaitUntil(() => ViewerWebView()?.StatusCode == 200);
+            var webView = app.OnMain(() => ViewerWebView());
+
+            Assert.Equal("PubVideoPlayer", app.OnMain(() => ViewerManager.CurrentViewer.ViewerIdentifier));
+            Assert.Equal("video/mp4", PlayerSource(webView).Content.Headers.ContentType.MediaType);
+
+            app.OnMain(() => CallBridge(webView, "CloseReader"));
             app.WaitUntil(() => ViewerManager.CurrentViewer == null && AppFixture.Shown<HtmlViewerPage>() == null);
         }
     }
