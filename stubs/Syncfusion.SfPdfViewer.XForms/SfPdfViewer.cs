@@ -1,4 +1,4 @@
-// Stand-in for Syncfusion's PDF viewer for Xamarin.Forms: draws nothing, but reads the page count of the document it loads.
+// Stand-in for Syncfusion's PDF viewer for Xamarin.Forms: draws nothing, but reads the page count of the document it loads; with no valid licence it shows a licence notice.
 using System;
 using System.IO;
 using System.IO.Compression;
@@ -6,6 +6,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using Syncfusion.Licensing;
 using Syncfusion.XForms.PDFViewer;
 using Xamarin.Forms;
 
@@ -18,6 +19,13 @@ namespace Syncfusion.SfPdfViewer.XForms
 
     public class SfPdfViewer : View
     {
+        /// <summary>No licence is valid here (see SyncfusionLicenseProvider): every viewer shows the licence notice through the host, then works unlicensed.</summary>
+        public SfPdfViewer()
+        {
+            var refused = SyncfusionLicenseProvider.LicenseKey == null ? "No licence key is registered" : "The licence key registered is not valid";
+            StandIn.Host.Ask("alert", "Licence notice", refused + ", so this PDF viewer runs unlicensed.", "OK");
+        }
+
         public static readonly BindableProperty PageNumberProperty = BindableProperty.Create(nameof(PageNumber), typeof(int), typeof(SfPdfViewer), 0, BindingMode.TwoWay);
 
         public int PageNumber
@@ -113,9 +121,12 @@ namespace Syncfusion.Licensing
 {
     public static class SyncfusionLicenseProvider
     {
-        /// <summary>No key is checked here and none is valid: the app's placeholder is no key, so the viewer runs unlicensed.</summary>
+        /// <summary>The key registered last. None is valid: the stand-in has no licence server to check it with, so it refuses every key.</summary>
+        internal static string LicenseKey { get; private set; }
+
         public static void RegisterLicense(string licenseKey)
         {
+            LicenseKey = licenseKey;
         }
     }
 }

@@ -1,3 +1,4 @@
+using System.Linq;
 using Syncfusion.SfPdfViewer.XForms;
 using Xamarin.Forms;
 using Xunit;
@@ -32,7 +33,9 @@ namespace ValroVan.Tests
         [Fact]
         public void ActionButtonOpensTheGuideWhosePageComesBack()
         {
+            int start = app.Screen.Length;
             var (page, pdf) = Open(app);
+            Assert.Contains("[alert] Licence notice: The licence key registered is not valid, so this PDF viewer runs unlicensed. {OK}", app.Screen.Skip(start));
             var vm = page.ViewModel;
             Assert.Equal(2, app.OnMain(() => vm.PagesCount));
             Assert.False(app.OnMain(() => vm.IsLoading));
