@@ -30,23 +30,8 @@ namespace Xamarin.Essentials
         public static Version Version => new Version(13, 0);
     }
 
-    public readonly struct DeviceIdiom
-    {
-        readonly string name;
-
-        DeviceIdiom(string name)
-        {
-            this.name = name;
-        }
-
-        public static DeviceIdiom Phone { get; } = new DeviceIdiom("Phone");
-
-        public override string ToString() => name;
-    }
-
     public enum DisplayRotation
     {
-        Unknown,
         Rotation0,
         Rotation90,
         Rotation180,
@@ -77,7 +62,7 @@ namespace Xamarin.Essentials
 
     public static class DeviceDisplay
     {
-        /// <summary>A 1280x800 landscape tablet at density 2 (640x400 points).</summary>
+        /// <summary>A 1280x800 phone held in landscape at density 2 (640x400 points).</summary>
         public static DisplayInfo MainDisplayInfo => new DisplayInfo(1280, 800, 2, DisplayRotation.Rotation0);
 
         /// <summary>The display never changes here.</summary>
@@ -90,7 +75,6 @@ namespace Xamarin.Essentials
 
     public enum EnergySaverStatus
     {
-        Unknown,
         On,
         Off
     }
@@ -102,19 +86,13 @@ namespace Xamarin.Essentials
 
     public enum NetworkAccess
     {
-        Unknown,
         None,
-        Local,
-        ConstrainedInternet,
         Internet
     }
 
     public enum ConnectionProfile
     {
-        Unknown,
-        Bluetooth,
         Cellular,
-        Ethernet,
         WiFi
     }
 
@@ -123,8 +101,8 @@ namespace Xamarin.Essentials
         /// <summary>Internet unless set otherwise (the setter is the stand-in's, for tests).</summary>
         public static NetworkAccess NetworkAccess { get; set; } = NetworkAccess.Internet;
 
-        /// <summary>Wi-Fi unless set otherwise (the setter is the stand-in's, for tests).</summary>
-        public static IEnumerable<ConnectionProfile> ConnectionProfiles { get; set; } = new[] { ConnectionProfile.WiFi };
+        /// <summary>Wi-Fi.</summary>
+        public static IEnumerable<ConnectionProfile> ConnectionProfiles { get; } = new[] { ConnectionProfile.WiFi };
     }
 
     public class FeatureNotSupportedException : NotSupportedException
@@ -133,7 +111,6 @@ namespace Xamarin.Essentials
 
     public enum SensorSpeed
     {
-        Default,
         UI
     }
 
