@@ -20,10 +20,6 @@ namespace Acr.UserDialogs
 
     public enum MaskType
     {
-        Black,
-        Clear,
-        Gradient,
-        None
     }
 
     public class ActionSheetOption

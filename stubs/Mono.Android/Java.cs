@@ -7,7 +7,6 @@ namespace Java.Lang
 {
     public class Throwable : System.Exception
     {
-        public Throwable() { }
         public Throwable(string message) : base(message) { }
     }
 

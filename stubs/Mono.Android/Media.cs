@@ -1,4 +1,4 @@
-// Stand-in for Mono.Android's Android.Media (+ .Session, .Browse): a media player that keeps a player's states and clock but makes no sound; media sessions recorded.
+// Stand-in for Mono.Android's Android.Media (+ .Session, .Browse): a media player that keeps a player's states and clock but makes no sound.
 using System;
 using Android.Content;
 
@@ -203,45 +203,7 @@ namespace Android.Media
 
 namespace Android.Media.Session
 {
-    public enum PlaybackStateCode { None = 0, Stopped = 1, Paused = 2, Playing = 3, FastForwarding = 4, Rewinding = 5, Buffering = 6, Error = 7, Connecting = 8, SkippingToPrevious = 9, SkippingToNext = 10, SkippingToQueueItem = 11 }
-
-    public class PlaybackState : Java.Lang.Object
-    {
-        PlaybackState(PlaybackStateCode state, long position, float speed) { State = state; Position = position; PlaybackSpeed = speed; }
-
-        public PlaybackStateCode State { get; }
-        public long Position { get; }
-        public float PlaybackSpeed { get; }
-
-        public class Builder : Java.Lang.Object
-        {
-            PlaybackStateCode state;
-            long position;
-            float speed;
-
-            public Builder SetState(PlaybackStateCode state, long position, float playbackSpeed)
-            {
-                this.state = state;
-                this.position = position;
-                speed = playbackSpeed;
-                return this;
-            }
-
-            public Builder SetActions(long actions) => this;
-            public PlaybackState Build() => new PlaybackState(state, position, speed);
-        }
-    }
-
-    /// <summary>Records whether it is active and the last playback state it was given.</summary>
-    public class MediaSession : Java.Lang.Object
-    {
-        public MediaSession(Context context, string tag) { }
-
-        public bool Active { get; set; }
-        public PlaybackState PlaybackState { get; private set; }
-        public void SetPlaybackState(PlaybackState state) => PlaybackState = state;
-        public void Release() => Active = false;
-    }
+    public enum PlaybackStateCode { None = 0, Stopped = 1, Paused = 2, Playing = 3, Buffering = 6 }
 
     public class MediaController : Java.Lang.Object
     {

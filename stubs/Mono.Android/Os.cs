@@ -1,4 +1,4 @@
-// Stand-in for Mono.Android's Android.OS, .Runtime, .Util, .Provider, .Net, .Net.Wifi, .Database: a fixed device, folders under the app's data folder, the main thread of StandIn.Host.
+// Stand-in for Mono.Android's Android.OS, .Runtime, .Util, .Provider, .Net, .Net.Wifi, .Database: a fixed device, folders under the app's data folder.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -42,20 +42,6 @@ namespace Android.OS
 
     public class Message : Java.Lang.Object
     {
-    }
-
-    public sealed class Looper : Java.Lang.Object
-    {
-        Looper() { }
-        public static Looper MainLooper { get; } = new Looper();
-    }
-
-    /// <summary>Posts to the main thread of StandIn.Host.</summary>
-    public class Handler : Java.Lang.Object
-    {
-        public Handler(Looper looper) { }
-        public bool Post(Action action) { StandIn.Host.Post(action); return true; }
-        public bool PostDelayed(Action action, long delayMillis) { StandIn.Host.PostDelayed(action, TimeSpan.FromMilliseconds(delayMillis)); return true; }
     }
 }
 

@@ -22,15 +22,13 @@ namespace Android.OS
         public void PutString(string key, string value) => values[key] = value;
         public string GetString(string key) => values.TryGetValue(key, out var v) ? v as string : null;
     }
-
-    public interface IBinder { }
 }
 
 namespace Android.Content.PM
 {
-    public enum Permission { Denied = -1, Granted = 0 }
+    public enum Permission { Granted = 0 }
 
-    public enum ScreenOrientation { Unspecified = -1, Landscape = 0, Portrait = 1, User = 2, Behind = 3, Sensor = 4, Nosensor = 5, SensorLandscape = 6, SensorPortrait = 7, ReverseLandscape = 8, ReversePortrait = 9, FullSensor = 10, UserLandscape = 11, UserPortrait = 12, FullUser = 13, Locked = 14 }
+    public enum ScreenOrientation { Unspecified = -1, Portrait = 1, SensorLandscape = 6, SensorPortrait = 7 }
 }
 
 namespace Android.Content

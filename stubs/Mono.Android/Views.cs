@@ -15,7 +15,7 @@ namespace Android.Views
     public enum SystemUiFlags { HideNavigation = 2, Fullscreen = 4, Immersive = 2048, ImmersiveSticky = 4096 }
 
     [Flags]
-    public enum StatusBarVisibility { Visible = 0 }
+    public enum StatusBarVisibility { }
 
     public interface IViewParent { }
 

@@ -78,7 +78,7 @@ namespace Android.Webkit
 
     public class ConsoleMessage : Java.Lang.Object
     {
-        public enum MessageLevel { Debug, Error, Log, Tip, Warning }
+        public enum MessageLevel { Error }
 
         readonly string message, sourceId;
         readonly int lineNumber;

@@ -25,7 +25,6 @@ namespace Xamarin.InAppBilling
 
     public enum InAppBillingErrorType
     {
-        BillingNotSupported
     }
 
     public class InAppBillingServiceConnection
