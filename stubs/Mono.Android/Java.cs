@@ -38,6 +38,11 @@ namespace Java.IO
         public string AbsolutePath => System.IO.Path.GetFullPath(Path);
     }
 
+    public class IOException : Java.Lang.Throwable
+    {
+        public IOException(string message) : base(message) { }
+    }
+
     public class FileInputStream : Java.Lang.Object
     {
         readonly FileStream stream;

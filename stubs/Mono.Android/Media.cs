@@ -1,6 +1,10 @@
 // Stand-in for Mono.Android's Android.Media (+ .Session, .Browse): a media player that keeps a player's states and clock but makes no sound; media sessions recorded.
 using System;
+using System.IO;
+using System.Net.Http;
+using System.Threading.Tasks;
 using Android.Content;
+using NLayer;
 
 namespace Android.Media
 {
@@ -10,18 +14,22 @@ namespace Android.Media
         public PlaybackParams SetSpeed(float speed) { Speed = speed; return this; }
     }
 
+    public enum MediaError { Unknown = 1, Io = -1004 }
+
     /// <summary>
-    /// Plain: every source lasts 60 s. The position runs with the clock (times the speed) while started, and
+    /// A source lasts as long as its MP3 audio (a path, a file: URI, or an http URL fetched whole), read on prepare; one that
+    /// can't be read fails as on Android. The position runs with the clock (times the speed) while started, and
     /// Completion is raised on the main thread when it reaches the end. Calls in a wrong state throw IllegalStateException.
     /// </summary>
     public class MediaPlayer : Java.Lang.Object
     {
-        enum State { Idle, Initialized, Preparing, Prepared, Started, Paused, Stopped, Completed, End }
+        enum State { Idle, Initialized, Preparing, Prepared, Started, Paused, Stopped, Completed, End, Error }
 
-        const int PlainDuration = 60000;
+        static readonly HttpClient http = new HttpClient();
         readonly object sync = new object();
         State state = State.Idle;
         string source;
+        int duration;
         int position;
         DateTime startedAt;
         int run;
@@ -29,16 +37,17 @@ namespace Android.Media
 
         public event EventHandler Prepared;
         public event EventHandler Completion;
+        public event EventHandler<ErrorEventArgs> Error;
 
         public bool Looping { get; set; }
         public bool IsPlaying => state == State.Started;
-        public int Duration => state >= State.Prepared && state <= State.Completed ? PlainDuration : -1;
+        public int Duration => state >= State.Prepared && state <= State.Completed ? duration : -1;
 
         public int CurrentPosition
         {
             get
             {
-                lock (sync) return state == State.Started ? Math.Min(PlainDuration, position + (int)((DateTime.UtcNow - startedAt).TotalMilliseconds * playbackParams.Speed)) : position;
+                lock (sync) return state == State.Started ? Math.Min(duration, position + (int)((DateTime.UtcNow - startedAt).TotalMilliseconds * playbackParams.Speed)) : position;
             }
         }
 
@@ -56,11 +65,13 @@ namespace Android.Media
             }
         }
 
+        /// <summary>A path or a file: URI that is not there throws IOException, as on Android.</summary>
         public void SetDataSource(string path)
         {
             lock (sync)
             {
                 Require(State.Idle);
+                if (!path.StartsWith("http") && !File.Exists(LocalPath(path))) throw new Java.IO.IOException("setDataSource failed.");
                 source = path;
                 state = State.Initialized;
             }
@@ -68,32 +79,53 @@ namespace Android.Media
 
         public void SetDataSource(Context context, Android.Net.Uri uri) => SetDataSource(uri.ToString());
 
+        /// <summary>Reads the source; one that can't be read throws IOException, as on Android.</summary>
         public void Prepare()
         {
             lock (sync)
             {
                 Require(State.Initialized, State.Stopped);
+                duration = ReadDuration(source);
                 state = State.Prepared;
                 position = 0;
             }
         }
 
+        /// <summary>
+        /// Reads the source off the main thread, then raises Prepared on it; a source that can't be read goes to
+        /// the Error listeners instead, and when none handles it, Completion follows, as on Android.
+        /// </summary>
         public void PrepareAsync()
         {
+            string path;
             lock (sync)
             {
                 Require(State.Initialized, State.Stopped);
                 state = State.Preparing;
                 position = 0;
+                path = source;
             }
-            StandIn.Host.Post(() =>
+            Task.Run(() =>
             {
-                lock (sync)
+                int length = -1;
+                try { length = ReadDuration(path); } catch (Java.IO.IOException) { }
+                StandIn.Host.Post(() =>
                 {
-                    if (state != State.Preparing) return;
-                    state = State.Prepared;
-                }
-                Prepared?.Invoke(this, EventArgs.Empty);
+                    lock (sync)
+                    {
+                        if (state != State.Preparing || source != path) return;
+                        state = length < 0 ? State.Error : State.Prepared;
+                        duration = length;
+                    }
+                    if (length >= 0)
+                    {
+                        Prepared?.Invoke(this, EventArgs.Empty);
+                        return;
+                    }
+                    var error = new ErrorEventArgs(Error != null, MediaError.Unknown, (int)MediaError.Io);
+                    Error?.Invoke(this, error);
+                    if (!error.Handled) Completion?.Invoke(this, EventArgs.Empty);
+                });
             });
         }
 
@@ -135,7 +167,7 @@ namespace Android.Media
             lock (sync)
             {
                 Require(State.Prepared, State.Started, State.Paused, State.Completed);
-                position = Math.Clamp(msec, 0, PlainDuration);
+                position = Math.Clamp(msec, 0, duration);
                 Schedule();
             }
         }
@@ -159,6 +191,22 @@ namespace Android.Media
             {
                 run++;
                 state = State.End;
+            }
+        }
+
+        static string LocalPath(string source) => source.StartsWith("file:") ? new Uri(source).LocalPath : source;
+
+        /// <summary>The length in milliseconds of the MP3 audio at a path, a file: URI or an http URL; IOException when it can't be read.</summary>
+        static int ReadDuration(string source)
+        {
+            try
+            {
+                using (var mp3 = source.StartsWith("http") ? new MpegFile(new MemoryStream(http.GetByteArrayAsync(source).GetAwaiter().GetResult())) : new MpegFile(LocalPath(source)))
+                    return (int)mp3.Duration.TotalMilliseconds;
+            }
+            catch (Exception e)
+            {
+                throw new Java.IO.IOException("Prepare failed.: " + e.Message);
             }
         }
 
@@ -191,12 +239,20 @@ namespace Android.Media
                         Schedule();
                         return;
                     }
-                    position = PlainDuration;
+                    position = duration;
                     state = State.Completed;
                     run++;
                 }
                 Completion?.Invoke(this, EventArgs.Empty);
-            }, TimeSpan.FromMilliseconds((PlainDuration - position) / Math.Max(playbackParams.Speed, 0.01f)));
+            }, TimeSpan.FromMilliseconds((duration - position) / Math.Max(playbackParams.Speed, 0.01f)));
+        }
+
+        public class ErrorEventArgs : EventArgs
+        {
+            internal ErrorEventArgs(bool handled, MediaError what, int extra) { Handled = handled; What = what; Extra = extra; }
+            public bool Handled { get; set; }
+            public MediaError What { get; }
+            public int Extra { get; }
         }
     }
 }

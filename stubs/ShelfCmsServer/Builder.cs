@@ -66,7 +66,7 @@ namespace ShelfCmsServer
                     File.WriteAllBytes(path, Png(120, 160, item.Id + path));
                     break;
                 case ".mp3":
-                    File.WriteAllBytes(path, SilentMp3(2));
+                    File.WriteAllBytes(path, SilentMp3(item.AudioSeconds));
                     break;
                 case ".pdf":
                     File.WriteAllBytes(path, Pdf(item.Title[item.Language]));

@@ -144,6 +144,8 @@ namespace ShelfCmsServer
         public string Pagescount { get; set; }
         public string Tags { get; set; }
         public Dictionary<string, string> Meta { get; set; } = new Dictionary<string, string>();
+        // How long each MP3 generated for the item lasts.
+        public int AudioSeconds { get; set; } = 2;
 
         // Locked items and items sold in-app are served only to a user or device holding their SKU.
         public bool NeedsAuthorization => Locked || !Free;

@@ -60,6 +60,7 @@ namespace ValroVan.Tests
                 app.OnMain(() => Press("PlayPauseButton"));
                 app.WaitUntil(() => model.IsPlaying && model.CurrentChapter == "1");
                 Assert.EndsWith(Track(1), app.OnMain(() => MusicService.Current.CurrentQueueItemUrl));
+                app.WaitUntil(() => ((Page)ViewerManager.CurrentViewer).FindByName<Label>("AudioDurationLabel").Text == "00:40");
 
                 app.OnMain(() => Press("SeekForwardButton"));
                 app.WaitUntil(() => model.CurrentAudioPosition >= TimeSpan.FromSeconds(15));
@@ -91,6 +92,8 @@ namespace ValroVan.Tests
                 app.WaitUntil(() => AppFixture.Shown<PdfViewerPage>() == null);
                 Assert.Same(model, app.OnMain(() => ((AudioPlaylistViewerPage)ViewerManager.CurrentViewer).ViewModel));
 
+                app.OnMain(() => model.SeekCommand.Execute(TimeSpan.FromSeconds(50)));
+                Assert.InRange(app.OnMain(() => PlayerPosition), 40000, 41000);
                 app.OnMain(() => model.SeekCommand.Execute(TimeSpan.FromSeconds(30)));
                 Assert.Equal(30000, app.OnMain(() => PlayerPosition));
                 Close(model);
@@ -120,12 +123,12 @@ namespace ValroVan.Tests
                 app.OnMain(() => model.PlayCommand.Execute(model.Document.Current.Items[0]));
                 app.WaitUntil(() => model.IsPlaying && model.CurrentChapter == "1");
 
-                app.OnMain(() => model.SeekCommand.Execute(TimeSpan.FromSeconds(59.9)));
-                app.WaitUntil(() => model.IsPlaying && model.CurrentChapter == "2");
+                app.OnMain(() => model.SeekCommand.Execute(TimeSpan.FromSeconds(39.9)));
+                app.WaitUntil(() => model.IsPlaying && model.CurrentChapter == "2", 10);
                 Assert.EndsWith(Track(2), app.OnMain(() => MusicService.Current.CurrentQueueItemUrl));
 
-                app.OnMain(() => model.SeekCommand.Execute(TimeSpan.FromSeconds(59.9)));
-                app.WaitUntil(() => !model.IsPlaying && model.CurrentChapter == "1");
+                app.OnMain(() => model.SeekCommand.Execute(TimeSpan.FromSeconds(39.9)));
+                app.WaitUntil(() => !model.IsPlaying && model.CurrentChapter == "1", 10);
                 Assert.EndsWith(Track(1), app.OnMain(() => MusicService.Current.CurrentQueueItemUrl));
                 Assert.Equal(TimeSpan.Zero, app.OnMain(() => model.CurrentAudioPosition));
             }
@@ -181,11 +184,11 @@ namespace ValroVan.Tests
                 Assert.False(app.OnMain(() => player.Load(track + ".missing")));
                 Assert.True(app.OnMain(() => player.Load(track)));
 
-                app.OnMain(() => { player.Play(); player.Seek(59.9); });
-                app.WaitUntil(() => ended == 1 && !player.IsPlaying);
+                app.OnMain(() => { player.Play(); player.Seek(39.9); });
+                app.WaitUntil(() => ended == 1 && !player.IsPlaying, 10);
 
-                app.OnMain(() => { player.Loop = true; player.Play(); player.Seek(59.9); });
-                app.WaitUntil(() => player.CurrentPosition < 1);
+                app.OnMain(() => { player.Loop = true; player.Play(); player.Seek(39.9); });
+                app.WaitUntil(() => player.CurrentPosition < 1, 10);
                 Assert.True(app.OnMain(() => player.IsPlaying));
                 Assert.Equal(1, ended);
 

@@ -268,7 +268,7 @@ namespace ValroVan.Tests
         }
 
         [Fact]
-        public void ReadAloudPlaysThePageNarrationAndHighlightsEachBlockInTurn()
+        public void ReadAloudPlaysThePageNarrationHighlightsEachBlockInTurnAndTurnsThePageWhenTheNarrationEnds()
         {
             var (page, web) = OpenTour(app);
             var vm = page.ViewModel;
@@ -284,12 +284,14 @@ namespace ValroVan.Tests
             var readAloud = Reader.Named<XReaderAudioSettingsView, Button>(app, "ReadAloudActionBtn");
             var soundtrack = Reader.Named<XReaderAudioSettingsView, Button>(app, "SoundtrackActionBtn");
             Assert.Equal(LocalizedStrings.StopSoundtrack, app.OnMain(() => soundtrack.Text));
+            Reader.Tap(app, Reader.Named<XReaderAudioSettingsView, WelteLix.SwitchWithLabel>(app, "ReadAloudTurnPageAutomaticallySwitch"));
             int screen = app.Screen.Length;
             Reader.Tap(app, readAloud);
             app.WaitUntil(() => app.Screen.Skip(screen).Any(line => line.StartsWith("audio plays:") && line.EndsWith("/OEBPS/page1/narration.mp3")));
             Assert.Equal(LocalizedStrings.StopReadAloud, app.OnMain(() => readAloud.Text));
             Reader.Script(app, web, js => js == $"ValroVan.applyMediaOverlay(true, \"{page1}\", \"w1\"); ");
             Reader.Script(app, web, js => js == $"ValroVan.applyMediaOverlay(true, \"{page1}\", \"w2\"); ");
+            app.WaitUntil(() => vm.CurrentPageNumber == 2);
 
             Reader.Tap(app, readAloud);
             Assert.Equal(LocalizedStrings.StartReadAloud, app.OnMain(() => readAloud.Text));
@@ -298,6 +300,8 @@ namespace ValroVan.Tests
             Assert.Equal(LocalizedStrings.StartSoundtrack, app.OnMain(() => soundtrack.Text));
             Assert.False(app.OnMain(() => vm.SoundtrackIsPlaying));
             Reader.ClosePopup<XReaderAudioSettingsView>(app);
+            Reader.Send(app, web, "GoToPageAtLeft");
+            app.WaitUntil(() => vm.CurrentPageNumber == 1);
             CloseTour(app, web);
         }
 
