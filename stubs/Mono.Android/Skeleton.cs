@@ -86,6 +86,9 @@ namespace Android.Content
 
         public void StartActivity(Intent intent) => StandIn.Host.Print($"start activity: {intent.Action} {intent.Data}");
 
+        /// <summary>Starts the intent's service on the main thread, as Android does (see Service).</summary>
+        public void StartService(Intent intent) => StandIn.Host.Post(() => Android.App.Service.Start(intent));
+
         public Intent RegisterReceiver(BroadcastReceiver receiver, IntentFilter filter)
         {
             lock (receivers) receivers.Add((receiver, filter, this));
@@ -121,6 +124,8 @@ namespace Android.Content
         readonly Dictionary<string, object> extras = new Dictionary<string, object>();
         public Intent() { }
         public Intent(string action) { Action = action; }
+        public Intent(Context packageContext, Type type) { Component = type; }
+        internal Type Component { get; }
         public string Action { get; set; }
         public Android.Net.Uri Data { get; set; }
         public Intent SetData(Android.Net.Uri data) { Data = data; return this; }
@@ -220,8 +225,40 @@ namespace Android.App
         }
     }
 
+    public enum StartCommandResult { Sticky = 1 }
+
+    [Flags]
+    public enum StartCommandFlags { Redelivery = 1, Retry = 2 }
+
+    /// <summary>
+    /// A service declared with [Service] runs once started: the first start creates it and calls OnCreate, every
+    /// start calls OnStartCommand; StopSelf stops it and OnDestroy follows, all on the main thread, as on Android.
+    /// </summary>
     public abstract class Service : Android.Content.ContextWrapper
     {
+        static readonly Dictionary<Type, Service> running = new Dictionary<Type, Service>();
+        static int lastStartId;
+
+        internal static void Start(Android.Content.Intent intent)
+        {
+            if (!Attribute.IsDefined(intent.Component, typeof(ServiceAttribute))) return;
+            if (!running.TryGetValue(intent.Component, out var service))
+            {
+                running[intent.Component] = service = (Service)Activator.CreateInstance(intent.Component);
+                service.OnCreate();
+            }
+            service.OnStartCommand(intent, 0, ++lastStartId);
+        }
+
+        public virtual void OnCreate() { }
+        public virtual StartCommandResult OnStartCommand(Android.Content.Intent intent, StartCommandFlags flags, int startId) => StartCommandResult.Sticky;
+        public virtual void OnDestroy() { }
+
+        public void StopSelf()
+        {
+            running.Remove(GetType());
+            StandIn.Host.Post(OnDestroy);
+        }
     }
 }
 

@@ -1,5 +1,6 @@
 using System.Threading.Tasks;
 using Android.App;
+using Android.Content;
 
 namespace ValroVan.Droid.SharedBackgroundAudioChannel
 {
@@ -7,6 +8,7 @@ namespace ValroVan.Droid.SharedBackgroundAudioChannel
     /// The app's background audio service: one queue of tracks, played one after the other by its
     /// Playback, which reports to the app's shared audio channel.
     /// </summary>
+    [Service]
     public class MusicService : Service
     {
         /// <summary>
@@ -18,22 +20,39 @@ namespace ValroVan.Droid.SharedBackgroundAudioChannel
 
         public string CurrentQueueItemUrl => Playback.Queue.Current?.Url;
 
-        MusicService()
+        public MusicService()
         {
             Playback = new Playback();
         }
 
+        public override void OnCreate()
+        {
+            base.OnCreate();
+            Current = this;
+        }
+
+        public override void OnDestroy()
+        {
+            if (Current == this)
+            {
+                Current = null;
+            }
+            base.OnDestroy();
+        }
+
         /// <summary>
-        /// Starts the service when none runs. The host starts no services by itself, so the
-        /// service is created here, as Android does on StartService.
+        /// Starts the service when none runs and waits until Android has created it.
         /// </summary>
-        public static Task EnsureServiceStarted()
+        public static async Task EnsureServiceStarted()
         {
             if (Current == null)
             {
-                Current = new MusicService();
+                Application.Context.StartService(new Intent(Application.Context, typeof(MusicService)));
+                while (Current == null)
+                {
+                    await Task.Delay(10);
+                }
             }
-            return Task.CompletedTask;
         }
 
         /// <summary>
@@ -60,6 +79,7 @@ namespace ValroVan.Droid.SharedBackgroundAudioChannel
         {
             Playback.Stop(notifyListeners);
             Playback.Release();
+            StopSelf();
             if (Current == this)
             {
                 Current = null;
