@@ -14,8 +14,6 @@ namespace Android.Media
         public PlaybackParams SetSpeed(float speed) { Speed = speed; return this; }
     }
 
-    public enum MediaError { Unknown = 1, Io = -1004 }
-
     /// <summary>
     /// A source lasts as long as its MP3 audio (a path, a file: URI, or an http URL fetched whole), read on prepare; one that
     /// can't be read fails as on Android. The position runs with the clock (times the speed) while started, and
@@ -122,7 +120,7 @@ namespace Android.Media
                         Prepared?.Invoke(this, EventArgs.Empty);
                         return;
                     }
-                    var error = new ErrorEventArgs(Error != null, MediaError.Unknown, (int)MediaError.Io);
+                    var error = new ErrorEventArgs { Handled = Error != null };
                     Error?.Invoke(this, error);
                     if (!error.Handled) Completion?.Invoke(this, EventArgs.Empty);
                 });
@@ -249,10 +247,7 @@ namespace Android.Media
 
         public class ErrorEventArgs : EventArgs
         {
-            internal ErrorEventArgs(bool handled, MediaError what, int extra) { Handled = handled; What = what; Extra = extra; }
             public bool Handled { get; set; }
-            public MediaError What { get; }
-            public int Extra { get; }
         }
     }
 }

@@ -225,8 +225,7 @@ namespace Android.App
 
     public enum StartCommandResult { Sticky = 1 }
 
-    [Flags]
-    public enum StartCommandFlags { Redelivery = 1, Retry = 2 }
+    public enum StartCommandFlags { }
 
     /// <summary>
     /// A service declared with [Service] runs once started: the first start creates it and calls OnCreate, every
