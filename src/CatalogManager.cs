@@ -542,12 +542,11 @@ namespace ValroVan
 		{
 			// Free disk space minus the bytes every queued operation still claims, so space
 			// already reserved by running downloads is not counted twice. The values are unsigned,
-			// so if queued operations claim more than is free this wraps round to a very large
-			// number.
+			// so if queued operations claim more than is free the result stops at zero.
 			ulong availableSpace = FileManager.GetAvailableSystemDiskSpace();
 			foreach (var op in GetCurrentOperations())
 			{
-				availableSpace -= op.RequiredBytes;
+				availableSpace = availableSpace > op.RequiredBytes ? availableSpace - op.RequiredBytes : 0;
 			}
 
 			ulong requiredBytes = 0;
