@@ -118,11 +118,11 @@ namespace ValroVan
         }
 
         /// <summary>
-        /// Only a running stoppable operation may stop; subclasses do the actual cancelling.
+        /// Only a stoppable operation (ready or running stoppable) may stop; subclasses do the actual cancelling.
         /// </summary>
         public virtual bool TryStop()
         {
-            return (Status == States.RunningStoppable);
+            return Stoppable;
         }
 
         protected virtual void StopWithError(string errorMessage, string errorTitle = null)

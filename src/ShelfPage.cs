@@ -1284,7 +1284,7 @@ namespace ValroVan
 			// the download instead of acting.
 			if (op == null && !string.IsNullOrEmpty(item.ProofId))
 				op = CatalogManager.GetCatalogItemCurrentOperation(item.ProofId);
-			if (op != null && op.Status == CatalogOperation.States.RunningStoppable && (op is CatalogOperationFetchItemBase))
+			if (op != null && op.Stoppable && (op is CatalogOperationFetchItemBase))
 			{
 				if (await UIManager.Current.ConfirmAsync(LocalizedStrings.AreYouSure, string.Format(LocalizedStrings.AreYouSureToStopFetch, item.Title), LocalizedStrings.Stop, LocalizedStrings.Cancel))
 				{
