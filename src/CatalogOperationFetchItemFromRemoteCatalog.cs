@@ -73,6 +73,7 @@ namespace ValroVan
 							CompletedSuccessfully();
 							return;
 						}
+						return;
 					}
 				}
 			}
