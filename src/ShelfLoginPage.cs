@@ -565,13 +565,14 @@ namespace ValroVan
 				await PopupNavigation.Instance.PopAsync();
 				await Task.Delay(250);
 				// SetResult throws if the completion source was already completed, for example
-				// after a second close or a double tap. The empty catch swallows that, so the
-				// first result is the one the waiting caller sees.
+				// after a second close or a double tap. The catch swallows that, so the
+				// first result is the one the waiting caller sees; if the pop itself throws, the
+				// result is still published.
 				LoginCompletionSource.SetResult(result);
 			}
 			catch (Exception)
 			{
-				// do nothing
+				LoginCompletionSource.TrySetResult(result);
 			}
 		}
 	}

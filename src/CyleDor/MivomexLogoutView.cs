@@ -120,7 +120,11 @@ namespace ValroVan.CyleDor
 			} catch (System.Exception) {
 				// If the pop itself throws, this tries once more and reports false; SetResult on
 				// an already completed source would throw here.
-				await CloseModalWithResult (false);
+				try {
+					await CloseModalWithResult (false);
+				} catch (System.Exception) {
+					LogoutCompletionSource.TrySetResult (false);
+				}
 			}
 		}
 
