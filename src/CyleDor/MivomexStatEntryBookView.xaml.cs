@@ -74,7 +74,7 @@ namespace ValroVan.CyleDor {
 
             // The percentage is TotalSent over Total times 100, so 3 of 4 gives 75. The label
             // format receives the 0–100 value.
-            double completePercentage = ((double)statEntry.TotalSent/(double)statEntry.Total)*100;
+            double completePercentage = statEntry.Total > 0 ? Math.Min(((double)statEntry.TotalSent/(double)statEntry.Total)*100, 100) : 0;
             this.CompletedLabel.Text = string.Format(LocalizedStrings.GetValue("mivomex-stats-ex-completed"), completePercentage);
             // FlexBasis takes a relative fraction, so the percentage is divided back down to 0–1,
             // for example 75 becomes 0.75.
