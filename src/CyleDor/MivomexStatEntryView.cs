@@ -43,11 +43,11 @@ namespace ValroVan.CyleDor {
                     GradeLabel.BackgroundColor = Color.FromHex ("717171");
                 }
                 // Share of the exercise set sent, as a percentage; 7 of 20 gives 35. A zero Total
-                // makes the double division yield NaN or infinity rather than throw.
-                var p = (mivomexStatEntry.TotalSent / (double)mivomexStatEntry.Total) * 100.0;
+                // or negative Total shows 0 rather than NaN or infinity.
+                var p = mivomexStatEntry.Total > 0 ? (mivomexStatEntry.TotalSent / (double)mivomexStatEntry.Total) * 100.0 : 0.0;
                 CompletedLabel.Text = string.Format (LocalizedStrings.GetValue("mivomex-stats-ex-completed"), p);
-                // Basis is relative, so the bar fills that fraction of its track; 35% gives 0.35.
-                FlexLayout.SetBasis (CompletedBar, new FlexBasis ((float)(p / 100.0), true));
+                // Basis is relative, so the bar fills that fraction of its track, kept within 0–1; 35% gives 0.35.
+                FlexLayout.SetBasis (CompletedBar, new FlexBasis ((float)System.Math.Min (1.0, System.Math.Max (0.0, p / 100.0)), true));
             }
     }
 }
