@@ -51,9 +51,9 @@ namespace ValroVan.CyleDor {
             using (var client = new HttpClient()) {
                 try {
                     var dataJson = JsonConvert.SerializeObject(data);
-                    var response = client.PostAsync(addUrl, new StringContent(dataJson, Encoding.UTF8, "application/json"));
-                    var result = await response.Result.Content.ReadAsStringAsync();
-                    if (response.Result.IsSuccessStatusCode == false) return false;
+                    var response = await client.PostAsync(addUrl, new StringContent(dataJson, Encoding.UTF8, "application/json"));
+                    var result = await response.Content.ReadAsStringAsync();
+                    if (response.IsSuccessStatusCode == false) return false;
                     return true; 
                 }
                 catch (Exception) {
@@ -79,12 +79,12 @@ namespace ValroVan.CyleDor {
 
             using (var client = new HttpClient()) {
                 var requestJson = JsonConvert.SerializeObject(request);
-                var response = client.PostAsync(apiUrl, new StringContent(requestJson, Encoding.UTF8, "application/json"));
-                var result = await response.Result.Content.ReadAsStringAsync();
-                if (response.Result.StatusCode == System.Net.HttpStatusCode.NotFound)
+                var response = await client.PostAsync(apiUrl, new StringContent(requestJson, Encoding.UTF8, "application/json"));
+                var result = await response.Content.ReadAsStringAsync();
+                if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
                     return new List<MivomexClassroom>();
-                if (response.Result.IsSuccessStatusCode == false)
-                    throw new Exception($"HTTP {response.Result.StatusCode}: {result}");
+                if (response.IsSuccessStatusCode == false)
+                    throw new Exception($"HTTP {response.StatusCode}: {result}");
 
                 var resultObj = JsonConvert.DeserializeObject<Dictionary<string, object>>(result);
 
@@ -118,9 +118,9 @@ namespace ValroVan.CyleDor {
             using (var client = new HttpClient()) {
                 try {
                     var dataJson = JsonConvert.SerializeObject(data);
-                    var response = client.PostAsync(addUrl, new StringContent(dataJson, Encoding.UTF8, "application/json"));
-                    var result = await response.Result.Content.ReadAsStringAsync();
-                    if (response.Result.IsSuccessStatusCode == false) return false;
+                    var response = await client.PostAsync(addUrl, new StringContent(dataJson, Encoding.UTF8, "application/json"));
+                    var result = await response.Content.ReadAsStringAsync();
+                    if (response.IsSuccessStatusCode == false) return false;
                     return true;
                 }
                 catch (Exception) {
@@ -154,10 +154,10 @@ namespace ValroVan.CyleDor {
 
             using (var client = new HttpClient()) {
                 var requestJson = JsonConvert.SerializeObject(request);
-                var response = client.PostAsync(apiUrl, new StringContent(requestJson, Encoding.UTF8, "application/json"));
-                var rawResponse = await response.Result.Content.ReadAsStringAsync();
-                if (response.Result.IsSuccessStatusCode == false)
-                    throw new Exception($"HTTP {response.Result.StatusCode}: {rawResponse}");
+                var response = await client.PostAsync(apiUrl, new StringContent(requestJson, Encoding.UTF8, "application/json"));
+                var rawResponse = await response.Content.ReadAsStringAsync();
+                if (response.IsSuccessStatusCode == false)
+                    throw new Exception($"HTTP {response.StatusCode}: {rawResponse}");
 
                 (List<MivomexStatEntry>, List<MivomexStatEntry>, List<MivomexStatEntry>)? rslt = null;
                 // Parsing runs on a worker thread so a large response does not block the caller; a
