@@ -22,7 +22,7 @@ namespace ValroVan.Droid
                 var downloadManager = Android.App.DownloadManager.FromContext(context);
                 var query = new Android.App.DownloadManager.Query();
                 query.SetFilterById(downloadId);
-                var c = downloadManager.InvokeQuery(query);
+                using var c = downloadManager.InvokeQuery(query);
                 if (!c.MoveToFirst())
                     return;
                 var dr = FileBackgroundDownloader.Downloaders.FirstOrDefault(d => d.DownloadId == downloadId);

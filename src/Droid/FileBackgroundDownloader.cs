@@ -161,7 +161,7 @@ namespace ValroVan.Droid
                         return false;
 
                     var q = new Android.App.DownloadManager.Query().SetFilterById(DownloadId);
-                    var c = DownloadManager.InvokeQuery(q);
+                    using var c = DownloadManager.InvokeQuery(q);
 
                     if (!c.MoveToFirst())
                         return false;
