@@ -32,7 +32,18 @@ namespace ValroVan.Droid
                 RebuildControl();
 
             if (e.OldElement != null) // Unsubscribe
-                DestroyWebView();
+            {
+                e.OldElement.OnLoadContent -= LoadContent;
+                e.OldElement.OnLoadContentFrom -= LoadContentFrom;
+                e.OldElement.OnInjectJavaScript -= InjectJavascript;
+                try
+                {
+                    e.OldElement.Cleanup();
+                }
+                catch (Exception)
+                {
+                }
+            }
 
             if (e.NewElement != null)
             {
