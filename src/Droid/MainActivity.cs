@@ -65,12 +65,13 @@ namespace ValroVan.Droid
             // base.OnCreate so the first layout uses them.
             base.OnCreate(bundle);
 
-            // The resolver can be set only once per process. A second activity instance reuses the
-            // container from the first, which keeps its first activity registration.
-            if (!Resolver.IsSet)
+            // The resolver can be set only once per process, so a container left by an earlier
+            // activity instance is reset and this instance registers itself again.
+            if (Resolver.IsSet)
             {
-                SetIoc();
+                Resolver.ResetResolver();
             }
+            SetIoc();
 
             Forms.SetFlags(new[] { "FastRenderers_Experimental" });
             Xamarin.Forms.Forms.Init(this, bundle);
@@ -120,11 +121,11 @@ namespace ValroVan.Droid
                 // registration takes no flags.
                 if ((int)Android.OS.Build.VERSION.SdkInt > 33)
                 {
-                    RegisterReceiver(MainApplication.DownloadCompletedBroadcastReceiver, downloadCompletedIntentFilter, ActivityFlags.GrantWriteUriPermission);
+                    MainApplication.AppContext.RegisterReceiver(MainApplication.DownloadCompletedBroadcastReceiver, downloadCompletedIntentFilter, ActivityFlags.GrantWriteUriPermission);
                 }
                 else
                 {
-                    RegisterReceiver(MainApplication.DownloadCompletedBroadcastReceiver, downloadCompletedIntentFilter);
+                    MainApplication.AppContext.RegisterReceiver(MainApplication.DownloadCompletedBroadcastReceiver, downloadCompletedIntentFilter);
                 }
             }
 
@@ -175,6 +176,8 @@ namespace ValroVan.Droid
 
         protected override async void OnDestroy()
         {
+            // base.OnDestroy runs before any await so it completes before this method returns.
+            base.OnDestroy();
             try
             {
                 // The null-conditional operator yields a null task when Billing is null, and
@@ -192,9 +195,6 @@ namespace ValroVan.Droid
             catch (Exception)
             {
             }
-            // base.OnDestroy runs only after the awaited disconnect, so it may run after this
-            // method has already returned to Android.
-            base.OnDestroy();
         }
 
         protected override void OnResume()
@@ -490,9 +490,8 @@ namespace ValroVan.Droid
             }
             else
             {
-                // OpenWrite doesn't truncate, so a longer existing file keeps its old trailing
-                // bytes.
-                using (var dest = File.OpenWrite(destNoBundlePath))
+                // Create truncates an existing file, so no old trailing bytes remain.
+                using (var dest = File.Create(destNoBundlePath))
                 {
                     var src = assets.Open(path);
                     src.CopyTo(dest);

@@ -47,7 +47,7 @@ namespace XLabs.Ioc
     }
 
     /// <summary>
-    /// The process-wide resolver. It can be set only once.
+    /// The process-wide resolver. It can be set only once until it is reset.
     /// </summary>
     public static class Resolver
     {
@@ -62,6 +62,11 @@ namespace XLabs.Ioc
                 throw new InvalidOperationException("The resolver is already set.");
             }
             current = resolver;
+        }
+
+        public static void ResetResolver()
+        {
+            current = null;
         }
 
         public static T Resolve<T>() where T : class
