@@ -42,11 +42,11 @@ namespace ValroVan.Droid {
             base.OnElementChanged(e);
 
             if (e.OldElement != null) {
-                DestroyWebView();
+                DestroyWebView(e.OldElement);
             }
 
             if (e.NewElement != null) {
-                if (Control == null) {
+                if (Control == null || destroyed) {
                     var webView = new WebView(Context);
                     webView.LayoutParameters = new LayoutParams(LayoutParams.MatchParent, LayoutParams.MatchParent);
                     webView.Settings.JavaScriptEnabled = true;
@@ -88,6 +88,7 @@ namespace ValroVan.Droid {
                     webView.AddJavascriptInterface(new JSBridge(this), "jsBridge");
                     webView.SetAccessibilityDelegate(new Android.Views.View.AccessibilityDelegate());
                     SetNativeControl(webView);
+                    destroyed = false;
 
                     LoadContentFrom(this, "about:blank");
                 }
@@ -100,11 +101,11 @@ namespace ValroVan.Droid {
         }
 
         protected override void Dispose(bool disposing) {
-            DestroyWebView();
+            DestroyWebView(Element);
             base.Dispose(disposing);
         }
 
-        void DestroyWebView() {
+        void DestroyWebView(HybridWebView element) {
             if (destroyed) return;
 
             try {
@@ -112,11 +113,11 @@ namespace ValroVan.Droid {
             } catch (Exception) { }
 
             try {
-                Element.OnLoadContent -= LoadContent;
-                Element.OnLoadContentFrom -= LoadContentFrom;
-                Element.OnInjectJavaScript -= InjectJavascript;
-                Element.ShouldReload -= OnReload;
-                Element.Cleanup();
+                element.OnLoadContent -= LoadContent;
+                element.OnLoadContentFrom -= LoadContentFrom;
+                element.OnInjectJavaScript -= InjectJavascript;
+                element.ShouldReload -= OnReload;
+                element.Cleanup();
             } catch (Exception) { }
 
             try {
