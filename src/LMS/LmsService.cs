@@ -483,7 +483,8 @@ namespace ValroVan.LMS
         {
             try
             {
-                var events = db.Table<EventLog>().ToList();
+                long maxRowId = db.ExecuteScalar<long>("SELECT IFNULL(MAX(rowid), 0) FROM events");
+                var events = db.Query<EventLog>("SELECT * FROM events WHERE rowid <= ?", maxRowId);
                 if (events.Count() == 0) return;
 
                 HttpClient client = HttpClient;
@@ -495,7 +496,8 @@ namespace ValroVan.LMS
                 var form = new StringContent(JsonConvert.SerializeObject(events), Encoding.UTF8, "application/json");
                 var response = await client.PostAsync("events/", form);
                 var data = await response.Content.ReadAsStringAsync();
-                db.DeleteAll<EventLog>();
+                if (!response.IsSuccessStatusCode) return;
+                db.Execute("DELETE FROM events WHERE rowid <= ?", maxRowId);
             }
             catch (Exception e)
             {
