@@ -236,11 +236,11 @@ namespace ValroVan
 				catalogDownloader.DownloadError += (s, error) =>
 				{
 					LoadErrorMessage = error;
-					thisDownloadCatalogCompletionSource.SetResult(false);
+					thisDownloadCatalogCompletionSource.TrySetResult(false);
 				};
 				catalogDownloader.DownloadCompleted += (s, e) =>
 				{
-					thisDownloadCatalogCompletionSource.SetResult(true);
+					thisDownloadCatalogCompletionSource.TrySetResult(true);
 				};
 				catalogDownloader.DownloadFileAsync(catalogDownloadUrl, catalogDownloadFilePath);
 
@@ -255,7 +255,7 @@ namespace ValroVan
 						if (downloadCatalogCompletionSource != null && thisDownloadCatalogCompletionSource == downloadCatalogCompletionSource)
 						{
 							catalogDownloader.CancelAsync();
-							thisDownloadCatalogCompletionSource.SetResult(false);
+							thisDownloadCatalogCompletionSource.TrySetResult(false);
 						}
 						return false;
 					});
