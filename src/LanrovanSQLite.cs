@@ -76,7 +76,7 @@ namespace ValroVan
         /// <summary>
         /// Subcategories relate this table to itself.
         /// </summary>
-        [ManyToMany(typeof(LanrovanSQLiteCategory))]
+        [OneToMany("Parent")]
         public List<LanrovanSQLiteCategory> Subcategories { get; set; }
     }
 
@@ -188,7 +188,7 @@ namespace ValroVan
         /// One row per issue, keyed by the issue id. The table name says category even though the
         /// rows belong to issues.
         /// </summary>
-        [PrimaryKey]
+        [ForeignKey(typeof(LanrovanSQLiteIssue)), PrimaryKey]
         public int IssueId { get; set; }
         public int HDirection { get; set; }
         public int VDirection { get; set; }

@@ -22,18 +22,13 @@ namespace SQLiteNetExtensions.Attributes
     [AttributeUsage(AttributeTargets.Property)]
     public class OneToManyAttribute : IgnoreAttribute
     {
+        public OneToManyAttribute(string inverseForeignKey = null)
+        {
+        }
     }
 
     [AttributeUsage(AttributeTargets.Property)]
     public class ManyToOneAttribute : IgnoreAttribute
     {
-    }
-
-    [AttributeUsage(AttributeTargets.Property)]
-    public class ManyToManyAttribute : IgnoreAttribute
-    {
-        public ManyToManyAttribute(Type intermediateType)
-        {
-        }
     }
 }
