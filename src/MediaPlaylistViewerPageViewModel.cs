@@ -429,7 +429,7 @@ namespace ValroVan
 
             // Without a restored position, playback starts from zero. This stops a position left
             // over from an earlier item on the shared channel from carrying over.
-            if (!didRestorePreviousPosition)
+            if (!didRestorePreviousPosition && IsAudioManagerPlayingThisPlaylist())
                 AudioManager.Current.SharedBackgroundAudioChannel.CurrentPosition = TimeSpan.Zero;
 
             // IsLoaded is set before the status refresh, so the refresh below is allowed to save.
@@ -486,12 +486,12 @@ namespace ValroVan
                 ).ToList();
 
             // Items without an audio URL are removed after the labels are built. The start index
-            // passed below comes from the unfiltered list, so it only lines up when no earlier
-            // item was removed.
+            // passed below is counted among the remaining items, so it lines up with the
+            // filtered list.
             pListItems = pListItems.Where(item => !string.IsNullOrEmpty(item.Item1)).ToList();
 
             // A null starting item starts at index 0.
-            await AudioManager.Current.SharedBackgroundAudioChannel.SetPlaylist(Document?.Current?.Title, Document.Current.CoverImage, pListItems, (startingItem == null ? 0 : items.IndexOf(startingItem)), autoplay);
+            await AudioManager.Current.SharedBackgroundAudioChannel.SetPlaylist(Document?.Current?.Title, Document.Current.CoverImage, pListItems, (startingItem == null ? 0 : items.Where(item => !string.IsNullOrEmpty(item.AudioUrl)).ToList().IndexOf(startingItem)), autoplay);
             OnPlaybackStatusChanged();
         }
 
