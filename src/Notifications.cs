@@ -73,12 +73,14 @@ namespace ValroVan
         /// List of MessagingCenter subscriptions
         /// </summary>
         private static List<System.Tuple<object, Subscription>> Subscriptions = new List<System.Tuple<object, Subscription>>();
+        private static readonly object SubscriptionsLock = new object();
         /// <summary>
         /// Drops every subscription, including those from earlier initializations.
         /// </summary>
         public static void Init()
         {
-            Subscriptions = new List<System.Tuple<object, Subscription>>();
+            lock (SubscriptionsLock)
+                Subscriptions = new List<System.Tuple<object, Subscription>>();
         }
 
         public static void Subscribe(object subscribingObject, Message targetMessage, object targetMessageObject, System.Action<object, MessageParameters> subscribingObjectAction, bool callActionOnMainThread = true)
@@ -86,6 +88,7 @@ namespace ValroVan
             // Adds nothing if the same subscriber already listens for this message and object. A
             // null target object matches any existing object, so a filtered subscription blocks a
             // later catch-all one.
+            lock (SubscriptionsLock)
             if (Subscriptions.Where(t => t.Item1 == subscribingObject && t.Item2.Message == targetMessage && (targetMessageObject == null || t.Item2.Object == targetMessageObject)).FirstOrDefault() == null)
                 Subscriptions.Add(new System.Tuple<object, Subscription>(subscribingObject, new Subscription(targetMessage,
                                                                                                            targetMessageObject,
@@ -95,12 +98,15 @@ namespace ValroVan
         public static void Unsubscribe(object subscribingObject, Message targetMessage, object targetMessageObject = null)
         {
             // A null target object removes all of the subscriber's subscriptions for this message.
+            lock (SubscriptionsLock)
+            {
             var matchingSubscriptions = Subscriptions.Where(t => t.Item1 == subscribingObject && t.Item2.Message == targetMessage && (targetMessageObject == null || t.Item2.Object == targetMessageObject)).ToList();
 
             if (matchingSubscriptions == null || matchingSubscriptions.Count == 0)
                 return;
             foreach (var s in matchingSubscriptions)
                 Subscriptions.Remove(s);
+            }
         }
 
         /// <summary>
@@ -110,7 +116,9 @@ namespace ValroVan
         /// </summary>
         public static void SendMessage(Message targetMessage, object targetMessageObject, MessageParameters targetMessageParameters = default)
         {
-            var subscriptions = Subscriptions.Where(t => t.Item2.Message == targetMessage && (targetMessageObject == null || t.Item2.Object == null || t.Item2.Object.Equals(targetMessageObject))).ToList();
+            List<System.Tuple<object, Subscription>> subscriptions;
+            lock (SubscriptionsLock)
+                subscriptions = Subscriptions.Where(t => t.Item2.Message == targetMessage && (targetMessageObject == null || t.Item2.Object == null || t.Item2.Object.Equals(targetMessageObject))).ToList();
             if (subscriptions == null || subscriptions.Count == 0)
                 return;
             foreach (var s in subscriptions)
