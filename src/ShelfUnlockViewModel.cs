@@ -364,7 +364,7 @@ namespace ValroVan
 
         protected async Task ManageSubscription()
         {
-            await this.ParentPage?.ManageSubscription();
+            await (this.ParentPage?.ManageSubscription() ?? Task.CompletedTask);
         }
 
         protected async Task RedeemCoupon()

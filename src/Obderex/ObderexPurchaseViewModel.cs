@@ -76,7 +76,7 @@ namespace ValroVan.Obderex
                         return;
                 }
 
-                await ParentPage?.FetchItem(Item);
+                await (ParentPage?.FetchItem(Item) ?? Task.CompletedTask);
 
                 // we wait a little bit for the item to get fetched.
                 await Task.Delay(250);
