@@ -101,9 +101,8 @@ namespace ValroVan
         public static void RemoveKey (string key)
         {
             if (string.IsNullOrEmpty(key)) throw new NullReferenceException("key cannot be null or empty");
-            // The key is overwritten with an empty string rather than removed, so GetString later
-            // returns "" and not the default value.
-            Preferences.Set(key, "");
+            // The key is removed, so later reads return the default value.
+            Preferences.Remove(key);
         }
 
         /// <summary>

@@ -61,6 +61,8 @@ namespace Xamarin.Essentials
         public static void Set(string key, bool value) => KeyValueFile.Set(FileName, key, value.ToString());
 
         public static void Set(string key, int value) => KeyValueFile.Set(FileName, key, value.ToString(CultureInfo.InvariantCulture));
+
+        public static void Remove(string key) => KeyValueFile.Set(FileName, key, null);
     }
 
     public static class SecureStorage
