@@ -453,11 +453,11 @@ namespace ValroVan
                 catalogDownloader.DownloadError += (s, error) =>
                 {
                     this.LoadErrorMessage = error;
-                    thisDownloadCatalogCompletionSource.SetResult(false);
+                    thisDownloadCatalogCompletionSource.TrySetResult(false);
                 };
                 catalogDownloader.DownloadCompleted += (s, e) =>
                 {
-                    thisDownloadCatalogCompletionSource.SetResult(true);
+                    thisDownloadCatalogCompletionSource.TrySetResult(true);
                 };
 
                 // The 20-second cancel only applies when a cached catalog exists to fall back to.
@@ -475,7 +475,7 @@ namespace ValroVan
                                 return false;
 
                             catalogDownloader.CancelAsync();
-                            thisDownloadCatalogCompletionSource.SetResult(false);
+                            thisDownloadCatalogCompletionSource.TrySetResult(false);
                             return false;
                         });
                     });
