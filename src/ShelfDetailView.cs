@@ -475,7 +475,7 @@ namespace ValroVan
 				else if (item.Id == Item.ProofId)
 				{
 					// Refresh screen
-					UpdateItemDisplay(Item.Id, item);
+					UpdateItemDisplay(Item.Id, Item);
 				}
 			});
 		}
@@ -578,14 +578,16 @@ namespace ValroVan
 						continue;
 
 					// FirstOrDefault returns null when the remote catalog does not define the key
-					// name. The next line reads that result without a null check.
+					// name. Such values are skipped.
 					var metakey = CatalogManager.RemoteCatalog.GetItemMetadataKeys().Where(k => k.Name == metaValue.KeyName).FirstOrDefault();
 
-					if (!metakey.IncludeInDetails)
+					if (metakey == null || !metakey.IncludeInDetails)
 						continue;
 
-					// Dictionary.Add throws when a key is already present. This happens if a
-					// metadata name repeats, or matches the author or publisher label.
+					// A name already listed (a repeated metadata name, or the author or publisher
+					// label) keeps its first value.
+					if (aboutFields.ContainsKey(metakey.LocalizedName))
+						continue;
 					aboutFields.Add(metakey.LocalizedName, metaValue.LocalizedValue);
 				}
 			}

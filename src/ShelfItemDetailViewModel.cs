@@ -905,10 +905,10 @@ namespace ValroVan
                         }
                         else
                         {
-                            // Dictionary.Add throws on a duplicate key. Two metadata keys with the
-                            // same localized name, or one equal to the Author or Publisher label,
-                            // would throw here before ItemAboutFields is set.
-                            itemDetails.Add(fieldInfo.LocalizedName, metaValue.LocalizedValue);
+                            // A name already listed (a repeated metadata name, or the Author or
+                            // Publisher label) keeps its first value.
+                            if (!itemDetails.ContainsKey(fieldInfo.LocalizedName))
+                                itemDetails.Add(fieldInfo.LocalizedName, metaValue.LocalizedValue);
                         }
                     }
 
