@@ -892,10 +892,9 @@ namespace ValroVan
                     // name. The loop runs only while a remote catalog is loaded, so without one no
                     // custom metadata appears in the details.
                     var fieldInfo = CatalogManager.RemoteCatalog.GetItemMetadataKeys().Where(k => k.Name == metaValue.KeyName).FirstOrDefault();
-                    // fieldInfo comes from FirstOrDefault. Reading IncludeInDetails on it assumes
-                    // every metadata key name of the item has a matching key in the remote
-                    // catalog.
-                    if (fieldInfo.IncludeInDetails)
+                    // fieldInfo comes from FirstOrDefault. A metadata key name with no matching key
+                    // in the remote catalog is skipped.
+                    if (fieldInfo != null && fieldInfo.IncludeInDetails)
                     {
                         // The "meta-series" key goes to the subtitle instead of the details list.
                         // If several values carry it, the last one processed wins.
@@ -982,9 +981,9 @@ namespace ValroVan
                     ActionButtonTextColor = Theme.GetColor("detail.actionbutton.text.color");
                 }
 
-                // The Stop label goes with the unstoppable status, the same status that disables
-                // the button above.
-                if (stat == CatalogItem.Status.OperationInProgressUnstoppable)
+                // The Stop label goes with the stoppable status, while the button stays enabled
+                // above.
+                if (stat == CatalogItem.Status.OperationInProgressStoppable)
                 {
                     ActionButtonText = LocalizedStrings.Stop;
                 }
@@ -1119,7 +1118,7 @@ namespace ValroVan
                 if (!(o is CatalogItem removedItem) || Item == null)
                     return;
 
-                // The removed item is passed as the cached item when the sample is removed. Its
+                // The displayed item is passed as the cached item when the sample is removed. Its
                 // ProofId then drives the proof checks.
                 if (removedItem.Id == Item.Id)
                 {
@@ -1129,7 +1128,7 @@ namespace ValroVan
                 else if (removedItem.Id == Item.ProofId)
                 {
                     // Refresh view
-                    OnItemUpdated(Item.Id, removedItem);
+                    OnItemUpdated(Item.Id, Item);
                 }
 
             }, true);
