@@ -40,7 +40,7 @@ namespace ValroVan
 
 		public bool loaderVisible
 		{
-			get => loaderImage != null && loaderImage.IsVisible;
+			get => loaderImage != null && (loaderImage.IsVisible || (LoaderIndicator != null && LoaderIndicator.IsVisible));
 			set
 			{
 				// Returns early when the value already matches, so a second true never starts a
@@ -53,6 +53,8 @@ namespace ValroVan
 				// loop is started.
 				if (Device.RuntimePlatform == Device.Android && Battery.EnergySaverStatus == EnergySaverStatus.On)
 				{
+					loaderCancellationTokenSource?.Cancel();
+					loaderImage.CancelAnimations();
 					loaderImage.IsVisible = false;
 					LoaderIndicator.IsVisible = value;
 					LoaderIndicator.IsRunning = value;
