@@ -401,6 +401,8 @@ namespace ValroVan
 						};
 						altButton.Command = new Command(async () =>
 						{
+							try
+							{
 							// The alternative method's own outcome is not inspected. Success is
 							// judged only by IsLoggedIn afterwards, so a cancelled external
 							// sign-in leaves the page open without any message.
@@ -417,6 +419,11 @@ namespace ValroVan
 							{
 								Notifications.SendMessage(Notifications.Message.LoginStatusChanged, this, Notifications.MessageParameters.Empty);
 								await CloseModalWithResult(true);
+							}
+							}
+							catch (Exception ex)
+							{
+								await UIManager.Current.DisplayAlertAsync(LocalizedStrings.Error, ex.Message, LocalizedStrings.OK);
 							}
 						});
 						formRoot.Children.Add(altButton);
@@ -489,9 +496,16 @@ namespace ValroVan
 			{
 				string pattern = @"^(?("")("".+?(?<!\\)""@)|(([0-9a-z]((\.(?!\.))|[-!#\$%&'\*\+/=\?\^`\{\}\|~\w])*)(?<=[0-9a-z])@))(?(\[)(\[(\d{1,3}\.){3}\d{1,3}\])|(([0-9a-z][-\w]*[0-9a-z]*\.)+[a-z0-9][\-a-z0-9]{0,22}[a-z0-9]))$";
 				// The 250 ms timeout makes a pathological input throw RegexMatchTimeoutException
-				// instead of hanging the UI thread. That exception is not caught here, so it
-				// escapes DoLogin to the caller.
-				isMatch = Regex.IsMatch(userName, pattern, RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(250));
+				// instead of hanging the UI thread. That exception is caught here and the input is
+				// treated as an invalid email.
+				try
+				{
+					isMatch = Regex.IsMatch(userName, pattern, RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(250));
+				}
+				catch (RegexMatchTimeoutException)
+				{
+					isMatch = false;
+				}
 			}
 
 			if (!isMatch)
