@@ -231,7 +231,6 @@ namespace ValroVan
                                     }
                                 };
                             }
-                            MenuStack.Children.Add(btnAccount);
 
                         }
                         else
