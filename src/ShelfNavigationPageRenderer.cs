@@ -40,8 +40,9 @@ namespace ValroVan
         {
             if (disposing)
             {
-                // Assumes a toolbar was seen by OnViewAdded; the field is otherwise null here.
-                _toolbar.ChildViewAdded -= Toolbar_ChildViewAdded;
+                // The field is null here if OnViewAdded never saw a toolbar.
+                if (_toolbar != null)
+                    _toolbar.ChildViewAdded -= Toolbar_ChildViewAdded;
             }
 
             base.Dispose(disposing);
