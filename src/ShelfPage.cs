@@ -523,9 +523,9 @@ namespace ValroVan
 			{
 				if (App.CurrentIdiom == App.Idiom.Shelf && !string.IsNullOrEmpty(Theme.GetColorAsString("home.background.color")))
 				{
-					// Dereferences BoundPage unguarded; this branch is reached with a null
-					// BoundPage only when the splash color is empty.
-					if (CatalogManager.RemoteCatalog?.GetRootPage()?.Id == BoundPage.Id)
+					// This branch is reached with a null BoundPage only when the splash color
+					// is empty; a null BoundPage uses the regular background color.
+					if (BoundPage != null && CatalogManager.RemoteCatalog?.GetRootPage()?.Id == BoundPage.Id)
 					{
 						this.BackgroundColor = Theme.GetColor("home.background.color");
 					}
