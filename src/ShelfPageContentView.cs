@@ -301,6 +301,7 @@ namespace ValroVan
                 {
                     itemid = item.OriginalId;
                     item = cachedItem = CatalogManager.GetItem(item.OriginalId);
+                    if (item == null) return;
                 }
 
                 // The status is computed with cachedItem. After the redirect above, that is the
