@@ -162,7 +162,7 @@ namespace ValroVan
 			switch (CurrentSource)
 			{
 				case CatalogItemSource.All:
-					query = CatalogManager.RemoteCatalog.GetAllItemsFromCatalog(true);
+					query = CatalogManager.RemoteCatalog?.GetAllItemsFromCatalog(true) ?? Enumerable.Empty<CatalogItem>();
 					break;
 				case CatalogItemSource.Device:
 					query = CatalogManager.LibraryCatalog.GetAllItemsFromCatalog(false);
