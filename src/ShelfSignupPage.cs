@@ -342,7 +342,6 @@ namespace ValroVan
                 // The logo is kept out of the accessibility tree because it carries no
                 // information.
                 AutomationProperties.SetIsInAccessibleTree(logoImage, false);
-                contentArea.Children.Add(logoImage);
 
                 // Spacer
                 if (Device.Idiom != TargetIdiom.Phone || heightOfScreen >= 667)
