@@ -91,7 +91,7 @@ namespace ValroVan
         /// <summary>
         /// Each segment is encoded on its own so the "/" separators survive. UrlEncode turns spaces
         /// into "+", which becomes "%20" for paths. The colon in the first part is restored so
-        /// "https:" stays a scheme.
+        /// "https:" stays a scheme, and the colon in the host part so "host:port" stays intact.
         /// </summary>
         public static string EncodeUrlComponents(this string url)
         {
@@ -105,7 +105,7 @@ namespace ValroVan
                 urlComponents[i] = WebUtility.UrlEncode(urlComponents[i]);
                 urlComponents[i] = urlComponents[i].Replace("+", "%20");
 
-                if (i == 0)
+                if (i == 0 || (i == 2 && urlComponents[0].EndsWith(":") && urlComponents[1].Length == 0))
                     urlComponents[i] = urlComponents[i].Replace("%3A", ":");
             }
 
