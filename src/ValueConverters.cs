@@ -207,7 +207,8 @@ namespace ValroVan
             if (reader.TokenType == JsonToken.Null) return null;
             var value = serializer.Deserialize<List<CatalogLocalizedStringValue>>(reader);
             // The first language in priority order that has a matching entry wins; a null
-            // RemoteCatalog or priority list makes the foreach throw.
+            // RemoteCatalog or priority list gives null.
+            if (CatalogManager.RemoteCatalog?.LocalizationsPriority == null) return null;
             foreach (var localizationCode in CatalogManager.RemoteCatalog?.LocalizationsPriority) {
                 var results = value.Where(x => x.Translation == localizationCode);
                 if (results.Count() > 0) {
@@ -254,6 +255,7 @@ namespace ValroVan
         {
             if (reader.TokenType == JsonToken.Null) return null;
             var value = serializer.Deserialize<List<CatalogLocalizedImageValue>>(reader);
+            if (CatalogManager.RemoteCatalog?.LocalizationsPriority == null) return null;
             foreach (var localizationCode in CatalogManager.RemoteCatalog?.LocalizationsPriority) {
                 var results = value.Where(x => x.Language == localizationCode);
                 if (results.Count() > 0) {
