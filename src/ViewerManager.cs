@@ -142,8 +142,9 @@ namespace ValroVan
             }
 			finally
 			{
-                OpenCloseViewerCompletionSource.SetResult(true);
+                var launchCs = OpenCloseViewerCompletionSource;
                 OpenCloseViewerCompletionSource = null;
+                launchCs.SetResult(true);
 			}
         }
 
@@ -151,6 +152,13 @@ namespace ValroVan
         {
 			if (IsDisplayingViewer)
 			{
+				if (CurrentViewer == null)
+				{
+					// A launch is still opening: wait for it to finish before closing
+					await OpenCloseViewerCompletionSource.Task;
+					if (CurrentViewer == null)
+						return;
+				}
 				var cs = OpenCloseViewerCompletionSource = new TaskCompletionSource<bool>();
 				await CurrentViewer.CloseViewer();	// -> will call OnViewerClosed which will call SetResult()
 				await cs.Task;
