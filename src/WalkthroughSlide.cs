@@ -25,7 +25,7 @@ namespace ValroVan
 			get
 			{
 				// Cached after the first read; a null result is read again on the next access.
-				if (_image == null)
+				if (_image == null && Media != null)
 				{
 					// On Android, bundled files are read from the /android_asset/ root, so Media
 					// is joined to it; other platforms use Media as given.
