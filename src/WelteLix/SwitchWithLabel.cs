@@ -103,7 +103,7 @@ namespace WelteLix
                 VerticalOptions = LayoutOptions.Center
             };
 
-            _switch.Toggled += (o, e) => Toggled?.Invoke(this, System.EventArgs.Empty);
+            _switch.Toggled += (o, e) => { ((IElementController)this).SetValueFromRenderer(IsToggledProperty, e.Value); Toggled?.Invoke(this, System.EventArgs.Empty); };
 
             ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Auto) });
