@@ -280,6 +280,10 @@ namespace ValroVan
             {
                 matching = Renditions.Where(r => r.IsPreferred).ToList();
             }
+            if (matching.Count == 0)
+            {
+                matching = Renditions.ToList();
+            }
 
             // Account for (default) facing pages in landscape approach
             if (FacingPagesInLandscape)
