@@ -258,8 +258,8 @@ namespace ValroVan
 				XNamespace nsepub = "http://www.idpf.org/2007/ops";
 				var body = doc.Root.Element(ns + "body");
 
-				var pageT = body.Elements().FirstOrDefault(x => x.Name.LocalName == "nav" && x.Attribute(nsepub + "type") != null && x.Attribute(nsepub + "type").Value == "page-list").Descendants(ns + "a").ToList();
-				for (var i = 0; i < Pages.Count; i++)
+				var pageT = body.Elements().FirstOrDefault(x => x.Name.LocalName == "nav" && x.Attribute(nsepub + "type") != null && x.Attribute(nsepub + "type").Value == "page-list")?.Descendants(ns + "a").ToList() ?? new List<XElement>();
+				for (var i = 0; i < Pages.Count && i < pageT.Count; i++)
 				{
 					Pages[i].Title = pageT[i].Value;
 				}
