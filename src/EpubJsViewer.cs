@@ -49,7 +49,8 @@ namespace ValroVan
 
         public static async Task CloseViewer(IViewer viewer)
         {
-            await UIManager.Current.Navigation.PopModalAsync(true);
+            if (UIManager.Current.Navigation.ModalStack.Count > 0)
+                await UIManager.Current.Navigation.PopModalAsync(true);
             ViewerManager.OnViewerClosed(viewer);
             XReaderWebServer.Current?.Stop();            
         }

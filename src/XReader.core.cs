@@ -150,7 +150,7 @@ namespace ValroVan
 
         /// <summary>
         /// Pops modals until an XReaderPage has been popped, so any modals above it are closed too.
-        /// If none is found, it keeps popping the stack.
+        /// If none is found, it keeps popping until the stack is empty.
         /// </summary>
         public static async Task CloseViewer(IViewer viewer)
         {
@@ -159,6 +159,11 @@ namespace ValroVan
             do
             {
                 var topModal = uiNavigation.ModalStack.LastOrDefault();
+
+                if (topModal == null)
+                {
+                    break;
+                }
 
                 if (topModal is XReaderPage)
                 {
