@@ -35,6 +35,8 @@ public partial class XReaderBottomMenuView : ContentView {
 	protected override void OnSizeAllocated (double width, double height)
 	{
 		base.OnSizeAllocated (width, height);
+
+		UpdateUI (true);
 	}
 
 	protected override void OnBindingContextChanged ()
