@@ -1328,6 +1328,7 @@ namespace ValroVan
                     if (player.Load(path))
                     {
                         SoundtrackAudioPlayer = player;
+                        player.Volume = _soundtrackVolume * (Document?.Current?.SoundtrackVolumeDefault ?? 1);
                         // Background music repeats until the page's soundtrack changes or the user
                         // turns it off.
                         player.Loop = true;
