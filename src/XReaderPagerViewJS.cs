@@ -389,14 +389,14 @@ namespace ValroVan
 		}
 
 		/// <summary>
-		/// An empty pageUrl or "/" runs js unwrapped in the host page. Any other value wraps js so
-		/// it runs against that page's window and document.
+		/// A pageUrl of "/" runs js unwrapped in the host page. An empty pageUrl targets all pages.
+		/// Any other value wraps js so it runs against that page's window and document.
 		/// </summary>
 		public override void ExecuteJavascript(string pageUrl, string js)
 		{
 			if (string.IsNullOrEmpty(pageUrl))
                 pageUrl = "*";
-            else if (pageUrl != "/")
+            if (pageUrl != "/")
                 js = $"ValroVan.executeJavascript(\"{pageUrl}\", function ($, window, document) {{ {js}; }});";
 			WebView?.ExecuteJavaScript(js);
 		}
