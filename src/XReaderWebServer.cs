@@ -108,6 +108,11 @@ namespace ValroVan
 			{
 				if (!Current.IsStarting)
 				{
+					if (string.IsNullOrEmpty(Current.ServingFromDirectory))
+					{
+						return false;
+					}
+
 					Current.Restart();
 				}
 				else
@@ -136,13 +141,14 @@ namespace ValroVan
 			// The Url is built from the port chosen in Init, so Init must run before Start.
 			Url = string.Format("http://127.0.0.1:{0}/", WebServerDefaultPort);
 
-			WebServerRunCancellationTokenSource = new CancellationTokenSource();
+			var runCancellationTokenSource = new CancellationTokenSource();
+			WebServerRunCancellationTokenSource = runCancellationTokenSource;
 
 			Task.Run(async () =>
 			{
 				// The loop rebuilds the server each time RunAsync returns, until this start's
 				// token is cancelled.
-				while (WebServerRunCancellationTokenSource == null || !WebServerRunCancellationTokenSource.Token.IsCancellationRequested)
+				while (!runCancellationTokenSource.Token.IsCancellationRequested)
 				{
 					IsStarting = true;
 					Server?.Dispose();
@@ -175,7 +181,7 @@ namespace ValroVan
 					IsRunning = false;
 					IsStarting = false;
 				}
-			}, WebServerRunCancellationTokenSource.Token);
+			}, runCancellationTokenSource.Token);
 
 			return Url;
 		}
