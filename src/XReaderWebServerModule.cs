@@ -41,6 +41,8 @@ namespace ValroVan
         /// </summary>
         public static Dictionary<string, CachedRequest> CachedRequests { get; set; } = new Dictionary<string, CachedRequest>();
 
+        private static readonly object CachedRequestsLock = new object();
+
         public byte[] DecryptionKey {private get; set; }
 
         public List<string> ExtensionsExemptFromMandatoryUserAgentCheck { get; set; }
@@ -145,9 +147,11 @@ namespace ValroVan
                     localPath = XPUBDocument.ResolveSymlink(localPath, true);
                     // Lookup happens after symlink resolution so that all links to one file share
                     // a single cache entry.
-                    if (CachedRequests.Keys.Contains(localPath))
+                    CachedRequest cachedReq;
+                    lock (CachedRequestsLock) CachedRequests.TryGetValue(localPath, out cachedReq);
+                    if (cachedReq != null)
                     {
-                        CachedRequest req = CachedRequests[localPath];
+                        CachedRequest req = cachedReq;
                         req.LatestRequest = DateTime.Now;
                         // Another request may still be decrypting this file, so wait until its
                         // bytes are set before serving them.
@@ -183,6 +187,7 @@ namespace ValroVan
                         {
                             try
                             {
+                                lock (CachedRequestsLock)
                                 if (CachedRequests.Count > 0)
                                 {
                                     // Walks entries newest first and sums their sizes. Once the
@@ -212,39 +217,53 @@ namespace ValroVan
                             // so concurrent requests for the same video wait instead of decrypting
                             // it a second time.
                             req = new CachedRequest(localPath);
-                            CachedRequests[localPath] = req;
+                            lock (CachedRequestsLock) CachedRequests[localPath] = req;
                         }
-                        Java.IO.FileInputStream fis = new Java.IO.FileInputStream(localPath);
-
-                        Cipher cipher = Cipher.GetInstance("AES/CBC/PKCS5Padding");
-                        SecretKeySpec aesKey = new SecretKeySpec(DecryptionKey, "AES");
-                        IvParameterSpec ivSpec = new IvParameterSpec(System.IO.File.ReadAllBytes(IVLocalPath));
-                        cipher.Init(CipherMode.DecryptMode, aesKey, ivSpec);
-
-                        // cos.Close() also closes this stream. RetainedMemoryStream ignores that
-                        // close on Android, so its contents stay readable afterwards.
-                        RetainedMemoryStream newBuffer = new RetainedMemoryStream();
-                        CipherOutputStream cos = new CipherOutputStream(newBuffer, cipher);
-                        Byte[] fileBuffer = new byte[256 * 1024];
-                        int n;
-                        while ((n = await fis.ReadAsync(fileBuffer).ConfigureAwait(false)) != -1)
+                        Java.IO.FileInputStream fis = null;
+                        try
                         {
-                            await cos.WriteAsync(fileBuffer, 0, n).ConfigureAwait(false);
+                            fis = new Java.IO.FileInputStream(localPath);
+
+                            Cipher cipher = Cipher.GetInstance("AES/CBC/PKCS5Padding");
+                            SecretKeySpec aesKey = new SecretKeySpec(DecryptionKey, "AES");
+                            IvParameterSpec ivSpec = new IvParameterSpec(System.IO.File.ReadAllBytes(IVLocalPath));
+                            cipher.Init(CipherMode.DecryptMode, aesKey, ivSpec);
+
+                            // cos.Close() also closes this stream. RetainedMemoryStream ignores that
+                            // close on Android, so its contents stay readable afterwards.
+                            RetainedMemoryStream newBuffer = new RetainedMemoryStream();
+                            CipherOutputStream cos = new CipherOutputStream(newBuffer, cipher);
+                            Byte[] fileBuffer = new byte[256 * 1024];
+                            int n;
+                            while ((n = await fis.ReadAsync(fileBuffer).ConfigureAwait(false)) != -1)
+                            {
+                                await cos.WriteAsync(fileBuffer, 0, n).ConfigureAwait(false);
+                            }
+                            cos.Close();
+
+                            // GetBuffer returns the whole internal array, which can be longer than the
+                            // data. Only Length bytes are copied.
+                            byte[] bytes = new byte[newBuffer.Length];
+                            Array.Copy(newBuffer.GetBuffer(), bytes, newBuffer.Length);
+
+                            newBuffer.ReallyClose();
+                            buffer.Dispose();
+                            buffer = new MemoryStream(bytes);
+
+                            if (req != null)
+                            {
+                                req.Bytes = bytes;
+                                req.IsLoading = false;
+                            }
                         }
-                        cos.Close();
-
-                        // GetBuffer returns the whole internal array, which can be longer than the
-                        // data. Only Length bytes are copied.
-                        byte[] bytes = new byte[newBuffer.Length];
-                        Array.Copy(newBuffer.GetBuffer(), bytes, newBuffer.Length);
-
-                        newBuffer.ReallyClose();
-                        buffer = new MemoryStream(bytes);
-
-                        if (req != null)
+                        finally
                         {
-                            req.Bytes = bytes;
-                            req.IsLoading = false;
+                            fis?.Close();
+                            if (req != null && req.IsLoading)
+                            {
+                                lock (CachedRequestsLock) CachedRequests.Remove(localPath);
+                                req.IsLoading = false;
+                            }
                         }
                     }
                 }

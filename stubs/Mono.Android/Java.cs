@@ -54,6 +54,8 @@ namespace Java.IO
             return n == 0 && buffer.Length > 0 ? -1 : n;
         }
 
+        public void Close() => stream.Dispose();
+
         protected override void Dispose(bool disposing) => stream.Dispose();
     }
 
