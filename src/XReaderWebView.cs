@@ -48,7 +48,7 @@ namespace ValroVan
         {
             if (SaveUserDataCompletionSource?.Task?.IsCompleted == false)
             {
-                await SaveUserDataCompletionSource.Task;
+                _ = await Task.WhenAny(SaveUserDataCompletionSource.Task, Task.Delay(5000));
                 return;
             }
 
