@@ -46,6 +46,57 @@ namespace ValroVan.Tests
         }
 
         [Fact]
+        public void DownloadStopsWhenTheSavedLoginCanNoLongerBeRestored()
+        {
+            const string itemId = "html-notes";
+            var email = AccountSteps.NewEmail();
+            app.SignUp(email, "first-pass");
+            if (app.OnMain(() => CatalogManager.LibraryCatalog.IsItemAvailable(itemId)))
+                app.OnMain(() => CatalogManager.LibraryCatalog.Remove(itemId));
+            // The password changes elsewhere and the session ends, so the saved login is refused.
+            Assert.True(app.OnMain(() => ShelfCmsBackend.Current.EditPassword(email, "first-pass", "second-pass")));
+            app.OnMain(() => ShelfCmsBackend.Current.Logout());
+            int start = app.Screen.Length;
+
+            app.Tap("ActionLinkClicked", itemId);
+
+            app.WaitUntil(() => app.Screen.Skip(start).Any(line => line.Contains(LocalizedStrings.PreviousLoginFailed)));
+            System.Threading.Thread.Sleep(2000);
+            Assert.False(app.OnMain(() => CatalogManager.LibraryCatalog.IsItemAvailable(itemId)));
+            Assert.Null(app.OnMain(() => LoginManager.CurrentUser));
+        }
+
+        /// <summary>A queued operation whose claim on the disk can grow, as a download's does when its size becomes known.</summary>
+        sealed class Claim : CatalogOperation
+        {
+            public Claim(string id) : base(CatalogManager.GetItem(id)) { }
+            public ulong Bytes = 1;
+            public override ulong RequiredBytes => Bytes;
+            public override string ErrorTitle => "";
+            protected override void OnAddedToQueue() { }
+        }
+
+        [Fact]
+        public void DownloadIsRefusedWhileQueuedOperationsClaimMoreThanIsFree()
+        {
+            // Items sold in-app, so that they are never fetched here.
+            var queued = app.OnMain(() => new Claim("pdf-premium"));
+            Assert.True(app.OnMain(() => CatalogManager.TryRunOperation(queued, out _, out _)));
+            try
+            {
+                queued.Bytes = FileManager.GetAvailableSystemDiskSpace() + 1;
+                var (run, message) = app.OnMain(() => (CatalogManager.TryRunOperation(new Claim("epub-stories"), out var error, out _), error));
+
+                Assert.False(run);
+                Assert.Equal(LocalizedStrings.InsufficientSpaceForDownload, message);
+            }
+            finally
+            {
+                app.OnMain(() => CatalogManager.OperationCompleted(queued));
+            }
+        }
+
+        [Fact]
         public void RunningDownloadShowsItsProgressOnThePageAndStopsWhenAsked()
         {
             const string itemId = "audio-songs";

@@ -86,12 +86,18 @@ namespace ValroVan.Tests
         public void VideoPackageOpensThePlayerPageWhoseSourceTheLocalServerServes()
         {
             app.Install("video-clip");
+            // A longer player page left from an earlier copy is replaced whole.
+            FileManager.TryGetFileInUnzippedFolder(app.OnMain(() => CatalogManager.LibraryCatalog.GetItemPayloadFolder("video-clip")), "pubpackage.json", out var package);
+            var player = Path.Combine(Path.GetDirectoryName(package), "player", "index.html");
+            Directory.CreateDirectory(Path.GetDirectoryName(player));
+            File.WriteAllText(player, new string(' ', 100000) + "<!-- left over -->");
             app.Tap("ActionLinkClicked", "video-clip");
             app.WaitUntil(() => ViewerWebView()?.StatusCode == 200);
             var webView = app.OnMain(() => ViewerWebView());
 
             Assert.Equal("PubVideoPlayer", app.OnMain(() => ViewerManager.CurrentViewer.ViewerIdentifier));
             Assert.Equal("video/mp4", PlayerSource(webView).Content.Headers.ContentType.MediaType);
+            Assert.DoesNotContain("left over", File.ReadAllText(player));
 
             app.OnMain(() => CallBridge(webView, "CloseReader"));
             app.WaitUntil(() => ViewerManager.CurrentViewer == null && AppFixture.Shown<HtmlViewerPage>() == null);

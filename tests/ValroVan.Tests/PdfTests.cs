@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Syncfusion.SfPdfViewer.XForms;
 using Xamarin.Forms;
 using Xunit;
@@ -85,6 +86,19 @@ namespace ValroVan.Tests
             (page, pdf) = Open(app);
             Assert.Equal(other, app.OnMain(() => pdf.PageNumber));
             Close(app, page, pdf);
+        }
+
+        [Fact]
+        public void ClosingTheGuideWhileItOpensClosesItOnceItIsOpen()
+        {
+            app.Install("pdf-guide");
+            Task close = null;
+            app.OnMain(() => { _ = ViewerManager.LaunchViewer("pdf-guide"); close = ViewerManager.CloseViewer(false); });
+
+            app.WaitUntil(() => close.IsCompleted);
+            Assert.True(close.IsCompletedSuccessfully);
+            Assert.Null(ViewerManager.CurrentViewer);
+            Assert.False(app.OnMain(() => Reader.Front() is PdfViewerPage));
         }
 
         [Fact]

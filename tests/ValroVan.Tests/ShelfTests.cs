@@ -67,6 +67,21 @@ namespace ValroVan.Tests
         }
 
         [Fact]
+        public void DetailListsEachMetadataNameOnceAndSkipsKeysTheCatalogLacks()
+        {
+            var fields = app.OnMain(() =>
+            {
+                var item = CatalogManager.GetItem("xpub-tour");
+                item.CustomMetadata.Add(new CatalogItemMetadataValue { KeyName = "no-such-key", LocalizedValue = "Unknown" });
+                item.CustomMetadata.Add(new CatalogItemMetadataValue { KeyName = "genre", LocalizedValue = "Fiction" });
+                return new ShelfItemDetailViewModel(item, (ShelfPage)UIManager.Current.RootPage).ItemAboutFields;
+            });
+
+            Assert.Equal("Guide", fields["Genre"]);
+            Assert.DoesNotContain("Unknown", fields.Values);
+        }
+
+        [Fact]
         public void PageLinkOpensTheLinkedShelfPageOnceForATapRepeatedWithin250Ms()
         {
             // Past the longest window in which the page drops a tap (850 ms after a long press).

@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
@@ -171,6 +173,30 @@ namespace ValroVan.Tests
             Assert.Equal(other, app.OnMain(() => page.ViewModel.CurrentPageNumber));
             Assert.Contains($"/OEBPS/page{other}/index.xhtml'", Reader.Script(app, web, js => js.StartsWith("ValroVan.load(")));
             CloseTour(app, web);
+        }
+
+        [Fact]
+        public void BookWithNoRenditionInTheLanguageNorADefaultOneLoadsItsOwnAndNumbersPagesWithoutAPageList()
+        {
+            app.Install("xpub-tour");
+            var copy = Path.Combine(Path.GetTempPath(), "xpub-" + Guid.NewGuid().ToString("N"));
+            app.OnMain(() => FileManager.CopyDirectory(CatalogManager.LibraryCatalog.GetItemPayloadFolder("xpub-tour"), copy));
+            var workspaces = Directory.GetFiles(copy, "workspaces-android-smartphone.xml", SearchOption.AllDirectories).Single();
+            File.WriteAllText(workspaces, File.ReadAllText(workspaces).Replace(" default=\"true\"", ""));
+            var toc = Directory.GetFiles(copy, "toc.xhtml", SearchOption.AllDirectories).Single();
+            File.WriteAllText(toc, Regex.Replace(File.ReadAllText(toc), "<nav epub:type=\"page-list\">.*?</nav>", "", RegexOptions.Singleline));
+
+            var rendition = app.OnMain(async () =>
+            {
+                var document = new XPUBDocument(copy, "http://127.0.0.1/");
+                await document.LoadAsync();
+                var best = document.GetBestRenditionMatching(768, 1024, "de");
+                await best.LoadAsync();
+                return best;
+            });
+
+            Assert.Equal("en", rendition.LanguageCode);
+            Assert.Equal(new[] { "Welcome", "Turning pages" }, rendition.Pages.Select(p => p.ToString()));
         }
 
         [Fact]
