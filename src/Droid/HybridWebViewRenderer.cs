@@ -69,18 +69,18 @@ namespace ValroVan.Droid
                 }
             }
 
-            var webuView = new Android.Webkit.WebView(Context);
-            webuView.LayoutParameters = new LayoutParams(LayoutParams.MatchParent, LayoutParams.MatchParent);
-            webuView.Settings.JavaScriptEnabled = true;
-            webuView.Settings.AllowFileAccess = true;
-            webuView.Settings.DomStorageEnabled = true;
-            webuView.SetBackgroundColor(Color.Transparent.ToAndroid());
+            var webView = new Android.Webkit.WebView(Context);
+            webView.LayoutParameters = new LayoutParams(LayoutParams.MatchParent, LayoutParams.MatchParent);
+            webView.Settings.JavaScriptEnabled = true;
+            webView.Settings.AllowFileAccess = true;
+            webView.Settings.DomStorageEnabled = true;
+            webView.SetBackgroundColor(Color.Transparent.ToAndroid());
             WebClient = new HybridWebViewClient(this);
-            webuView.SetWebViewClient(WebClient);
-            webuView.SetWebChromeClient(new HybridWebViewChromeClient());
-            webuView.AddJavascriptInterface(new JSBridge(this), "jsBridge");
-            webuView.SetAccessibilityDelegate(new Android.Views.View.AccessibilityDelegate());
-            SetNativeControl(webuView);
+            webView.SetWebViewClient(WebClient);
+            webView.SetWebChromeClient(new HybridWebViewChromeClient());
+            webView.AddJavascriptInterface(new JSBridge(this), "jsBridge");
+            webView.SetAccessibilityDelegate(new Android.Views.View.AccessibilityDelegate());
+            SetNativeControl(webView);
         }
 
         protected override void Dispose(Boolean disposing)
