@@ -506,11 +506,11 @@ namespace ValroVan
 				// If it isn't, that means the volume url has changed in the remote catalog, so we must stop the previous operation and
 				// continue ours. Otherwise, we return false.
 				//
-				if (fetchOp is CatalogOperationFetchItemFromUrl alreadAddedDownload
+				if (fetchOp is CatalogOperationFetchItemFromUrl alreadyAddedDownload
 					&& op is CatalogOperationFetchItemFromUrl newDownload
-					&& !alreadAddedDownload.PayloadDownloadUrl.Equals(newDownload.PayloadDownloadUrl))
+					&& !alreadyAddedDownload.PayloadDownloadUrl.Equals(newDownload.PayloadDownloadUrl))
 				{
-					if (!alreadAddedDownload.TryStop())
+					if (!alreadyAddedDownload.TryStop())
 						return false; // if we can't stop the previous operation, we can't continue
 
 					// Clearing fetchOp lets the new download with the changed URL be queued once
