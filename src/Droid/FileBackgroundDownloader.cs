@@ -64,12 +64,12 @@ namespace ValroVan.Droid
                                 // The download is already in progress, resume listening for the broadcast
                                 hasDownload = true;
 
-                                var dr = new FileBackgroundDownloader();
-                                dr.DownloadId = c.GetLong(c.GetColumnIndex(Android.App.DownloadManager.ColumnId));
-                                dr.Destination = Path.Combine(FileManager.DownloadsFolder, Path.GetFileName(c.GetString(c.GetColumnIndex("local_filename"))));
-                                FileBackgroundDownloader.Downloaders.Add(dr);
-                                orphaned.Add(dr);
-                                dr.StartProgressUpdateTimer();
+                                var downloader = new FileBackgroundDownloader();
+                                downloader.DownloadId = c.GetLong(c.GetColumnIndex(Android.App.DownloadManager.ColumnId));
+                                downloader.Destination = Path.Combine(FileManager.DownloadsFolder, Path.GetFileName(c.GetString(c.GetColumnIndex("local_filename"))));
+                                FileBackgroundDownloader.Downloaders.Add(downloader);
+                                orphaned.Add(downloader);
+                                downloader.StartProgressUpdateTimer();
                                 break;
                             }
                         }
