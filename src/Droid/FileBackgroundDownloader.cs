@@ -160,8 +160,8 @@ namespace ValroVan.Droid
                     if (IsCompleted)
                         return false;
 
-                    var q = new Android.App.DownloadManager.Query().SetFilterById(DownloadId);
-                    using var c = DownloadManager.InvokeQuery(q);
+                    var query = new Android.App.DownloadManager.Query().SetFilterById(DownloadId);
+                    using var c = DownloadManager.InvokeQuery(query);
 
                     if (!c.MoveToFirst())
                         return false;
