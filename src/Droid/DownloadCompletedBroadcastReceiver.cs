@@ -25,13 +25,13 @@ namespace ValroVan.Droid
                 using var c = downloadManager.InvokeQuery(query);
                 if (!c.MoveToFirst())
                     return;
-                var dr = FileBackgroundDownloader.Downloaders.FirstOrDefault(d => d.DownloadId == downloadId);
+                var downloader = FileBackgroundDownloader.Downloaders.FirstOrDefault(d => d.DownloadId == downloadId);
                 var status = c.GetInt(c.GetColumnIndex("status"));
 
                 // 8 is a success
                 if (status != 8)
                 {
-                    dr?.SetCompleted(false);
+                    downloader?.SetCompleted(false);
                     return;
                 }
 
@@ -49,11 +49,11 @@ namespace ValroVan.Droid
                         FileManager.DeleteFile(destPath);
 
                     FileManager.MoveFile(sourcePath, destPath);
-                    dr?.SetCompleted(true);
+                    downloader?.SetCompleted(true);
                 }
                 catch (System.Exception e)
                 {
-                    dr?.SetCompleted(false);
+                    downloader?.SetCompleted(false);
                     return;
                 }
             }
