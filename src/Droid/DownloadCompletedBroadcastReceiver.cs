@@ -29,7 +29,7 @@ namespace ValroVan.Droid
                 var status = c.GetInt(c.GetColumnIndex("status"));
 
                 // 8 is a success
-                if (status != 8)
+                if (status != (int)Android.App.DownloadStatus.Successful)
                 {
                     downloader?.SetCompleted(false);
                     return;
