@@ -119,7 +119,7 @@ namespace ValroVan.Droid
                 MainApplication.DownloadCompletedBroadcastReceiver = new DownloadCompletedBroadcastReceiver();
                 // Above API 33, the overload with a flags argument is used. Below that, the
                 // registration takes no flags.
-                if ((int)Android.OS.Build.VERSION.SdkInt > 33)
+                if (Android.OS.Build.VERSION.SdkInt > BuildVersionCodes.Tiramisu)
                 {
                     MainApplication.AppContext.RegisterReceiver(MainApplication.DownloadCompletedBroadcastReceiver, downloadCompletedIntentFilter, ActivityFlags.GrantWriteUriPermission);
                 }
