@@ -110,8 +110,7 @@ namespace ValroVan
                 var json = JsonConvert.SerializeObject(dict);
                 // The MD5 hash is only a change marker over Id, Free and Locked, not a security
                 // value.
-                var f = StringUtils.ToHexString(MD5.Create().ComputeHash(Encoding.ASCII.GetBytes(json)));
-                _fingerprint = f;
+                _fingerprint = StringUtils.ToHexString(MD5.Create().ComputeHash(Encoding.ASCII.GetBytes(json)));
                 return _fingerprint;
             }
         }
