@@ -344,11 +344,11 @@ namespace ValroVan
 					CatalogItem item = cachedItem ?? GetItem(itemId);
 					if (item != null)
 					{
-						if (item.PayloadFormat == "XPUB" || item.PayloadFormat == "SCEpubReader")
+						if (item.PayloadFormat == CatalogItem.PayloadFormats.XPUB || item.PayloadFormat == CatalogItem.PayloadFormats.SCEpubReader)
 						{
 							return LocalizedStrings.Read;
 						}
-						else if (item.PayloadFormat == "audio-playlist")
+						else if (item.PayloadFormat == CatalogItem.PayloadFormats.AudioPlaylist)
 						{
 							return LocalizedStrings.Listen;
 						}
