@@ -67,7 +67,7 @@ namespace ValroVan
             // installed version.
             PayloadVersion = CatalogManager.LibraryCatalog.GetUniquePayloadNumber();
 
-            if (item.PayloadFormat != "pdf")
+            if (item.PayloadFormat != CatalogItem.PayloadFormats.PDF)
             {
                 kDownloadPerc = 0.7;
                 kProcessPerc = 0.3;
@@ -197,7 +197,7 @@ namespace ValroVan
             ItemPayloadFolderName = $"Payload-{PayloadVersion}";
             var payloadFolder = Path.Combine(ItemFolder, ItemPayloadFolderName);
 
-            if (Item.PayloadFormat == "pdf")
+            if (Item.PayloadFormat == CatalogItem.PayloadFormats.PDF)
             {
 				if (FileManager.DirectoryExists(payloadFolder))
 					FileManager.ClearDirectory(payloadFolder);
