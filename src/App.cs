@@ -383,7 +383,7 @@ namespace ValroVan
                 var autoReloadAfterSleepDuration = Config.Shelf.Backend.ReloadCatalogAfterSleep;
 
                 if (autoReloadAfterSleepDuration.TotalMilliseconds > 0){
-                    TimeSpan? sleepDuration = (lastSleepTime == null) ? (TimeSpan?)null : (DateTime.Now - lastSleepTime);
+                    TimeSpan? sleepDuration = (lastSleepTime == null) ? null : (DateTime.Now - lastSleepTime);
 
                     if (sleepDuration > autoReloadAfterSleepDuration)
                         UIManager.Current.ReloadCatalogAndRootPage(false);
