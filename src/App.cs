@@ -132,8 +132,8 @@ namespace ValroVan
 
         public App()
         {
-            var currentiOS = Current.On<Xamarin.Forms.PlatformConfiguration.Windows>();
-            Xamarin.Forms.PlatformConfiguration.WindowsSpecific.Application.SetImageDirectory(currentiOS, "Assets");
+            var windowsConfig = Current.On<Xamarin.Forms.PlatformConfiguration.Windows>();
+            Xamarin.Forms.PlatformConfiguration.WindowsSpecific.Application.SetImageDirectory(windowsConfig, "Assets");
 
 
             // VERSION
