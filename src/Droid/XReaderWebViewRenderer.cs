@@ -146,8 +146,7 @@ namespace ValroVan.Droid {
         void LoadContent(object sender, HybridWebView.LoadContentEventArgs contentArgs) {
             Device.BeginInvokeOnMainThread(() => {
                 if (Control == null) return;
-                var content = contentArgs.Content;
-                Control.LoadDataWithBaseURL(contentArgs.BaseUri, content, "text/html", "UTF-8", null);
+                Control.LoadDataWithBaseURL(contentArgs.BaseUri, contentArgs.Content, "text/html", "UTF-8", null);
             });
         }
 
@@ -167,8 +166,7 @@ namespace ValroVan.Droid {
                 ShouldReloadOnExitFullscreen = true;
                 return;
             }
-            var lastUrl = Control.Url;
-            Control.LoadUrl(lastUrl);
+            Control.LoadUrl(Control.Url);
         }
 
         void OnExitedFullscreen(object sender, EventArgs e) {
