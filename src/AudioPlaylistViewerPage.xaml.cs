@@ -58,7 +58,7 @@ namespace ValroVan
             {
                 // DESIGN MODE
 
-                var document = new MediaPlaylistViewerPageViewModel()
+                ViewModel = new MediaPlaylistViewerPageViewModel()
                 {
                     Document = new MediaPlaylistContainer()
                     {
@@ -81,8 +81,6 @@ namespace ValroVan
                         }
                     }
                 };
-
-                ViewModel = document;
 
                 BindingContext = ViewModel;
             }
