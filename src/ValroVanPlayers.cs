@@ -18,8 +18,8 @@ namespace ValroVan
             var pubpackageFile = string.Empty;
             if (FileManager.TryGetFileInUnzippedFolder(payloadFolder, "pubpackage.json", out pubpackageFile))
             {
-                var playerFile = Path.GetDirectoryName(pubpackageFile);
-                FileManager.CopyBundleDirectory("PubVideoPlayerResources", Path.Combine(playerFile, "player"));
+                var packageFolder = Path.GetDirectoryName(pubpackageFile);
+                FileManager.CopyBundleDirectory("PubVideoPlayerResources", Path.Combine(packageFolder, "player"));
             }
             else
             {
@@ -41,8 +41,8 @@ namespace ValroVan
             var pubpackageFile = string.Empty;
             if (FileManager.TryGetFileInUnzippedFolder(payloadFolder, "pubpackage.json", out pubpackageFile))
             {
-                var playerFile = Path.GetDirectoryName(pubpackageFile);
-                FileManager.CopyBundleDirectory("PubEmbedPlayerResources", Path.Combine(playerFile, "player"));
+                var packageFolder = Path.GetDirectoryName(pubpackageFile);
+                FileManager.CopyBundleDirectory("PubEmbedPlayerResources", Path.Combine(packageFolder, "player"));
             }
             else
             {
