@@ -23,7 +23,7 @@ namespace ValroVan
         /// </summary>
         public async void SetProgress(double value)
         {
-            bool success = await SplashProgress.ProgressTo(value >= 1 ? 1 : value, 100, Easing.SpringOut);
+            await SplashProgress.ProgressTo(value >= 1 ? 1 : value, 100, Easing.SpringOut);
         }
     }
 }
