@@ -65,8 +65,8 @@ namespace ValroVan
 
 		void Update()
 		{
-			var _this = BindingContext as ValroVan.ListItem<XPUBPage>;
-			if (_this != null && _this.IsSelected)
+			var item = BindingContext as ValroVan.ListItem<XPUBPage>;
+			if (item != null && item.IsSelected)
 			{
 				RootView.BackgroundColor = Color.FromHex("80808080");
 			}
