@@ -55,7 +55,7 @@ namespace ValroVan.CyleDor {
 
             // Average is stored at ten times the displayed scale, so 57 shows as 5.7, and anything
             // 100 or above is shown as a flat "10".
-            double rawGrade = (double)statEntry.Average/10;
+            double rawGrade = statEntry.Average/10;
 
             this.GradeLabel.Text = rawGrade >= 10 ? $"10" : $"{rawGrade:0.0}";
             // Colour bands go green above 6, orange above 5 and red above 0. A grade of zero or
