@@ -44,10 +44,10 @@ namespace ValroVan.CyleDor {
                 }
                 // Share of the exercise set sent, as a percentage; 7 of 20 gives 35. A zero Total
                 // or negative Total shows 0 rather than NaN or infinity.
-                var p = mivomexStatEntry.Total > 0 ? (mivomexStatEntry.TotalSent / (double)mivomexStatEntry.Total) * 100.0 : 0.0;
-                CompletedLabel.Text = string.Format (LocalizedStrings.GetValue("mivomex-stats-ex-completed"), p);
+                var sentPercentage = mivomexStatEntry.Total > 0 ? (mivomexStatEntry.TotalSent / (double)mivomexStatEntry.Total) * 100.0 : 0.0;
+                CompletedLabel.Text = string.Format (LocalizedStrings.GetValue("mivomex-stats-ex-completed"), sentPercentage);
                 // Basis is relative, so the bar fills that fraction of its track, kept within 0–1; 35% gives 0.35.
-                FlexLayout.SetBasis (CompletedBar, new FlexBasis ((float)System.Math.Min (1.0, System.Math.Max (0.0, p / 100.0)), true));
+                FlexLayout.SetBasis (CompletedBar, new FlexBasis ((float)System.Math.Min (1.0, System.Math.Max (0.0, sentPercentage / 100.0)), true));
             }
     }
 }
