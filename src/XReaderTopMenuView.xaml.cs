@@ -74,50 +74,49 @@ namespace ValroVan
             }
 
             //cosmetics
-            bool hideExit = App.CurrentIdiom != App.Idiom.PubPlayer;
-            // Despite the hide prefix, each flag set to true makes its control visible.
-            bool hideToc = false;
-            bool hideAudio = false;
-            bool hideSearch = false;
-            bool hideAnnotations = false;
+            bool showExit = App.CurrentIdiom != App.Idiom.PubPlayer;
+            bool showToc = false;
+            bool showAudio = false;
+            bool showSearch = false;
+            bool showAnnotations = false;
             // True only when the renditions span more than one distinct language code. A null view
             // model, document or rendition list makes the comparison false, so the language
             // control stays hidden.
-            bool hideLanguage = ViewModel?.Document?.Renditions?.GroupBy(test => test.LanguageCode).Select(grp => grp.First()).Count() > 1;
-            bool hideBookmark = false;
+            bool showLanguage = ViewModel?.Document?.Renditions?.GroupBy(test => test.LanguageCode).Select(grp => grp.First()).Count() > 1;
+            bool showBookmark = false;
 
             // Without a current rendition, the contents, audio, search, annotations and bookmark
             // controls stay hidden.
             var rendition = ViewModel?.Document?.Current;
             if (rendition != null)
             {
-                hideToc = rendition.UIEnablePageSwitcher;
-                hideAudio = rendition.UIEnableReadaloud || rendition.UIEnableSoundtrack;
-                hideSearch = rendition.UIEnableSearch;
-                hideAnnotations = rendition.UIEnableAnnotations;
-                hideBookmark = rendition.UIEnablePageSwitcher;
+                showToc = rendition.UIEnablePageSwitcher;
+                showAudio = rendition.UIEnableReadaloud || rendition.UIEnableSoundtrack;
+                showSearch = rendition.UIEnableSearch;
+                showAnnotations = rendition.UIEnableAnnotations;
+                showBookmark = rendition.UIEnablePageSwitcher;
             }
 
             // macOS shows the tappable Images and other platforms show the ImageButtons, matching
             // the style defaults in the XAML.
             if (Device.RuntimePlatform != "macOS")
             {
-                CloseReaderBtn.IsVisible = hideExit;
-                TocBtn.IsVisible = hideToc;
-                AudioBtn.IsVisible = hideAudio;
-                SearchBtn.IsVisible = hideSearch;
-                AnnotationsBtn.IsVisible = hideAnnotations;
-                LocalizationBtn.IsVisible = hideLanguage;
-                BookmarkBtn.IsVisible = hideBookmark;
+                CloseReaderBtn.IsVisible = showExit;
+                TocBtn.IsVisible = showToc;
+                AudioBtn.IsVisible = showAudio;
+                SearchBtn.IsVisible = showSearch;
+                AnnotationsBtn.IsVisible = showAnnotations;
+                LocalizationBtn.IsVisible = showLanguage;
+                BookmarkBtn.IsVisible = showBookmark;
             } else
             {
-                CloseReaderImg.IsVisible = hideExit;
-                TocImg.IsVisible = hideToc;
-                AudioImg.IsVisible = hideAudio;
-                SearchImg.IsVisible = hideSearch;
-                AnnotationsImg.IsVisible = hideAnnotations;
-                LocalizationImg.IsVisible = hideLanguage;
-                BookmarkImg.IsVisible = hideBookmark;
+                CloseReaderImg.IsVisible = showExit;
+                TocImg.IsVisible = showToc;
+                AudioImg.IsVisible = showAudio;
+                SearchImg.IsVisible = showSearch;
+                AnnotationsImg.IsVisible = showAnnotations;
+                LocalizationImg.IsVisible = showLanguage;
+                BookmarkImg.IsVisible = showBookmark;
             }
         }
     }
