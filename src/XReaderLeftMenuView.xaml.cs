@@ -21,7 +21,7 @@ namespace ValroVan
         /// Static, so the last chosen tab carries over to every later instance of this panel and is
         /// restored on the next binding.
         /// </summary>
-        private static Tabs? SelectedTabIndex;
+        private static Tabs? SelectedTab;
 
         public XReaderPageViewModel ViewModel => BindingContext as XReaderPageViewModel;
 
@@ -70,11 +70,11 @@ namespace ValroVan
             TabRestored = true;
 
             // With no stored tab, the default is contents when that tab is shown, otherwise pages.
-            SelectedTabIndex = SelectedTabIndex ?? (LeftPanelTab.IsVisible ? Tabs.Index : Tabs.Pages);
+            SelectedTab = SelectedTab ?? (LeftPanelTab.IsVisible ? Tabs.Index : Tabs.Pages);
 
-            if (SelectedTabIndex.HasValue)
+            if (SelectedTab.HasValue)
             {
-                switch (SelectedTabIndex.Value)
+                switch (SelectedTab.Value)
                 {
                     // The two controls number their segments differently. The control without
                     // contents has no contents segment, so its segment 0 is pages and contents
@@ -114,17 +114,17 @@ namespace ValroVan
             View view = null;
             if(childLabel == IndexTab)
             {
-                SelectedTabIndex = Tabs.Index;
+                SelectedTab = Tabs.Index;
                 view = IndexView;
             }
             else if(childLabel == PagesTab || childLabel == PagesTab2)
             {
-                SelectedTabIndex = Tabs.Pages;
+                SelectedTab = Tabs.Pages;
                 view = PagesView;
             }
             else if(childLabel == BookmarksTab || childLabel == BookmarksTab2)
             {
-                SelectedTabIndex = Tabs.Bookmarks;
+                SelectedTab = Tabs.Bookmarks;
                 view = BookmarksView;
             }
 
