@@ -128,8 +128,8 @@ namespace ValroVan
 
                                 js += $"xreader.Environment.CurrentDeviceId = {JsonConvert.SerializeObject(DeviceManager.DeviceId ?? string.Empty)}; ";
 
-                                var (loc, bookmarks, notes) = WebViewBasedViewersUtils.GetSavedUserData(ItemId);
-                                js += $"xreader.restoreUserData({loc ?? "null"}, {bookmarks ?? "null"}, {notes ?? "null"}); ";
+                                var (localStorageData, indexedDbData, nativeStorageData) = WebViewBasedViewersUtils.GetSavedUserData(ItemId);
+                                js += $"xreader.restoreUserData({localStorageData ?? "null"}, {indexedDbData ?? "null"}, {nativeStorageData ?? "null"}); ";
 
                                 ExecuteJavaScript(js);
 
@@ -171,10 +171,10 @@ namespace ValroVan
                             {
                                 if (call.parameters.Count < 3)
                                     return;
-                                string loc = call.parameters[0];
-                                string bookmarks = call.parameters[1];
-                                string notes = call.parameters[2];
-                                WebViewBasedViewersUtils.SetSavedUserData(ItemId, loc, bookmarks, notes);
+                                string localStorageData = call.parameters[0];
+                                string indexedDbData = call.parameters[1];
+                                string nativeStorageData = call.parameters[2];
+                                WebViewBasedViewersUtils.SetSavedUserData(ItemId, localStorageData, indexedDbData, nativeStorageData);
                                 SaveUserDataCompletionSource?.SetResult(true);
                                 break;
                             }
