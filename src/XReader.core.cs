@@ -54,7 +54,7 @@ namespace ValroVan
             {
                 var payloadUrl = StringUtils.CombineUrl(actualUrl, payloadDirectory);
 
-                // Relative path from bundleRoot to EpubPlayerResources, for url construction
+                // Relative path from bundleRoot to XReaderResources, for url construction
                 var readerResourcesContentPath = xreaderFolder.Substring(FileManager.LibraryFolder.Length); // e.g. /XReaderResources
                 var resourcePath = StringUtils.CombineUrl(actualUrl, readerResourcesContentPath);
 
@@ -129,7 +129,7 @@ namespace ValroVan
 
             var decompressedUrl = StringUtils.CombineUrl(actualUrl, innerBookPayloadPath);
 
-            // Relative path from bundleRoot to EpubPlayerResources, for url construction
+            // Relative path from bundleRoot to XReaderResources, for url construction
             var readerResourcesContentPath = xreaderFolder.Substring(FileManager.AppResourcesFolder.Length); // e.g. /XReaderResources
             var resourcePath = StringUtils.CombineUrl(actualUrl, readerResourcesContentPath);
 
