@@ -165,11 +165,11 @@ namespace ValroVan.CyleDor {
                 await Task.Run(() => {
                     JObject resultObj = JObject.Parse(rawResponse);
 
-                    List<MivomexStatEntry> derived1 = resultObj["result"]["studente_groupby_libro_id"].ToObject<List<MivomexStatEntry>>();
-                    List<MivomexStatEntry> derived2 = resultObj["result"]["studente_groupby_competenza_id_livello_id"].ToObject<List<MivomexStatEntry>>();
-                    List<MivomexStatEntry> derived3 = resultObj["result"]["studente_groupby_competenza_id_libro_id"].ToObject<List<MivomexStatEntry>>();
+                    List<MivomexStatEntry> statsByBook = resultObj["result"]["studente_groupby_libro_id"].ToObject<List<MivomexStatEntry>>();
+                    List<MivomexStatEntry> statsByCompetenceAndLevel = resultObj["result"]["studente_groupby_competenza_id_livello_id"].ToObject<List<MivomexStatEntry>>();
+                    List<MivomexStatEntry> statsByCompetenceAndBook = resultObj["result"]["studente_groupby_competenza_id_libro_id"].ToObject<List<MivomexStatEntry>>();
 
-                    rslt = (derived1, derived2, derived3);
+                    rslt = (statsByBook, statsByCompetenceAndLevel, statsByCompetenceAndBook);
                 });
                 
                 return rslt;
