@@ -92,8 +92,7 @@ namespace ValroVan.CyleDor {
                 // mapping attributes apply; a response without "result" throws
                 // KeyNotFoundException.
                 var classroomsJson = JsonConvert.SerializeObject(resultObj["result"]);
-                var rslt = JsonConvert.DeserializeObject<List<MivomexClassroom>>(classroomsJson);                            
-                return rslt;
+                return JsonConvert.DeserializeObject<List<MivomexClassroom>>(classroomsJson);
             }
         }
 
