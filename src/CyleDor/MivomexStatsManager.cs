@@ -259,10 +259,10 @@ namespace ValroVan.CyleDor {
                     data.Add("class_tokens", profile.Classrooms.Select(c => c.Token).ToList());
                 }
 
-                string j = JsonConvert.SerializeObject(data);
+                string dataJson = JsonConvert.SerializeObject(data);
                 // The data JSON is serialized a second time to become a quoted JavaScript string
                 // literal, escaping its quotes for the script.
-                var paramsScript = $"window.ObbeVo.initDataFromApp({JsonConvert.SerializeObject(j)});";
+                var paramsScript = $"window.ObbeVo.initDataFromApp({JsonConvert.SerializeObject(dataJson)});";
                 args.Parent.ExecuteJavascript(args.Webview, paramsScript);
             });
     }
