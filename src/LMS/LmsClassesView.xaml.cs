@@ -11,15 +11,15 @@ namespace ValroVan.LMS
 {
 	public partial class LmsClassesView : ContentView
 	{
-		List<LmsClass> etl;
+		List<LmsClass> _classes;
 		public List<LmsClass> Classes { 
-			get => etl;
+			get => _classes;
 			set {
 				// Setting the same list instance raises no change notification. UpdateList still
 				// has to be called to redraw the rows.
 				if (Equals(Classes, value))
 					return;
-				etl = value;  
+				_classes = value;  
 				OnPropertyChanged (nameof(Classes));
 			} 
 		}
