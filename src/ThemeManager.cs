@@ -58,9 +58,7 @@ namespace ValroVan
 			XmlSerializer serializer = new XmlSerializer(typeof (ThemeModel));
 			TextReader stringReader = new StringReader(FileManager.ReadLocalFile(System.IO.Path.Combine(ThemesFolder, themeName, "theme.xml")));
 
-			ThemeModel themeModel = (ThemeModel)serializer.Deserialize(stringReader);
-
-			return themeModel;
+			return (ThemeModel)serializer.Deserialize(stringReader);
 		}
 
 		// Public Instance Object
