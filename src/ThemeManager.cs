@@ -296,15 +296,15 @@ namespace ValroVan
 
 			if (ids.Count() > 0)
 			{
-				var dictionaries = new List<ThemeModel>();
-				dictionaries.Add(CurrentThemeModel);
-				dictionaries.Add(SystemThemeModel);
+				var themeModels = new List<ThemeModel>();
+				themeModels.Add(CurrentThemeModel);
+				themeModels.Add(SystemThemeModel);
 
-				foreach (var dict in dictionaries)
+				foreach (var themeModel in themeModels)
 				{
 					foreach (var id in ids)
 					{
-						color = dict.GetColor(id);
+						color = themeModel.GetColor(id);
 						if (color != null && color.Length >= 7)
 							break;
 					}
