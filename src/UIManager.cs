@@ -609,8 +609,7 @@ namespace ValroVan
 					destructiveOption = null;
 				}
 			}
-			var res = await UserDialogs.Instance.ActionSheetAsync(title, cancelButtonTitle, destructiveOption, null, options);
-			return res;
+			return await UserDialogs.Instance.ActionSheetAsync(title, cancelButtonTitle, destructiveOption, null, options);
 		}
 
 		public IProgressDialog Loading (string text = null)
