@@ -295,13 +295,13 @@ namespace ValroVan
 		{
 			// Captured before pushing, since CurrentPage changes once the new page is on top.
 			var pageToRemove = (replaceCurrentPage ? NavigationPage?.CurrentPage as ShelfPage : null);
-			var intent = (CatalogManager.RemoteCatalog?.IsAvailable ?? false ? CatalogManager.RemoteCatalog.GetPage(destPageId) : null);
+			var destPage = (CatalogManager.RemoteCatalog?.IsAvailable ?? false ? CatalogManager.RemoteCatalog.GetPage(destPageId) : null);
 			// Nothing happens when the remote catalog is unavailable or has no page with that id.
-			if (intent == null) return;
+			if (destPage == null) return;
 
 			// A replacement push is not animated, so the old page can be removed from beneath
 			// without a visible transition.
-			await Current.PushShelfPage(intent, !replaceCurrentPage);
+			await Current.PushShelfPage(destPage, !replaceCurrentPage);
 
 			if (pageToRemove != null)
 				Navigation.RemovePage(pageToRemove);
