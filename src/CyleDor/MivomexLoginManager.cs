@@ -193,10 +193,10 @@ namespace ValroVan.CyleDor {
 				await SetLoginInfo(uid, accessToken, refreshToken, email, role, profile.Classrooms, firstName, lastName);
 				await ShelfCmsBackend.Current.SubmitExternalUser("schoolportal.example", uid, email, userData);
 				var password = StringUtils.ToHexString(System.Security.Cryptography.MD5.Create().ComputeHash(Encoding.ASCII.GetBytes(uid)));
-				var wasLoggedIn = await ShelfCmsBackend.Current.Login(uid, password, true);
+				var loginResult = await ShelfCmsBackend.Current.Login(uid, password, true);
 
 				// Submit user's stats only first time he's logged in
-				if (wasLoggedIn.State == LoginResultState.FailedWrongCredentials) {
+				if (loginResult.State == LoginResultState.FailedWrongCredentials) {
 					await MivomexStatsManager.AddCurrentUser();
 				}
 			}
