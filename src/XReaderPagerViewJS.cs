@@ -178,7 +178,7 @@ namespace ValroVan
 			///
 			// Determine transition animation.
 			///
-			string javascript = null;
+			string turnAnimationJs = null;
 			if (CurrentPageNumber > 0)
             {
 				// Generate lists of current pages.
@@ -256,11 +256,11 @@ namespace ValroVan
 				// directly.
 				if (pagesAtLeft.Contains(pageNumber) && Document.Current.UIEnableSwipeToNavigate)
                 {
-					javascript = "ValroVan.turnPagesRightAnimated({0})";
+					turnAnimationJs = "ValroVan.turnPagesRightAnimated({0})";
                 }
 				else if (pagesAtRight.Contains(pageNumber) && Document.Current.UIEnableSwipeToNavigate)
                 {
-					javascript = "ValroVan.turnPagesLeftAnimated({0})";
+					turnAnimationJs = "ValroVan.turnPagesLeftAnimated({0})";
 				}
             }
 
@@ -349,10 +349,10 @@ namespace ValroVan
 
 			// The load script becomes the callback argument of the animation call. Because it is
 			// passed as an argument, its own braces are not read as format items.
-			if (!string.IsNullOrEmpty(javascript))
+			if (!string.IsNullOrEmpty(turnAnimationJs))
 			{
 				js = $"function() {{ {js} }}";
-				js = string.Format(javascript, js);
+				js = string.Format(turnAnimationJs, js);
 			}
 
 			WebView.ExecuteJavaScript(js);
