@@ -203,14 +203,14 @@ namespace ValroVan
 					// Take the splash out of the field before the first await so a second
 					// PageLoaded firing during the fade returns at the null check and never fades
 					// or removes the same view twice.
-					var localRef = SplashView;
+					var fadingSplash = SplashView;
 					SplashView = null;
 
-					await localRef.FadeTo(0, 300);
+					await fadingSplash.FadeTo(0, 300);
 					// Bring the pager to the front before the splash is removed from the layout,
 					// so the pager ends up on top once the splash is gone.
 					MainLayout.RaiseChild(Pager);
-					MainLayout.Children.Remove(localRef);
+					MainLayout.Children.Remove(fadingSplash);
 				};
 			}
 		}
