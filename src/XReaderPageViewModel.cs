@@ -116,14 +116,14 @@ namespace ValroVan
             }
         }
 
-        string currentLocalizationCode;
+        string userPreferredLanguageCode;
         public string UserPreferredLanguageCode
         {
-            get => currentLocalizationCode;
+            get => userPreferredLanguageCode;
             private set
             {
-                if (string.Equals(currentLocalizationCode, value)) return;
-                currentLocalizationCode = value;
+                if (string.Equals(userPreferredLanguageCode, value)) return;
+                userPreferredLanguageCode = value;
                 OnPropertyChanged();
             }
         }
