@@ -937,9 +937,8 @@ namespace ValroVan
             }
             else
             {
-                var path = url;
                 IAudioPlayer audioPlayer = AudioManager.Current.CreateAudioPlayer();
-                if (!string.IsNullOrEmpty(path) && audioPlayer.Load(path))
+                if (!string.IsNullOrEmpty(url) && audioPlayer.Load(url))
                 {
                     PageAudioPlayers.Add(audioPlayer);
 
