@@ -1557,9 +1557,9 @@ namespace ValroVan
                     case "XPUB.OpenUrl":
                         var url = message.parameters[1];
                         // A third parameter of "true" (any case) opens the link outside the app.
-                        var useSafari = message.parameters[2].ToLower() == "true";
+                        var openExternally = message.parameters[2].ToLower() == "true";
 
-                        if (useSafari)
+                        if (openExternally)
                         {
                             try
                             {
