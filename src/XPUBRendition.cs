@@ -258,17 +258,17 @@ namespace ValroVan
 				XNamespace nsepub = "http://www.idpf.org/2007/ops";
 				var body = doc.Root.Element(ns + "body");
 
-				var pageT = body.Elements().FirstOrDefault(x => x.Name.LocalName == "nav" && x.Attribute(nsepub + "type") != null && x.Attribute(nsepub + "type").Value == "page-list")?.Descendants(ns + "a").ToList() ?? new List<XElement>();
-				for (var i = 0; i < Pages.Count && i < pageT.Count; i++)
+				var pageListLinks = body.Elements().FirstOrDefault(x => x.Name.LocalName == "nav" && x.Attribute(nsepub + "type") != null && x.Attribute(nsepub + "type").Value == "page-list")?.Descendants(ns + "a").ToList() ?? new List<XElement>();
+				for (var i = 0; i < Pages.Count && i < pageListLinks.Count; i++)
 				{
-					Pages[i].Title = pageT[i].Value;
+					Pages[i].Title = pageListLinks[i].Value;
 				}
 
-				var tocT = body.Elements().FirstOrDefault(x => x.Name.LocalName == "nav" && x.Attribute(nsepub + "type") != null && x.Attribute(nsepub + "type").Value == "toc").Descendants(ns + "a").ToList();
+				var tocLinks = body.Elements().FirstOrDefault(x => x.Name.LocalName == "nav" && x.Attribute(nsepub + "type") != null && x.Attribute(nsepub + "type").Value == "toc").Descendants(ns + "a").ToList();
 
-				if (tocT.Count > 1)
+				if (tocLinks.Count > 1)
 				{
-					foreach (var toc in tocT)
+					foreach (var toc in tocLinks)
 					{
 						var page = Pages.FirstOrDefault(x => x.File == Path.Combine(opfParentPath, toc.Attribute("href").Value));
 						if (page != null)
