@@ -295,13 +295,13 @@ namespace ValroVan
 		{
 			// Captured before pushing, since CurrentPage changes once the new page is on top.
 			var pageToRemove = (replaceCurrentPage ? NavigationPage?.CurrentPage as ShelfPage : null);
-			var intent = (CatalogManager.RemoteCatalog?.IsAvailable ?? false ? CatalogManager.RemoteCatalog.GetPage(destPageId) : null);
+			var destPage = (CatalogManager.RemoteCatalog?.IsAvailable ?? false ? CatalogManager.RemoteCatalog.GetPage(destPageId) : null);
 			// Nothing happens when the remote catalog is unavailable or has no page with that id.
-			if (intent == null) return;
+			if (destPage == null) return;
 
 			// A replacement push is not animated, so the old page can be removed from beneath
 			// without a visible transition.
-			await Current.PushShelfPage(intent, !replaceCurrentPage);
+			await Current.PushShelfPage(destPage, !replaceCurrentPage);
 
 			if (pageToRemove != null)
 				Navigation.RemovePage(pageToRemove);
@@ -609,8 +609,7 @@ namespace ValroVan
 					destructiveOption = null;
 				}
 			}
-			var res = await UserDialogs.Instance.ActionSheetAsync(title, cancelButtonTitle, destructiveOption, null, options);
-			return res;
+			return await UserDialogs.Instance.ActionSheetAsync(title, cancelButtonTitle, destructiveOption, null, options);
 		}
 
 		public IProgressDialog Loading (string text = null)

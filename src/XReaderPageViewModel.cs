@@ -116,14 +116,14 @@ namespace ValroVan
             }
         }
 
-        string currentLocalizationCode;
+        string userPreferredLanguageCode;
         public string UserPreferredLanguageCode
         {
-            get => currentLocalizationCode;
+            get => userPreferredLanguageCode;
             private set
             {
-                if (string.Equals(currentLocalizationCode, value)) return;
-                currentLocalizationCode = value;
+                if (string.Equals(userPreferredLanguageCode, value)) return;
+                userPreferredLanguageCode = value;
                 OnPropertyChanged();
             }
         }
@@ -937,9 +937,8 @@ namespace ValroVan
             }
             else
             {
-                var path = url;
                 IAudioPlayer audioPlayer = AudioManager.Current.CreateAudioPlayer();
-                if (!string.IsNullOrEmpty(path) && audioPlayer.Load(path))
+                if (!string.IsNullOrEmpty(url) && audioPlayer.Load(url))
                 {
                     PageAudioPlayers.Add(audioPlayer);
 
@@ -1558,9 +1557,9 @@ namespace ValroVan
                     case "XPUB.OpenUrl":
                         var url = message.parameters[1];
                         // A third parameter of "true" (any case) opens the link outside the app.
-                        var useSafari = message.parameters[2].ToLower() == "true";
+                        var openExternally = message.parameters[2].ToLower() == "true";
 
-                        if (useSafari)
+                        if (openExternally)
                         {
                             try
                             {

@@ -92,8 +92,7 @@ namespace ValroVan.CyleDor {
                 // mapping attributes apply; a response without "result" throws
                 // KeyNotFoundException.
                 var classroomsJson = JsonConvert.SerializeObject(resultObj["result"]);
-                var rslt = JsonConvert.DeserializeObject<List<MivomexClassroom>>(classroomsJson);                            
-                return rslt;
+                return JsonConvert.DeserializeObject<List<MivomexClassroom>>(classroomsJson);
             }
         }
 
@@ -165,11 +164,11 @@ namespace ValroVan.CyleDor {
                 await Task.Run(() => {
                     JObject resultObj = JObject.Parse(rawResponse);
 
-                    List<MivomexStatEntry> derived1 = resultObj["result"]["studente_groupby_libro_id"].ToObject<List<MivomexStatEntry>>();
-                    List<MivomexStatEntry> derived2 = resultObj["result"]["studente_groupby_competenza_id_livello_id"].ToObject<List<MivomexStatEntry>>();
-                    List<MivomexStatEntry> derived3 = resultObj["result"]["studente_groupby_competenza_id_libro_id"].ToObject<List<MivomexStatEntry>>();
+                    List<MivomexStatEntry> statsByBook = resultObj["result"]["studente_groupby_libro_id"].ToObject<List<MivomexStatEntry>>();
+                    List<MivomexStatEntry> statsByCompetenceAndLevel = resultObj["result"]["studente_groupby_competenza_id_livello_id"].ToObject<List<MivomexStatEntry>>();
+                    List<MivomexStatEntry> statsByCompetenceAndBook = resultObj["result"]["studente_groupby_competenza_id_libro_id"].ToObject<List<MivomexStatEntry>>();
 
-                    rslt = (derived1, derived2, derived3);
+                    rslt = (statsByBook, statsByCompetenceAndLevel, statsByCompetenceAndBook);
                 });
                 
                 return rslt;
@@ -260,10 +259,10 @@ namespace ValroVan.CyleDor {
                     data.Add("class_tokens", profile.Classrooms.Select(c => c.Token).ToList());
                 }
 
-                string j = JsonConvert.SerializeObject(data);
+                string dataJson = JsonConvert.SerializeObject(data);
                 // The data JSON is serialized a second time to become a quoted JavaScript string
                 // literal, escaping its quotes for the script.
-                var paramsScript = $"window.ObbeVo.initDataFromApp({JsonConvert.SerializeObject(j)});";
+                var paramsScript = $"window.ObbeVo.initDataFromApp({JsonConvert.SerializeObject(dataJson)});";
                 args.Parent.ExecuteJavascript(args.Webview, paramsScript);
             });
     }
