@@ -937,7 +937,7 @@ namespace ValroVan
                     string lastUpdateStr = this.GetIssueMetadata(issue, "LastUpdate");
                     // The value is parsed as megabytes with the invariant culture, so "12.5" gives
                     // 12.5 whatever the device locale is.
-                    string fileSizeKbStr = this.GetIssueMetadata(issue, "filesizemb");
+                    string fileSizeMbStr = this.GetIssueMetadata(issue, "filesizemb");
                     string versionStr = this.GetIssueMetadata(issue, "version");
                     try
                     {
@@ -959,8 +959,8 @@ namespace ValroVan
                     catch (FormatException) { }
                     try
                     {
-                        if (!string.IsNullOrEmpty(fileSizeKbStr))
-                            item.FileSizeMB = double.Parse(fileSizeKbStr, NumberStyles.Any, CultureInfo.InvariantCulture);
+                        if (!string.IsNullOrEmpty(fileSizeMbStr))
+                            item.FileSizeMB = double.Parse(fileSizeMbStr, NumberStyles.Any, CultureInfo.InvariantCulture);
                     }
                     catch (FormatException) { }
                     // The version defaults to 1 and stays 1 if the metadata is missing or not an
