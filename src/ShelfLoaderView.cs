@@ -233,9 +233,9 @@ namespace ValroVan
 				// If RotateTo returns before the full duration, for example when interrupted, this
 				// waits out the rest so each turn takes at least the themed time. With 1000 ms and
 				// a return after 400 ms, it waits about 600 ms.
-				var elapsedTime = (startTime + TimeSpan.FromMilliseconds(animationDuration)) - DateTime.Now;
-				if (elapsedTime > TimeSpan.Zero)
-					await Task.Delay(elapsedTime);
+				var remainingTime = (startTime + TimeSpan.FromMilliseconds(animationDuration)) - DateTime.Now;
+				if (remainingTime > TimeSpan.Zero)
+					await Task.Delay(remainingTime);
 			}
 		}
 	}
