@@ -60,12 +60,12 @@ namespace ValroVan
         /// </summary>
         public Color PrimaryBackgroundColor
         {
-            get => backgroundColor;
+            get => primaryBackgroundColor;
             set
             {
-                if (backgroundColor == value)
+                if (primaryBackgroundColor == value)
                     return;
-                backgroundColor = value;
+                primaryBackgroundColor = value;
             }
         }
 
@@ -74,12 +74,12 @@ namespace ValroVan
         /// </summary>
         public Color SecondaryBackgroundColor
         {
-            get => backgroundColor2;
+            get => secondaryBackgroundColor;
             set
             {
-                if (backgroundColor2 == value)
+                if (secondaryBackgroundColor == value)
                     return;
-                backgroundColor2 = value;
+                secondaryBackgroundColor = value;
             }
         }
 
@@ -410,12 +410,12 @@ namespace ValroVan
         /// </summary>
         public string OperationProgressText
         {
-            get => operationProgress;
+            get => operationProgressText;
             set
             {
-                if (string.Equals(operationProgress, value, StringComparison.Ordinal))
+                if (string.Equals(operationProgressText, value, StringComparison.Ordinal))
                     return;
-                operationProgress = value;
+                operationProgressText = value;
             }
         }
 
@@ -642,9 +642,9 @@ namespace ValroVan
             }
         }
 
-        Color backgroundColor;
+        Color primaryBackgroundColor;
 
-        Color backgroundColor2;
+        Color secondaryBackgroundColor;
 
         Thickness layoutPadding;
         int layoutPaddingH;
@@ -672,7 +672,7 @@ namespace ValroVan
         Color actionButtonBackgroundColor;
         bool operationProgressLabelIsVisible;
         bool operationProgressBarIsVisible;
-        string operationProgress;
+        string operationProgressText;
         double operationProgressBarValue;
         bool displayFullDescriptionWithLinks;
         bool displayExpandableDescription;
