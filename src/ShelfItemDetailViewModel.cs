@@ -891,14 +891,14 @@ namespace ValroVan
                     // Each metadata value is matched to the first remote catalog key with the same
                     // name. The loop runs only while a remote catalog is loaded, so without one no
                     // custom metadata appears in the details.
-                    var fieldInfo = CatalogManager.RemoteCatalog.GetItemMetadataKeys().Where(k => k.Name == metaValue.KeyName).FirstOrDefault();
-                    // fieldInfo comes from FirstOrDefault. A metadata key name with no matching key
+                    var metadataKey = CatalogManager.RemoteCatalog.GetItemMetadataKeys().Where(k => k.Name == metaValue.KeyName).FirstOrDefault();
+                    // metadataKey comes from FirstOrDefault. A metadata key name with no matching key
                     // in the remote catalog is skipped.
-                    if (fieldInfo != null && fieldInfo.IncludeInDetails)
+                    if (metadataKey != null && metadataKey.IncludeInDetails)
                     {
                         // The "meta-series" key goes to the subtitle instead of the details list.
                         // If several values carry it, the last one processed wins.
-                        if (fieldInfo.Name == "meta-series")
+                        if (metadataKey.Name == "meta-series")
                         {
                             ItemSubtitle = metaValue.LocalizedValue;
                         }
@@ -906,8 +906,8 @@ namespace ValroVan
                         {
                             // A name already listed (a repeated metadata name, or the Author or
                             // Publisher label) keeps its first value.
-                            if (!itemDetails.ContainsKey(fieldInfo.LocalizedName))
-                                itemDetails.Add(fieldInfo.LocalizedName, metaValue.LocalizedValue);
+                            if (!itemDetails.ContainsKey(metadataKey.LocalizedName))
+                                itemDetails.Add(metadataKey.LocalizedName, metaValue.LocalizedValue);
                         }
                     }
 
