@@ -930,8 +930,8 @@ namespace ValroVan
             // fields gathered so far are still published below.
             try
             {
-                // The publication date is listed only on phones, in the long date pattern of the
-                // app culture.
+                // The publication date is listed only in the Shelf idiom, in the long date pattern
+                // of the app culture.
                 if (App.CurrentIdiom == App.Idiom.Shelf)
                     itemDetails.Add(LocalizedStrings.Published, $"{displayItem.LastUpdate.ToString(App.CurrentCulture.DateTimeFormat.LongDatePattern, App.CurrentCulture)}");
                 if (displayItem.InstallDate != null)
