@@ -494,8 +494,8 @@ namespace ValroVan
 				{
 					if (BoundPage != null)
 					{
-						// The title logo is set only for the catalog's root page on phones, and
-						// only when the image file loads.
+						// The title logo is set only for the catalog's root page in the Shelf
+						// idiom, and only when the image file loads.
 						if (Catalog?.GetRootPage()?.Id == BoundPage?.Id)
 						{
 							string navBarLogoPath = Theme.GetPicture("navigationbar.logo.home.picture");
