@@ -64,7 +64,7 @@ namespace ValroVan
 		{
 			this.FlowDirection = App.CurrentFlowDirection;
 
-			// Idioms other than Phone and PubReader keep the default bar styling.
+			// Idioms other than Shelf and PubReader keep the default bar styling.
 			switch (App.CurrentIdiom) {
 			case App.Idiom.Shelf:
 				HideBarSeparator = true;
