@@ -494,9 +494,9 @@ namespace ValroVan
                                 string pageId = call.parameters[0];
                                 // The second parameter is optional. If it is missing, the
                                 // navigation is not animated.
-                                bool animate = call.parameters.Count >= 2 ? call.parameters[1].ToLowerInvariant().Equals("true") : false;
+                                bool replaceCurrentPage = call.parameters.Count >= 2 ? call.parameters[1].ToLowerInvariant().Equals("true") : false;
 
-                                OnPageLinkClicked(this, (pageId, animate));
+                                OnPageLinkClicked(this, (pageId, replaceCurrentPage));
                             }
                             break;
                         }
