@@ -493,7 +493,7 @@ namespace ValroVan
                             {
                                 string pageId = call.parameters[0];
                                 // The second parameter is optional. If it is missing, the
-                                // navigation is not animated.
+                                // current page is not replaced and the push is animated.
                                 bool replaceCurrentPage = call.parameters.Count >= 2 ? call.parameters[1].ToLowerInvariant().Equals("true") : false;
 
                                 OnPageLinkClicked(this, (pageId, replaceCurrentPage));
