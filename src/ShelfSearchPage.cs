@@ -490,7 +490,7 @@ namespace ValroVan
 		}
 
 		/// <summary>
-		/// When called from the constructor, no bars exist yet, so this only sets CurrentSource.
+		/// With no remote catalog InitSearchUI builds no bars, so this only sets CurrentSource.
 		/// </summary>
 		void SetSearchSource(CatalogItemSource newSource)
 		{
