@@ -121,7 +121,7 @@ namespace ValroVan
 					return GetSearchResultsOnboardingPage();
 			}
 
-			var doc = GetDynamicItemsIds();
+			var itemsIds = GetDynamicItemsIds();
 
 			var page = new CatalogPage("shelf.search")
 			{
@@ -129,9 +129,9 @@ namespace ValroVan
 			};
 
 			// Zero matches show a single "no results" poster in place of an empty section.
-			if (doc.Count() > 0)
+			if (itemsIds.Count() > 0)
 			{
-				page.Sections.Add(new CatalogPageSectionItemsContainer("library.section", doc)
+				page.Sections.Add(new CatalogPageSectionItemsContainer("library.section", itemsIds)
 				{
 					_CssClasses = "library-section library-searchresult-section"
 				});
