@@ -349,8 +349,8 @@ namespace ValroVan
 			{
 				// The Where already keeps only searchable keys, so the inner IncludeInSearch check
 				// always passes.
-				List<CatalogItemMetadataKey> searchKey = CatalogManager.RemoteCatalog.GetItemMetadataKeys().Where(k => k.IncludeInSearch).ToList();
-				if (searchKey.Count > 0)
+				List<CatalogItemMetadataKey> searchKeys = CatalogManager.RemoteCatalog.GetItemMetadataKeys().Where(k => k.IncludeInSearch).ToList();
+				if (searchKeys.Count > 0)
 				{
 					// Filters
 					StackLayout sl = new StackLayout()
@@ -363,7 +363,7 @@ namespace ValroVan
 						Orientation = StackOrientation.Horizontal
 					};
 					SearchCriteriaLayout.Children.Add(sl);
-					foreach (CatalogItemMetadataKey k in searchKey)
+					foreach (CatalogItemMetadataKey k in searchKeys)
 					{
 						if (k.IncludeInSearch)
 						{
