@@ -190,7 +190,7 @@ namespace ValroVan
 					OnProofButtonClicked(ProofButton, new EventArgs());
 			});
 			
-			var all = new StackLayout
+			var texts = new StackLayout
 			{
 				Children =
 				{
@@ -209,8 +209,6 @@ namespace ValroVan
 				HorizontalOptions = LayoutOptions.FillAndExpand,
 			};
 			
-			var texts = all;
-
 			if (Device.Idiom == TargetIdiom.Phone)
 			{
 				// On phones a spacer of one layout padding is put right after the title, at index
