@@ -221,7 +221,7 @@ namespace ValroVan
 				});
 			}
 
-			Layout<View> allWithShare = new StackLayout
+			Layout<View> header = new StackLayout
 			{
 				VerticalOptions = LayoutOptions.Start,
 				HorizontalOptions = LayoutOptions.Fill,
@@ -230,10 +230,8 @@ namespace ValroVan
                 Padding = Theme.GetInteger("detail.layout.padding"),
                 Spacing = Theme.GetInteger("detail.layout.padding")
             };
-			allWithShare.Children.Add(CoverImage);
-            allWithShare.Children.Add(texts);
-
-			Layout<View> all2 = allWithShare;
+			header.Children.Add(CoverImage);
+            header.Children.Add(texts);
 
 			// On other idioms a close button is added to the header. The negative margin with
 			// equal padding enlarges its tap area without moving its visual position.
@@ -256,7 +254,7 @@ namespace ValroVan
 				};
 
 				AutomationProperties.SetName(closeButton, LocalizedStrings.Close);
-				all2.Children.Add(closeButton);
+				header.Children.Add(closeButton);
 			}
 
 			var titleColor = Theme.GetColor("detail.section.title.text.color");
@@ -347,7 +345,7 @@ namespace ValroVan
 				{
 					Children =
 					{
-						all2,
+						header,
 						ContentLayoutWrap
 					},
 					Spacing = 0,
@@ -373,7 +371,7 @@ namespace ValroVan
 				{
 					Children =
 					{
-						all2,
+						header,
 						scrollView
 					},
 					VerticalOptions = LayoutOptions.StartAndExpand,
