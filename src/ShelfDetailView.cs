@@ -335,8 +335,6 @@ namespace ValroVan
 			};
 			View content;
 
-			var ContentLayoutWrap = ContentLayout;
-
 			// On phones the header and the details scroll together. On other idioms the header
 			// stays fixed and only the details scroll.
 			if (Device.Idiom == TargetIdiom.Phone)
@@ -346,7 +344,7 @@ namespace ValroVan
 					Children =
 					{
 						header,
-						ContentLayoutWrap
+						ContentLayout
 					},
 					Spacing = 0,
 					VerticalOptions = LayoutOptions.Start
@@ -364,7 +362,7 @@ namespace ValroVan
 				var scrollView = new ScrollView
 				{
 					VerticalOptions = LayoutOptions.FillAndExpand,
-					Content = ContentLayoutWrap
+					Content = ContentLayout
 				};
 				ScrollView = scrollView;
 				content = new StackLayout
