@@ -21,7 +21,7 @@ namespace ValroVan
                 // The segmented control takes the place of the title.
                 FormsTitleLabel.IsVisible = false;
 
-                var t = new SegmentedTabControl { 
+                var myTabControl = new SegmentedTabControl { 
                     MinimumHeightRequest = 30,
                     HeightRequest = 30, 
                     VerticalOptions = LayoutOptions.Center,
@@ -33,11 +33,9 @@ namespace ValroVan
 
                 // Segment order must follow the numbering of Views, because the selected index is
                 // cast to and from that enum.
-                t.Children.Add(new Label { Text = LocalizedStrings.Device });
-                t.Children.Add(new Label { Text = LocalizedStrings.Cloud });
-                t.Children.Add(new Label { Text = LocalizedStrings.Updates });
-
-                var myTabControl = t;
+                myTabControl.Children.Add(new Label { Text = LocalizedStrings.Device });
+                myTabControl.Children.Add(new Label { Text = LocalizedStrings.Cloud });
+                myTabControl.Children.Add(new Label { Text = LocalizedStrings.Updates });
 
                 myTabControl.Command = new Command(async (obj) => {
                     var newView = (ShelfLibraryContainerPage.Views)obj;
