@@ -81,15 +81,15 @@ namespace ValroVan
         public override string GetItemDefaultActionLabelForPageViewer (CatalogItem.Status status, string itemId, CatalogItem cachedItem = null)
         {
             // A cached item, when given, saves a catalog lookup.
-            var proof = cachedItem ?? CatalogManager.GetItem(itemId, null);
+            var item = cachedItem ?? CatalogManager.GetItem(itemId, null);
 
             // Item not available
-            if (proof == null) 
+            if (item == null) 
                 return null;
 
             // An installed proof shows the sample label even when the status would give another
             // action.
-            if (proof.ProofInstalled) 
+            if (item.ProofInstalled) 
                 return LocalizedStrings.ReadSample;
 
             return base.GetItemDefaultActionLabelForPageViewer (status, itemId, cachedItem);
