@@ -69,7 +69,7 @@ namespace ValroVan
                 // the default stays.
                 if (Theme.GetColorAsString("navigationbar.background.color").Length > 0)
                 {
-                    BarBackgroundColor = (Xamarin.Forms.Color) Theme.GetColor("navigationbar.background.color");
+                    BarBackgroundColor = Theme.GetColor("navigationbar.background.color");
                 }
             }
             else
@@ -89,7 +89,7 @@ namespace ValroVan
             if (Theme.GetColorAsString("navigationbar.text.color").Length > 0)
             {
                 UnselectedTabColor = Xamarin.Forms.Color.FromRgba(0.0, 0.0, 0.0, 0.5);
-                SelectedTabColor = (Xamarin.Forms.Color)Theme.GetColor("navigationbar.text.color");
+                SelectedTabColor = Theme.GetColor("navigationbar.text.color");
             }
 
             Title = LocalizedStrings.Library;
