@@ -364,7 +364,7 @@ namespace ValroVan
             }
 
 
-            (App.CustomActions.ApplyPageMenuCustomization as Command)?.Execute(this);
+            App.CustomActions.ApplyPageMenuCustomization?.Execute(this);
 
 
             //
@@ -395,7 +395,7 @@ namespace ValroVan
                 }
             }
 
-            (App.CustomActions.ApplyPageMenuCustomization2 as Command)?.Execute(this);
+            App.CustomActions.ApplyPageMenuCustomization2?.Execute(this);
 
             //
             // Localization section
