@@ -461,15 +461,15 @@ namespace ValroVan
 
             // The Share entry appears only if the catalog has a share link key for the current
             // platform with a localized value. Other platforms never show it.
-            var shareLinks = CatalogManager.RemoteCatalog?.GetItemMetadataKeys();
+            var metadataKeys = CatalogManager.RemoteCatalog?.GetItemMetadataKeys();
             var hasShareLink = false;
             if (Device.RuntimePlatform == Device.iOS)
             {
-                hasShareLink = shareLinks?.FirstOrDefault(k => k.Name.Equals("sharelink-appstore"))?.LocalizedName != null;
+                hasShareLink = metadataKeys?.FirstOrDefault(k => k.Name.Equals("sharelink-appstore"))?.LocalizedName != null;
             }
             else if (Device.RuntimePlatform == Device.Android)
             {
-                hasShareLink = shareLinks?.FirstOrDefault(k => k.Name.Equals("sharelink-googleplay"))?.LocalizedName != null;
+                hasShareLink = metadataKeys?.FirstOrDefault(k => k.Name.Equals("sharelink-googleplay"))?.LocalizedName != null;
             }
             if (hasShareLink)
             {
