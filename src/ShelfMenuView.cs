@@ -345,7 +345,7 @@ namespace ValroVan
 
                 if (App.Config.Shelf.UI.Menu.Stats == true)
                 {
-                    var btnLMSClasses = AddMenuItem(LocalizedStrings.MyStatistics, Theme.GetPicture("menu.lms.stats.picture"), this, new Command(async () =>
+                    var btnLMSStats = AddMenuItem(LocalizedStrings.MyStatistics, Theme.GetPicture("menu.lms.stats.picture"), this, new Command(async () =>
                     {
                         await ShelfPage.SetPageMenuVisible(false, true, 100);
 
