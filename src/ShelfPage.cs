@@ -615,7 +615,7 @@ namespace ValroVan
 				if (sectionGeneric is CatalogPageSectionRecentItemsContainer)
 				{
 					var section = sectionGeneric as CatalogPageSectionRecentItemsContainer;
-					var pageViewer = this.PageViewer as ShelfPageContentView;
+					var pageViewer = this.PageViewer;
 					var sectionRendered = pageViewer.RenderSection(section);
 					// Quotes in the rendered markup are escaped and newlines stripped so the
 					// markup fits inside a double-quoted JavaScript string literal.
