@@ -504,7 +504,7 @@ namespace ValroVan
                                 var logoImage = FileManager.ReadLocalImage(navBarLogoPath);
                                 if (logoImage != null)
                                 {
-                                    NavigationPage.SetTitleView(this, new Grid() { ColumnDefinitions = { new ColumnDefinition() { Width = GridLength.Auto }, new ColumnDefinition() { Width = new GridLength(1, GridUnitType.Star) } }, Margin = new Thickness(2, 0, 20, 0), Padding = (Thickness)0, ColumnSpacing = 0, RowSpacing = 0, Children = { new Image() { Source = logoImage, Margin = (Thickness)0, VerticalOptions = LayoutOptions.Center, HeightRequest = 35 } } });
+                                    NavigationPage.SetTitleView(this, new Grid() { ColumnDefinitions = { new ColumnDefinition() { Width = GridLength.Auto }, new ColumnDefinition() { Width = new GridLength(1, GridUnitType.Star) } }, Margin = new Thickness(2, 0, 20, 0), Padding = 0, ColumnSpacing = 0, RowSpacing = 0, Children = { new Image() { Source = logoImage, Margin = 0, VerticalOptions = LayoutOptions.Center, HeightRequest = 35 } } });
                                 }
 							}
 						}
