@@ -1417,8 +1417,8 @@ namespace ValroVan
 			}
 			else if (!string.IsNullOrEmpty(ConfirmationDialogTitle))
 			{
-				string title = items.Count == 1 ? string.Format(LocalizedStrings.DoYouWantToDownloadXNow, items[0].Title) : string.Format(LocalizedStrings.DoYouWantToDownloadXItemsNow, items.Count);
-				if (!await UIManager.Current.ConfirmAsync(ConfirmationDialogTitle, title, LocalizedStrings.DownloadNow, LocalizedStrings.DownloadLater))
+				string message = items.Count == 1 ? string.Format(LocalizedStrings.DoYouWantToDownloadXNow, items[0].Title) : string.Format(LocalizedStrings.DoYouWantToDownloadXItemsNow, items.Count);
+				if (!await UIManager.Current.ConfirmAsync(ConfirmationDialogTitle, message, LocalizedStrings.DownloadNow, LocalizedStrings.DownloadLater))
 					return false;
 			}
 
