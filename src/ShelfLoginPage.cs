@@ -154,14 +154,14 @@ namespace ValroVan
 				formRoot.Spacing = 15;
 			}
 
-			var startAlign = LayoutOptions.StartAndExpand;
-			var endAlign = LayoutOptions.Start;
+			var headerHorizontalOptions = LayoutOptions.StartAndExpand;
+			var headerVerticalOptions = LayoutOptions.Start;
 			var signUpHeaderColor = Theme.GetColor(new string[] { "login.heading.text.color", "detail.section.title.text.color" });
 			var headerFont = Theme.GetString("detail.title.font.family");
 			var headerFontSize = Theme.GetFloat("detail.title.font.size");
 			var headerFontAttributes = Theme.GetFontAttributes("detail.title.font.attributes");
-			var startAlign2 = LayoutOptions.StartAndExpand;
-			var endAlign2 = LayoutOptions.Start;
+			var labelHorizontalOptions = LayoutOptions.StartAndExpand;
+			var labelVerticalOptions = LayoutOptions.Start;
 			var labelColor = Theme.GetColor(new string[] { "login.text.color", "detail.section.field.text.color" });
 			var labelFont = Theme.GetString("detail.section.field.font.family");
 			var labelFontSize = Theme.GetFloat("detail.section.field.font.size");
@@ -197,8 +197,8 @@ namespace ValroVan
 			{
 				Label signUpHeader = new Label
 				{
-					HorizontalOptions = startAlign,
-					VerticalOptions = endAlign,
+					HorizontalOptions = headerHorizontalOptions,
+					VerticalOptions = headerVerticalOptions,
 					Text = LocalizedStrings.LoginWinCreateAccountTitle,
 					FontFamily = headerFont,
 					FontSize = headerFontSize,
@@ -211,8 +211,8 @@ namespace ValroVan
 				{
 					Label signUpLabel = new Label
 					{
-						HorizontalOptions = startAlign2,
-						VerticalOptions = endAlign2,
+						HorizontalOptions = labelHorizontalOptions,
+						VerticalOptions = labelVerticalOptions,
 						Text = LocalizedStrings.LoginWinCreateAccountExplanation,
 						FontFamily = labelFont,
 						FontSize = labelFontSize,
@@ -248,8 +248,8 @@ namespace ValroVan
 
 			var loginHeader = new Label
 			{
-				HorizontalOptions = startAlign,
-				VerticalOptions = endAlign,
+				HorizontalOptions = headerHorizontalOptions,
+				VerticalOptions = headerVerticalOptions,
 				Text = LocalizedStrings.LoginWinSignInTitle,
 				FontFamily = headerFont,
 				FontSize = headerFontSize,
