@@ -174,7 +174,7 @@ namespace ValroVan
                 NavigationPage.SetBackButtonTitle(this, "");
             }
             
-            var heightOfScreen = DeviceManager.ScreenMaxSidePoints;
+            var maxSidePoints = DeviceManager.ScreenMaxSidePoints;
 
             BackgroundColor = Theme.GetColor("login.background.primary.color", "detail.background.primary.color");
 
@@ -291,7 +291,7 @@ namespace ValroVan
 
             // Phones under 736 points on their longer side get padding and spacing of 10 instead
             // of 15.
-            if (Device.Idiom == TargetIdiom.Phone && heightOfScreen < 736)
+            if (Device.Idiom == TargetIdiom.Phone && maxSidePoints < 736)
             {
                 contentArea.Padding = 10;
                 contentArea.Spacing = 10;
@@ -329,9 +329,9 @@ namespace ValroVan
             
             View logoImage = null;
             // Logo
-            if (hasTopImage && !(Device.Idiom == TargetIdiom.Phone && heightOfScreen < 568))
+            if (hasTopImage && !(Device.Idiom == TargetIdiom.Phone && maxSidePoints < 568))
             {
-                var imageSize = Device.Idiom == TargetIdiom.Phone && heightOfScreen < 667 ? 90 : 160;
+                var imageSize = Device.Idiom == TargetIdiom.Phone && maxSidePoints < 667 ? 90 : 160;
                 logoImage = new Image
                 {
                     Source = !string.IsNullOrEmpty(Theme.GetPicture("login.logo.picture")) ? FileManager.ReadLocalImage(Theme.GetPicture("login.logo.picture")) : ImageSource.FromResource("appIcon.png", Assembly.GetExecutingAssembly()),
@@ -344,7 +344,7 @@ namespace ValroVan
                 AutomationProperties.SetIsInAccessibleTree(logoImage, false);
 
                 // Spacer
-                if (Device.Idiom != TargetIdiom.Phone || heightOfScreen >= 667)
+                if (Device.Idiom != TargetIdiom.Phone || maxSidePoints >= 667)
                     contentArea.Children.Add(new BoxView
                     { BackgroundColor = Color.Transparent, HeightRequest = 15 });
             }
