@@ -349,7 +349,7 @@ namespace ValroVan
                     { BackgroundColor = Color.Transparent, HeightRequest = 15 });
             }
 
-            var verifyPhoneBoxLabelLabel = new Label
+            var headingLabel = new Label
             {
                 HorizontalOptions = horizontalOptionsStartAndExpand,
                 VerticalOptions = horizontalOptionsStart,
@@ -359,7 +359,7 @@ namespace ValroVan
                 FontAttributes = headingLabelFontAttributes,
                 TextColor = headingLabelColor
             };
-            contentArea.Children.Add(verifyPhoneBoxLabelLabel);
+            contentArea.Children.Add(headingLabel);
 
             if (!String.IsNullOrWhiteSpace(LocalizedStrings.LoginWinCreateAccountExplanation))
             {
