@@ -303,7 +303,7 @@ namespace ValroVan
             }
             
             LayoutOptions horizontalOptionsStartAndExpand = LayoutOptions.StartAndExpand;
-            LayoutOptions horizontalOptionsStart = LayoutOptions.Start;
+            LayoutOptions verticalOptionsStart = LayoutOptions.Start;
 
             // Heading
             Color headingLabelColor = Theme.GetColor("login.heading.text.color", "detail.section.title.text.color");
@@ -352,7 +352,7 @@ namespace ValroVan
             var headingLabel = new Label
             {
                 HorizontalOptions = horizontalOptionsStartAndExpand,
-                VerticalOptions = horizontalOptionsStart,
+                VerticalOptions = verticalOptionsStart,
                 Text = LocalizedStrings.LoginWinCreateAccountTitle,
                 FontFamily = headingLabelFontName,
                 FontSize = headingLabelSize,
@@ -502,7 +502,7 @@ namespace ValroVan
                     var groupLabelLabel = new Label
                     {
                         HorizontalOptions = horizontalOptionsStartAndExpand,
-                        VerticalOptions = horizontalOptionsStart,
+                        VerticalOptions = verticalOptionsStart,
                         Text = m.GroupLabel,
                         FontFamily = fieldLabelFontName,
                         FontSize = fieldLabelFontSize,
