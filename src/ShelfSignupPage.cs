@@ -311,8 +311,8 @@ namespace ValroVan
             double headingLabelSize = Theme.GetFloat("detail.title.font.size");
             FontAttributes headingLabelFontAttributes = Theme.GetFontAttributes("detail.title.font.attributes");
             
-            LayoutOptions horizontalOptionsButton = LayoutOptions.StartAndExpand;
-            LayoutOptions verticalOptionsButton = LayoutOptions.Start;
+            LayoutOptions descriptionHorizontalOptions = LayoutOptions.StartAndExpand;
+            LayoutOptions descriptionVerticalOptions = LayoutOptions.Start;
 
             // Field
             Color fieldLabelColor = Theme.GetColor("login.text.color", "detail.section.field.text.color");
@@ -365,8 +365,8 @@ namespace ValroVan
             {
                 var descLabel = new Label
                 {
-                    HorizontalOptions = horizontalOptionsButton,
-                    VerticalOptions = verticalOptionsButton,
+                    HorizontalOptions = descriptionHorizontalOptions,
+                    VerticalOptions = descriptionVerticalOptions,
                     Text = LocalizedStrings.LoginWinCreateAccountExplanation,
                     FontFamily = fieldLabelFontName,
                     FontSize = fieldLabelFontSize,
