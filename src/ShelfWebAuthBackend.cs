@@ -56,7 +56,7 @@ namespace ValroVan
 					var responseString = await response.Content.ReadAsStringAsync();
 					// A 403 is the one status reported as wrong credentials, and it returns before
 					// Logout runs; every other failure clears the session below.
-					if ((int)response.StatusCode == 403)
+					if (response.StatusCode == System.Net.HttpStatusCode.Forbidden)
 					{
 						return new LoginResult(LoginResultState.FailedWrongCredentials);
 					} else if(!response.IsSuccessStatusCode) {
