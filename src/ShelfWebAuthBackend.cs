@@ -78,8 +78,8 @@ namespace ValroVan
 						userProfile = new UserProfile{
 							UserId = UserId,
 							Tag = result["tag"].Value<string>(),
-							DisplayName = (string)email,
-							Email = (string)email
+							DisplayName = email,
+							Email = email
 						};
 						ShelfCmsBackend.Current.SetCurrentSession(userName, SessionToken);
 						loginOK = true;
