@@ -99,9 +99,9 @@ namespace ValroVan
                         content.Add(new KeyValuePair<string, string>("surname", surname));
                     }
                 }
-                var iContent = new FormUrlEncodedContent(content);
+                var formContent = new FormUrlEncodedContent(content);
 
-                HttpResponseMessage response = await client.PostAsync(url, iContent);
+                HttpResponseMessage response = await client.PostAsync(url, formContent);
 				var result = await response.Content.ReadAsStringAsync();
 				if (response.IsSuccessStatusCode)
 					return true;
@@ -145,7 +145,7 @@ namespace ValroVan
 				};
 				using (var client = new HttpClient(handler))
 				{
-					var iContent = new FormUrlEncodedContent(new[]
+					var formContent = new FormUrlEncodedContent(new[]
 					{
 						new KeyValuePair<string, string>("username", userName),
 						new KeyValuePair<string, string>("password", password),
@@ -153,7 +153,7 @@ namespace ValroVan
 						new KeyValuePair<string, string>("device_id", ShelfCmsBackend.Current.apiDeviceId),
 					});
 
-					HttpResponseMessage response = await client.PostAsync(url, iContent);
+					HttpResponseMessage response = await client.PostAsync(url, formContent);
 					var result = await response.Content.ReadAsStringAsync();
 					if (response.StatusCode == HttpStatusCode.Forbidden)
 						return new LoginResult(LoginResultState.FailedWrongCredentials, null); // username, password not ok
@@ -292,13 +292,13 @@ namespace ValroVan
                 {
                     using (var client = GetHttpClient())
                     {
-                        var iContent = new FormUrlEncodedContent(new[]
+                        var formContent = new FormUrlEncodedContent(new[]
                         {
                                 new KeyValuePair<string, string>("username", mail),
                                 new KeyValuePair<string, string>("language", App.CurrentLocalization)
                             });
 
-                        HttpResponseMessage response = await client.PostAsync(url, iContent);
+                        HttpResponseMessage response = await client.PostAsync(url, formContent);
                         var result = await response.Content.ReadAsStringAsync();
                         if (response.IsSuccessStatusCode)
                         {
