@@ -266,7 +266,7 @@ namespace ValroVan
                 return;
             }
 
-            var r = await UserDialogs.Instance.PromptAsync(new PromptConfig()
+            var promptResult = await UserDialogs.Instance.PromptAsync(new PromptConfig()
             {
                 Title = LocalizedStrings.LoginWinForgotPasswordLabel,
                 Message = LocalizedStrings.LoginWinEmailPlaceholder,
@@ -276,9 +276,9 @@ namespace ValroVan
                 InputType = InputType.Email
             });
             // if we click cancel or do not enter mail: do nothing
-            if (!r.Ok)
+            if (!promptResult.Ok)
                 return;
-            string mail = r.Text;
+            string mail = promptResult.Text;
             if (string.IsNullOrEmpty(mail))
                 return;
 
