@@ -424,8 +424,7 @@ namespace ValroVan
 					if (response.IsSuccessStatusCode)
 					{
 						var json = JsonConvert.DeserializeObject<Dictionary<string, string>>(result);
-						var otp = json["otp"];
-						return otp;
+						return json["otp"];
 					}
 					return null;
 				}
