@@ -222,9 +222,9 @@ namespace ValroVan
                 if (MusicService.Current?.Playback?.Player != null)
                 {
                     // A speed of 1.5 plays a track of 60 s in 40 s.
-                    var pp = new Android.Media.PlaybackParams();
-                    pp.SetSpeed(playbackSpeed);
-                    MusicService.Current.Playback.Player.PlaybackParams = pp;
+                    var playbackParams = new Android.Media.PlaybackParams();
+                    playbackParams.SetSpeed(playbackSpeed);
+                    MusicService.Current.Playback.Player.PlaybackParams = playbackParams;
                 }
             }
 
