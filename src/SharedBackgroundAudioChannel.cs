@@ -236,14 +236,14 @@ namespace ValroVan
         public async Task SetPlaylist(string label, string coverImage, List<(string Url, string Title)> urlsWithTitles, int currentIndex, bool autoplay = true)
         {
             await MusicService.EnsureServiceStarted();
-            var p = MusicService.Current.Playback;
+            var playback = MusicService.Current.Playback;
 
-            await p.Queue.Clear(false); 
-            await p.Queue.Add(urlsWithTitles.Select(item => 
+            await playback.Queue.Clear(false); 
+            await playback.Queue.Add(urlsWithTitles.Select(item => 
             {
                 return new MediaQueueItem(label, "Lanrovan", item.Url, coverImage, item.Title, "");
             }));
-            await p.Queue.PlayQueueItem(currentIndex, autoplay);
+            await playback.Queue.PlayQueueItem(currentIndex, autoplay);
 
             CurrentLabel = label;
             CurrentCoverImage = coverImage;
