@@ -69,7 +69,7 @@ namespace ValroVan
 				HorizontalTextAlignment = TextAlignment.Center,
 			};
 
-			var copyrightTextAlignment = LayoutOptions.CenterAndExpand;
+			var versionHorizontalOptions = LayoutOptions.CenterAndExpand;
 			var sectionFieldTextColor = Theme.GetColor ("detail.section.field.text.color");
             var sectionFieldFontFamily = Theme.GetString ("detail.section.field.font.family");
             var sectionFieldFontSize = Theme.GetFloat ("detail.section.field.font.size");
@@ -136,7 +136,7 @@ namespace ValroVan
 			// 2.1/64)", with version, build and short version; on UWP the build is left out, as in
 			// "3.4 (2.1)". The second line is the fixed "Powered by" text.
 			VersionLabel = new Label() {
-                HorizontalOptions = copyrightTextAlignment,
+                HorizontalOptions = versionHorizontalOptions,
 				VerticalOptions = LayoutOptions.End,
 				Text = string.Format("{0}\n{1}", 
                                      string.Format(LocalizedStrings.VersionX, (Device.RuntimePlatform != Device.UWP ? $"{versionString} ({buildString} - {rovVersion})" : $"{versionString} ({rovVersion})")),
