@@ -99,9 +99,9 @@ namespace ValroVan
                         content.Add(new KeyValuePair<string, string>("surname", surname));
                     }
                 }
-                var iContent = new FormUrlEncodedContent(content);
+                var formContent = new FormUrlEncodedContent(content);
 
-                HttpResponseMessage response = await client.PostAsync(url, iContent);
+                HttpResponseMessage response = await client.PostAsync(url, formContent);
 				var result = await response.Content.ReadAsStringAsync();
 				if (response.IsSuccessStatusCode)
 					return true;
@@ -145,7 +145,7 @@ namespace ValroVan
 				};
 				using (var client = new HttpClient(handler))
 				{
-					var iContent = new FormUrlEncodedContent(new[]
+					var formContent = new FormUrlEncodedContent(new[]
 					{
 						new KeyValuePair<string, string>("username", userName),
 						new KeyValuePair<string, string>("password", password),
@@ -153,7 +153,7 @@ namespace ValroVan
 						new KeyValuePair<string, string>("device_id", ShelfCmsBackend.Current.apiDeviceId),
 					});
 
-					HttpResponseMessage response = await client.PostAsync(url, iContent);
+					HttpResponseMessage response = await client.PostAsync(url, formContent);
 					var result = await response.Content.ReadAsStringAsync();
 					if (response.StatusCode == HttpStatusCode.Forbidden)
 						return new LoginResult(LoginResultState.FailedWrongCredentials, null); // username, password not ok
@@ -266,7 +266,7 @@ namespace ValroVan
                 return;
             }
 
-            var r = await UserDialogs.Instance.PromptAsync(new PromptConfig()
+            var promptResult = await UserDialogs.Instance.PromptAsync(new PromptConfig()
             {
                 Title = LocalizedStrings.LoginWinForgotPasswordLabel,
                 Message = LocalizedStrings.LoginWinEmailPlaceholder,
@@ -276,9 +276,9 @@ namespace ValroVan
                 InputType = InputType.Email
             });
             // if we click cancel or do not enter mail: do nothing
-            if (!r.Ok)
+            if (!promptResult.Ok)
                 return;
-            string mail = r.Text;
+            string mail = promptResult.Text;
             if (string.IsNullOrEmpty(mail))
                 return;
 
@@ -292,13 +292,13 @@ namespace ValroVan
                 {
                     using (var client = GetHttpClient())
                     {
-                        var iContent = new FormUrlEncodedContent(new[]
+                        var formContent = new FormUrlEncodedContent(new[]
                         {
                                 new KeyValuePair<string, string>("username", mail),
                                 new KeyValuePair<string, string>("language", App.CurrentLocalization)
                             });
 
-                        HttpResponseMessage response = await client.PostAsync(url, iContent);
+                        HttpResponseMessage response = await client.PostAsync(url, formContent);
                         var result = await response.Content.ReadAsStringAsync();
                         if (response.IsSuccessStatusCode)
                         {
@@ -424,8 +424,7 @@ namespace ValroVan
 					if (response.IsSuccessStatusCode)
 					{
 						var json = JsonConvert.DeserializeObject<Dictionary<string, string>>(result);
-						var otp = json["otp"];
-						return otp;
+						return json["otp"];
 					}
 					return null;
 				}

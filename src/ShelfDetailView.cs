@@ -190,7 +190,7 @@ namespace ValroVan
 					OnProofButtonClicked(ProofButton, new EventArgs());
 			});
 			
-			var all = new StackLayout
+			var texts = new StackLayout
 			{
 				Children =
 				{
@@ -209,8 +209,6 @@ namespace ValroVan
 				HorizontalOptions = LayoutOptions.FillAndExpand,
 			};
 			
-			var texts = all;
-
 			if (Device.Idiom == TargetIdiom.Phone)
 			{
 				// On phones a spacer of one layout padding is put right after the title, at index
@@ -223,7 +221,7 @@ namespace ValroVan
 				});
 			}
 
-			Layout<View> allWithShare = new StackLayout
+			Layout<View> header = new StackLayout
 			{
 				VerticalOptions = LayoutOptions.Start,
 				HorizontalOptions = LayoutOptions.Fill,
@@ -232,10 +230,8 @@ namespace ValroVan
                 Padding = Theme.GetInteger("detail.layout.padding"),
                 Spacing = Theme.GetInteger("detail.layout.padding")
             };
-			allWithShare.Children.Add(CoverImage);
-            allWithShare.Children.Add(texts);
-
-			Layout<View> all2 = allWithShare;
+			header.Children.Add(CoverImage);
+            header.Children.Add(texts);
 
 			// On other idioms a close button is added to the header. The negative margin with
 			// equal padding enlarges its tap area without moving its visual position.
@@ -258,7 +254,7 @@ namespace ValroVan
 				};
 
 				AutomationProperties.SetName(closeButton, LocalizedStrings.Close);
-				all2.Children.Add(closeButton);
+				header.Children.Add(closeButton);
 			}
 
 			var titleColor = Theme.GetColor("detail.section.title.text.color");
@@ -339,8 +335,6 @@ namespace ValroVan
 			};
 			View content;
 
-			var ContentLayoutWrap = ContentLayout;
-
 			// On phones the header and the details scroll together. On other idioms the header
 			// stays fixed and only the details scroll.
 			if (Device.Idiom == TargetIdiom.Phone)
@@ -349,8 +343,8 @@ namespace ValroVan
 				{
 					Children =
 					{
-						all2,
-						ContentLayoutWrap
+						header,
+						ContentLayout
 					},
 					Spacing = 0,
 					VerticalOptions = LayoutOptions.Start
@@ -368,14 +362,14 @@ namespace ValroVan
 				var scrollView = new ScrollView
 				{
 					VerticalOptions = LayoutOptions.FillAndExpand,
-					Content = ContentLayoutWrap
+					Content = ContentLayout
 				};
 				ScrollView = scrollView;
 				content = new StackLayout
 				{
 					Children =
 					{
-						all2,
+						header,
 						scrollView
 					},
 					VerticalOptions = LayoutOptions.StartAndExpand,

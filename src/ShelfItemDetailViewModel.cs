@@ -60,12 +60,12 @@ namespace ValroVan
         /// </summary>
         public Color PrimaryBackgroundColor
         {
-            get => backgroundColor;
+            get => primaryBackgroundColor;
             set
             {
-                if (backgroundColor == value)
+                if (primaryBackgroundColor == value)
                     return;
-                backgroundColor = value;
+                primaryBackgroundColor = value;
             }
         }
 
@@ -74,12 +74,12 @@ namespace ValroVan
         /// </summary>
         public Color SecondaryBackgroundColor
         {
-            get => backgroundColor2;
+            get => secondaryBackgroundColor;
             set
             {
-                if (backgroundColor2 == value)
+                if (secondaryBackgroundColor == value)
                     return;
-                backgroundColor2 = value;
+                secondaryBackgroundColor = value;
             }
         }
 
@@ -410,12 +410,12 @@ namespace ValroVan
         /// </summary>
         public string OperationProgressText
         {
-            get => operationProgress;
+            get => operationProgressText;
             set
             {
-                if (string.Equals(operationProgress, value, StringComparison.Ordinal))
+                if (string.Equals(operationProgressText, value, StringComparison.Ordinal))
                     return;
-                operationProgress = value;
+                operationProgressText = value;
             }
         }
 
@@ -642,9 +642,9 @@ namespace ValroVan
             }
         }
 
-        Color backgroundColor;
+        Color primaryBackgroundColor;
 
-        Color backgroundColor2;
+        Color secondaryBackgroundColor;
 
         Thickness layoutPadding;
         int layoutPaddingH;
@@ -672,7 +672,7 @@ namespace ValroVan
         Color actionButtonBackgroundColor;
         bool operationProgressLabelIsVisible;
         bool operationProgressBarIsVisible;
-        string operationProgress;
+        string operationProgressText;
         double operationProgressBarValue;
         bool displayFullDescriptionWithLinks;
         bool displayExpandableDescription;
@@ -891,14 +891,14 @@ namespace ValroVan
                     // Each metadata value is matched to the first remote catalog key with the same
                     // name. The loop runs only while a remote catalog is loaded, so without one no
                     // custom metadata appears in the details.
-                    var fieldInfo = CatalogManager.RemoteCatalog.GetItemMetadataKeys().Where(k => k.Name == metaValue.KeyName).FirstOrDefault();
-                    // fieldInfo comes from FirstOrDefault. A metadata key name with no matching key
+                    var metadataKey = CatalogManager.RemoteCatalog.GetItemMetadataKeys().Where(k => k.Name == metaValue.KeyName).FirstOrDefault();
+                    // metadataKey comes from FirstOrDefault. A metadata key name with no matching key
                     // in the remote catalog is skipped.
-                    if (fieldInfo != null && fieldInfo.IncludeInDetails)
+                    if (metadataKey != null && metadataKey.IncludeInDetails)
                     {
                         // The "meta-series" key goes to the subtitle instead of the details list.
                         // If several values carry it, the last one processed wins.
-                        if (fieldInfo.Name == "meta-series")
+                        if (metadataKey.Name == "meta-series")
                         {
                             ItemSubtitle = metaValue.LocalizedValue;
                         }
@@ -906,8 +906,8 @@ namespace ValroVan
                         {
                             // A name already listed (a repeated metadata name, or the Author or
                             // Publisher label) keeps its first value.
-                            if (!itemDetails.ContainsKey(fieldInfo.LocalizedName))
-                                itemDetails.Add(fieldInfo.LocalizedName, metaValue.LocalizedValue);
+                            if (!itemDetails.ContainsKey(metadataKey.LocalizedName))
+                                itemDetails.Add(metadataKey.LocalizedName, metaValue.LocalizedValue);
                         }
                     }
 
@@ -930,8 +930,8 @@ namespace ValroVan
             // fields gathered so far are still published below.
             try
             {
-                // The publication date is listed only on phones, in the long date pattern of the
-                // app culture.
+                // The publication date is listed only in the Shelf idiom, in the long date pattern
+                // of the app culture.
                 if (App.CurrentIdiom == App.Idiom.Shelf)
                     itemDetails.Add(LocalizedStrings.Published, $"{displayItem.LastUpdate.ToString(App.CurrentCulture.DateTimeFormat.LongDatePattern, App.CurrentCulture)}");
                 if (displayItem.InstallDate != null)

@@ -21,7 +21,7 @@ namespace ValroVan
                 // The segmented control takes the place of the title.
                 FormsTitleLabel.IsVisible = false;
 
-                var t = new SegmentedTabControl { 
+                var myTabControl = new SegmentedTabControl { 
                     MinimumHeightRequest = 30,
                     HeightRequest = 30, 
                     VerticalOptions = LayoutOptions.Center,
@@ -33,11 +33,9 @@ namespace ValroVan
 
                 // Segment order must follow the numbering of Views, because the selected index is
                 // cast to and from that enum.
-                t.Children.Add(new Label { Text = LocalizedStrings.Device });
-                t.Children.Add(new Label { Text = LocalizedStrings.Cloud });
-                t.Children.Add(new Label { Text = LocalizedStrings.Updates });
-
-                var myTabControl = t;
+                myTabControl.Children.Add(new Label { Text = LocalizedStrings.Device });
+                myTabControl.Children.Add(new Label { Text = LocalizedStrings.Cloud });
+                myTabControl.Children.Add(new Label { Text = LocalizedStrings.Updates });
 
                 myTabControl.Command = new Command(async (obj) => {
                     var newView = (ShelfLibraryContainerPage.Views)obj;
@@ -83,15 +81,15 @@ namespace ValroVan
         public override string GetItemDefaultActionLabelForPageViewer (CatalogItem.Status status, string itemId, CatalogItem cachedItem = null)
         {
             // A cached item, when given, saves a catalog lookup.
-            var proof = cachedItem ?? CatalogManager.GetItem(itemId, null);
+            var item = cachedItem ?? CatalogManager.GetItem(itemId, null);
 
             // Item not available
-            if (proof == null) 
+            if (item == null) 
                 return null;
 
             // An installed proof shows the sample label even when the status would give another
             // action.
-            if (proof.ProofInstalled) 
+            if (item.ProofInstalled) 
                 return LocalizedStrings.ReadSample;
 
             return base.GetItemDefaultActionLabelForPageViewer (status, itemId, cachedItem);

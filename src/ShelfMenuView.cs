@@ -345,7 +345,7 @@ namespace ValroVan
 
                 if (App.Config.Shelf.UI.Menu.Stats == true)
                 {
-                    var btnLMSClasses = AddMenuItem(LocalizedStrings.MyStatistics, Theme.GetPicture("menu.lms.stats.picture"), this, new Command(async () =>
+                    var btnLMSStats = AddMenuItem(LocalizedStrings.MyStatistics, Theme.GetPicture("menu.lms.stats.picture"), this, new Command(async () =>
                     {
                         await ShelfPage.SetPageMenuVisible(false, true, 100);
 
@@ -364,7 +364,7 @@ namespace ValroVan
             }
 
 
-            (App.CustomActions.ApplyPageMenuCustomization as Command)?.Execute(this);
+            App.CustomActions.ApplyPageMenuCustomization?.Execute(this);
 
 
             //
@@ -395,7 +395,7 @@ namespace ValroVan
                 }
             }
 
-            (App.CustomActions.ApplyPageMenuCustomization2 as Command)?.Execute(this);
+            App.CustomActions.ApplyPageMenuCustomization2?.Execute(this);
 
             //
             // Localization section
@@ -461,15 +461,15 @@ namespace ValroVan
 
             // The Share entry appears only if the catalog has a share link key for the current
             // platform with a localized value. Other platforms never show it.
-            var shareLinks = CatalogManager.RemoteCatalog?.GetItemMetadataKeys();
+            var metadataKeys = CatalogManager.RemoteCatalog?.GetItemMetadataKeys();
             var hasShareLink = false;
             if (Device.RuntimePlatform == Device.iOS)
             {
-                hasShareLink = shareLinks?.FirstOrDefault(k => k.Name.Equals("sharelink-appstore"))?.LocalizedName != null;
+                hasShareLink = metadataKeys?.FirstOrDefault(k => k.Name.Equals("sharelink-appstore"))?.LocalizedName != null;
             }
             else if (Device.RuntimePlatform == Device.Android)
             {
-                hasShareLink = shareLinks?.FirstOrDefault(k => k.Name.Equals("sharelink-googleplay"))?.LocalizedName != null;
+                hasShareLink = metadataKeys?.FirstOrDefault(k => k.Name.Equals("sharelink-googleplay"))?.LocalizedName != null;
             }
             if (hasShareLink)
             {

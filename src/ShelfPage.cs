@@ -494,8 +494,8 @@ namespace ValroVan
 				{
 					if (BoundPage != null)
 					{
-						// The title logo is set only for the catalog's root page on phones, and
-						// only when the image file loads.
+						// The title logo is set only for the catalog's root page in the Shelf
+						// idiom, and only when the image file loads.
 						if (Catalog?.GetRootPage()?.Id == BoundPage?.Id)
 						{
 							string navBarLogoPath = Theme.GetPicture("navigationbar.logo.home.picture");
@@ -504,7 +504,7 @@ namespace ValroVan
                                 var logoImage = FileManager.ReadLocalImage(navBarLogoPath);
                                 if (logoImage != null)
                                 {
-                                    NavigationPage.SetTitleView(this, new Grid() { ColumnDefinitions = { new ColumnDefinition() { Width = GridLength.Auto }, new ColumnDefinition() { Width = new GridLength(1, GridUnitType.Star) } }, Margin = new Thickness(2, 0, 20, 0), Padding = (Thickness)0, ColumnSpacing = 0, RowSpacing = 0, Children = { new Image() { Source = logoImage, Margin = (Thickness)0, VerticalOptions = LayoutOptions.Center, HeightRequest = 35 } } });
+                                    NavigationPage.SetTitleView(this, new Grid() { ColumnDefinitions = { new ColumnDefinition() { Width = GridLength.Auto }, new ColumnDefinition() { Width = new GridLength(1, GridUnitType.Star) } }, Margin = new Thickness(2, 0, 20, 0), Padding = 0, ColumnSpacing = 0, RowSpacing = 0, Children = { new Image() { Source = logoImage, Margin = 0, VerticalOptions = LayoutOptions.Center, HeightRequest = 35 } } });
                                 }
 							}
 						}
@@ -615,7 +615,7 @@ namespace ValroVan
 				if (sectionGeneric is CatalogPageSectionRecentItemsContainer)
 				{
 					var section = sectionGeneric as CatalogPageSectionRecentItemsContainer;
-					var pageViewer = this.PageViewer as ShelfPageContentView;
+					var pageViewer = this.PageViewer;
 					var sectionRendered = pageViewer.RenderSection(section);
 					// Quotes in the rendered markup are escaped and newlines stripped so the
 					// markup fits inside a double-quoted JavaScript string literal.
@@ -1417,8 +1417,8 @@ namespace ValroVan
 			}
 			else if (!string.IsNullOrEmpty(ConfirmationDialogTitle))
 			{
-				string title = items.Count == 1 ? string.Format(LocalizedStrings.DoYouWantToDownloadXNow, items[0].Title) : string.Format(LocalizedStrings.DoYouWantToDownloadXItemsNow, items.Count);
-				if (!await UIManager.Current.ConfirmAsync(ConfirmationDialogTitle, title, LocalizedStrings.DownloadNow, LocalizedStrings.DownloadLater))
+				string message = items.Count == 1 ? string.Format(LocalizedStrings.DoYouWantToDownloadXNow, items[0].Title) : string.Format(LocalizedStrings.DoYouWantToDownloadXItemsNow, items.Count);
+				if (!await UIManager.Current.ConfirmAsync(ConfirmationDialogTitle, message, LocalizedStrings.DownloadNow, LocalizedStrings.DownloadLater))
 					return false;
 			}
 

@@ -493,10 +493,10 @@ namespace ValroVan
                             {
                                 string pageId = call.parameters[0];
                                 // The second parameter is optional. If it is missing, the
-                                // navigation is not animated.
-                                bool animate = call.parameters.Count >= 2 ? call.parameters[1].ToLowerInvariant().Equals("true") : false;
+                                // current page is not replaced and the push is animated.
+                                bool replaceCurrentPage = call.parameters.Count >= 2 ? call.parameters[1].ToLowerInvariant().Equals("true") : false;
 
-                                OnPageLinkClicked(this, (pageId, animate));
+                                OnPageLinkClicked(this, (pageId, replaceCurrentPage));
                             }
                             break;
                         }

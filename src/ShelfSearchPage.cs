@@ -121,7 +121,7 @@ namespace ValroVan
 					return GetSearchResultsOnboardingPage();
 			}
 
-			var doc = GetDynamicItemsIds();
+			var itemsIds = GetDynamicItemsIds();
 
 			var page = new CatalogPage("shelf.search")
 			{
@@ -129,9 +129,9 @@ namespace ValroVan
 			};
 
 			// Zero matches show a single "no results" poster in place of an empty section.
-			if (doc.Count() > 0)
+			if (itemsIds.Count() > 0)
 			{
-				page.Sections.Add(new CatalogPageSectionItemsContainer("library.section", doc)
+				page.Sections.Add(new CatalogPageSectionItemsContainer("library.section", itemsIds)
 				{
 					_CssClasses = "library-section library-searchresult-section"
 				});
@@ -349,8 +349,8 @@ namespace ValroVan
 			{
 				// The Where already keeps only searchable keys, so the inner IncludeInSearch check
 				// always passes.
-				List<CatalogItemMetadataKey> searchKey = CatalogManager.RemoteCatalog.GetItemMetadataKeys().Where(k => k.IncludeInSearch).ToList();
-				if (searchKey.Count > 0)
+				List<CatalogItemMetadataKey> searchKeys = CatalogManager.RemoteCatalog.GetItemMetadataKeys().Where(k => k.IncludeInSearch).ToList();
+				if (searchKeys.Count > 0)
 				{
 					// Filters
 					StackLayout sl = new StackLayout()
@@ -363,7 +363,7 @@ namespace ValroVan
 						Orientation = StackOrientation.Horizontal
 					};
 					SearchCriteriaLayout.Children.Add(sl);
-					foreach (CatalogItemMetadataKey k in searchKey)
+					foreach (CatalogItemMetadataKey k in searchKeys)
 					{
 						if (k.IncludeInSearch)
 						{
@@ -490,7 +490,7 @@ namespace ValroVan
 		}
 
 		/// <summary>
-		/// When called from the constructor, no bars exist yet, so this only sets CurrentSource.
+		/// With no remote catalog InitSearchUI builds no bars, so this only sets CurrentSource.
 		/// </summary>
 		void SetSearchSource(CatalogItemSource newSource)
 		{

@@ -174,7 +174,7 @@ namespace ValroVan
                 NavigationPage.SetBackButtonTitle(this, "");
             }
             
-            var heightOfScreen = DeviceManager.ScreenMaxSidePoints;
+            var maxSidePoints = DeviceManager.ScreenMaxSidePoints;
 
             BackgroundColor = Theme.GetColor("login.background.primary.color", "detail.background.primary.color");
 
@@ -291,7 +291,7 @@ namespace ValroVan
 
             // Phones under 736 points on their longer side get padding and spacing of 10 instead
             // of 15.
-            if (Device.Idiom == TargetIdiom.Phone && heightOfScreen < 736)
+            if (Device.Idiom == TargetIdiom.Phone && maxSidePoints < 736)
             {
                 contentArea.Padding = 10;
                 contentArea.Spacing = 10;
@@ -303,7 +303,7 @@ namespace ValroVan
             }
             
             LayoutOptions horizontalOptionsStartAndExpand = LayoutOptions.StartAndExpand;
-            LayoutOptions horizontalOptionsStart = LayoutOptions.Start;
+            LayoutOptions verticalOptionsStart = LayoutOptions.Start;
 
             // Heading
             Color headingLabelColor = Theme.GetColor("login.heading.text.color", "detail.section.title.text.color");
@@ -311,8 +311,8 @@ namespace ValroVan
             double headingLabelSize = Theme.GetFloat("detail.title.font.size");
             FontAttributes headingLabelFontAttributes = Theme.GetFontAttributes("detail.title.font.attributes");
             
-            LayoutOptions horizontalOptionsButton = LayoutOptions.StartAndExpand;
-            LayoutOptions verticalOptionsButton = LayoutOptions.Start;
+            LayoutOptions descriptionHorizontalOptions = LayoutOptions.StartAndExpand;
+            LayoutOptions descriptionVerticalOptions = LayoutOptions.Start;
 
             // Field
             Color fieldLabelColor = Theme.GetColor("login.text.color", "detail.section.field.text.color");
@@ -329,9 +329,9 @@ namespace ValroVan
             
             View logoImage = null;
             // Logo
-            if (hasTopImage && !(Device.Idiom == TargetIdiom.Phone && heightOfScreen < 568))
+            if (hasTopImage && !(Device.Idiom == TargetIdiom.Phone && maxSidePoints < 568))
             {
-                var imageSize = Device.Idiom == TargetIdiom.Phone && heightOfScreen < 667 ? 90 : 160;
+                var imageSize = Device.Idiom == TargetIdiom.Phone && maxSidePoints < 667 ? 90 : 160;
                 logoImage = new Image
                 {
                     Source = !string.IsNullOrEmpty(Theme.GetPicture("login.logo.picture")) ? FileManager.ReadLocalImage(Theme.GetPicture("login.logo.picture")) : ImageSource.FromResource("appIcon.png", Assembly.GetExecutingAssembly()),
@@ -344,29 +344,29 @@ namespace ValroVan
                 AutomationProperties.SetIsInAccessibleTree(logoImage, false);
 
                 // Spacer
-                if (Device.Idiom != TargetIdiom.Phone || heightOfScreen >= 667)
+                if (Device.Idiom != TargetIdiom.Phone || maxSidePoints >= 667)
                     contentArea.Children.Add(new BoxView
                     { BackgroundColor = Color.Transparent, HeightRequest = 15 });
             }
 
-            var verifyPhoneBoxLabelLabel = new Label
+            var headingLabel = new Label
             {
                 HorizontalOptions = horizontalOptionsStartAndExpand,
-                VerticalOptions = horizontalOptionsStart,
+                VerticalOptions = verticalOptionsStart,
                 Text = LocalizedStrings.LoginWinCreateAccountTitle,
                 FontFamily = headingLabelFontName,
                 FontSize = headingLabelSize,
                 FontAttributes = headingLabelFontAttributes,
                 TextColor = headingLabelColor
             };
-            contentArea.Children.Add(verifyPhoneBoxLabelLabel);
+            contentArea.Children.Add(headingLabel);
 
             if (!String.IsNullOrWhiteSpace(LocalizedStrings.LoginWinCreateAccountExplanation))
             {
                 var descLabel = new Label
                 {
-                    HorizontalOptions = horizontalOptionsButton,
-                    VerticalOptions = verticalOptionsButton,
+                    HorizontalOptions = descriptionHorizontalOptions,
+                    VerticalOptions = descriptionVerticalOptions,
                     Text = LocalizedStrings.LoginWinCreateAccountExplanation,
                     FontFamily = fieldLabelFontName,
                     FontSize = fieldLabelFontSize,
@@ -502,7 +502,7 @@ namespace ValroVan
                     var groupLabelLabel = new Label
                     {
                         HorizontalOptions = horizontalOptionsStartAndExpand,
-                        VerticalOptions = horizontalOptionsStart,
+                        VerticalOptions = verticalOptionsStart,
                         Text = m.GroupLabel,
                         FontFamily = fieldLabelFontName,
                         FontSize = fieldLabelFontSize,
