@@ -115,9 +115,9 @@ namespace ValroVan
         public static void SetImmersiveMode(bool value)
         {
             var window = Plugin.CurrentActivity.CrossCurrentActivity.Current.Activity.Window;
-            var anDecorView = window.DecorView;
+            var decorView = window.DecorView;
 			// Starts from the current flags so bits not touched below are kept.
-			var uiOptions = (int)anDecorView.SystemUiVisibility;
+			var uiOptions = (int)decorView.SystemUiVisibility;
             var newUiOptions = (int)uiOptions;
 
 			if (value)
@@ -142,7 +142,7 @@ namespace ValroVan
 			else
 				newUiOptions &= ~(int)SystemUiFlags.ImmersiveSticky;
 			
-			anDecorView.SystemUiVisibility = (StatusBarVisibility)newUiOptions;
+			decorView.SystemUiVisibility = (StatusBarVisibility)newUiOptions;
         }
 
         public static bool PortraitOrientationSupport
