@@ -118,7 +118,7 @@ namespace ValroVan
             var decorView = window.DecorView;
 			// Starts from the current flags so bits not touched below are kept.
 			var uiOptions = (int)decorView.SystemUiVisibility;
-            var newUiOptions = (int)uiOptions;
+            var newUiOptions = uiOptions;
 
 			if (value)
 				newUiOptions |= (int)SystemUiFlags.Fullscreen;
