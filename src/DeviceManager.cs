@@ -81,8 +81,7 @@ namespace ValroVan
             try
             {
                 WifiManager wifiManager = (WifiManager)Android.App.Application.Context.GetSystemService(Context.WifiService);
-                string ssid = wifiManager?.ConnectionInfo?.SSID;
-                return ssid;
+                return wifiManager?.ConnectionInfo?.SSID;
             }
             catch
             {
