@@ -33,8 +33,7 @@ namespace ValroVan
 		{
 			get
 			{
-        string path = AndroidAssetsPath;
-				return path;
+				return AndroidAssetsPath;
 			}
 		}
 
