@@ -318,9 +318,9 @@ namespace ValroVan
 			catch (Exception) { }
 		}
 
-		public static void CopyBundleDirectory(string srcBuldlerFolder, string destFolder)
+		public static void CopyBundleDirectory(string srcBundleFolder, string destFolder)
 		{
-			fileHelper.CopyBundleDirectory(srcBuldlerFolder, destFolder);
+			fileHelper.CopyBundleDirectory(srcBundleFolder, destFolder);
 		}
 
 		public static IEnumerable<string> EnumerateDirectories(string path, bool recursively)
