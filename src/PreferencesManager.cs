@@ -146,8 +146,7 @@ namespace ValroVan
             if (string.IsNullOrEmpty(key)) throw new NullReferenceException("key cannot be null or empty");
             try
             {
-                var value = await SecureStorage.GetAsync(key);
-                return value;
+                return await SecureStorage.GetAsync(key);
             }
             catch (Exception e)
             {
