@@ -50,11 +50,11 @@ namespace ValroVan
             // Request code 0 is used, and the result is not checked here.
             if((int)Build.VERSION.SdkInt>=33)
             {
-                string[] PERMISSIONS = { Android.Manifest.Permission.PostNotifications };
+                string[] permissions = { Android.Manifest.Permission.PostNotifications };
                 bool havePermission = CrossCurrentActivity.Current.Activity.CheckSelfPermission(Android.Manifest.Permission.PostNotifications) == Android.Content.PM.Permission.Granted;
                 if (!havePermission)
                 {
-                    CrossCurrentActivity.Current.Activity.RequestPermissions(PERMISSIONS, 0);
+                    CrossCurrentActivity.Current.Activity.RequestPermissions(permissions, 0);
                 }
             }
         }
