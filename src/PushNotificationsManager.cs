@@ -48,7 +48,7 @@ namespace ValroVan
             }
             // From API level 33 Android requires a runtime permission to post notifications.
             // Request code 0 is used, and the result is not checked here.
-            if((int)Build.VERSION.SdkInt>=33)
+            if(Build.VERSION.SdkInt>=BuildVersionCodes.Tiramisu)
             {
                 string[] permissions = { Android.Manifest.Permission.PostNotifications };
                 bool havePermission = CrossCurrentActivity.Current.Activity.CheckSelfPermission(Android.Manifest.Permission.PostNotifications) == Android.Content.PM.Permission.Granted;
