@@ -190,10 +190,10 @@ namespace ValroVan
 					return;
 			}
 
-			if (CatalogManager.TryRunOperation(new CatalogOperationFetchItemFromUrl(payloadDownloadUrl, item), out var _alertTitle, out var _alertMessage))
+			if (CatalogManager.TryRunOperation(new CatalogOperationFetchItemFromUrl(payloadDownloadUrl, item), out var alertTitle, out var alertMessage))
 				await UIManager.Current.PresentLibraryDevicePage(true);
 			else
-				UIManager.Current.DisplayAlert(_alertTitle, _alertMessage);
+				UIManager.Current.DisplayAlert(alertTitle, alertMessage);
 		}
 
 		static async Task<bool> AskToReplaceExistingFile(string fileName)
