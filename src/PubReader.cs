@@ -140,8 +140,7 @@ namespace ValroVan
 					using (UserDialogs.Instance.Loading("", onCancel: null, cancelText: null, autoHide: true))
 					using (HttpClient httpClient = new HttpClient())
 					{
-						HttpRequestMessage httpRequestMessage = new HttpRequestMessage(HttpMethod.Head, uri);
-						responseMessage = await httpClient.SendAsync(httpRequestMessage);
+						responseMessage = await httpClient.SendAsync(new HttpRequestMessage(HttpMethod.Head, uri));
 					}
 
 					// A missing Content-Type counts as a file; only an explicit text/html response
