@@ -22,13 +22,13 @@ namespace ValroVan {
 			// the cast null and throws. Value.Equals uses the boxed type, so Value must match
 			// ReaderFontSize's type exactly to be preselected.
 			foreach (var child in ReaderFontSizeStack.Children) {
-				var child_radiobutton = child as RadioButton;
-				child_radiobutton.IsChecked = (child_radiobutton.Value).Equals (ViewModel.ReaderFontSize);
+				var radioButton = child as RadioButton;
+				radioButton.IsChecked = (radioButton.Value).Equals (ViewModel.ReaderFontSize);
 			}
 
 			foreach (var child in ReaderThemeStack.Children) {
-				var child_radiobutton = child as RadioButton;
-				child_radiobutton.IsChecked = (child_radiobutton.Value).Equals (ViewModel.ReaderTheme);
+				var radioButton = child as RadioButton;
+				radioButton.IsChecked = (radioButton.Value).Equals (ViewModel.ReaderTheme);
 			}
 		}
 
