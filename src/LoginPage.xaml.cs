@@ -28,7 +28,7 @@ namespace ValroVan
             CloseWhenBackgroundIsClicked = false;
 
             // Scales in and out from the centre over 150 ms, without animating the background.
-            IPopupAnimation anim = new ScaleAnimation() {
+            this.Animation = new ScaleAnimation() {
                 PositionIn = MoveAnimationOptions.Center,
                 PositionOut = MoveAnimationOptions.Center,
                 EasingIn = Easing.SinOut,
@@ -37,7 +37,6 @@ namespace ValroVan
                 DurationOut = 150,
                 HasBackgroundAnimation = false
             };
-            this.Animation = anim;
         }
     }
 }
