@@ -290,11 +290,11 @@ namespace ValroVan
 					// colon matters.
 					client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", Convert.ToBase64String(System.Text.ASCIIEncoding.ASCII.GetBytes("anystring:" + this.ApiKey)));
 
-					var rslt = await client.PostAsync(uri, content);
-					var response = await rslt.Content.ReadAsStringAsync();
+					var result = await client.PostAsync(uri, content);
+					var response = await result.Content.ReadAsStringAsync();
 					// Any non-success status, such as an address already on the list, returns
 					// false. The response body is read but not inspected.
-					return rslt.IsSuccessStatusCode;
+					return result.IsSuccessStatusCode;
 				}
 				catch (Exception ex)
 				{
