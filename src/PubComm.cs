@@ -72,8 +72,8 @@ namespace ValroVan
 								(LoginManager.Mandatory && String.IsNullOrEmpty(LoginManager.CurrentUser)))
 						   return;
 
-					   String str = Encoding.UTF8.GetString(args.ByteData, 0, args.ByteData.Length - 1);
-					   string[] fields = str.Split('\n');
+					   String message = Encoding.UTF8.GetString(args.ByteData, 0, args.ByteData.Length - 1);
+					   string[] fields = message.Split('\n');
 					   if (fields.Count() < 3) return;
 					   string peerId = fields[0];
 					   string peerName = fields[1];
@@ -172,11 +172,11 @@ namespace ValroVan
 				parameters.Insert(1, App.GetDeviceName() + " (" + LocalizedStrings.AppTitle + ")");
 			parameters.Insert(2, command);
 
-			String str = String.Join("\n", parameters) + "\0";
+			String message = String.Join("\n", parameters) + "\0";
 			try
 			{
 
-				await Receiver.SendToAsync(Encoding.UTF8.GetBytes(str), address, port);
+				await Receiver.SendToAsync(Encoding.UTF8.GetBytes(message), address, port);
 			}
 			catch (Exception)
 			{
