@@ -190,8 +190,7 @@ namespace ValroVan
 		#region Broadcast messages
 		async Task BroadcastMessage(string command, List<String> parameters = null)
 		{
-			var broadcastHost = App.GetBroadcastAddress();
-			await SendMessage(broadcastHost, kPubCommPort, command, parameters);
+			await SendMessage(App.GetBroadcastAddress(), kPubCommPort, command, parameters);
 		}
 
 		async Task OnDiscover(string remoteAddress, int remotePort)
