@@ -156,16 +156,16 @@ namespace ValroVan
             // Downloads in progress always end up first: each fetching id is removed if already
             // listed, then inserted at index 0, so the last fetched id ends on top and none is
             // listed twice. Fetching ids are added even when they fail the search filter.
-            var items = sortedItems.Select((item) => { return item.Id; }).ToList();
-            var fetchingItems = CatalogManager.GetItemsBeingFetched();
-            foreach (var item in fetchingItems)
+            var itemsIds = sortedItems.Select((item) => { return item.Id; }).ToList();
+            var fetchingItemsIds = CatalogManager.GetItemsBeingFetched();
+            foreach (var itemId in fetchingItemsIds)
             {
-                if (items.Contains(item))
-                    items.Remove(item);
-                items.Insert(0, item);
+                if (itemsIds.Contains(itemId))
+                    itemsIds.Remove(itemId);
+                itemsIds.Insert(0, itemId);
             }
 
-            return items;
+            return itemsIds;
         }
 
         protected override void InitToolbarButtons()
