@@ -228,10 +228,10 @@ namespace ValroVan
                         var container = JsonConvert.DeserializeObject<MediaPlaylistContainer> (File.ReadAllText (Path.Combine (payloadPath, "AudioPayload/data.json")));
                         container.PayloadPath = Path.Combine (payloadPath, "AudioPayload");
                         // Only the first localization of the playlist supplies a cover.
-                        var endPage = container.Localizations.Values.FirstOrDefault ();
+                        var playlist = container.Localizations.Values.FirstOrDefault ();
                         var coverLocalization = container.Localizations.Keys.FirstOrDefault ();
 
-                        var originalAudioCoverFile = endPage?.CoverImage;
+                        var originalAudioCoverFile = playlist?.CoverImage;
 
                         if (!string.IsNullOrEmpty (originalAudioCoverFile)) {
                             string destCoverFolder = Path.Combine (op.ItemFolder, "Cover");
