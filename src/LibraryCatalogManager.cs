@@ -374,7 +374,7 @@ namespace ValroVan
                 if (newItem != null)
                     Notifications.SendMessage (Notifications.Message.CatalogItemStatusChanged, newItem.Id, Notifications.MessageParameters.Empty);
                 else
-                    Notifications.SendMessage (Notifications.Message.CatalogItemRemoved, (Identifiable) previousItem, Notifications.MessageParameters.Empty);
+                    Notifications.SendMessage (Notifications.Message.CatalogItemRemoved, previousItem, Notifications.MessageParameters.Empty);
             }
         }
 
