@@ -283,27 +283,27 @@ namespace ValroVan
             
             // On iOS the bar height is grown by the top safe-area inset, which is never less than
             // 20. For example, 47 + 44 = 91.
-            double addedHeight = Device.RuntimePlatform == Device.iOS ? 47 : 60;
-            double screenHeight = addedHeight;
+            double baseHeight = Device.RuntimePlatform == Device.iOS ? 47 : 60;
+            double barHeight = baseHeight;
             Thickness padding = new Thickness(0);
 
             if (Device.RuntimePlatform == Device.iOS) {
                 Thickness safeAreaInsets = this.On<iOS>().SafeAreaInsets();
                 safeAreaInsets.Top = Math.Max(20, safeAreaInsets.Top);
-                screenHeight = addedHeight + safeAreaInsets.Top;
+                barHeight = baseHeight + safeAreaInsets.Top;
                 padding = new Thickness(safeAreaInsets.Left, safeAreaInsets.Top, safeAreaInsets.Right, 0);
             }
                 
             TopMenuView = new EpubJsTopMenuView {
                 BindingContext = ViewModel,
-                HeightRequest = screenHeight,
-                TranslationY = animated ? -screenHeight : 0,
+                HeightRequest = barHeight,
+                TranslationY = animated ? -barHeight : 0,
                 ContentPadding = padding
             };
 
             EpubJsTopMenuView addingView = TopMenuView;
             AbsoluteLayout.SetLayoutFlags(addingView, AbsoluteLayoutFlags.PositionProportional | AbsoluteLayoutFlags.WidthProportional);
-            AbsoluteLayout.SetLayoutBounds(addingView, new Rectangle(0f, 0f, 1f, screenHeight));
+            AbsoluteLayout.SetLayoutBounds(addingView, new Rectangle(0f, 0f, 1f, barHeight));
             MainLayout.Children.Add(addingView);
             // The short delay lets the view be laid out before the slide starts. Its Height is
             // also read later when it slides back out.
@@ -336,26 +336,26 @@ namespace ValroVan
         // BOTTOM
         protected async Task ShowBottomPanel(bool animated) {
             if (BottomMenuView != null) return;
-            double addedHeight = 70;
-            double screenHeight = addedHeight;
+            double baseHeight = 70;
+            double barHeight = baseHeight;
             Thickness padding = new Thickness(0, 0, 0, 10);
 
             if (Device.RuntimePlatform == Device.iOS) {
                 Thickness safeAreaInsets = this.On<iOS>().SafeAreaInsets();
-                screenHeight = addedHeight + safeAreaInsets.Bottom;
+                barHeight = baseHeight + safeAreaInsets.Bottom;
                 padding = new Thickness(safeAreaInsets.Left, 0, safeAreaInsets.Right, safeAreaInsets.Bottom);
             }
                 
             BottomMenuView = new EpubJsBottomMenuView {
                 BindingContext = null,
-                HeightRequest = screenHeight,
-                TranslationY = animated ? screenHeight : 0,
+                HeightRequest = barHeight,
+                TranslationY = animated ? barHeight : 0,
                 Padding = padding
             };
 
             EpubJsBottomMenuView addingView = BottomMenuView;
             AbsoluteLayout.SetLayoutFlags(addingView, AbsoluteLayoutFlags.PositionProportional | AbsoluteLayoutFlags.WidthProportional);
-            AbsoluteLayout.SetLayoutBounds(addingView, new Rectangle(0f, 1f, 1f, screenHeight));
+            AbsoluteLayout.SetLayoutBounds(addingView, new Rectangle(0f, 1f, 1f, barHeight));
             MainLayout.Children.Add(addingView);
             await Task.Delay(100);
             
