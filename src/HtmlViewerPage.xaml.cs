@@ -145,36 +145,36 @@ namespace ValroVan
 			);
 
 			//add minimum margin to closing buttons
-			var topInsetToUse = new Thickness(0, useTopInset ? 0 : safeInsets.Top, 0, 0);
+			var closeButtonMargin = new Thickness(0, useTopInset ? 0 : safeInsets.Top, 0, 0);
 			// Each edge is clamped to at least 10, so the floating close button keeps a 10pt gap
 			// even when the top inset is zero. For example, a top inset of 0 becomes a margin of
 			// (10,10,10,10).
-			topInsetToUse = new Thickness(
-				Math.Max(topInsetToUse.Left, 10),
-				Math.Max(topInsetToUse.Top, 10),
-				Math.Max(topInsetToUse.Right, 10),
-				Math.Max(topInsetToUse.Bottom, 10)
+			closeButtonMargin = new Thickness(
+				Math.Max(closeButtonMargin.Left, 10),
+				Math.Max(closeButtonMargin.Top, 10),
+				Math.Max(closeButtonMargin.Right, 10),
+				Math.Max(closeButtonMargin.Bottom, 10)
 			);
 
-			CloseButtonFloating.Margin = topInsetToUse;
+			CloseButtonFloating.Margin = closeButtonMargin;
 
 			// The fixed close button sits in row 0, so it also needs the left inset when the
 			// content padding leaves that inset out.
-			topInsetToUse = new Thickness(
+			closeButtonMargin = new Thickness(
 				useLeftInset ? 0 : safeInsets.Left,
 				useTopInset ? 0 : safeInsets.Top,
 				0,
 				0
 			);
 
-			topInsetToUse = new Thickness(
-				Math.Max(topInsetToUse.Left, 10),
-				Math.Max(topInsetToUse.Top, 10),
-				Math.Max(topInsetToUse.Right, 10),
-				Math.Max(topInsetToUse.Bottom, 10)
+			closeButtonMargin = new Thickness(
+				Math.Max(closeButtonMargin.Left, 10),
+				Math.Max(closeButtonMargin.Top, 10),
+				Math.Max(closeButtonMargin.Right, 10),
+				Math.Max(closeButtonMargin.Bottom, 10)
 			);
 
-			CloseButtonFixed.Margin = topInsetToUse;
+			CloseButtonFixed.Margin = closeButtonMargin;
 		}
 
 		protected override bool OnBackButtonPressed()
