@@ -271,10 +271,10 @@ namespace ValroVan
 
         public Command<(double Width, double Height)> UpdateReaderViewSizeCommand
         {
-            get => _readerViewContainerSizeChangedCommand;
+            get => _updateReaderViewSizeCommand;
             protected set {
                 if (object.Equals(UpdateReaderViewSizeCommand, value)) return;
-                _readerViewContainerSizeChangedCommand = value;
+                _updateReaderViewSizeCommand = value;
             }
         }
 
@@ -366,7 +366,7 @@ namespace ValroVan
         Command<(double Width, double Height)> _loadEpubCommand;
         Command _closeReaderCommand;
         Command _goToInitialPageCommand;
-        Command<(double Width, double Height)> _readerViewContainerSizeChangedCommand;
+        Command<(double Width, double Height)> _updateReaderViewSizeCommand;
         Command<JsonRpcCall> _handleJavascriptMessageCommand;
         Command _displayTocCommand;
         Command _displaySearchCommand;
