@@ -122,8 +122,8 @@ namespace ValroVan
                 } else {
                     // SerializeObject gives a quoted and escaped JavaScript string literal, so
                     // quotes in the pattern stay inside the string.
-                    var onScriptExecuted = $"ValroVan.search({JsonConvert.SerializeObject(value)}).then(function (rslt) {{ ValroVan.callAppMethod('EPUB.SearchResultsChanged', JSON.stringify(rslt)); }});";
-                    ExecuteJavascript("*", onScriptExecuted);
+                    var searchScript = $"ValroVan.search({JsonConvert.SerializeObject(value)}).then(function (rslt) {{ ValroVan.callAppMethod('EPUB.SearchResultsChanged', JSON.stringify(rslt)); }});";
+                    ExecuteJavascript("*", searchScript);
                 }
             }
         }
