@@ -200,8 +200,8 @@ namespace ValroVan
                     Device.BeginInvokeOnMainThread(async () => {
                         using (UserDialogs.Instance.Loading("", null, null, true, default)) {
                             IsLoadingIndicatorVisible = true;
-                            var setThemeScript = $"ValroVan.setFontSize({JsonConvert.SerializeObject(value)});";
-                            ExecuteJavascript("*", setThemeScript);
+                            var setFontSizeScript = $"ValroVan.setFontSize({JsonConvert.SerializeObject(value)});";
+                            ExecuteJavascript("*", setFontSizeScript);
 
                             ViewerManager.SetViewerPreference(ItemId, "fontSize", value);
                             while (IsLoadingIndicatorVisible) await Task.Delay(100);
