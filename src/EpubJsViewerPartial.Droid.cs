@@ -545,7 +545,7 @@ namespace ValroVan
             if (value) {
                 // Adding asks for a name, prefilled with the location's label. Cancelling leaves
                 // the bookmarks and the stored preference untouched.
-                var prompResult = await UserDialogs.Instance.PromptAsync(new PromptConfig {
+                var promptResult = await UserDialogs.Instance.PromptAsync(new PromptConfig {
                     Title = LocalizedStrings.EnterBookmarkName,
                     Message = null,
                     Text = location.Label,
@@ -553,12 +553,12 @@ namespace ValroVan
                     CancelText = LocalizedStrings.Cancel,
                 });
 
-                if (!prompResult.Ok) {
+                if (!promptResult.Ok) {
                     return;
                 }
 
                 // Change the Label to uer inputed value
-                location.Label = prompResult.Text;
+                location.Label = promptResult.Text;
             }
             // An existing bookmark with the same Cfi is not added a second time, and removing an
             // absent one does nothing.
