@@ -493,9 +493,7 @@ namespace ValroVan
         /// needs these values set first.
         /// </summary>
         public async Task LoadDocument(string itemId, string epubPayloadPath, string epubPayloadUrl) {
-            var catalogItem = CatalogManager.GetItem(itemId);
-
-            Item = catalogItem;
+            Item = CatalogManager.GetItem(itemId);
             // Initialize Document Identification and Position Properties
             ItemId = itemId;
             EpubPayloadPath = epubPayloadPath;
