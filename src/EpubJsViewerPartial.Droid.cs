@@ -671,14 +671,14 @@ namespace ValroVan
                         }
                         break;
                     case "EPUB.LocationChanged":
-                        var foundLocation = message.parameters[0];
+                        var rawLocation = message.parameters[0];
 
-                        var newLocation = JsonConvert.DeserializeObject<EpubJsLocation>(foundLocation);
+                        var newLocation = JsonConvert.DeserializeObject<EpubJsLocation>(rawLocation);
                         CurrentLocation = newLocation;
                         // The first change after load only marks the reader as loaded. Later
                         // changes save the position.
                         if (ReaderLoaded) {
-                            ViewerManager.SetViewerPreference(ItemId, "location", foundLocation);
+                            ViewerManager.SetViewerPreference(ItemId, "location", rawLocation);
                         } else {
                             ReaderLoaded = true;
                         }
