@@ -673,8 +673,7 @@ namespace ValroVan
                     case "EPUB.LocationChanged":
                         var rawLocation = message.parameters[0];
 
-                        var newLocation = JsonConvert.DeserializeObject<EpubJsLocation>(rawLocation);
-                        CurrentLocation = newLocation;
+                        CurrentLocation = JsonConvert.DeserializeObject<EpubJsLocation>(rawLocation);
                         // The first change after load only marks the reader as loaded. Later
                         // changes save the position.
                         if (ReaderLoaded) {
