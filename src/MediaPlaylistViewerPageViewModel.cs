@@ -537,8 +537,8 @@ namespace ValroVan
             // first chapter, the same chapter restarts from zero.
             if (currentAudioItemIndex > 0 && CurrentAudioPosition < TimeSpan.FromSeconds(3))
             {
-                var nextAudioItem = items[currentAudioItemIndex - 1];
-                await Play(nextAudioItem);
+                var previousAudioItem = items[currentAudioItemIndex - 1];
+                await Play(previousAudioItem);
             }
             else
             {
