@@ -128,8 +128,7 @@ namespace ValroVan
 				return false;
 			}
 
-			bool loadedFromRemoteSource = await LoadCatalogFromNetwork();
-			IsLoadedFromNetwork = loadedFromRemoteSource;
+			IsLoadedFromNetwork = await LoadCatalogFromNetwork();
 
 			// move temp file to cached file, erase cache if any and download is any good
 			if (IsLoadedFromNetwork)
