@@ -427,8 +427,7 @@ namespace ValroVan
 					catalogPageSection = itemsContainerCatalogPageSection;
 					break;
 				case "cloudItems":
-					CatalogPageSectionCloudItemsContainer cloudItemsContainerCatalogPageSection = new CatalogPageSectionCloudItemsContainer(sectionCat.Item);
-					catalogPageSection = cloudItemsContainerCatalogPageSection;
+					catalogPageSection = new CatalogPageSectionCloudItemsContainer(sectionCat.Item);
 					break;
 				case "htmlCode":
 					CatalogPageSectionHtmlCodeContainer htmlCodeContainerCatalogPageSection = new CatalogPageSectionHtmlCodeContainer(sectionCat.Item);
