@@ -568,10 +568,10 @@ namespace ValroVan
 					item.CoverImage = Path.Combine(ShelfInstanceManager.GetConfigValue("shelf.backend.lanrovan.extras.uri"), coverImgUri);
 				}
 
-				String pf = GetIssueMetadata(issue, "payloadformat");
-				if (!string.IsNullOrEmpty(pf))
+				String payloadFormat = GetIssueMetadata(issue, "payloadformat");
+				if (!string.IsNullOrEmpty(payloadFormat))
 				{
-					item.PayloadFormat = pf;
+					item.PayloadFormat = payloadFormat;
 				}
 
 				// infos
