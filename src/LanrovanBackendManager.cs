@@ -530,7 +530,7 @@ namespace ValroVan
 
 			try
 			{
-				List<LanrovanSQLiteIssue> issues = (from key in db.Table<LanrovanSQLiteIssue>() where (key.Code == itemId) select key).ToList();
+				List<LanrovanSQLiteIssue> issues = (from t in db.Table<LanrovanSQLiteIssue>() where (t.Code == itemId) select t).ToList();
 
 				if (issues == null)
 				{
@@ -1375,7 +1375,7 @@ namespace ValroVan
 			{
 				// ElementAt(0) throws for an unknown id, and the catch returns an empty
 				// dictionary.
-				var issue = (from key1 in db.Table<LanrovanSQLiteIssue>() where (key1.Code == itemId) select key1).ElementAt(0);
+				var issue = (from t in db.Table<LanrovanSQLiteIssue>() where (t.Code == itemId) select t).ElementAt(0);
 				if (issue == null)
 				{
 					return localizedMetadata;
