@@ -1267,10 +1267,10 @@ namespace ValroVan
 			{
 				foreach (string localizationCode in LocalizationsPriority) // priority
 				{
-					var loc1 = from t in catLocs where t.Language == localizationCode select t;
-					if (loc1.Count() > 0)
+					var matchingLocs = from t in catLocs where t.Language == localizationCode select t;
+					if (matchingLocs.Count() > 0)
 					{
-						return loc1.ElementAt(0).Item;
+						return matchingLocs.ElementAt(0).Item;
 					}
 				}
 			}
