@@ -70,7 +70,7 @@ namespace ValroVan
 
         
         /// <summary>
-        /// List of MessagingCenter subscriptions
+        /// Subscriptions made through Subscribe, each paired with its subscribing object
         /// </summary>
         private static List<System.Tuple<object, Subscription>> Subscriptions = new List<System.Tuple<object, Subscription>>();
         private static readonly object SubscriptionsLock = new object();
