@@ -168,7 +168,7 @@ namespace ValroVan
 		}
 
 		/// <summary>
-		/// Ends a currently running session associated with the given user name.
+		/// Ends the currently running session.
 		/// </summary>
 		public virtual void Logout()
 		{
