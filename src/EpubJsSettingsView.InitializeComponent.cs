@@ -23,8 +23,7 @@ namespace ValroVan
 			resources.Add("EmptyValueToBoolConverter", new EmptyValueToBoolConverter());
 			resources.Add("InverseLeftRightThicknessConverter", new InverseLeftRightThicknessConverter());
 
-			var radioButtonTemplate = CreateCheckableFrameTemplate();
-			resources.Add("RadioButtonTemplate", radioButtonTemplate);
+			resources.Add("RadioButtonTemplate", CreateCheckableFrameTemplate());
 
 			var radioButtonStyle = new Style(typeof(RadioButton));
 			radioButtonStyle.Setters.Add(new Setter { Property = TemplatedView.ControlTemplateProperty, Value = resources["RadioButtonTemplate"] });
