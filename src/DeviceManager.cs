@@ -81,8 +81,7 @@ namespace ValroVan
             try
             {
                 WifiManager wifiManager = (WifiManager)Android.App.Application.Context.GetSystemService(Context.WifiService);
-                string ssid = wifiManager?.ConnectionInfo?.SSID;
-                return ssid;
+                return wifiManager?.ConnectionInfo?.SSID;
             }
             catch
             {
@@ -115,10 +114,10 @@ namespace ValroVan
         public static void SetImmersiveMode(bool value)
         {
             var window = Plugin.CurrentActivity.CrossCurrentActivity.Current.Activity.Window;
-            var anDecorView = window.DecorView;
+            var decorView = window.DecorView;
 			// Starts from the current flags so bits not touched below are kept.
-			var uiOptions = (int)anDecorView.SystemUiVisibility;
-            var newUiOptions = (int)uiOptions;
+			var uiOptions = (int)decorView.SystemUiVisibility;
+            var newUiOptions = uiOptions;
 
 			if (value)
 				newUiOptions |= (int)SystemUiFlags.Fullscreen;
@@ -142,7 +141,7 @@ namespace ValroVan
 			else
 				newUiOptions &= ~(int)SystemUiFlags.ImmersiveSticky;
 			
-			anDecorView.SystemUiVisibility = (StatusBarVisibility)newUiOptions;
+			decorView.SystemUiVisibility = (StatusBarVisibility)newUiOptions;
         }
 
         public static bool PortraitOrientationSupport

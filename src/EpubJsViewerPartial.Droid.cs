@@ -122,8 +122,8 @@ namespace ValroVan
                 } else {
                     // SerializeObject gives a quoted and escaped JavaScript string literal, so
                     // quotes in the pattern stay inside the string.
-                    var onScriptExecuted = $"ValroVan.search({JsonConvert.SerializeObject(value)}).then(function (rslt) {{ ValroVan.callAppMethod('EPUB.SearchResultsChanged', JSON.stringify(rslt)); }});";
-                    ExecuteJavascript("*", onScriptExecuted);
+                    var searchScript = $"ValroVan.search({JsonConvert.SerializeObject(value)}).then(function (rslt) {{ ValroVan.callAppMethod('EPUB.SearchResultsChanged', JSON.stringify(rslt)); }});";
+                    ExecuteJavascript("*", searchScript);
                 }
             }
         }
@@ -200,8 +200,8 @@ namespace ValroVan
                     Device.BeginInvokeOnMainThread(async () => {
                         using (UserDialogs.Instance.Loading("", null, null, true, default)) {
                             IsLoadingIndicatorVisible = true;
-                            var setThemeScript = $"ValroVan.setFontSize({JsonConvert.SerializeObject(value)});";
-                            ExecuteJavascript("*", setThemeScript);
+                            var setFontSizeScript = $"ValroVan.setFontSize({JsonConvert.SerializeObject(value)});";
+                            ExecuteJavascript("*", setFontSizeScript);
 
                             ViewerManager.SetViewerPreference(ItemId, "fontSize", value);
                             while (IsLoadingIndicatorVisible) await Task.Delay(100);
@@ -271,10 +271,10 @@ namespace ValroVan
 
         public Command<(double Width, double Height)> UpdateReaderViewSizeCommand
         {
-            get => _readerViewContainerSizeChangedCommand;
+            get => _updateReaderViewSizeCommand;
             protected set {
                 if (object.Equals(UpdateReaderViewSizeCommand, value)) return;
-                _readerViewContainerSizeChangedCommand = value;
+                _updateReaderViewSizeCommand = value;
             }
         }
 
@@ -366,7 +366,7 @@ namespace ValroVan
         Command<(double Width, double Height)> _loadEpubCommand;
         Command _closeReaderCommand;
         Command _goToInitialPageCommand;
-        Command<(double Width, double Height)> _readerViewContainerSizeChangedCommand;
+        Command<(double Width, double Height)> _updateReaderViewSizeCommand;
         Command<JsonRpcCall> _handleJavascriptMessageCommand;
         Command _displayTocCommand;
         Command _displaySearchCommand;
@@ -493,9 +493,7 @@ namespace ValroVan
         /// needs these values set first.
         /// </summary>
         public async Task LoadDocument(string itemId, string epubPayloadPath, string epubPayloadUrl) {
-            var catalogItem = CatalogManager.GetItem(itemId);
-
-            Item = catalogItem;
+            Item = CatalogManager.GetItem(itemId);
             // Initialize Document Identification and Position Properties
             ItemId = itemId;
             EpubPayloadPath = epubPayloadPath;
@@ -545,7 +543,7 @@ namespace ValroVan
             if (value) {
                 // Adding asks for a name, prefilled with the location's label. Cancelling leaves
                 // the bookmarks and the stored preference untouched.
-                var prompResult = await UserDialogs.Instance.PromptAsync(new PromptConfig {
+                var promptResult = await UserDialogs.Instance.PromptAsync(new PromptConfig {
                     Title = LocalizedStrings.EnterBookmarkName,
                     Message = null,
                     Text = location.Label,
@@ -553,12 +551,12 @@ namespace ValroVan
                     CancelText = LocalizedStrings.Cancel,
                 });
 
-                if (!prompResult.Ok) {
+                if (!promptResult.Ok) {
                     return;
                 }
 
                 // Change the Label to uer inputed value
-                location.Label = prompResult.Text;
+                location.Label = promptResult.Text;
             }
             // An existing bookmark with the same Cfi is not added a second time, and removing an
             // absent one does nothing.
@@ -673,14 +671,13 @@ namespace ValroVan
                         }
                         break;
                     case "EPUB.LocationChanged":
-                        var foundLocation = message.parameters[0];
+                        var rawLocation = message.parameters[0];
 
-                        var newLocation = JsonConvert.DeserializeObject<EpubJsLocation>(foundLocation);
-                        CurrentLocation = newLocation;
+                        CurrentLocation = JsonConvert.DeserializeObject<EpubJsLocation>(rawLocation);
                         // The first change after load only marks the reader as loaded. Later
                         // changes save the position.
                         if (ReaderLoaded) {
-                            ViewerManager.SetViewerPreference(ItemId, "location", foundLocation);
+                            ViewerManager.SetViewerPreference(ItemId, "location", rawLocation);
                         } else {
                             ReaderLoaded = true;
                         }

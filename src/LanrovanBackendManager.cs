@@ -128,8 +128,7 @@ namespace ValroVan
 				return false;
 			}
 
-			bool loadedFromRemoteSource = await LoadCatalogFromNetwork();
-			IsLoadedFromNetwork = loadedFromRemoteSource;
+			IsLoadedFromNetwork = await LoadCatalogFromNetwork();
 
 			// move temp file to cached file, erase cache if any and download is any good
 			if (IsLoadedFromNetwork)
@@ -428,8 +427,7 @@ namespace ValroVan
 					catalogPageSection = itemsContainerCatalogPageSection;
 					break;
 				case "cloudItems":
-					CatalogPageSectionCloudItemsContainer cloudItemsContainerCatalogPageSection = new CatalogPageSectionCloudItemsContainer(sectionCat.Item);
-					catalogPageSection = cloudItemsContainerCatalogPageSection;
+					catalogPageSection = new CatalogPageSectionCloudItemsContainer(sectionCat.Item);
 					break;
 				case "htmlCode":
 					CatalogPageSectionHtmlCodeContainer htmlCodeContainerCatalogPageSection = new CatalogPageSectionHtmlCodeContainer(sectionCat.Item);
@@ -532,7 +530,7 @@ namespace ValroVan
 
 			try
 			{
-				List<LanrovanSQLiteIssue> issues = (from key in db.Table<LanrovanSQLiteIssue>() where (key.Code == itemId) select key).ToList();
+				List<LanrovanSQLiteIssue> issues = (from t in db.Table<LanrovanSQLiteIssue>() where (t.Code == itemId) select t).ToList();
 
 				if (issues == null)
 				{
@@ -570,10 +568,10 @@ namespace ValroVan
 					item.CoverImage = Path.Combine(ShelfInstanceManager.GetConfigValue("shelf.backend.lanrovan.extras.uri"), coverImgUri);
 				}
 
-				String pf = GetIssueMetadata(issue, "payloadformat");
-				if (!string.IsNullOrEmpty(pf))
+				String payloadFormat = GetIssueMetadata(issue, "payloadformat");
+				if (!string.IsNullOrEmpty(payloadFormat))
 				{
-					item.PayloadFormat = pf;
+					item.PayloadFormat = payloadFormat;
 				}
 
 				// infos
@@ -1269,10 +1267,10 @@ namespace ValroVan
 			{
 				foreach (string localizationCode in LocalizationsPriority) // priority
 				{
-					var loc1 = from t in catLocs where t.Language == localizationCode select t;
-					if (loc1.Count() > 0)
+					var matchingLocs = from t in catLocs where t.Language == localizationCode select t;
+					if (matchingLocs.Count() > 0)
 					{
-						return loc1.ElementAt(0).Item;
+						return matchingLocs.ElementAt(0).Item;
 					}
 				}
 			}
@@ -1377,7 +1375,7 @@ namespace ValroVan
 			{
 				// ElementAt(0) throws for an unknown id, and the catch returns an empty
 				// dictionary.
-				var issue = (from key1 in db.Table<LanrovanSQLiteIssue>() where (key1.Code == itemId) select key1).ElementAt(0);
+				var issue = (from t in db.Table<LanrovanSQLiteIssue>() where (t.Code == itemId) select t).ElementAt(0);
 				if (issue == null)
 				{
 					return localizedMetadata;

@@ -140,8 +140,7 @@ namespace ValroVan
 					using (UserDialogs.Instance.Loading("", onCancel: null, cancelText: null, autoHide: true))
 					using (HttpClient httpClient = new HttpClient())
 					{
-						HttpRequestMessage httpRequestMessage = new HttpRequestMessage(HttpMethod.Head, uri);
-						responseMessage = await httpClient.SendAsync(httpRequestMessage);
+						responseMessage = await httpClient.SendAsync(new HttpRequestMessage(HttpMethod.Head, uri));
 					}
 
 					// A missing Content-Type counts as a file; only an explicit text/html response
@@ -190,10 +189,10 @@ namespace ValroVan
 					return;
 			}
 
-			if (CatalogManager.TryRunOperation(new CatalogOperationFetchItemFromUrl(payloadDownloadUrl, item), out var _alertTitle, out var _alertMessage))
+			if (CatalogManager.TryRunOperation(new CatalogOperationFetchItemFromUrl(payloadDownloadUrl, item), out var alertTitle, out var alertMessage))
 				await UIManager.Current.PresentLibraryDevicePage(true);
 			else
-				UIManager.Current.DisplayAlert(_alertTitle, _alertMessage);
+				UIManager.Current.DisplayAlert(alertTitle, alertMessage);
 		}
 
 		static async Task<bool> AskToReplaceExistingFile(string fileName)
