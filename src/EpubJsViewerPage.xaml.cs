@@ -399,9 +399,8 @@ namespace ValroVan
                 TranslationX = -SidePanelsWidth,
                 ContentPadding = padding
             };
-            // Only LayoutBounds are set. With the default flags the width is absolute,
-            // SidePanelsWidth points, and the height value of 1 is read as one point rather than
-            // full height.
+            // Only LayoutBounds are set; the flags come from EpubJsLeftMenuView.xaml (position and
+            // height proportional), so the width is SidePanelsWidth points and the height is full.
             AbsoluteLayout.SetLayoutBounds(LeftMenuView, new Rectangle(0f, 0f, SidePanelsWidth, 1f));
 
             // The dismisser is reset to transparent only when it is hidden. When the other side
