@@ -295,6 +295,7 @@ namespace ValroVan
             // any playlist, so the next SetPlaylist starts afresh.
             MusicService.Current?.Stop(false);
             
+            CachedCurrentUrl = null;
             isInited = false;
             isFirstQueuePlay = true;
             startPos = TimeSpan.Zero;
