@@ -139,6 +139,33 @@ namespace ValroVan.Tests
         }
 
         [Fact]
+        public void AChapterListedAfterAnItemWithoutAudioPlaysItsOwnTrack()
+        {
+            app.Install("audio-songs");
+            var data = Path.Combine(app.OnMain(() => CatalogManager.LibraryCatalog.GetItemPayloadFolder("audio-songs")), "AudioPayload", "data.json");
+            var original = File.ReadAllText(data);
+            File.WriteAllText(data, original.Replace("\"Playlist\": [", "\"Playlist\": [ { \"Chapter\": \"0\", \"Title\": \"Liner notes\" },"));
+            try
+            {
+                var model = Open();
+                try
+                {
+                    app.OnMain(() => model.PlayCommand.Execute(model.Document.Current.Items[1]));
+                    app.WaitUntil(() => model.IsPlaying && model.CurrentChapter == "1", 10);
+                    Assert.EndsWith(Track(1), app.OnMain(() => MusicService.Current.CurrentQueueItemUrl));
+                }
+                finally
+                {
+                    CloseAndForget(model);
+                }
+            }
+            finally
+            {
+                File.WriteAllText(data, original);
+            }
+        }
+
+        [Fact]
         public void PreviousRestartsAChapterPastItsFirstSecondsTappingThePlayingRowKeepsItAndPlayResumesWherePaused()
         {
             var model = Open();
