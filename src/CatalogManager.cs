@@ -380,20 +380,20 @@ namespace ValroVan
 		/// This makes the item appear available in the shelf with the status Purchasable (because owning the item is not confirmed).
 		/// This should be unnecessary for most cases but there can be rare situations that need this.
 		/// </summary>
-		protected static void SetCatalogItemCache(string sku, CatalogItem item)
+		protected static void SetCatalogItemCache(string itemId, CatalogItem item)
 		{
 			string serialized = null;
 			if (item != null)
 			{
 				serialized = Newtonsoft.Json.JsonConvert.SerializeObject(item);
 			}
-			// Passing a null item stores null, which clears the cache entry for that SKU.
-			SetCatalogItemPreference(sku, "cache", serialized);
+			// Passing a null item stores null, which clears the cache entry for that item.
+			SetCatalogItemPreference(itemId, "cache", serialized);
 		}
 
-		protected static CatalogItem GetCatalogItemCache(string sku)
+		protected static CatalogItem GetCatalogItemCache(string itemId)
 		{
-			string serialized = GetCatalogItemPreference(sku, "cache");
+			string serialized = GetCatalogItemPreference(itemId, "cache");
 			if (string.IsNullOrEmpty(serialized))
 			{
 				return null;
@@ -525,10 +525,10 @@ namespace ValroVan
 			// We record the item description before executing the download
 			if (op.Item != null)
 			{
-				// The item is cached under its SKU before the download runs, so completed or
-				// orphaned downloads can still be matched to an item if the catalog no longer has
-				// it.
-				SetCatalogItemCache(op.Item.Sku, op.Item);
+				// The item is cached under its id, the name of its download file, before the
+				// download runs, so completed or orphaned downloads can still be matched to an item
+				// if the catalog no longer has it.
+				SetCatalogItemCache(op.Item.Id, op.Item);
 			}
 			Operations.Add(op);
 			// The operation is told it is queued only after it is in Operations, so lookups from
@@ -746,7 +746,7 @@ namespace ValroVan
 				if (GetCatalogItemCurrentOperation(op.Item.Id) == null)
 				{
 					// this operation was the only one for this item, so we can clear the cache
-					SetCatalogItemCache(op.Item.Sku, null);
+					SetCatalogItemCache(op.Item.Id, null);
 				}
 				Notifications.SendMessage(Notifications.Message.CatalogItemStatusChanged, op.Item.Id, Notifications.MessageParameters.Empty);
 			}

@@ -69,7 +69,8 @@ namespace ValroVan.Tests
         /// <summary>A queued operation whose claim on the disk can grow, as a download's does when its size becomes known.</summary>
         sealed class Claim : CatalogOperation
         {
-            public Claim(string id) : base(CatalogManager.GetItem(id)) { }
+            public Claim(string id) : this(CatalogManager.GetItem(id)) { }
+            public Claim(CatalogItem item) : base(item) { }
             public ulong Bytes = 1;
             public override ulong RequiredBytes => Bytes;
             public override string ErrorTitle => "";
@@ -93,6 +94,30 @@ namespace ValroVan.Tests
             finally
             {
                 app.OnMain(() => CatalogManager.OperationCompleted(queued));
+            }
+        }
+
+        [Fact]
+        public void DownloadLeftByAStoppedRunIsInstalledAtStartThoughTheCatalogNoLongerHasItsItem()
+        {
+            // An item the catalog no longer lists, whose id is not its SKU.
+            var item = app.OnMain(() => Newtonsoft.Json.JsonConvert.DeserializeObject<CatalogItem>(Newtonsoft.Json.JsonConvert.SerializeObject(CatalogManager.GetItem("html-notes"))));
+            item.Id = "withdrawn-notes";
+            var queued = new Claim(item);
+            Assert.True(app.OnMain(() => CatalogManager.TryRunOperation(queued, out _, out _)));
+            // The run stops while the download is queued: its operations are gone, its preferences stay.
+            app.OnMain(() => ((System.Collections.Generic.List<CatalogOperation>)CatalogManager.GetCurrentOperations()).Remove(queued));
+            var downloaded = Path.Combine(Host.DataDirectory, item.Id + ".zip");
+            File.Copy(Path.Combine(app.Server.DataFolder, "www", "payloads", "html-notes.zip"), downloaded, true);
+            try
+            {
+                Assert.Empty(app.OnMain(() => CatalogManager.ProcessCompletedDownloads(new[] { downloaded }, out _, out _, false).ToList()));
+                app.WaitUntil(() => CatalogManager.LibraryCatalog.IsItemAvailable(item.Id));
+            }
+            finally
+            {
+                app.WaitUntil(() => CatalogManager.GetCatalogItemCurrentOperation(item.Id) == null);
+                app.OnMain(() => CatalogManager.LibraryCatalog.Remove(item.Id));
             }
         }
 
