@@ -161,7 +161,7 @@ namespace ValroVan
 				VerticalOptions = LayoutOptions.Start,
 				HorizontalOptions = LayoutOptions.Fill,
 				BackgroundColor = Theme.GetColor ("detail.background.secondary.color"),
-				Orientation = StackOrientation.Horizontal,
+				Orientation = StackOrientation.Vertical,
 				Padding = Theme.GetInteger("detail.layout.padding"),
 				Spacing = Theme.GetInteger("detail.layout.padding"),
 				Children = {
@@ -215,7 +215,7 @@ namespace ValroVan
 			var shelfDescriptionView = new StackLayout {
 				VerticalOptions = LayoutOptions.FillAndExpand,
 				HorizontalOptions = LayoutOptions.Fill,
-				Orientation = StackOrientation.Horizontal,
+				Orientation = StackOrientation.Vertical,
 				Padding = Theme.GetInteger("detail.layout.padding"),
 				Children = {
 					DescriptionLabel

@@ -71,6 +71,25 @@ namespace ValroVan.Tests
         }
 
         [Fact]
+        public void AboutStacksEachOfItsPartsBelowTheOneBefore()
+        {
+            app.TapMenuItem("About");
+            try
+            {
+                app.WaitUntil(() => AppFixture.Shown<ShelfAboutView>() is ShelfAboutView about && AppFixture.FindAll<Label>(about).All(label => label.Height > 0));
+                // Spacers aside: the phone's top spacer is as high as the page's top padding, none here.
+                var stacks = app.OnMain(() => AppFixture.FindAll<StackLayout>(AppFixture.Shown<ShelfAboutView>()).Select(stack => stack.Children.Where(child => !(child is BoxView)).Select(child => child.Y).ToList()).ToList());
+
+                Assert.Equal(3, stacks.Count);
+                Assert.All(stacks, tops => Assert.Equal(tops.Distinct().OrderBy(top => top), tops));
+            }
+            finally
+            {
+                app.OnMain(() => Navigation.PopAsync());
+            }
+        }
+
+        [Fact]
         public void AboutDebugMenuGivesTheDeviceIdTogglesAuthoringModeAndResetsWalkthroughs()
         {
             var shown = app.Screen.Length;
