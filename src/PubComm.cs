@@ -106,7 +106,7 @@ namespace ValroVan
 
 										   string url = "http://" + args.RemoteAddress + ":" + fields[8] + "/";
 										   url = Path.Combine(url, fields[7]);
-										   UInt32 bytesToDownload = UInt32.Parse(fields[9]);
+										   if (!UInt32.TryParse(fields[9], out UInt32 bytesToDownload)) return;
 										   OnCatalogItemReady(fields[5], fields[6], fields[4], peerId, peerName, url, fields.Length > 10 ? fields[10] : null, bytesToDownload);
 									   }
 									   break;
@@ -120,7 +120,8 @@ namespace ValroVan
 			}
 			catch (Exception)
 			{
-				;
+				// A receiver that could not listen is let go, so a later call listens again.
+				await StopListening(false);
 			}
 		}
 

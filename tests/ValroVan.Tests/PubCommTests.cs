@@ -149,6 +149,8 @@ namespace ValroVan.Tests
             try
             {
                 var deviceId = app.OnMain(() => App.GetDeviceID());
+                int start = app.Screen.Length;
+                Send(peer, $"peer-2\nAuthor Desk\npayloadready\n{deviceId}\nAnna\nMap\nmap\nshared\n9\na hundred\nHTML");
                 Send(peer, "peer-2\nAuthor Desk\npayloadready\nSELDEMEX-another-device\nAnna\nMap\nmap\nshared\n9\n100\nHTML");
                 Send(peer, $"peer-2\nAuthor Desk\npayloadready\n{deviceId}\nAnna\nOld Book\nold-book\nshared\n9\n100\nSCEpubReader");
                 app.WaitUntil(() => app.Screen.Any(line => line.Contains(string.Format(LocalizedStrings.ErrorFetchingX, "Old Book"))));
@@ -156,6 +158,7 @@ namespace ValroVan.Tests
 
                 Send(peer, $"peer-2\nAuthor Desk\npayloadready\n{deviceId}\nAnna\nMap\nmap\nshared\n9\n100\nHTML");
                 app.WaitUntil(() => ShareOffer() != null);
+                Assert.DoesNotContain(app.Screen.Skip(start), line => line.StartsWith("Unhandled exception"));
                 app.OnMain(() =>
                 {
                     var offer = ShareOffer();
@@ -169,6 +172,26 @@ namespace ValroVan.Tests
                 Send(otherPeer, "peer-3\nOther Desk\ndiscover");
                 Assert.NotNull(Receive(otherPeer));
                 Assert.Equal(0, peer.Available);
+            }
+            finally
+            {
+                SetAuthoringMode(false);
+            }
+        }
+
+        [Fact]
+        public void ListeningBlockedByABusyPortStartsOnResume()
+        {
+            using var peer = NewPeer();
+            using (new UdpClient(new IPEndPoint(IPAddress.Any, PubCommPort)))
+                SetAuthoringMode(true);
+            try
+            {
+                app.OnMain(() => app.Activity.PerformPause());
+                app.OnMain(() => app.Activity.PerformResume());
+
+                Send(peer, "peer-4\nAuthor Desk\ndiscover");
+                Assert.NotNull(Receive(peer));
             }
             finally
             {
