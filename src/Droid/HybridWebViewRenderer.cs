@@ -202,7 +202,13 @@ namespace ValroVan.Droid
 
         public override void OnReceivedHttpAuthRequest(Android.Webkit.WebView view, HttpAuthHandler handler, string host, string realm)
         {
-            handler.Proceed(ParentElement.BasicAuthUser, ParentElement.BasicAuthPassword);
+            // The element's credentials go only to the host of its initial URL; any other request
+            // is cancelled, as the base client does.
+            var element = ParentElement;
+            if (element != null && System.Uri.TryCreate(element.InitialUrl, System.UriKind.Absolute, out var initialUri) && initialUri.Host == host)
+                handler.Proceed(element.BasicAuthUser, element.BasicAuthPassword);
+            else
+                base.OnReceivedHttpAuthRequest(view, handler, host, realm);
         }
 
         public override void OnPageStarted(Android.Webkit.WebView view, string url, Bitmap favicon)
