@@ -390,6 +390,13 @@ namespace ValroVan
 				await UIManager.Current.ClearNavigation(true);
 			}
 			await UIManager.Current.PushPopup(frame);
+			// An offer closed otherwise than by its buttons (Back, a tap outside, a newer offer)
+			// lets its URL be offered again.
+			Element offerPage = frame;
+			while (offerPage != null && !(offerPage is Page))
+				offerPage = offerPage.Parent;
+			if (offerPage is Page page)
+				page.Disappearing += (s, e) => CurrentDownloadRequests.Remove(providedURL);
 
 
 		}

@@ -159,6 +159,11 @@ namespace ValroVan.Tests
                 Send(peer, $"peer-2\nAuthor Desk\npayloadready\n{deviceId}\nAnna\nMap\nmap\nshared\n9\n100\nHTML");
                 app.WaitUntil(() => ShareOffer() != null);
                 Assert.DoesNotContain(app.Screen.Skip(start), line => line.StartsWith("Unhandled exception"));
+                // An offer closed with Back comes again when the peer sends it again.
+                app.OnMain(() => Application.Current.MainPage.Navigation.PopAsync());
+                app.WaitUntil(() => ShareOffer() == null);
+                Send(peer, $"peer-2\nAuthor Desk\npayloadready\n{deviceId}\nAnna\nMap\nmap\nshared\n9\n100\nHTML");
+                app.WaitUntil(() => ShareOffer() != null);
                 app.OnMain(() =>
                 {
                     var offer = ShareOffer();
